@@ -1,0 +1,30 @@
+using System;
+
+namespace TCPServer
+{
+    /// <summary>
+    /// Progress payload raised by webdata.bytesDownloaded; both values are set by the sender before
+    /// each raise.
+    /// </summary>
+    public class ByteArgs : EventArgs
+    {
+        int _downloaded;
+        int _total;
+
+        /// <summary>
+        /// During a download this holds the size of the last chunk read, not a running total,
+        /// except on the final event where it equals total.
+        /// </summary>
+        public int downloaded
+        {
+            get { return _downloaded; }
+            set { _downloaded = value; }
+        }
+
+        public int total
+        {
+            get { return _total; }
+            set { _total = value; }
+        }
+    }
+}

@@ -1,0 +1,130 @@
+using System;
+using System.Windows.Forms;
+using System.Diagnostics;
+using System.Security.Principal;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Threading;
+using Microsoft.Win32;
+using System.IO;
+using TCPServer.Server;
+using System.Net;
+using TCPServer.Services;
+
+using System.Threading.Tasks;
+using TCPServer;
+using System.Net.Sockets;
+namespace TCPServer
+{
+    static class Program
+    {
+        /// <summary>
+        /// Die Hauptanwendung.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            string strExepath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            rpar.AssemblyProduct = utt.GetAssembProduct();
+            rpar.AssemblyVersion = utt.GetAssembVer();
+            bpar.sStartupPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+
+            // test duplicate version
+            Process currentProcess = Process.GetCurrentProcess();
+            // Any other process with the same name blocks this start, including one from a
+            // different folder.
+            if (Process.GetProcessesByName(currentProcess.ProcessName, currentProcess.MachineName).Length > 1)
+            {
+                MessageBox.Show("Can't duplicate run this program..");
+                System.Environment.Exit(0);
+            }
+            // The 2-second wait comes before the network check, giving the network time to come up
+            // after a fresh boot.
+            Thread.Sleep(2000);
+
+            if (!NetworkInterface.GetIsNetworkAvailable())
+            {
+                MessageBox.Show("Error network not aviable??");
+                System.Environment.Exit(0);
+            }
+
+            InitServices ii = new InitServices();
+            ii.InitAll();
+
+            string strW = string.Empty;
+            RegistryKey regFormInfo = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\RI.POS_MAT\xprog\Form");
+            if (regFormInfo != null)
+            {
+                apar.Targetlink = (string)regFormInfo.GetValue("Targetlink", "");
+                // On first run, the production service link is stored, together with a reference
+                // list of the production and test links.
+                if (apar.Targetlink == "")
+                {
+                    apar.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
+                    regFormInfo.SetValue("Targetlink", apar.Targetlink);
+                    regFormInfo.SetValue("TargetLinkArh", "https://cis.porezna-uprava.hr:8449/FiskalizacijaService; " +
+                                                          "https://cistest.apis-it.hr:8449/FiskalizacijaServiceTest");
+                }
+                strW = (string)regFormInfo.GetValue("FixIPAdrress", "");
+                string fixIP = (string)regFormInfo.GetValue("sbFixIP", "");
+                if (fixIP == "1")
+                {
+                    rpar.bFixIP = true;
+                }
+                else
+                {
+                    rpar.bFixIP = false;
+                }
+                regFormInfo.Close();
+            }
+            else
+            {
+                MessageBox.Show("Error open RegistryKey MAT-a: LinkReg");
+                System.Environment.Exit(0);
+            }
+
+            // IndexOf("Test") is case-sensitive and must be greater than 0, so a link containing
+            // "Test" selects the test certificate.
+            if (apar.Targetlink.IndexOf("Test") > 0)
+                apar.sAplCerPath = strExepath + @"\fiskalcistest.cer";
+            else
+                apar.sAplCerPath = strExepath + @"\fiskalcis.cer";
+
+            if (!File.Exists(apar.sAplCerPath))
+            {
+               utt.DohvatiCertZipFile(strExepath, apar.sAplCerPath);
+            }
+
+            TCPSrv tcpR = new TCPSrv();
+
+            // A fixed IP is used only when the flag is "1" and an address is stored.
+            // IPAddress.Parse throws on a malformed value, and that exception is not caught.
+            if (rpar.bFixIP && strW.Length > 0)
+            {
+                IPAddress fixT = IPAddress.Parse(strW);
+                Task.Factory.StartNew(() => utt.TcpServer(fixT, rpar.TcpPort));
+            }
+            else
+            {
+                rpar.IPs = TCPSrv.getAvailableNetworkAdapters();
+                // A negative adapter index is clamped to 0; an empty adapter list still throws on
+                // the indexer.
+                if (rpar.TcpIpAdressPosition < 0) rpar.TcpIpAdressPosition = 0;
+                IPAddress selectedIP = rpar.IPs[rpar.TcpIpAdressPosition];
+                Task.Factory.StartNew(() => utt.TcpServer(selectedIP, rpar.TcpPort));
+            }
+
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            // The message loop runs with no main form, so the process ends only through
+            // Application.Exit.
+            using (ProcessIcon pi = new ProcessIcon())
+            {
+                pi.Display();
+                Application.Run();
+            }
+        }
+
+    }
+}
