@@ -2,6 +2,8 @@ using System;
 
 namespace TCPServer
 {
+    public delegate void BytesDownloadedEventHandler(ByteArgs e);
+
     /// <summary>
     /// Progress payload raised by webdata.bytesDownloaded; both values are set by the sender before
     /// each raise.

@@ -49,7 +49,15 @@ namespace TCPServer
     public static bool bKuhProred           = false;
     public static bool bDoubleHight         = false;
     public static bool bDrawerPIN2          = false;
-    public static bool CutPaper             = true;
+    public static bool bCut                 = true;
+  }
+
+  public static class rparams
+  {
+    public static string szBlagajna         = "";
+    public static bool bForceOneCopy        = false;
+    public static bool bOrdeOnDef           = false;
+    public static string szCashReg          = "";
   }
 
   public static class XmlState

@@ -292,7 +292,7 @@ namespace TCPServer.Services
             rparams.bOrdeOnDef = ((int)registry.GetValue("bDefOrder", 0) > 0 ? true : false);
             rparams.szCashReg = (string)registry.GetValue("WorkBlag", "999");
             // Envelopment connection variables for DB-1 ver 2.3 Blagajna
-            bpar.szSfrBlg = (string)registry.GetValue("password", "");
+            bpar.BlgPassword = (string)registry.GetValue("password", "");
             bpar.szUidBlg = (string)registry.GetValue("user", "");
             bpar.szDatabaseBlg = (string)registry.GetValue("databEur", "");
             bpar.szHostBlg = (string)registry.GetValue("host", "");
