@@ -112,7 +112,7 @@ namespace TCPServer
         /// </summary>
         public static void TrcLogA(string sDesc, string sLogString)
         {
-            using (StreamWriter w = File.AppendText(string.Format(@"C:\ZENTEMEX\TCP\log\A{0:yyyyMMdd}.log", DateTime.Now)))
+            using (StreamWriter w = File.AppendText(string.Format(rpar.ZentemexDir + @"\TCP\log\A{0:yyyyMMdd}.log", DateTime.Now)))
             {
                 w.WriteLine("{0} Time:{1}/{2}", sDesc.PadRight(4), DateTime.Now.TimeOfDay, sLogString);
                 w.Flush();
@@ -121,7 +121,7 @@ namespace TCPServer
         }
         public static void TrcLogF(string sDesc, string sLogString)
         {
-            using (StreamWriter w = File.AppendText(string.Format(@"C:\ZENTEMEX\TCP\log\F{0:yyyyMMdd}.log", DateTime.Now)))
+            using (StreamWriter w = File.AppendText(string.Format(rpar.ZentemexDir + @"\TCP\log\F{0:yyyyMMdd}.log", DateTime.Now)))
             {
                 w.WriteLine("{0} {1}", sDesc.PadRight(4), sLogString);
                 w.Flush();
@@ -808,7 +808,7 @@ namespace TCPServer
             // "s" is the sortable yyyy-MM-ddTHH:mm:ss form.
             string sLogTime = string.Format("{0:s}", DateTime.Now);
             string sLogDay = string.Format("{0:yyyyMMdd}-Error", DateTime.Now);
-            using (StreamWriter w = File.AppendText(string.Format(@"C:\ZENTEMEX\TCP\{0}.log", sLogDay)))
+            using (StreamWriter w = File.AppendText(string.Format(rpar.ZentemexDir + @"\TCP\{0}.log", sLogDay)))
             {
                 w.WriteLine("{0} {1} {2}", sDesc, sLogTime, sLogString);
                 w.Flush();
@@ -817,17 +817,20 @@ namespace TCPServer
         }
         /// <summary>
         /// ping -n 3 waits about two seconds before cmd starts the executable again. This lets this
-        /// instance finish Application.Exit first.
+        /// instance finish Application.Exit first. Outside Windows sh waits the same two seconds and
+        /// starts the executable again under mono.
         /// </summary>
         public static void RestartAppItself(string sWay)
         {
             TrcLogError("App Restarted..", sWay);
+            bool bWin = Environment.OSVersion.Platform == PlatformID.Win32NT;
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                Arguments = "/C ping 127.0.0.1 -n 3 && \"" + System.Windows.Forms.Application.ExecutablePath + "\"",
+                Arguments = bWin ? "/C ping 127.0.0.1 -n 3 && \"" + System.Windows.Forms.Application.ExecutablePath + "\""
+                                 : "-c \"sleep 2 && exec mono '" + System.Windows.Forms.Application.ExecutablePath + "'\"",
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
                 CreateNoWindow = true,
-                FileName = "cmd.exe"
+                FileName = bWin ? "cmd.exe" : "/bin/sh"
             });
             System.Windows.Forms.Application.Exit();
         }

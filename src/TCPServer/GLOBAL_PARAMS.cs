@@ -59,7 +59,7 @@ namespace TCPServer
             // Flags are stored as the strings "1" and "0" under the current user's key. The
             // in-memory flags are updated before the write, so they change even if the key cannot
             // be opened.
-            RegistryKey bBoolPar = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ELNOTRA_DG\xprog\BoolAndroid");
+            RegistryKey bBoolPar = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\BRALERIA\xprog\BoolAndroid");
             if (bBoolPar != null)
             {
                 bBoolPar.SetValue("bProred", gbool.bKuhProred ? "1" : "0");

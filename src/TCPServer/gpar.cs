@@ -42,6 +42,8 @@ namespace TCPServer
     public static int TcpPort               = 0;
     public static bool bFixIP               = false;
     public static int TcpTimeout            = 1;
+    // Data folder (settings.json, logs): C:\ZENTEMEX unless the ZENTEMEX_DIR environment variable names another.
+    public static string ZentemexDir        = System.Environment.GetEnvironmentVariable("ZENTEMEX_DIR") ?? "C:\\ZENTEMEX";
   }
 
   public static class gbool

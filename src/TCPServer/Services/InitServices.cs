@@ -53,24 +53,24 @@ namespace TCPServer.Services
         private bool CreateManualParams()
         {
             // Postoji li mapa u koju se kreira setttings.json, ako ne - stvori ju //////////////////////////////////////////////////////
-            if (!Directory.Exists("C:\\ZENTEMEX"))
+            if (!Directory.Exists(rpar.ZentemexDir))
             {
                 // Ako folder nema foldera stvori mapu zenteMex
-                Directory.CreateDirectory("C:\\ZENTEMEX");
+                Directory.CreateDirectory(rpar.ZentemexDir);
                 // i za sigurnost stvori i folder TCP
-                Directory.CreateDirectory("C:\\ZENTEMEX\\TCP");
+                Directory.CreateDirectory(rpar.ZentemexDir + "\\TCP");
             }
             else
             {
                 // ixbenix ako ima folder ZENTEMEX ali nema folder TCP za stanicu, dodaj ga.
-                if (!Directory.Exists("C:\\ZENTEMEX\\TCP")) Directory.CreateDirectory("C:\\ZENTEMEX\\TCP");
+                if (!Directory.Exists(rpar.ZentemexDir + "\\TCP")) Directory.CreateDirectory(rpar.ZentemexDir + "\\TCP");
             }
 
             // Postoji li mapa za log datoteke, ako ne postoji - dodaj ju ////////////////////////////////////////////////////////
-            if (!Directory.Exists("C:\\ZENTEMEX\\TCP\\log")) Directory.CreateDirectory("C:\\ZENTEMEX\\TCP\\log");
+            if (!Directory.Exists(rpar.ZentemexDir + "\\TCP\\log")) Directory.CreateDirectory(rpar.ZentemexDir + "\\TCP\\log");
 
             // Set Working path to TCP_Server_config dir
-            Directory.SetCurrentDirectory("C:\\ZENTEMEX\\TCP\\");
+            Directory.SetCurrentDirectory(rpar.ZentemexDir + "\\TCP\\");
 
             // The path depends on the SetCurrentDirectory call above, so the two calls must stay
             // in this order.
@@ -153,7 +153,7 @@ namespace TCPServer.Services
 
             // The absolute path does not depend on the working directory, although
             // CreateManualParams has already set it.
-            StreamReader reader = new StreamReader("C:\\ZENTEMEX\\TCP\\settings.json");
+            StreamReader reader = new StreamReader(rpar.ZentemexDir + "\\TCP\\settings.json");
             string output = reader.ReadToEnd();
             reader.Close();
 
@@ -213,14 +213,14 @@ namespace TCPServer.Services
         public bool LoadManualPrinterParams()
         {
             // Provjeri da li je settings.json probni i default slucaj ucitat
-            if (!File.Exists("C:\\ZENTEMEX\\TCP\\settings.json"))
+            if (!File.Exists(rpar.ZentemexDir + "\\TCP\\settings.json"))
             {
                 CreateManualParams();
             }
 
             rpar.ManualSettings = true;
 
-            StreamReader reader = new StreamReader("C:\\ZENTEMEX\\TCP\\settings.json");
+            StreamReader reader = new StreamReader(rpar.ZentemexDir + "\\TCP\\settings.json");
             string output = reader.ReadToEnd();
             reader.Close();
 
@@ -357,7 +357,7 @@ namespace TCPServer.Services
             optionsModel.ManualSettings = rpar.ManualSettings;
             optionsModel.Printers = rpar.Printers;
 
-            Directory.SetCurrentDirectory("C:\\ZENTEMEX\\TCP\\");
+            Directory.SetCurrentDirectory(rpar.ZentemexDir + "\\TCP\\");
             string szPath = Directory.GetCurrentDirectory() + "\\settings.json";
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             string jsonResult = serializer.Serialize(optionsModel);
