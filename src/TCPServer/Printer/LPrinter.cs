@@ -118,7 +118,9 @@ namespace TCPServer.Printer
         public string PrinterName
         {
           get { return ps.PrinterName; }
-          set { ps.PrinterName = value; }
+          // Mono's PrinterSettings throws for a name without a CUPS queue after keeping it, where
+          // Windows keeps it as not valid; Open then fails for it on both.
+          set { try { ps.PrinterName = value; } catch (NullReferenceException) { } }
         }
 
         public string CP
