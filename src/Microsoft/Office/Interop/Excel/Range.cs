@@ -17,12 +17,13 @@ namespace Microsoft.Office.Interop.Excel
         Range Cells { [DispId(0xee), MethodImpl(MethodImplOptions.PreserveSig)] [return: MarshalAs(UnmanagedType.Interface)] get; }
         int Count { [DispId(0x76), MethodImpl(MethodImplOptions.PreserveSig)] get; }
         [IndexerName("_Default")]
-        object this[[In, Optional, MarshalAs(UnmanagedType.Struct)] object RowIndex, [In, Optional, MarshalAs(UnmanagedType.Struct)] object ColumnIndex] { [DispId(0), MethodImpl(MethodImplOptions.PreserveSig)] [return: MarshalAs(UnmanagedType.Struct)] get; [DispId(0), MethodImpl(MethodImplOptions.PreserveSig)] [param: In, Optional, MarshalAs(UnmanagedType.Struct)] set; }
+        dynamic this[[In, Optional, MarshalAs(UnmanagedType.Struct)] object RowIndex, [In, Optional, MarshalAs(UnmanagedType.Struct)] object ColumnIndex] { [DispId(0), MethodImpl(MethodImplOptions.PreserveSig)] [return: MarshalAs(UnmanagedType.Struct)] get; [DispId(0), MethodImpl(MethodImplOptions.PreserveSig)] [param: In, Optional, MarshalAs(UnmanagedType.Struct)] set; }
         [MethodImpl(MethodImplOptions.PreserveSig)]
         [return: MarshalAs(UnmanagedType.Struct)]
         [DispId(0x75)]
         object Delete([In, Optional, MarshalAs(UnmanagedType.Struct)] object Shift);
         Range Rows { [DispId(0x102), MethodImpl(MethodImplOptions.PreserveSig)] [return: MarshalAs(UnmanagedType.Interface)] get; }
+        dynamic Value { get; set; }
 
     }
 }

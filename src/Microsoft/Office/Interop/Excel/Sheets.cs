@@ -13,7 +13,7 @@ namespace Microsoft.Office.Interop.Excel
     {
         int Count { [DispId(0x76)] get; }
         [IndexerName("_Default")]
-        object this[[In, MarshalAs(UnmanagedType.Struct)] object Index] { [DispId(0)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
+        dynamic this[[In, MarshalAs(UnmanagedType.Struct)] object Index] { [DispId(0)] [return: MarshalAs(UnmanagedType.IDispatch)] get; }
 
 
     }
