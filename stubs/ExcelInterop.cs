@@ -73,9 +73,11 @@ namespace Microsoft.Office.Interop.Excel
 
         public void Save() { book.Save(); }
 
-        /// <summary>Saves first only when SaveChanges is true (to Filename when one is given).</summary>
+        /// <summary>Saves first only when SaveChanges is true (to Filename when one is given); closing twice does nothing.</summary>
         public void Close(object SaveChanges, object Filename, object RouteWorkbook)
         {
+            if (!owner.lsOpen.Contains(this))
+                return;
             if (SaveChanges is bool && (bool)SaveChanges)
             {
                 if (Filename is string)
