@@ -1,4 +1,3 @@
-using MyTool;
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -17,12 +16,10 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using System.Linq.Expressions;
-using AutoLineTest;
+using static TCPServer.AutoLineTest;
 using Global;
 using Ionic.Zip;
-using FTP_LIB;
 using SharpSvn;
-using SendEmail;
 
 namespace TCPServer
 {
@@ -571,7 +568,7 @@ namespace TCPServer
             List<ICFWTable> lsICFWTable = new List<ICFWTable>();
             foreach (string strAProductPath in lsAllProductPath)
             {
-                Match m = System.Text.RegularExpressions.Regex.Match(strAProductPath, @"((\d+\.)+\d+)\\");
+                Match m = System.Text.RegularExpressions.Regex.Match(strAProductPath, @"((\d+\.)+\d+)[\\/]");
                 if (m.Success)
                 {
                     ICFWTable stuICFWTable;

@@ -1,4 +1,3 @@
-using Security;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;
@@ -12,10 +11,7 @@ using System.Threading;
 using System.Timers;
 using System.Windows.Forms;
 using Global;
-using Global.Definition;
 using System.Drawing.Imaging;
-using PnPDll;
-using Core.Utility;
 using SharpSvn;
 
 using Ionic.Zip;

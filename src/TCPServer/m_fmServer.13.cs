@@ -27,7 +27,7 @@ using FTPTest;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.CSharp.RuntimeBinder;
 using Newtonsoft.Json.Linq;
-using AutoLineTest;
+using static TCPServer.AutoLineTest;
 using Microsoft.CSharp;
 using System.Drawing;
 using Path = System.IO.Path;

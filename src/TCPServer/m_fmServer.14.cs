@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using Global;
 using Excel = Microsoft.Office.Interop.Excel;
 using System.Security.Principal;
-using RunPattern;
 using Ionic.Zip;
 namespace TCPServer
 {

@@ -7,7 +7,6 @@ using System.IO;
 using System.IO.Ports;
 using SharpSvn;
 using Newtonsoft.Json;
-using MDNameSpace;
 using System.Net.Http;
 using Microsoft.Office.Interop.Excel;
 using System.Security.Cryptography;
@@ -27,12 +26,14 @@ namespace TCPServer
         {
             NONE,
             DELETE,
-            RENAME
+            RENAME,
+            ADD
         }
         public enum Status
         {
             Running,
             Done,
+            Crash,
         }
         /// <summary>
         /// Members take the values 0 to 5 in declaration order, so reordering or inserting one
@@ -55,6 +56,7 @@ namespace TCPServer
             public string strSVNType;
             public string strXMLName;
             public string strXMLSVNPath;
+            public string strName;
         }
         struct SVNCheckOutInfo
         {
@@ -113,17 +115,15 @@ namespace TCPServer
 
     public class AutoLoginSvnClient : SvnClient
     {
-        SvnClient client = new SvnClient();
-
         public AutoLoginSvnClient(string username = "", string password = "")
         {
             // Removes the existing authentication handlers first, so only the default credentials
             // set below are used.
-            client.Authentication.Clear();
+            Authentication.Clear();
 
             // The credentials come from static fields on the server form, so every instance
             // authenticates as the same account.
-            client.Authentication.DefaultCredentials = new NetworkCredential(m_fmServer.strSVNUsername, m_fmServer.strSVNPassword);
+            Authentication.DefaultCredentials = new NetworkCredential(m_fmServer.strSVNUsername, m_fmServer.strSVNPassword);
 
 
 

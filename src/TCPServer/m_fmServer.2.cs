@@ -2,8 +2,6 @@ using CenterControlDll;
 using Global;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using OTAUpgrade.Tool;
-using RunTestStudio;
 using SharpSvn;
 using System;
 using System.Collections.Generic;
@@ -178,7 +176,7 @@ namespace TCPServer
 			}
 			catch (Exception ex)
 			{
-				this.vfPrintLog(ex.ToString());
+				vfPrintLog(ex.ToString());
 				this.vfUpdateTextAppend("Copy Template SVN to Work Folder Fail\n\n", m_rtbLog, true);
 				strFailMailBody = "<p>Hi " + strUserName + "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Copy Template SVN to Work Folder Fail</p>";
 				result = false;
@@ -206,7 +204,7 @@ namespace TCPServer
 			strProjectPathConfig = text3 + "\\Trunk_9881H\\TDDI\\FW\\Product\\common";
 			vfUpdateTextAppend("Parse common_config.h\n", m_rtbLog, true);
 			string text5 = strProjectPathConfig + "\\common_config.h";
-			string text6 = File.ReadAllText(text5, m_fmServer.encoding);
+			string text6 = File.ReadAllText(text5, encoding);
 			text6 = text6.Replace("\r", "");
 			if (text6 != "")
 			{
@@ -346,7 +344,7 @@ namespace TCPServer
 							}
 							catch (Exception ex2)
 							{
-								this.vfPrintLog(ex2.ToString());
+								vfPrintLog(ex2.ToString());
 								this.vfUpdateTextAppend("Delete " + directories2[k] + " Fail\n\n", m_rtbLog, true);
 							}
 						}
@@ -359,12 +357,12 @@ namespace TCPServer
 						"\\Trunk_9881H\\TDDI\\FW\\Product\\",
 						strChip
 					}));
-					this.vfPrintLog("strTempFolderPath=" + m_fmServer.strTempFolderPath + "\n strProjectPathSVN=" + strProjectPathSVN);
+					vfPrintLog("strTempFolderPath=" + m_fmServer.strTempFolderPath + "\n strProjectPathSVN=" + strProjectPathSVN);
 					this.vfCopy(m_fmServer.strTempFolderPath, strProjectPathSVN, ".svn");
 					Thread.Sleep(10);
 					vfUpdateTextAppend("Parse module_config_common.h\n", m_rtbLog, true);
 					string text13 = strProjectPathSVN + "\\module_config_common.h";
-					string text14 = File.ReadAllText(text13, m_fmServer.encoding);
+					string text14 = File.ReadAllText(text13, encoding);
 					text14 = text14.Replace("\r", "");
 					if (text14 != "")
 					{
@@ -449,7 +447,7 @@ namespace TCPServer
 					this.ModifyFileByInsert(path, "#define NOTCH_TYPE", "#define NOTCH_TYPE                              ( OTHER )");
 					vfUpdateTextAppend("Parse module_config.h\n", m_rtbLog, true);
 					string text16 = strProjectPathSVN + "\\module_config.h";
-					string text17 = File.ReadAllText(text16, m_fmServer.encoding);
+					string text17 = File.ReadAllText(text16, encoding);
 					text17 = text17.Replace("\r", "");
 					if (text17 != "")
 					{
@@ -491,13 +489,13 @@ namespace TCPServer
 					}
 					catch (Exception ex3)
 					{
-						this.vfPrintLog(ex3.ToString());
+						vfPrintLog(ex3.ToString());
 						this.vfUpdateTextAppend("Copy MappingGen Files Fail\n\n", m_rtbLog, true);
 						strFailMailBody = "<p>Hi " + strUserName + "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Copy MappingGen Files Fail</p>";
 						result = false;
 						return result;
 					}
-					if (m_fmServer.boSkipGIP)
+					if (boSkipGIP)
 					{
 						vfUpdateTextAppend("Skip GipTiming File\n", m_rtbLog, true);
 					}
@@ -515,7 +513,7 @@ namespace TCPServer
 						}
 						catch (Exception ex4)
 						{
-							this.vfPrintLog(ex4.ToString());
+							vfPrintLog(ex4.ToString());
 							this.vfUpdateTextAppend("Copy GipTiming File Fail\n\n", m_rtbLog, true);
 							strFailMailBody = "<p>Hi " + strUserName + "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Copy GipTiming File Fail</p>";
 							result = false;
@@ -550,7 +548,7 @@ namespace TCPServer
 		{
 			bool flag = false;
 			List<string> list = new List<string>();
-			string text = File.ReadAllText(strFileNameProductSel, m_fmServer.encoding);
+			string text = File.ReadAllText(strFileNameProductSel, encoding);
 			text = text.Replace("\r", "");
 			bool flag2 = text != "";
 			if (flag2)
@@ -712,7 +710,7 @@ namespace TCPServer
 				// The short-test header is deleted before the FTP download, so a failed download
 				// cannot leave an old file to be built.
 				File.Delete(text2);
-				bool flag3 = !this.ftp.File_DownLoad(strFTPShortTestDevInfo, text2);
+				bool flag3 = !ftp.File_DownLoad(strFTPShortTestDevInfo, text2);
 				if (flag3)
 				{
 					strErrorMsg = "Git BuildCode Fail : get short test error!";
@@ -784,7 +782,7 @@ namespace TCPServer
 				this.vfUpdateTextAppend("Send Mail\n", m_rtbLog, true);
 				string text = this.vsGetMailBody(strFWCoreVersion);
 				text += this.vsNotice(true, this.vsGetFWCoreVersion("", false, false), this.vsGetToolVersion(""));
-				string strAttachedPath = m_fmServer.strTargetHexFolderPath;
+				string strAttachedPath = strTargetHexFolderPath;
 				// This repeats the BIST chip check from vbBuildFW, so the attachment folder swaps
 				// only when BIST was really enabled.
 				bool flag2 = strBISTMode.Equals("ON");
@@ -846,7 +844,7 @@ namespace TCPServer
 		/// </summary>
 		public bool vbSetAndesBuild(string strICType, string strCodePath, string strMakeFileBaseFolder, bool boRebuild, ref string strErrorMsg)
 		{
-			m_fmServer.boFirstRun = false;
+			boFirstRun = false;
 			bool result = false;
 			strErrorMsg = "";
 			if (!boRebuild)
@@ -876,17 +874,17 @@ namespace TCPServer
 				bool flag2 = !makeFile.vbAdjustMakeFileInfo(strCodePath, ref strErrorMsg, m_fmServer.strConfigName, strICType);
 				if (flag2)
 				{
-					this.vfPrintLog(strErrorMsg);
+					vfPrintLog(strErrorMsg);
 					strErrorMsg = "Create MakeFile Fail!";
 					vfUpdateTextAppend("Create MakeFile Fail\n", m_rtbLog, true);
 					return result;
 				}
 			}
-			m_fmServer.strMakeFileFolderPath = "";
-			m_fmServer.strMakeFileFolderPath = strMakeFileBaseFolder + m_fmServer.strConfigName;
+			strMakeFileFolderPath = "";
+			strMakeFileFolderPath = strMakeFileBaseFolder + m_fmServer.strConfigName;
 			vfUpdateTextAppend("AndeSight Build FW Start\n", m_rtbLog, true);
 			vfProcessInit(new DataReceivedEventHandler(vfProcessReadMonitor), new DataReceivedEventHandler(vfProcessErrorMonitor));
-			vfRunAndesToolchain(m_fmServer.strMakeFileFolderPath, m_fmServer.strAndeSightToolChainsPath + m_fmServer.strToolChainName, !boRebuild);
+			vfRunAndesToolchain(strMakeFileFolderPath, m_fmServer.strAndeSightToolChainsPath + m_fmServer.strToolChainName, !boRebuild);
 			vfProcessSend("make -j all");
 			result = true;
 			return result;

@@ -1,5 +1,5 @@
 using Ionic.Zip;
-using MultiBuildTCP;
+using static TCPServer.MultiBuildTCP;
 using Newtonsoft.Json.Linq;
 using SharpSvn;
 using System;

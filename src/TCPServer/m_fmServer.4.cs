@@ -9,12 +9,9 @@ using System.Windows.Forms;
 using System.Net.Sockets;
 using System.IO;
 using SharpSvn;
-using TCPServer.Properties;
-using OtaUpgrade;
 using Newtonsoft.Json;
 using System.Net.Http;
 
-using AnnounceMent;
 using Ionic.Zip;
 
 namespace TCPServer
@@ -195,7 +192,7 @@ namespace TCPServer
                 var strSVNDownLoadPath = strDownLoadFloderPath + System.DateTime.Now.ToString(@"yyyyMMddHHmmssfff");
                 try
                 {
-                    var vbOnlyLastReversion = autoLineTest.vbSVNCheckOut(strSVNFolderPath, strSVNDownLoadPath);
+                    var vbOnlyLastReversion = autoLineTest.vbSVNCheckOut(strSVNFolderPath, strSVNDownLoadPath, 0);
                     if (vbOnlyLastReversion)
                     {
                         if (!Global.Tool.vbDeleteFiles(Path.Combine(strSVNDownLoadPath, "para_version.h")))

@@ -10,7 +10,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Ionic.Zip;
 using System.Net.Sockets;
-using OTAMode;
 
 namespace TCPServer
 {

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.IO;
 using System.Text.RegularExpressions;
 using CenterControlDll;
-using TCPServer.Properties;
 using System.Net.Sockets;
 using System.Net.Mail;
 using System.Threading;
@@ -21,7 +20,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using RunTestHandler;
 using SharpSvn;
 
 namespace TCPServer

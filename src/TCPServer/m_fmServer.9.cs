@@ -24,84 +24,6 @@ namespace TCPServer
 {
     public partial class m_fmServer : Form
     {
-        #region 變數
-
-        public int inTimeOutCount = 0;
-        public static FTPTest.FTP_Runner ftp;
-        public bool boTaskRuning;
-        private bool boAutoTunigForCustomer;
-        private BuildType stuCurrentBuildType;
-        public bool boHaveNewVer;
-        private AutoLineTest autoLineTest;
-        private Automobile automobile;
-        #endregion
-
-        #region 介面元件宣告
-
-        public RichTextBox m_rtbLog;
-        public Label m_lbScepter;
-        public RichTextBox m_rtbQuery;
-        
-        private DataGridView m_dgvSubServerStatus;
-
-        #endregion
-
-        #region 物件宣告
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
-
-        [DllImport("kernel32")]
-        protected internal static extern int GetPrivateProfileSection(string lpAppName, byte[] lpReturnedString, int nSize, string lpFileName);
-
-        public List<SocketInfo> lsSocketInfo;
-
-        private System.Timers.Timer timerQuery;
-        private System.Timers.Timer timerTimeOut;
-        private System.Timers.Timer timerUpdateXml;
-        private System.Timers.Timer timerSetProject;
-
-        //Query
-        private Queue queueQuery;
-        //SetProject
-        private Queue queueSetProject;
-
-        private static System.Threading.Mutex mutexQuery = new Mutex();
-
-        //OTA
-        private OTA otaCheckVer;
-
-        //SVN
-        public static readonly string strCommonFolder = @"\\buildhost.example\Saved_FW\DorreLin\CommData";
-        public string strSVNClientSetting;
-
-        private string strFWVersion;
-
-        #endregion
-
-        #region 變數
-
-        public string strUserName;
-        public bool boTaskNeedFTPData;
-        private static string strBuildScepter;
-        public string strTaskBackupSection;
-
-        public string strCurrentStatus;
-        public string strFinalRunner;
-        public string strFinalType;
-
-        public List<MultiBuildTCP> lsMultiBuildTCP;
-
-        public static Thread ThreadTask;
-
-        public static readonly string strTaskBackupIniPath = Global.weAlwaysSaveAll + @"ClientSetting\BuildCodeBackupSetting.ini";
-
-        public static readonly string strSameDicBackupIniPath = Global.weAlwaysSaveAll + @"ClientSetting\SameDicBackupSetting.ini";
-
-        public static string strMailPath = Globalpara.strWorkFolder + @"\Setting\MailList.ini";
-
-        #endregion
-
         #region Build Task
 
         private int viStringToInt32(string strValue)
@@ -118,27 +40,7 @@ namespace TCPServer
 
         private List<string> vlsstrGetINISection(string section, string filename)
         {
-            List<string> lstrRtn = new List<string> { };
-            Byte[] b = new byte[32768];
-            var rec = 0;
-            rec = GetPrivateProfileSection(section, b, b.GetUpperBound(0), filename);
-            if (rec > 0)
-            {
-                var t = new StringBuilder();
-                for (int i = 0; i < rec; i++)
-                {
-                    if (b[i] != 0)
-                    { 
-                        t.Append((char)b[i]); 
-                    }
-                    else if (t.Length > 0)
-                    {
-                        lstrRtn.Add(t.ToString());
-                        t = new StringBuilder();
-                    }
-                }
-            }
-            return lstrRtn;
+            return Global.Tool.GetINISection(section, filename);
         }
 
         private string vsChangeParameter(string strLine, string strParameter)
@@ -186,9 +88,7 @@ namespace TCPServer
 
         private string vsIniReadValue(string s_Section, string s_Key, string s_Def, int i_size, string s_INIPath)
         {
-            StringBuilder retVal = new StringBuilder(i_size);
-            GetPrivateProfileString(s_Section, s_Key, s_Def, retVal, i_size, s_INIPath);
-            return retVal.ToString();
+            return Global.Tool.IniReadValue(s_Section, s_Key, s_Def, i_size, s_INIPath);
 
         }
 
@@ -578,7 +478,7 @@ namespace TCPServer
                 string[] strParames = strPath.Split(',');
                 if (strParames.Length == 6)
                 {
-                    string strFailMsg = "IXBENIX,07,01,END";
+                    string strFailMsg = "IXBENIX,07,01,";
                     string strFinalMsg = "";
                     bool boRunSuccess = false;
                     ProjSetMode stuMode = ProjSetMode.NONE;
@@ -660,7 +560,7 @@ namespace TCPServer
                         vfUpdateTextAppend(stuMode.ToString() + " : " + strParames[4] + " FAIL\n" + strFinalMsg + "\n", m_rtbLog, true);
                         strFailMsg += strFinalMsg;
                     }
-                    vfSendMessage(strEndPoint, strFailMsg);
+                    vfSendMessage(strEndPoint, strFailMsg + ",END");
                 }
             }
             else

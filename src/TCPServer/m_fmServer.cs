@@ -109,34 +109,6 @@ namespace TCPServer {
 		/// </summary>
 		private Dictionary<string, string> dicCheckSame = new Dictionary<string, string>();
 
-		#region Kernel32dll
-		/// <summary>
-		/// Wraps the Win32 ini reader. The buffer size passed in caps the length of the value that
-		/// can be returned.
-		/// </summary>
-		[DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-		private static extern int GetPrivateProfileString(
-				string section,
-				string key,
-				string def,
-				StringBuilder retVal,
-				int size,
-				string filePath);
-
-		/// <summary>
-		/// The section is returned as null-separated key=value strings in a byte buffer of the
-		/// given size.
-		/// </summary>
-		[DllImport("kernel32.dll")]
-		protected internal static extern int
-		  GetPrivateProfileSection
-		   (
-		   string lpAppName, // pointer to section name
-		   byte[] lpReturnedString, // pointer to buffer that receives strings
-		   int nSize, // size, in bytes, of return buffer
-		   string lpFileName // pointer to initialization filename
-		   );
-		#endregion
 		#region CloudBuild/AutoTuning
 		private string strBuildCodePathIni = System.IO.Path.Combine(Application.StartupPath, "AutoTuningWork\\BuildCodePath.ini");
 
@@ -336,6 +308,7 @@ namespace TCPServer {
 			//Agent Task
 			infoTemp = new SVNInfo();
 			infoTemp.strSVNType = "Agent";
+			infoTemp.strName = "Agent";
 			infoTemp.strExcelPath = strCheckoutFolderPathV2 + @"\Agent\HistoryBuildInfo\GlassBuildInfo.xlsx";
 			infoTemp.inID = 0;
 			infoTemp.IDIniKeyName = "TDDIAgentID";
@@ -345,6 +318,7 @@ namespace TCPServer {
 			//Internal Task
 			infoTemp = new SVNInfo();
 			infoTemp.strSVNType = "GeneralCustomer,ImportantCustomer";
+			infoTemp.strName = "Internal";
 			infoTemp.strExcelPath = strCheckoutFolderPathV2 + @"\Internal\HistoryBuildInfo\InternalBuildInfo.xlsx";
 			infoTemp.inID = 0;
 			infoTemp.IDIniKeyName = "TDDIInternalID";
@@ -356,6 +330,7 @@ namespace TCPServer {
 			//Others Task
 			infoTemp = new SVNInfo();
 			infoTemp.strSVNType = "Others,Test";
+			infoTemp.strName = "Others";
 			infoTemp.strExcelPath = strCheckoutFolderPathV2 + @"\Others\OthersBuildInfo.xlsx";
 			infoTemp.inID = 0;
 			infoTemp.IDIniKeyName = "TDDIOthersID";
@@ -366,6 +341,7 @@ namespace TCPServer {
 			//Automobile.GlassVerify Task
 			infoTemp = new SVNInfo();
 			infoTemp.strSVNType = "GlassVerify";
+			infoTemp.strName = "GlassVerify";
 			infoTemp.strExcelPath = strCheckoutFolderPathV2 + @"\Automobile\GlassVerify\0_HistoryBuildInfo\GlassVerifyBuildInfo.xlsx";
 			infoTemp.inID = 0;
 			infoTemp.IDIniKeyName = "AutomobileGlassVerifyID";
@@ -375,6 +351,7 @@ namespace TCPServer {
 			//Product Task
 			infoTemp = new SVNInfo();
 			infoTemp.strSVNType = "Product";
+			infoTemp.strName = "Product";
 			infoTemp.strExcelPath = strCheckoutFolderPathV2 + @"\Automobile\Product\0_HistoryBuildInfo\ProductBuildInfo.xlsx";
 			infoTemp.inID = 0;
 			infoTemp.IDIniKeyName = "AutomobileProductID";
@@ -384,6 +361,7 @@ namespace TCPServer {
 			//Test Task
 			infoTemp = new SVNInfo();
 			infoTemp.strSVNType = "AMTest";
+			infoTemp.strName = "Test";
 			infoTemp.strExcelPath = strCheckoutFolderPathV2 + @"\Automobile\Test\0_HistoryBuildInfo\TestBuildInfo.xlsx";
 			infoTemp.inID = 0;
 			infoTemp.IDIniKeyName = "AutomobileTestID";

@@ -414,17 +414,17 @@ namespace TCPServer
 
         public void vfLongCopy(string strSourceDir, string strTargetDir)
         {
-            if (!Delimon.Win32.IO.Directory.Exists(strTargetDir))
+            if (!Directory.Exists(strTargetDir))
             {
-                Delimon.Win32.IO.Directory.CreateDirectory(strTargetDir);
+                Directory.CreateDirectory(strTargetDir);
             }
 
-            foreach (string file in Delimon.Win32.IO.Directory.GetFiles(strSourceDir))
+            foreach (string file in Directory.GetFiles(strSourceDir))
             {
-                Delimon.Win32.IO.File.Copy(file, Path.Combine(strTargetDir, Path.GetFileName(file)), true);
+                File.Copy(file, Path.Combine(strTargetDir, Path.GetFileName(file)), true);
             }
 
-            foreach (string folder in Delimon.Win32.IO.Directory.GetDirectories(strSourceDir))
+            foreach (string folder in Directory.GetDirectories(strSourceDir))
             {
                 vfLongCopy(folder, Path.Combine(strTargetDir, Path.GetFileName(folder)));
             }
@@ -434,9 +434,9 @@ namespace TCPServer
         {
             try
             {
-                if (Delimon.Win32.IO.Directory.Exists(strTargetDir))
+                if (Directory.Exists(strTargetDir))
                 {
-                    Delimon.Win32.IO.Directory.Delete(strTargetDir, true);
+                    Directory.Delete(strTargetDir, true);
                 }
             }
             catch (Exception ex)
