@@ -16,7 +16,7 @@ using CenterControlDll;
 using SharpSvn;
 using Ionic.Zip;
 using System.Runtime.CompilerServices;
-using WelroVik.WelroVik_HexToIXBENIX;
+using HexToIXBENIX = WelroVik.WelroVik_HexToIXBENIX.HexToIXBENIX;
 using FTPTest;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
