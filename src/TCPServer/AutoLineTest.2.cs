@@ -35,7 +35,7 @@ namespace TCPServer
             {
                 vfPrintLog(ex.ToString());
             }
-            if (boEnableMail)
+            if (m_fmServer.boEnableMail)
             {
                 List<string> lsErrorMailAttachmentFiles = new List<string>();
                 lsErrorMailAttachmentFiles.Add(strErrorMessagePath);

@@ -120,6 +120,7 @@ namespace TCPServer
         /// </summary>
         public bool vbLineTestFlow(LineTestInfo lineTestInfo, ref string strErrorMsg)
         {  
+            lineTestInfoBuf = lineTestInfo;
             strCurrentAccount = lineTestInfo.strAccount;
             strApplicant = lineTestInfo.strAccount;
             strCurrentSVNPath = lineTestInfo.strSVNPath;

@@ -2,12 +2,7 @@ using System.Linq.Expressions;
 using System.Windows.Forms;
 
 using Ionic.Zip;
-using TcpServerCommon.ErrorHandle;
-using m_IPClient;
-using TCPServer.AutoUpdate;
-using m_Com;
 using System.Security.Cryptography;
-using TCpServerCommon;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Net.Http;

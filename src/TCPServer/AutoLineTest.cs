@@ -8,9 +8,6 @@ using System.Text.RegularExpressions;
 using System.IO;
 using System.Threading;
 using System.Net.Sockets;
-using SvnNamespace;
-using LineTestNamespace;
-using ExcelNamespace;
 using Ionic.Zip;
 
 
@@ -18,6 +15,80 @@ namespace TCPServer
 {
     partial class AutoLineTest
     {
+        m_fmServer mainFm = null;
+
+        // Build-timeout watch: inTimeOutCount counts 1 s ticks of timerTimeOut up to inTimeOutMax;
+        // inLineTestStep names the step a timeout reports (0 tuning, 1 CModel, 2 line test, 3 build, 4 SVN).
+        private System.Timers.Timer timerTimeOut = new System.Timers.Timer();
+        private System.Timers.Timer timerGetFWHex = new System.Timers.Timer();
+        private System.Timers.Timer timerGetSvnDpMp = new System.Timers.Timer();
+        private int inTimeOutCount = 0;
+        private int inTimeOutMax = 300;
+        private int inLineTestStep = 99;
+
+        // Requests of commands 83 (FW hex from SVN) and 84 (DP/MP values from SVN), served by the timers.
+        private System.Collections.Queue quGetFWHex = new System.Collections.Queue();
+        private System.Collections.Queue quGetDpMp = new System.Collections.Queue();
+        // Code checked out by vbGetSVNCode, taken back by vfGetAndRemoveGetCodeResult (mutexGetCodeResult).
+        private List<GetCodeResult> lsGetCodeResult = new List<GetCodeResult>();
+
+        // Mail contents of the running task, and the tool versions answered by command 85.
+        private Dictionary<string, string> dicMailInfo = new Dictionary<string, string>();
+        private Dictionary<string, string> dicQueryNameAndVersion = new Dictionary<string, string>();
+        private List<string> lsMailFailAttchfiles = new List<string>();
+
+        // The running task.
+        private LineTestInfo lineTestInfoBuf = new LineTestInfo();
+        private string strCurrentAccount = "";
+        private string strCurrentSVNPath = "";
+        private string strApplicant = "";
+        private string strUserName = "";
+        private string strCodePath = "";
+        private string strIniSVNVer = "";
+        private string strICType = "";
+        private string strMakeFileFolderPath = "";
+        private string strCommitRevision = "";
+        private string strAutoTuningFinalFWVer = "";
+        private string strAutoTuningFinalMPVer = "";
+        private string strLineTestCheckReportPath = "";
+        private string strLineTestConfigPath = "";
+        private string strLineTestCheckErrorMsg = "";
+        private bool boLineTuningOnly = false;
+        private bool boCommit = true;
+        private bool boCreateCmodelExe = false;
+        private bool boFinishRunCmodel = false;
+
+        // Command 86 (build a new FW only): who asked, answered by command 96 when the build ends.
+        private bool boBuildNewFWStart = false;
+        private string strBuildNewFWAccount = "";
+        private string strBuildNewFWEndPoint = "";
+
+        public AutoLineTest(m_fmServer mainFm)
+        {
+            this.mainFm = mainFm;
+
+            this.timerTimeOut.Enabled = false;
+            this.timerTimeOut.Interval = 1000; //1000msec = 1sec
+            this.timerTimeOut.Elapsed += new System.Timers.ElapsedEventHandler(this.timerTimeOut_Tick);
+            this.timerTimeOut.AutoReset = true;
+
+            this.timerGetFWHex.Enabled = false;
+            this.timerGetFWHex.Interval = 1000; //1 sec
+            this.timerGetFWHex.Elapsed += new System.Timers.ElapsedEventHandler(this.timerGetFWHex_Tick);
+            this.timerGetFWHex.AutoReset = true;
+
+            this.timerGetSvnDpMp.Enabled = false;
+            this.timerGetSvnDpMp.Interval = 1000; //1 sec
+            this.timerGetSvnDpMp.Elapsed += new System.Timers.ElapsedEventHandler(this.timerGetSvnDpMp_Tick);
+            this.timerGetSvnDpMp.AutoReset = true;
+
+            vfUpdateQueryVersion();
+
+            // The queue timers poll for the whole life of the server; each tick stops and restarts its timer.
+            timerGetFWHex.Enabled = true;
+            timerGetSvnDpMp.Enabled = true;
+        }
+
         private bool vbBuildFW(string strAccount, string strCodePath, string strSVNINI, ref string strErrorMessage)
         {
             m_fmServer.inFWAutoBuildCount = 1;
@@ -644,7 +715,7 @@ namespace TCPServer
                 strFileName = strFileContaineSVNVer;
             }
         END:
-            if (boEnableMail == true)
+            if (m_fmServer.boEnableMail == true)
             {
                 if (strMessage == "" && strLineTestCheckErrorMsg == "")
                 {
@@ -710,6 +781,227 @@ namespace TCPServer
             inTimeOutCount = 0;
             timerTimeOut.Enabled = false;
             mainFm.vfEndOfTask(boAddtoServerInfo, true);
+        }
+
+        /// <summary>
+        /// Builds the FW of a checked-out code folder (the folder holding TDDI) without merging or
+        /// committing it, as command 86 asks; vfOnlyBuildCodePassFlow takes the hex when make ends.
+        /// </summary>
+        private bool vbOnlyBuildFW(string strAccount, string strCodePath, ref string strErrorMessage)
+        {
+            m_fmServer.inFWAutoBuildCount = 1;
+            mainFm.vfUpdateTextAssign("", mainFm.m_rtbCommand, true);
+            mainFm.vfUpdateTextAppendAutoLineTest("LineTestLog: LineTest LineTestOnly Build FW Flow Start\n", mainFm.m_rtbLog);
+            if (strCodePath.Equals(""))
+            {
+                strErrorMessage = "FWCodePath not Exists\n";
+                return false;
+            }
+            vsGetTEMPLATEPath(strCodePath, ref strICType);
+            vfPrintLog(strAccount + "-FWCodePath: " + strCodePath);
+            vfPrintLog(strAccount + "-ICType: " + strICType);
+
+            // The same AUTO_BUILD switch as vbBuildFW: AUTO_BUILD_FOR_SERVER ON and AUTO_BUILD OFF where
+            // the first exists, else AUTO_BUILD ON.
+            string strCommonConfig = strCodePath + @"\TDDI\FW\Product\common\common_config.h";
+            if (File.Exists(strCommonConfig))
+            {
+                string strConfigFile = File.ReadAllText(strCommonConfig);
+                if (Regex.IsMatch(strConfigFile, @"#define\sAUTO_BUILD_FOR_SERVER\s+\(\s?"))
+                {
+                    strConfigFile = Regex.Replace(strConfigFile, @"(#define\sAUTO_BUILD_FOR_SERVER\s+\(\s?)OFF", "${1}ON");
+                    strConfigFile = Regex.Replace(strConfigFile, @"(#define\sAUTO_BUILD\s+\(\s?)ON", "${1}OFF");
+                }
+                else
+                {
+                    strConfigFile = Regex.Replace(strConfigFile, @"(#define\sAUTO_BUILD\s+\(\s?)OFF", "${1}ON");
+                }
+                File.WriteAllText(strCommonConfig, strConfigFile);
+            }
+            string strMessage = "";
+            this.mainFm.boFirstFail = true;
+            if (mainFm.vbSetAndesBuild(strICType, strCodePath, strCodePath + @"\TDDI\", false, ref strMessage) == false)
+            {
+                strErrorMessage = strMessage;
+                return false;
+            }
+            strMakeFileFolderPath = this.mainFm.strMakeFileFolderPath;
+            return true;
+        }
+
+        /// <summary>
+        /// Checks out the folder above strSVNPath (revision inVer, 0 = head) into
+        /// SVNFWCode\account\..., sets the FW version asked for (unless "-1,-1") and keeps the result
+        /// under account and time ticks for vfGetAndRemoveGetCodeResult.
+        /// </summary>
+        private bool vbGetSVNCode(string strSVNPath, int inVer, string strAccount, string strFWVer, string strTimeTicks, ref string strErrorMsg)
+        {
+            string strAccountFolder = Application.StartupPath + "\\SVNFWCode\\" + strAccount + "\\";
+            string[] temps = strSVNPath.Split('/');
+            strCodePath = strAccountFolder + String.Join("\\", temps.ToList().GetRange(temps.Length - 3, 2).ToArray());
+            strSVNPath = strSVNPath.Replace("192.168.1.248", "svnhost.example");
+            strSVNPath = strSVNPath.Remove(strSVNPath.LastIndexOf('/'));
+
+            mainFm.vfUpdateTextAppend("SVN Delete All Data" + "\n", mainFm.m_rtbLog);
+            if (!vbIsPathUnderFolder(strCodePath, Application.StartupPath + "\\SVNFWCode\\"))
+            {
+                strErrorMsg = "Invalid Account or SVN Path";
+                return false;
+            }
+            if (!vbCreateAfterDeleteFolder(strCodePath))
+            {
+                strErrorMsg = "SVN Delete All Data Failed";
+                return false;
+            }
+            mainFm.vfUpdateTextAppend("SVN Folder CheckOut" + "\n", mainFm.m_rtbLog);
+            if (!vbSVNCheckOut(strSVNPath, strCodePath, inVer))
+            {
+                strErrorMsg = "DownLoad SVN Code Fail";
+                return false;
+            }
+            List<string> TDDI_FolderList = mainFm.DirSearch(strCodePath, "TDDI");
+            if (TDDI_FolderList.Count == 0)
+            {
+                strErrorMsg = "SVN Path Error , Not Exist TDDI Folder";
+                return false;
+            }
+            string strPath = TDDI_FolderList[0].Remove(TDDI_FolderList[0].Length - 5);
+
+            strAutoTuningFinalFWVer = "";
+            strAutoTuningFinalMPVer = "";
+            if (!strFWVer.Equals("-1,-1"))
+            {
+                string strIC = "";
+                string strTemplatePath = mainFm.vsGetTEMPLATEPath(strPath, ref strIC);
+                mainFm.vfSetCodeFWVersion(strTemplatePath, strFWVer);
+                strAutoTuningFinalFWVer = mainFm.vsGetCodeFWVersion(strTemplatePath, false, strPath + "\\TDDI\\FW\\Product\\common");
+                strAutoTuningFinalMPVer = mainFm.vsGetCodeFWVersion(strTemplatePath, true, strPath + "\\TDDI\\FW\\Product\\common");
+            }
+
+            GetCodeResult getCodeResult = new GetCodeResult();
+            getCodeResult.strAccount = strAccount;
+            getCodeResult.strSVNPath = strSVNPath;
+            getCodeResult.strSVNLocalCheckoutPath = strPath;
+            getCodeResult.strSVNiniPath = strAccountFolder + "SVNVer.ini";
+            getCodeResult.strTimeTicks = strTimeTicks;
+            mutexGetCodeResult.WaitOne();
+            lsGetCodeResult.Add(getCodeResult);
+            mutexGetCodeResult.ReleaseMutex();
+            mainFm.vfUpdateTextAppend("SVN Folder CheckOut Finish" + "\n", mainFm.m_rtbLog);
+            return true;
+        }
+
+        /// <summary>
+        /// Gives the code folder (holding TDDI) and the SVN version ini that vbGetSVNCode kept for
+        /// this account and time ticks, and forgets them; the refs stay as they are when none is kept.
+        /// </summary>
+        private void vfGetAndRemoveGetCodeResult(string strAccount, string strTimeTicks, ref string strCodePath, ref string strCodeLocalPath)
+        {
+            mutexGetCodeResult.WaitOne();
+            int nIndex = lsGetCodeResult.FindIndex(x => x.strAccount == strAccount && x.strTimeTicks == strTimeTicks);
+            if (nIndex != -1)
+            {
+                strCodePath = lsGetCodeResult[nIndex].strSVNLocalCheckoutPath;
+                strCodeLocalPath = lsGetCodeResult[nIndex].strSVNiniPath;
+                lsGetCodeResult.RemoveAt(nIndex);
+            }
+            mutexGetCodeResult.ReleaseMutex();
+        }
+
+        /// <summary>
+        /// Downloads the files the user uploaded to the FTP folder AutoLineTest\strFTPFolderName
+        /// (settings, CModel inputs, line test config) into a fresh Data\FTPData\account folder.
+        /// </summary>
+        private bool vbDownloadFTPFiles(string strAccount, string strFTPFolderName)
+        {
+            string strLocalPath = Application.StartupPath + "\\Data\\FTPData\\" + strAccount;
+            mainFm.vfUpdateTextAppendAutoLineTest("LineTestLog: LineTest LineTestDownload FTP Files\n", mainFm.m_rtbLog);
+            if (!vbIsPathUnderFolder(strLocalPath, Application.StartupPath + "\\Data\\FTPData\\") || !vbCreateAfterDeleteFolder(strLocalPath))
+            {
+                return false;
+            }
+            bool boResult = m_fmServer.ftp.vbDirDownLoad(m_fmServer.ftp.PathTo_FTP_Stlye(@"AutoLineTest\" + strFTPFolderName + @"\"), strLocalPath);
+            if (!boResult)
+            {
+                vfPrintLog("Download FTP Files Fail: " + m_fmServer.ftp.strErrorMessage);
+            }
+            return boResult;
+        }
+
+        /// <summary>
+        /// Reads the versions of the line test tools (keys as command 85 asks for them; "" when a
+        /// tool is missing).
+        /// </summary>
+        private void vfUpdateQueryVersion()
+        {
+            Dictionary<string, string> dicToolPath = new Dictionary<string, string>();
+            dicToolPath.Add("TPTestStudio.exe", Application.StartupPath + "\\TPTestStudio\\TP Test Studio.exe");
+            dicToolPath.Add("LineTuning.dll", Application.StartupPath + "\\TPTestStudio\\LineTest\\LineTuning.dll");
+            foreach (string strName in dicToolPath.Keys)
+            {
+                string strVersion = "";
+                if (File.Exists(dicToolPath[strName]))
+                {
+                    strVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(dicToolPath[strName]).FileVersion ?? "";
+                }
+                Global.Tool.vfSetDicValue(ref dicQueryNameAndVersion, strName, strVersion);
+            }
+        }
+
+        /// <summary>
+        /// Command 83: exports the SVN paths (strSVNPath1 holds two, split by ';'; empty ones are
+        /// skipped), uploads every hex found to the FTP folder AutoLineTest\account\Hex and gives
+        /// their names, comma separated, in strMessage (else the error).
+        /// </summary>
+        private bool vbUploadFWHexToFTP(string strSVNPath1, string strSVNPath2, string strAccount, ref string strMessage)
+        {
+            string strLocalPath = Application.StartupPath + "\\SVNFWHex\\" + strAccount;
+            if (!vbIsPathUnderFolder(strLocalPath, Application.StartupPath + "\\SVNFWHex\\") || !vbCreateAfterDeleteFolder(strLocalPath))
+            {
+                strMessage = "Invalid Account or Local Folder";
+                return false;
+            }
+            List<string> lsSVNPath = strSVNPath1.Split(';').ToList();
+            lsSVNPath.Add(strSVNPath2);
+            foreach (string strSVNPath in lsSVNPath)
+            {
+                if (strSVNPath.Trim() != "" && !vbSVNExport(strSVNPath.Trim(), strLocalPath))
+                {
+                    strMessage = "SVN Export Fail: " + strSVNPath;
+                    return false;
+                }
+            }
+            List<string> lsHexName = new List<string>();
+            foreach (string strHexFile in Directory.GetFiles(strLocalPath, "*.hex", SearchOption.AllDirectories))
+            {
+                string strHexName = Path.GetFileName(strHexFile);
+                if (!m_fmServer.ftp.File_UpLoad(strHexFile, m_fmServer.ftp.PathTo_FTP_Stlye(@"AutoLineTest\" + strAccount + @"\Hex\" + strHexName)))
+                {
+                    strMessage = "Upload Hex Fail: " + strHexName;
+                    return false;
+                }
+                lsHexName.Add(strHexName);
+            }
+            if (lsHexName.Count == 0)
+            {
+                strMessage = "No Hex File";
+                return false;
+            }
+            strMessage = String.Join(",", lsHexName.ToArray());
+            return true;
+        }
+
+        /// <summary>
+        /// Exports one file of SVN (strSVNFileUrl) into strLocalPath, emptied first when
+        /// boNewFolder is set; true when the file is there.
+        /// </summary>
+        private bool vbGetSVNDPMPFile(string strSVNFileUrl, string strLocalPath, bool boNewFolder)
+        {
+            if (boNewFolder && !vbCreateAfterDeleteFolder(strLocalPath))
+            {
+                return false;
+            }
+            return vbSVNExport(strSVNFileUrl, strLocalPath) && File.Exists(strLocalPath + "\\" + strSVNFileUrl.Substring(strSVNFileUrl.LastIndexOf('/') + 1));
         }
     }
 }
