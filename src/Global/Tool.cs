@@ -318,16 +318,17 @@ namespace Global
 				}
 			}
 			string strText = enc.GetString(abyData, inSkip, abyData.Length - inSkip);
-			return strText.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None).ToList();
+			List<string> lsLines = strText.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None).ToList();
+			if (lsLines[lsLines.Count - 1] == "")
+				lsLines.RemoveAt(lsLines.Count - 1);
+			return lsLines;
 		}
 
 		static void vfWriteLines(string strIniPath, List<string> lsLines, Encoding enc)
 		{
-			while (lsLines.Count > 0 && lsLines[lsLines.Count - 1] == "")
-				lsLines.RemoveAt(lsLines.Count - 1);
 			try
 			{
-				File.WriteAllText(strIniPath, string.Join("\r\n", lsLines) + "\r\n", enc);
+				File.WriteAllText(strIniPath, string.Concat(lsLines.Select(x => x + "\r\n")), enc);
 			}
 			catch (IOException)
 			{
