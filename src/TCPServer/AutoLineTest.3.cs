@@ -824,8 +824,8 @@ namespace TCPServer
         {
             try
             {
-                string strFullBase = Path.GetFullPath(strBaseFolder).TrimEnd('\\') + "\\";
-                string strFullPath = Path.GetFullPath(strPath).TrimEnd('\\') + "\\";
+                string strFullBase = Path.GetFullPath(strBaseFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+                string strFullPath = Path.GetFullPath(strPath).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 return strFullPath.Length > strFullBase.Length &&
                     strFullPath.StartsWith(strFullBase, StringComparison.OrdinalIgnoreCase);
             }
