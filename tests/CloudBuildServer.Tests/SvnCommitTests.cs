@@ -7,6 +7,10 @@ using System.Xml.Linq;
 using TCPServer;
 using Xunit;
 
+// m_fmServer keeps its settings in static fields (the SVN login among them) that every new
+// window sets again, so the tests of this assembly run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CloudBuildServer.Tests
 {
     /// <summary>
