@@ -66,6 +66,27 @@ namespace CloudBuildServer.Tests
             Assert.Equal(100, lsProgress.Last());
         }
 
+        [Fact]
+        public void ServerMakesBinAndIxbenixBesideAHexWithoutThem()
+        {
+            string strHex = vsWriteHex(":050000003132333435FC", ":00000001FF");
+            string strBin = "", strIli = "";
+
+            bool boResult = new TCPServer.m_fmServer().vbGetBinAndiliFilePath("cbs-test", strHex, ref strBin, ref strIli);
+
+            try
+            {
+                Assert.True(boResult);
+                Assert.Equal(HEX_NAME + ".ixbenix", Path.GetFileName(strIli.Replace('\\', '/')));
+                Assert.Equal("IXBENIX\0", Encoding.ASCII.GetString(File.ReadAllBytes(strIli).Take(8).ToArray()));
+                Assert.Equal(File.ReadAllBytes(strHex), File.ReadAllBytes(strBin));
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(strIli.Replace('\\', '/')), true);
+            }
+        }
+
         [Theory]
         [InlineData(":050000003132333435FD :00000001FF", "Checksum error at line 1")]
         [InlineData(":0500000031323334 :00000001FF", "Bad record length at line 1")]
