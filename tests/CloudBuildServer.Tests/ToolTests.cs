@@ -1,5 +1,8 @@
 using System;
+using System.Data;
 using System.IO;
+using System.Linq;
+using ClosedXML.Excel;
 using Global;
 using Xunit;
 
@@ -22,6 +25,36 @@ namespace CloudBuildServer.Tests
             try
             {
                 Assert.Equal(strExpected, Tool.vsGetBuildErrorCode(strPath));
+            }
+            finally
+            {
+                File.Delete(strPath);
+            }
+        }
+
+        // The set-project flow (07) finds a project's sheet row as DataTable row + 2, by the
+        // "SVN Address" column named in the header row.
+        [Fact]
+        public void ExcelSheetToDataTable()
+        {
+            string strPath = Path.Combine(Path.GetTempPath(), "cbs-xlsx-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            using (XLWorkbook wb = new XLWorkbook())
+            {
+                IXLWorksheet ws = wb.AddWorksheet("Sheet1");
+                ws.Cell(1, 1).Value = "SVN Address";
+                ws.Cell(1, 2).Value = "SVN Address";
+                ws.Cell(2, 1).Value = "svn://a";
+                ws.Cell(3, 2).Value = 12;
+                wb.SaveAs(strPath);
+            }
+            try
+            {
+                DataTable dt = Tool.ExcelToDataTable(strPath, "Sheet1", true);
+
+                Assert.Equal(new[] { "SVN Address", "Column2" }, dt.Columns.Cast<DataColumn>().Select(x => x.ColumnName));
+                Assert.Equal(new object[] { "svn://a", "", "", "12" }, dt.Rows.Cast<DataRow>().SelectMany(x => x.ItemArray));
+                Assert.Equal(3, Tool.ExcelToDataTable(strPath, "Sheet1", false).Rows.Count);
+                Assert.Null(Tool.ExcelToDataTable(strPath, "Sheet2", true));
             }
             finally
             {
