@@ -67,7 +67,8 @@ namespace TCPServer
                     handler.Close();
                 }
             }
-            catch (Exception e)
+            // Mono aborts the listener thread when the process exits; that is no fault to restart on.
+            catch (Exception e) when (!(e is System.Threading.ThreadAbortException))
             {
                 AppUtilities.TrcLogA("DALL", data_all);
                 AppUtilities.TrcLogA("PART", data);

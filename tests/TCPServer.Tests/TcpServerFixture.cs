@@ -66,7 +66,7 @@ namespace TCPServer.Tests
                         c.Connect(IPAddress.Loopback, Port);
                         // A connection that sends nothing and closes its side: the server answers and closes.
                         c.Client.Shutdown(SocketShutdown.Send);
-                        c.GetStream().ReadByte();
+                        c.GetStream().CopyTo(Stream.Null);
                         return;
                     }
                 }
