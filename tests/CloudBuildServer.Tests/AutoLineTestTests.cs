@@ -112,6 +112,70 @@ namespace CloudBuildServer.Tests
         }
 
         [Fact]
+        public void FwHexRequestExportsTheHexFilesAndUploadsThemToTheAccountsFtpFolder()
+        {
+            // A local FTP server (Debian's python3-pyftpdlib) in place of the company one.
+            TcpListener freePort = new TcpListener(IPAddress.Loopback, 0);
+            freePort.Start();
+            int inPort = ((IPEndPoint)freePort.LocalEndpoint).Port;
+            freePort.Stop();
+            Directory.CreateDirectory(strRoot + "/ftp/AutoLineTest/" + strAccount + "/Hex");
+            Directory.CreateDirectory(strRoot + "/imp2/Proj/Hex");
+            File.WriteAllText(strRoot + "/imp2/Proj/Hex/Proj_V1.hex", ":00000001FF\r\n");
+            File.WriteAllText(strRoot + "/imp2/Proj/Hex/ReleaseNote.txt", "x");
+            File.WriteAllText(strRoot + "/imp2/Proj/Other_V2.hex", ":00000001FF\r\n");
+            Run("svn", "import", "-q", "-m", "hex", strRoot + "/imp2", strUrl + "/Out");
+            FTPTest.FTP_Runner ftpBefore = m_fmServer.ftp;
+            Process ftpServer = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + inPort + " -w -d \"" + strRoot + "/ftp\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true
+            });
+            try
+            {
+                for (int i = 0; i < 100 && !vbCanConnect(inPort); i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+                m_fmServer.ftp = new FTPTest.FTP_Runner("ftp://127.0.0.1:" + inPort + "/", "anonymous", "cbs@localhost");
+                vfLogin();
+
+                // Path 1 holds two SVN paths split by ';' (a folder, none), path 2 one file.
+                vfSend("83", strUrl + "/Out/Proj", strUrl + "/Out/Proj/Hex;", strUrl + "/Out/Proj/Other_V2.hex");
+
+                Assert.Equal("IXBENIX,83,00,END", reader.ReadLine());
+                string[] astrReply = reader.ReadLine().Split(',');
+                Assert.Equal(new[] { "IXBENIX", "98", "3", "END" }, astrReply.Take(3).Concat(astrReply.Skip(5)));
+                Assert.Equal(new[] { "Other_V2.hex", "Proj_V1.hex" }, astrReply.Skip(3).Take(2).OrderBy(x => x));
+                Assert.Equal(new[] { "Other_V2.hex", "Proj_V1.hex" },
+                    Directory.GetFiles(strRoot + "/ftp/AutoLineTest/" + strAccount + "/Hex").Select(Path.GetFileName).OrderBy(x => x));
+            }
+            finally
+            {
+                m_fmServer.ftp = ftpBefore;
+                ftpServer.Kill();
+                ftpServer.WaitForExit();
+                try { Directory.Delete(Application.StartupPath + "/SVNFWHex", true); } catch (IOException) { }
+            }
+        }
+
+        static bool vbCanConnect(int inPort)
+        {
+            try
+            {
+                using (TcpClient probe = new TcpClient())
+                {
+                    probe.Connect(IPAddress.Loopback, inPort);
+                    return true;
+                }
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        [Fact]
         public void VersionQueryAnswersTheInstalledToolVersionAndNothingForUnknownTools()
         {
             string strTool = Application.StartupPath + "/TPTestStudio/LineTest/LineTuning.dll";
