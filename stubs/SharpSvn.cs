@@ -47,7 +47,6 @@ namespace SharpSvn
 
         public static implicit operator SvnTarget(string target) { return FromString(target); }
         public static implicit operator SvnTarget(Uri uri) { return new SvnUriTarget(uri); }
-        public override string ToString() { return TargetName; }
     }
 
     public class SvnUriTarget : SvnTarget
@@ -112,7 +111,6 @@ namespace SharpSvn
     public class SvnInfoEventArgs : EventArgs
     {
         public Uri Uri { get; internal set; }
-        public long Revision { get; internal set; }
         public long LastChangeRevision { get; internal set; }
         public SvnNodeKind NodeKind { get; internal set; }
     }
@@ -268,7 +266,6 @@ namespace SharpSvn
                 info.Add(new SvnInfoEventArgs
                 {
                     Uri = new Uri(e.SelectSingleNode("url").InnerText),
-                    Revision = long.Parse(e.GetAttribute("revision")),
                     LastChangeRevision = commit == null ? 0 : long.Parse(commit.GetAttribute("revision")),
                     NodeKind = Kind(e.GetAttribute("kind"))
                 });
