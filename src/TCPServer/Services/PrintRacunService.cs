@@ -32,6 +32,7 @@ namespace TCPServer.Services
             // called.
             if (lp.Open(pr.GetNaziv()))
             {
+                lp.Print(pr.Initialization());
                 foreach (var item in lRows)
                 {
                     // Cmd values other than DBLH, DBL and QR print as plain text, and so does a

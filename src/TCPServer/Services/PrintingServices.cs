@@ -108,10 +108,9 @@ namespace TCPServer.Services
                     }
                     if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
                     {
-                        // From here pr is the Copy1 target when that copy ran, so bDisableCut2 is
-                        // read from that printer and not from the source. The same holds in the
-                        // blocks below.
-                        if (pr.bDisableCut2) gbool.bCut = false;
+                        // pr may be the Copy1 target by now, so bDisableCut2 is read from the
+                        // source slot. The same holds in the blocks below.
+                        if (rpar.Printers[3].bDisableCut2) gbool.bCut = false;
                         pr = rpar.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -163,7 +162,7 @@ namespace TCPServer.Services
                     }
                     if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
                     {
-                        if (pr.bDisableCut2) gbool.bCut = false;
+                        if (rpar.Printers[5].bDisableCut2) gbool.bCut = false;
                         pr = rpar.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -213,7 +212,7 @@ namespace TCPServer.Services
                     }
                     if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
                     {
-                        if (pr.bDisableCut2) gbool.bCut = false;
+                        if (rpar.Printers[6].bDisableCut2) gbool.bCut = false;
                         pr = rpar.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -263,7 +262,7 @@ namespace TCPServer.Services
                     }
                     if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
                     {
-                        if (pr.bDisableCut2) gbool.bCut = false;
+                        if (rpar.Printers[2].bDisableCut2) gbool.bCut = false;
                         pr = rpar.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -334,9 +333,7 @@ namespace TCPServer.Services
                 if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
                 {
                     fLastPrnt2 = false;
-                    // If Copy1 ran, pr is now the Copy1 printer, so this flag comes from that
-                    // printer.
-                    if (pr.bDisableCut2) fLastPrnt2 = true;
+                    if (rpar.Printers[1].bDisableCut2) fLastPrnt2 = true;
                     pr = rpar.Printers[iCopy2];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
