@@ -399,12 +399,12 @@ namespace TCPServer
                     if (xlApp != null && xlWorkbook != null)
                     {
                         //刪除Excel占用的連線
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(xlRange);
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(xlWorksheet);
+                        Marshal.FinalReleaseComObject(xlRange);
+                        Marshal.FinalReleaseComObject(xlWorksheet);
                         xlWorkbook.Close(Missing.Value, Missing.Value, Missing.Value);
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(xlWorkbook);
+                        Marshal.FinalReleaseComObject(xlWorkbook);
                         xlApp.Quit();
-                        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(xlApp);
+                        Marshal.FinalReleaseComObject(xlApp);
                     }
                 }
             }
