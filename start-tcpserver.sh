@@ -30,6 +30,7 @@ fi
 
 # ---- stand-ins from stubs/ (one block each) ----
 # printing (winspool/CUPS stand-in):
+"$ROOT/stubs/winspool/setup.sh" "$BIN" "$ZENTEMEX_DIR/TCP/settings.json"
 # fiscal service stand-in (answers at TARGETLINK):
 # ---- end of stand-ins ----
 

@@ -25,11 +25,10 @@ fi
 
 names() {
   for a in "$@"; do
-    if [ -f "$a" ]; then
-      grep -o '"szNaziv":"[^"]*"' "$a" | sed 's/^"szNaziv":"//; s/"$//'
-    else
-      echo "$a"
-    fi
+    case "$a" in
+      *.json) [ ! -f "$a" ] || grep -o '"szNaziv":"[^"]*"' "$a" | sed 's/^"szNaziv":"//; s/"$//' ;;
+      *) echo "$a" ;;
+    esac
   done
 }
 names "$@" | sort -u | while IFS= read -r n; do
@@ -38,6 +37,6 @@ names "$@" | sort -u | while IFS= read -r n; do
     *[[:space:]/\\\'\"#]*) echo "setup.sh: no CUPS queue can be named '$n'" >&2; continue ;;
   esac
   if ! lpstat -v "$n" 2>/dev/null | grep -q "capture:$prndir/$n\$"; then
-    lpadmin -p "$n" -E -v "capture:$prndir/$n" -m raw 2>/dev/null
+    lpadmin -p "$n" -E -v "capture:$prndir/$n" -m raw 2>/dev/null || echo "setup.sh: no CUPS queue for '$n'" >&2
   fi
 done
