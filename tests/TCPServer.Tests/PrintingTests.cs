@@ -19,21 +19,29 @@ namespace TCPServer.Tests
     /// Slots 0..6: T_RACUN, T_KUH1, T_SANK, T_KUH2, T_REZ, T_KUH3, T_KUH4.
     /// </summary>
     [Collection("TCPServer")]
-    public class PrintingTests
+    public class PrintingTests : IDisposable
     {
         static readonly string[] Names = { "T_RACUN", "T_KUH1", "T_SANK", "T_KUH2", "T_REZ", "T_KUH3", "T_KUH4" };
         static readonly Encoding Cp852 = Encoding.GetEncoding(852), Latin1 = Encoding.GetEncoding(28591);
         readonly TcpServerFixture srv;
-        readonly string prnDir;
+        readonly string prnDir, settings, before;
 
         public PrintingTests(TcpServerFixture srv)
         {
             this.srv = srv;
             prnDir = Path.Combine(srv.DataDir, "prn-" + Guid.NewGuid().ToString("N"));
+            settings = Path.Combine(srv.DataDir, "TCP", "settings.json");
+            before = File.ReadAllText(settings);
             Run(Path.Combine(RepoDir(), "stubs", "winspool", "setup.sh"),
                 "\"" + Path.GetDirectoryName(typeof(AppUtilities).Assembly.Location) + "\" " + string.Join(" ", Names));
             if (AppSettings.IPs == null) AppSettings.IPs = TCPSrv.getAvailableNetworkAdapters();
             gbool.bDoubleHight = true;
+        }
+
+        public void Dispose()
+        {
+            File.WriteAllText(settings, before);
+            new InitServices().LoadManualPrinterParams();
         }
 
         static string RepoDir([CallerFilePath] string f = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(f), "..", ".."));
@@ -54,7 +62,7 @@ namespace TCPServer.Tests
         /// <summary>Writes the slots to settings.json and loads them the way PU_CONFIG does.</summary>
         void Slots(params string[] slots)
         {
-            File.WriteAllText(Path.Combine(srv.DataDir, "TCP", "settings.json"),
+            File.WriteAllText(settings,
                 "{\"Ip\":0,\"Port\":" + srv.Port + ",\"Timeout\":1,\"ManualSettings\":true,\"Printers\":[" + string.Join(",", slots) + "]}");
             new InitServices().LoadManualPrinterParams();
         }
