@@ -10,7 +10,7 @@ export BUILD_ROOT=${BUILD_ROOT:-/tmp/cloudpos-build}
 export MONO_IOMAP=all
 export ZENTEMEX_DIR=${ZENTEMEX_DIR:-$HOME/ZENTEMEX}
 TCP_PORT=${TCP_PORT:-7026}
-TARGETLINK=${TARGETLINK:-https://127.0.0.1:8449/FiskalizacijaServiceTest}
+TARGETLINK=${TARGETLINK:-http://127.0.0.1:8449/FiskalizacijaServiceTest}
 BIN=$BUILD_ROOT/bin/TCPServer/Debug/net48
 
 dotnet build "$ROOT/src/TCPServer/TCPServer.csproj" -nologo -v q
@@ -32,6 +32,7 @@ fi
 # printing (winspool/CUPS stand-in):
 "$ROOT/stubs/winspool/setup.sh" "$BIN" "$ZENTEMEX_DIR/TCP/settings.json"
 # fiscal service stand-in (answers at TARGETLINK):
+"$ROOT/stubs/fiscal/start.sh" "$BIN/TCPServer.exe"; trap 'cleanup; "$ROOT/stubs/fiscal/start.sh" stop' EXIT
 # ---- end of stand-ins ----
 
 # Data folder: settings.json with manual settings on TCP_PORT (an existing file is kept).
