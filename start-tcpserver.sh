@@ -28,19 +28,19 @@ if [ -z "${DISPLAY:-}" ]; then
   echo "TCPServer display: $DISPLAY"
 fi
 
-# ---- stand-ins from stubs/ (one block each) ----
-# printing (winspool/CUPS stand-in):
-"$ROOT/stubs/winspool/setup.sh" "$BIN" "$ZENTEMEX_DIR/TCP/settings.json"
-# fiscal service stand-in (answers at TARGETLINK):
-"$ROOT/stubs/fiscal/start.sh" "$BIN/TCPServer.exe"; trap 'cleanup; "$ROOT/stubs/fiscal/start.sh" stop' EXIT
-# ---- end of stand-ins ----
-
 # Data folder: settings.json with manual settings on TCP_PORT (an existing file is kept).
 mkdir -p "$ZENTEMEX_DIR/TCP/log"
 if [ ! -f "$ZENTEMEX_DIR/TCP/settings.json" ]; then
   echo "{\"Ip\":0,\"Port\":$TCP_PORT,\"Timeout\":1,\"ManualSettings\":true,\"Printers\":[null,null,null,null,null,null,null]}" \
     > "$ZENTEMEX_DIR/TCP/settings.json"
 fi
+
+# ---- stand-ins from stubs/ (one block each) ----
+# printing (winspool/CUPS stand-in):
+"$ROOT/stubs/winspool/setup.sh" "$BIN" "$ZENTEMEX_DIR/TCP/settings.json"
+# fiscal service stand-in (answers at TARGETLINK):
+"$ROOT/stubs/fiscal/start.sh" "$BIN/TCPServer.exe"; trap 'cleanup; "$ROOT/stubs/fiscal/start.sh" stop' EXIT
+# ---- end of stand-ins ----
 
 # Mono registry (~/.mono/registry): the fiscal link and the fixed listener address 127.0.0.1;
 # values already set (for example through the settings dialog) are kept.
