@@ -46,7 +46,7 @@ namespace TCPServer.Tests
             WaitListening();
         }
 
-        static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -84,10 +84,16 @@ namespace TCPServer.Tests
         /// <summary>Sends the payload as given (already encoded) followed by the end marker.</summary>
         public PosReply SendRaw(string payload)
         {
+            return SendTo(Port, payload);
+        }
+
+        /// <summary>SendRaw to a listener on another port of 127.0.0.1.</summary>
+        public static PosReply SendTo(int port, string payload)
+        {
             using (var c = new TcpClient())
             {
                 c.ReceiveTimeout = 20000;
-                c.Connect(IPAddress.Loopback, Port);
+                c.Connect(IPAddress.Loopback, port);
                 var s = c.GetStream();
                 byte[] req = Encoding.UTF8.GetBytes(payload + "<#O#>");
                 s.Write(req, 0, req.Length);
