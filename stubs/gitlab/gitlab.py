@@ -330,6 +330,13 @@ class Handler(http.server.BaseHTTPRequestHandler):
                    REMOTE_USER=user, REMOTE_ADDR=self.client_address[0], GIT_PROTOCOL=self.headers.get("Git-Protocol", ""),
                    HTTP_CONTENT_ENCODING=self.headers.get("Content-Encoding", ""))
         res = subprocess.run(["git", "http-backend"], input=data, env=env, capture_output=True)
+        # the pipeline of a push exists before the push returns
+        if before is not None and res.returncode == 0:
+            with lock:
+                if str(p["id"]) in db["projects"]:
+                    for ref, sha in refs(repo).items():
+                        if before.get(ref) != sha:
+                            start_pipeline(p, ref[len("refs/heads/"):], sha)
         head, _, body = res.stdout.partition(b"\r\n\r\n")
         status, headers = 200, []
         for line in head.decode("latin-1").split("\r\n"):
@@ -344,12 +351,6 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
         self.wfile.write(body)
-        if before is not None and res.returncode == 0:
-            with lock:
-                if str(p["id"]) in db["projects"]:
-                    for ref, sha in refs(repo).items():
-                        if before.get(ref) != sha:
-                            start_pipeline(p, ref[len("refs/heads/"):], sha)
 
 
 if __name__ == "__main__":
