@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
@@ -11,50 +13,90 @@ namespace TCPServer.Tests
     /// TCPServer.exe started as its own process, as the start command runs it: its own Mono
     /// registry (HOME) seeded with the fixed IP 127.0.0.1, its own data folder.
     /// </summary>
-    public class StartTests
+    public class StartTests : IDisposable
     {
-        [Fact]
-        public void Start_listens_on_the_fixed_IP_of_the_registry_and_answers_ping()
+        readonly string home = Path.Combine(Path.GetTempPath(), "tcpserver-start-" + Guid.NewGuid().ToString("N"));
+        readonly int port = TcpServerFixture.FreePort();
+        readonly Process p;
+
+        public StartTests()
         {
-            string home = Path.Combine(Path.GetTempPath(), "tcpserver-start-" + Guid.NewGuid().ToString("N"));
-            int port = TcpServerFixture.FreePort(), nothing = TcpServerFixture.FreePort();
+            int nothing = TcpServerFixture.FreePort();
             Directory.CreateDirectory(Path.Combine(home, "ZENTEMEX", "TCP"));
+            // Ip 5 lies past the adapter list: only the fixed IP lets the program listen.
             File.WriteAllText(Path.Combine(home, "ZENTEMEX", "TCP", "settings.json"),
                 "{\"Ip\":5,\"Port\":" + port + ",\"Timeout\":1,\"ManualSettings\":true,\"Printers\":[null,null,null,null,null,null,null]}");
             // Fiscal link and certificate download on loopback ports where nothing listens.
             Run("csharp", "-e \"var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@\\\"SOFTWARE\\RI.POS_MAT\\xprog\\Form\\\");"
                 + " k.SetValue(\\\"FixIPAdrress\\\", \\\"127.0.0.1\\\"); k.SetValue(\\\"sbFixIP\\\", \\\"1\\\");"
                 + " k.SetValue(\\\"Targetlink\\\", \\\"http://127.0.0.1:" + nothing + "/FiskalizacijaServiceTest\\\");"
-                + " k.SetValue(\\\"URLTxt\\\", \\\"http://127.0.0.1:" + nothing + "/\\\"); k.Close();\"", home).WaitForExit();
-
+                + " k.SetValue(\\\"URLTxt\\\", \\\"http://127.0.0.1:" + nothing + "/\\\"); k.Close();\"").WaitForExit();
             // The build output, not xunit's shadow copy of the assembly.
-            Process p = Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TCPServer.exe") + "\"", home);
-            try
-            {
-                PosReply r = null;
-                for (int i = 0; i < 60 && r == null && !p.HasExited; i++)
-                {
-                    try { r = TcpServerFixture.SendTo(port, AppUtilities.EncriptRpl("{\"request\":\"server_ping\"}")); }
-                    catch (SocketException) { Thread.Sleep(500); }
-                }
-                Assert.True(r != null, p.HasExited ? "TCPServer ended: " + p.ExitCode + " " + p.StandardError.ReadToEnd() : "no reply");
-                Assert.Equal("{\"Msg\":\"OK\",\"Status\":\"1\"}", r.Body);
-            }
-            finally
-            {
-                if (!p.HasExited) p.Kill();
-                p.WaitForExit();
-                try { Directory.Delete(home, true); } catch (IOException) { }
-            }
+            p = Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TCPServer.exe") + "\"");
         }
 
-        static Process Run(string exe, string args, string home)
+        Process Run(string exe, string args)
         {
             var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardError = true, WorkingDirectory = home };
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["ZENTEMEX_DIR"] = Path.Combine(home, "ZENTEMEX");
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(psi);
+        }
+
+        /// <summary>Pings until a reply comes (or the started process ends, or 30 s pass).</summary>
+        PosReply Ping(Func<bool> gone)
+        {
+            for (int i = 0; i < 60 && !gone(); i++)
+            {
+                try { return TcpServerFixture.SendTo(port, AppUtilities.EncriptRpl("{\"request\":\"server_ping\"}")); }
+                catch (SocketException) { Thread.Sleep(500); }
+            }
+            return null;
+        }
+
+        [Fact]
+        public void Start_listens_on_the_fixed_IP_of_the_registry_and_answers_ping()
+        {
+            PosReply r = Ping(() => p.HasExited);
+            Assert.True(r != null, p.HasExited ? "TCPServer ended: " + p.ExitCode + " " + p.StandardError.ReadToEnd() : "no reply");
+            Assert.Equal("{\"Msg\":\"OK\",\"Status\":\"1\"}", r.Body);
+        }
+
+        [Fact]
+        public void A_fault_on_the_listener_restarts_the_program_once()
+        {
+            Assert.NotNull(Ping(() => p.HasExited));
+            // A client that resets its connection in the middle of a request.
+            using (var c = new TcpClient())
+            {
+                c.Connect(IPAddress.Loopback, port);
+                c.LingerState = new LingerOption(true, 0);
+                c.GetStream().Write(new byte[] { 0x7d }, 0, 1);
+            }
+            Assert.True(p.WaitForExit(20000), "TCPServer did not end");
+            Assert.Equal("{\"Msg\":\"OK\",\"Status\":\"1\"}", Ping(() => false)?.Body);
+            Thread.Sleep(4000);
+            string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, "ZENTEMEX", "TCP"), "*-Error.log").Single());
+            Assert.Single(log.Split('\n'), l => l.Contains("Restarted by Exception"));
+        }
+
+        public void Dispose()
+        {
+            if (!p.HasExited) p.Kill();
+            // The restarted program (started through sh, not by this test) ends here as well.
+            foreach (string dir in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (!int.TryParse(Path.GetFileName(dir), out pid)) continue;
+                try
+                {
+                    if (File.ReadAllText(Path.Combine(dir, "environ")).Contains("ZENTEMEX_DIR=" + Path.Combine(home, "ZENTEMEX") + "\0"))
+                        Process.GetProcessById(pid).Kill();
+                }
+                catch (Exception) { }
+            }
+            try { Directory.Delete(home, true); } catch (IOException) { }
         }
     }
 }
