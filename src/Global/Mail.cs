@@ -49,9 +49,9 @@ namespace Global
 			{
 				SmtpClient s          = new SmtpClient();
 				s.UseDefaultCredentials = false;
-				s.Host = "192.168.1.133";
+				s.Host = TCPServer.m_fmServer.strSMTPHost;
 
-				s.Port = 25;
+				s.Port = TCPServer.m_fmServer.inSMTPPort;
 
 				s.Send(message);
 

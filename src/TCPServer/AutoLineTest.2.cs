@@ -216,8 +216,8 @@ namespace TCPServer
                 
                 System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient();
                 client.UseDefaultCredentials = false;
-                client.Host = "192.168.1.133";
-                client.Port = 25;
+                client.Host = m_fmServer.strSMTPHost;
+                client.Port = m_fmServer.inSMTPPort;
                 client.Send(mailMsg);
                 mailMsg.Attachments.Dispose();
                 mailMsg.Dispose();

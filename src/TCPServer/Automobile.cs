@@ -45,14 +45,14 @@ namespace TCPServer
         public string strCodeFolderName = "\\Automobile_Release";                   // template code name
 
 
-        private readonly string strOfficialFWCodePath = "https://svn01.example/svn/SA-S/trunk/Automobile_Series/Official_Automobile_Release"; //svn server main code official path
+        private readonly string strOfficialFWCodePath = Global.Tool.IniReadValue("SVN Path", "AutomobileOfficialFWCodePath", "https://svn01.example/svn/SA-S/trunk/Automobile_Series/Official_Automobile_Release", 256, m_fmServer.strIniDefaultPath); //svn server main code official path
 
         //setting
         public bool boOfficialFWCode = true;        // is use offical code ? 
         #endregion
 
         #region Git CloudBuild Codebase
-        public static GitLabApi gitLabApi = new GitLabApi("<GITLAB_TOKEN>", "http://192.168.7.2/api/v4/");
+        public static GitLabApi gitLabApi = new GitLabApi("<GITLAB_TOKEN>", "http://" + m_fmServer.strGitLabHost + "/api/v4/");
 
         public static stuGitHttpInfo gitHttpInfo = default(stuGitHttpInfo);
 
@@ -70,9 +70,9 @@ namespace TCPServer
         private string strProjBasePath = Application.StartupPath + @"\GitFW\AM\";
         private string strArtifactsBasePath = Application.StartupPath + @"\GitFW\AF\";
 
-        private string strFWURL = @"192.168.7.2/fw_owner/IC_6600A.git";
+        private string strFWURL = m_fmServer.strGitLabHost + @"/fw_owner/IC_6600A.git";
         private bool boUseTags = true; private bool boOnlyUseGitBuildCode = true; //SelfBuild
-        private readonly string strReleaseFWURL = @"192.168.7.2/fw_owner/IC_6600A.git";
+        private readonly string strReleaseFWURL = m_fmServer.strGitLabHost + @"/fw_owner/IC_6600A.git";
 
         #endregion
 
@@ -250,7 +250,7 @@ namespace TCPServer
             vfProcessInit(new DataReceivedEventHandler(vfProcessReadMonitorGit), new DataReceivedEventHandler(vfProcessReadMonitorGit));
 
             //--po clone code
-            string strURL = "192.168.7.2/cloudbuild_debug/cloudbuildproject_debug.git";
+            string strURL = m_fmServer.strGitLabHost + "/cloudbuild_debug/cloudbuildproject_debug.git";
             string strProjectPath = Application.StartupPath + "\\GitProject";
             string strCloneFolderName = "Git";
             if (Directory.Exists(strProjectPath))
@@ -548,7 +548,7 @@ namespace TCPServer
             bool boResult = false;
             mainFm.vfUpdateTextAppend("Main Server Update Git Project Link\n", mainFm.m_rtbLog, true);
 
-            string strLink = string.Format("http://192.168.7.2/{0}", strProjectAllName);
+            string strLink = string.Format("http://{0}/{1}", m_fmServer.strGitLabHost, strProjectAllName);
 
             if (mainFm.vbUpdateGitMainProject("Automobile", strTree, strLink, m_fmServer.ProjSetMode.NONE))
             {
@@ -646,7 +646,7 @@ namespace TCPServer
                                     "<p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p>" +
                                         "<p>Firmware 相關資訊如下：</p>" +
                                         "<p>Error Message：" + strErrorMsg + "</p>" +
-                                        "<p>Git URL：http://192.168.7.2/" + strProjectAllName + ".git</p>";
+                                        "<p>Git URL：http://" + m_fmServer.strGitLabHost + "/" + strProjectAllName + ".git</p>";
 
                 mainFm.vfSendMail(m_fmServer.strMailPath, strSubject, strMailBody, "", m_fmServer.strErrorMessagePath, false, false);
                 mainFm.vfSendBackUpMail(strSubject, strMailBody, "", m_fmServer.BuildType.CloudBuild);
@@ -672,7 +672,7 @@ namespace TCPServer
                 {
                     string strTitle = "Cloud Build Sync Info to SVN Fail";
                     string strBody = "<p>Git Papilines Fail ! PapilinesID : " + gitHttpInfo.strPapilinesID + "</p>" +
-                                        "<p>Git URL：http://192.168.7.2/" + strProjectAllName + ".git</p>";
+                                        "<p>Git URL：http://" + m_fmServer.strGitLabHost + "/" + strProjectAllName + ".git</p>";
 
                     //not Send Owner
                     List<string> lsAdd = new List<string>();
@@ -798,7 +798,7 @@ namespace TCPServer
 
             if (!boOnlyUseGitBuildCode)
             {
-                vfWriterURL(@strBaseCodePath + "\\ProjectGitURL.url", string.Format(@"http://192.168.7.2/{0}", strProjectAllName));
+                vfWriterURL(@strBaseCodePath + "\\ProjectGitURL.url", string.Format(@"http://{0}/{1}", m_fmServer.strGitLabHost, strProjectAllName));
             }
 
             string[] strPathList = new string[] { "Info" };
@@ -1176,7 +1176,7 @@ namespace TCPServer
             vbProcessQuerySend(strSend, 6000);
             boStopShowFlag = false;
 
-            string strGitURL = "192.168.7.2/" + strProjectAllName + ".git";
+            string strGitURL = m_fmServer.strGitLabHost + "/" + strProjectAllName + ".git";
             strSend = string.Format("git remote add origin \"http://{0}:{1}@{2}\"",strAccount,strPW,vsQuotedPart(strGitURL));
             vbProcessQuerySend(strSend, 6000);
             strSend = "git push -u origin main";
@@ -1417,7 +1417,7 @@ namespace TCPServer
         {
             process = new Process()
             {
-                StartInfo = new ProcessStartInfo(@"C:\Windows\System32\cmd.exe")
+                StartInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? @"C:\Windows\System32\cmd.exe")
                 {
                     UseShellExecute = false,
                     RedirectStandardInput = true,

@@ -217,6 +217,7 @@ namespace TCPServer
             string sVersion = strVersion;
             // 20181221,修改找目標FW路徑的函式，以及如果沒有這個大版本的FW，就往上選。
             var directories = Directory.GetDirectories(strVerFolder, "*", SearchOption.TopDirectoryOnly);
+            Array.Sort(directories, StringComparer.OrdinalIgnoreCase); // in name order, as Windows lists them
             foreach (string directory in directories)
             {
                 DirectoryInfo dinfo = new DirectoryInfo(directory);
@@ -224,7 +225,7 @@ namespace TCPServer
                 // Version throws on a name that is not two to four numeric parts, so every
                 // subfolder name must parse. An exact match wins. Otherwise the last entry below
                 // the requested version is kept, and scanning stops at the first higher one. This
-                // relies on directory order being ascending by version. If no folder is lower, the
+                // relies on name order being ascending by version. If no folder is lower, the
                 // requested version is returned unchanged.
                 Version fwVer = new Version(strVersion);
                 Version subVer = new Version(tmpVersion);

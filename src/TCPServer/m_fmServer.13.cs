@@ -223,10 +223,10 @@ namespace TCPServer
         {
             m_txbPoint.Text = Global.Tool.IniReadValue("NetSet", "IPPort", m_txbPoint.Text, 64, Application.StartupPath + "\\Setting.ini");
             m_txbConnectCount.Text = Global.Tool.IniReadValue("NetSet", "ConnectCount", "100", 64, Application.StartupPath + "\\Setting.ini");
-            // The first IPv4 address of the host is used. If there is none, address is null and
-            // the next line throws.
+            // Setting.ini [NetSet] IP names the listening address; without it the first IPv4
+            // address of the host is used. If there is none, address is null and the next line throws.
             IPAddress address = Array.Find(Dns.GetHostAddresses(Dns.GetHostName()), delegate (IPAddress addr) { return addr.AddressFamily == AddressFamily.InterNetwork; });
-            m_txbIP.Text = address.ToString();
+            m_txbIP.Text = Global.Tool.IniReadValue("NetSet", "IP", address.ToString(), 64, Application.StartupPath + "\\Setting.ini");
 
             m_btSetting.Enabled = false;
 

@@ -23,13 +23,11 @@ namespace TCPServer
 		/// A ReaderWriterLock lets many readers in at once but only one writer.
 		/// </summary>
 		private static ReaderWriterLock readerWriterLock = new ReaderWriterLock();
-		public static readonly string strFTPConstr = "ftp://203.0.113.10/CloudBuild/";
 		public static readonly string strFTPUseID = "<FTP_USER>";
 		public static readonly string strFTPPassWord = "<FTP_PASSWORD>";
 		public static readonly bool boEnableExcel = true;
 		public static readonly bool boEnableMail = true;
 		public static readonly bool boEnableSVN = true;
-		private static readonly string strOfficialFWCodePath = "https://svn.example/svn/SA-S/trunk/FW_series/Official_Trunk_Release";
 		public static readonly string strCommonFolder = "\\\\fileserver.example\\data\\TPData\\Server\\CloudBuild\\ServerCommon\\Debug225";
 		public static IPAddress ipAddress = IPAddress.Parse("192.168.7.225");
 		/// <summary>
@@ -74,6 +72,12 @@ namespace TCPServer
 		/// </summary>
 		public static string strComDataRootPath = strCommonFolder + "\\CloudBuildData";
 		public static string strIniDefaultPath = strComDataRootPath + "\\Default\\Default.ini";
+		// Server addresses: Default.ini may point them elsewhere; these defaults are the company's own.
+		public static readonly string strFTPConstr = Global.Tool.IniReadValue("FTP", "Address", "ftp://203.0.113.10/CloudBuild/", 256, strIniDefaultPath);
+		private static readonly string strOfficialFWCodePath = Global.Tool.IniReadValue("SVN Path", "OfficialFWCodePath", "https://svn.example/svn/SA-S/trunk/FW_series/Official_Trunk_Release", 256, strIniDefaultPath);
+		public static readonly string strSMTPHost = Global.Tool.IniReadValue("Mail", "SMTPHost", "192.168.1.133", 256, strIniDefaultPath);
+		public static readonly int inSMTPPort = Global.Tool.IniReadValue("Mail", "SMTPPort", 25, 256, strIniDefaultPath);
+		public static readonly string strGitLabHost = Global.Tool.IniReadValue("GitLab", "Host", "192.168.7.2", 256, strIniDefaultPath);
 		public static string strMailCCPath = strComDataRootPath + "\\Mail\\MailCC.ini";
 		public static string strMailBackUpPath = strComDataRootPath + "\\Mail\\MailBackUp.ini";
 		public static string strFrameRateSettingExcelPath = "";

@@ -219,7 +219,7 @@ namespace TCPServer
         public void vfProcessInit(DataReceivedEventHandler OutputDataReceived, DataReceivedEventHandler ErrorDataReceived)
         {
             process = new Process();
-            process.StartInfo = new ProcessStartInfo("C:\\Windows\\System32\\cmd.exe");
+            process.StartInfo = new ProcessStartInfo(Environment.GetEnvironmentVariable("ComSpec") ?? "C:\\Windows\\System32\\cmd.exe");
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardInput = true;
             process.StartInfo.RedirectStandardOutput = true;
@@ -559,8 +559,8 @@ namespace TCPServer
             {
                 SmtpClient client = new SmtpClient();
                 client.UseDefaultCredentials = false;
-                client.Host = "192.168.1.133";
-                client.Port = 25; //设置服务器的端口，默认25
+                client.Host = strSMTPHost;
+                client.Port = inSMTPPort; //设置服务器的端口，默认25
 
                 client.Send(mailMessage);
                 // Attachments are disposed on both paths to release the file handles on the
