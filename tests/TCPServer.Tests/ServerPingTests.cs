@@ -1,3 +1,7 @@
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace TCPServer.Tests
@@ -42,6 +46,27 @@ namespace TCPServer.Tests
         {
             PosReply r = srv.SendRaw("");
             Assert.Equal("{\"Msg\":\"ERROR DecriptRpl returned empty payload\",\"Status\":\"0\"}", r.Body);
+        }
+
+        [Fact]
+        public void Listener_thread_aborted_at_process_exit_does_not_restart_the_program()
+        {
+            // Mono aborts the listener thread, blocked in Accept, when the program exits (Zatvori,
+            // Ponovno pokretanje); that must not start the program again.
+            int port = TcpServerFixture.FreePort();
+            var t = new Thread(() => AppUtilities.TcpServer(IPAddress.Loopback, port)) { IsBackground = true };
+            t.Start();
+            PosReply r = null;
+            for (int i = 0; i < 50 && r == null; i++)
+            {
+                try { r = TcpServerFixture.SendTo(port, AppUtilities.EncriptRpl("{\"request\":\"server_ping\"}")); }
+                catch (System.Net.Sockets.SocketException) { Thread.Sleep(100); }
+            }
+            Assert.NotNull(r);
+            t.Abort();
+            Assert.True(t.Join(10000));
+            Assert.Empty(Directory.GetFiles(Path.Combine(srv.DataDir, "TCP"), "*-Error.log")
+                .SelectMany(File.ReadAllLines).Where(l => l.Contains("Restarted by Exception")));
         }
     }
 }
