@@ -180,6 +180,35 @@ namespace TCPServer.Tests
         }
 
         [Fact]
+        public void Fix_IP_checked_and_saved_goes_to_the_registry_values_the_start_reads()
+        {
+            const string FormKey = @"SOFTWARE\RI.POS_MAT\xprog\Form";
+            string[] names = { "FixIPAdrress", "sbFixIP" };
+            object[] old = names.Select(n => Registry.GetValue(Hkcu + FormKey, n, null)).ToArray();
+            string json = Path.Combine(srv.DataDir, "TCP", "settings.json");
+            string before = File.ReadAllText(json);
+            try
+            {
+                SetOrDelete(FormKey, "sbFixIP", "0");
+                Drive(() => new PU_CONFIG().ShowDialog(), f =>
+                {
+                    C<CheckBox>(f, "chkFix").Checked = true;
+                    C<ComboBox>(f, "cb_ips").Text = "127.0.0.9";
+                    C<Button>(f, "btn_spremi").PerformClick();
+                    f.Close();
+                });
+                Assert.Equal(new object[] { "127.0.0.9", "1" }, names.Select(n => Registry.GetValue(Hkcu + FormKey, n, null)));
+            }
+            finally
+            {
+                for (int i = 0; i < names.Length; i++)
+                    SetOrDelete(FormKey, names[i], old[i]);
+                File.WriteAllText(json, before);
+                new InitServices().InitAll();
+            }
+        }
+
+        [Fact]
         public void Global_params_saved_in_the_dialog_are_read_at_the_next_start()
         {
             string[] names = { "bProred", "bDoubleHight", "bDrawerPIN2" };
