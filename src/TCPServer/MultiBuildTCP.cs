@@ -254,7 +254,7 @@ namespace TCPServer
                                         if (strReqKey.Length < 2) break;
                                         strSubServerPath = strReqKey[0];
                                         strSubServerToolVer = strReqKey[1];
-                                        string strGetPathReturn = "IXBENIX,111,00,END";
+                                        string strGetPathReturn = "IXBENIX,111,01," + m_fmServer.strMainServerFWCodeURL + ",END"; // the sub-server checks its FW code against this
                                         vfSendMessage(strGetPathReturn);
                                         break;
                                     }

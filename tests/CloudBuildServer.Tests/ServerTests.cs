@@ -233,6 +233,10 @@ namespace CloudBuildServer.Tests
                     Thread.Sleep(500);
                 }
                 Assert.Contains(strRegister, File.ReadAllText(strLog));
+                // The reply names the main server's FW code, which the sub-server takes (it answers FF to what it can't).
+                Assert.Matches("Send: IXBENIX,111,01,file://[^,]+/Trunk_9881H,END", File.ReadAllText(strLog));
+                Thread.Sleep(2000);
+                Assert.DoesNotContain("Rec: IXBENIX,FF,", File.ReadAllText(strLog));
 
                 // As a window manager's close button: WM_DELETE_WINDOW.
                 CloseWindow(ulong.Parse(Xdotool("search", "--name", "^SubServer_V.*Path=" + strSub + "_").Split('\n')[0]));
