@@ -24,11 +24,14 @@ namespace CloudBuildServer.Tests
         /// <summary>
         /// Before any test reads the program's settings (the addresses in Default.ini on the share
         /// are read once), the stand-ins of stubs/cloudbuild/up are up, so no test reaches the
-        /// company's hosts.
+        /// company's hosts; as start-cloudbuild.sh, the shell is the cmd.exe stand-in.
         /// </summary>
         [ModuleInitializer]
         internal static void Up()
         {
+            Environment.SetEnvironmentVariable("ComSpec", ServerFixture.strRoot + "/stubs/cloudbuild/cmd");
+            if (Directory.Exists(ServerFixture.strRoot + "/stubs/toolchain/bin"))
+                Environment.SetEnvironmentVariable("PATH", ServerFixture.strRoot + "/stubs/toolchain/bin:" + Environment.GetEnvironmentVariable("PATH"));
             using (Process up = Process.Start(new ProcessStartInfo("bash", "\"" + ServerFixture.strRoot + "/stubs/cloudbuild/up\"") { UseShellExecute = false }))
                 up.WaitForExit();
         }
@@ -44,6 +47,7 @@ namespace CloudBuildServer.Tests
         public static readonly string strRoot = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile()), "..", ".."));
         public readonly string strApp = Path.Combine(Path.GetTempPath(), "cbs-app-" + Guid.NewGuid().ToString("N"));
         public readonly int inPort;
+        public readonly int inSubPort;
         public readonly Process program;
 
         public ServerFixture()
@@ -51,6 +55,10 @@ namespace CloudBuildServer.Tests
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             inPort = ((IPEndPoint)free.LocalEndpoint).Port;
+            TcpListener freeSub = new TcpListener(IPAddress.Loopback, 0);
+            freeSub.Start();
+            inSubPort = ((IPEndPoint)freeSub.LocalEndpoint).Port;
+            freeSub.Stop();
             free.Stop();
             Directory.CreateDirectory(strApp);
             string strBin = Path.GetDirectoryName(typeof(m_fmServer).Assembly.Location);
@@ -71,6 +79,7 @@ namespace CloudBuildServer.Tests
         {
             ProcessStartInfo psi = new ProcessStartInfo("bash", "\"" + strRoot + "/stubs/cloudbuild/up\" \"" + strApp + "\"") { UseShellExecute = false };
             psi.EnvironmentVariables["CBS_PORT"] = inPort.ToString();
+            psi.EnvironmentVariables["CBS_SUB_PORT"] = inSubPort.ToString();
             if (strSub != null)
                 psi.EnvironmentVariables["CBS_SUB"] = strSub;
             using (Process up = Process.Start(psi))
@@ -84,7 +93,6 @@ namespace CloudBuildServer.Tests
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "CloudBuildServer.exe") { UseShellExecute = false, WorkingDirectory = strFolder };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-            psi.EnvironmentVariables["ComSpec"] = strRoot + "/stubs/cloudbuild/cmd";
             return Process.Start(psi);
         }
 
@@ -227,7 +235,7 @@ namespace CloudBuildServer.Tests
             {
                 string strLog = Path.Combine(server.strApp, "CloudBuildLog", "MultiNetLog", DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
                 string strRegister = "Rec: IXBENIX,111,02," + strSub + "/CloudBuildServer.exe,";
-                for (int i = 0; i < 120 && !(File.Exists(strLog) && File.ReadAllText(strLog).Contains(strRegister)); i++)
+                for (int i = 0; i < 120 && !(File.Exists(strLog) && File.ReadAllText(strLog).Contains(strRegister) && File.ReadAllText(strLog).Contains("Send: IXBENIX,111,")); i++)
                 {
                     Assert.False(sub.HasExited, "the sub-server ended");
                     Thread.Sleep(500);
