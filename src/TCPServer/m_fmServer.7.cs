@@ -144,7 +144,9 @@ namespace TCPServer
         /// </summary>
         public void vfKillOccupyProcess()
         {
-            Process[] pro = Process.GetProcessesByName("cmd");  //cmd 是 CMD 的名称
+            // The shell is the one vfProcessInit saved by id (cmd.exe on Windows; Mono names the
+            // %ComSpec% stand-in after its interpreter, so it is not looked up by the name cmd).
+            Process[] pro = Process.GetProcesses();
 
             foreach (Process p in pro)
             {
