@@ -83,10 +83,12 @@ namespace TCPServer
 
             // A sub-server passes only the folder plus a marker. Otherwise the port and IP text
             // boxes are forwarded so the tool can report back.
+            // The folder is quoted, so it reaches the tool whole (spaces, and backslashes where
+            // the runtime parses arguments as a shell does).
             if (boSubServer)
-                AutoTuningExeInfo.Arguments = strSourceCodeFolder + " SubServerCall";
+                AutoTuningExeInfo.Arguments = "\"" + strSourceCodeFolder + "\" SubServerCall";
             else
-                AutoTuningExeInfo.Arguments = strSourceCodeFolder + " " + m_txbPoint.Text + " " + m_txbIP.Text;
+                AutoTuningExeInfo.Arguments = "\"" + strSourceCodeFolder + "\" " + m_txbPoint.Text + " " + m_txbIP.Text;
 
 
             AutoTuningExeInfo.UseShellExecute = false;

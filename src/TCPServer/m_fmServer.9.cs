@@ -425,7 +425,8 @@ namespace TCPServer
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            xmlDoc.Load(strAutoTuningXmlFile);
+            // Read as a file, so a share path (\\host\share\...) is read as the file APIs read it.
+            xmlDoc.LoadXml(File.ReadAllText(strAutoTuningXmlFile));
             XmlNodeList xNL = xmlDoc.DocumentElement.ChildNodes;
             XmlNodeList xNLItem = null;
             foreach (XmlNode item in xNL)
