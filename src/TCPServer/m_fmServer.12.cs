@@ -537,8 +537,10 @@ namespace TCPServer
                 }
 
                 xmlDoc.Save(strShareBaseLocalPath + strXMLName);
-                boUploadResult = ftp.vbCreateDirectory(strCloudBuildProjectFTPShareBasePath);
-                boUploadResult &= ftp.File_UpLoad(strShareBaseLocalPath + strXMLName, strCloudBuildProjectFTPShareBasePath + strXMLName);
+                // The folder is made when missing (an existing one answers MKD with an error), as
+                // vfCreateXmlForTreeview does; the upload decides the result.
+                ftp.vbCreateDirectory(strCloudBuildProjectFTPShareBasePath);
+                boUploadResult = ftp.File_UpLoad(strShareBaseLocalPath + strXMLName, strCloudBuildProjectFTPShareBasePath + strXMLName);
             }
             catch (Exception ex)
             {
