@@ -332,7 +332,7 @@ namespace TCPServer
                 {
                     socket = new Socket(ipAddress.AddressFamily,
                         SocketType.Stream, ProtocolType.Tcp);
-                    socket.Connect(strMainServerIP, 11223);
+                    socket.Connect(strMainServerIP, Global.Tool.IniReadValue("NetSet", "SubServerPort", 11223, 64, Application.StartupPath + "\\Setting.ini"));
                     if (boRunBackupTask && oBackupTaskInfo != null)
                     {
                         if (vbRunThreadTask(oBackupTaskInfo))
@@ -382,6 +382,8 @@ namespace TCPServer
                 socket = tcpListener.AcceptSocket();
             }
 
+            // Mono gives no RemoteEndPoint once the client has gone: the key of this session is kept.
+            string strRemoteEndPoint = socket.RemoteEndPoint.ToString();
             if (socket.Connected)
             {
                 vfUpdateTextAppend("Client (" + socket.RemoteEndPoint + ") now connected to Server.\n", m_rtbLog, true);
@@ -565,7 +567,7 @@ namespace TCPServer
                     catch (Exception ex)
                     {
                         vfPrintLog("Socket Exception Close ExLog: " + ex.ToString());
-                        vfRemoveOffLineSocket(socket.RemoteEndPoint.ToString());
+                        vfRemoveOffLineSocket(strRemoteEndPoint);
                         break;
                     }
                 }
@@ -580,9 +582,9 @@ namespace TCPServer
                     vfPrintLog("Stream Close Exception  ExLog: " + ex.ToString());
                 }
             }
-            vfRemoveOffLineSocket(socket.RemoteEndPoint.ToString());
+            vfRemoveOffLineSocket(strRemoteEndPoint);
             vfUpdateTextAssign("User Online Count: " + lsSocketInfo.Count, m_lbUserCount, true);
-            vfUpdateTextAppend("Client (" + socket.RemoteEndPoint + ") offline. \n", m_rtbLog, true);
+            vfUpdateTextAppend("Client (" + strRemoteEndPoint + ") offline. \n", m_rtbLog, true);
             socket.Close();
             vfUpdateTextAppend("Open new thread. \n", m_rtbLog, true);
             Application.DoEvents();
