@@ -117,7 +117,7 @@ namespace CloudBuildServer.Tests
 
         public ServerTests(ServerFixture server) { this.server = server; }
 
-        class Client : IDisposable
+        internal class Client : IDisposable
         {
             readonly TcpClient tcp;
             readonly StreamReader reader;
