@@ -33,9 +33,7 @@ namespace TCPServer
 
             //To set SVN Get Code activity
             strSVNPath = strSVNPath.Replace("192.168.1.248", "svnhost.example");
-            List<string> stemp = strSVNPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            stemp.RemoveAt(stemp.Count - 1);
-            strSVNPath = String.Join("/", stemp.ToArray()).Replace("https:/", "https://");
+            strSVNPath = strSVNPath.Remove(strSVNPath.LastIndexOf('/'));
             strCodePath = strCodePath + String.Join("\\", temps.ToList().GetRange(temps.Length - 3, 2).ToArray());
 
             //for SVN不能CheckOut，需要自動刪除資料夾，所以刪掉舊的CodePath

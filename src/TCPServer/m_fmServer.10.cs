@@ -854,8 +854,8 @@ namespace TCPServer
                 timerQuery.Enabled = true;
                 timerSetProject.Enabled = true;
 
-                // Workers connect on the fixed port 11223, apart from the client port.
-                tcpMultiBuild = new TcpListener(ipAddress, 11223);
+                // Workers connect on port 11223 (Setting.ini [NetSet] SubServerPort), apart from the client port.
+                tcpMultiBuild = new TcpListener(ipAddress, Global.Tool.IniReadValue("NetSet", "SubServerPort", 11223, 64, Application.StartupPath + "\\Setting.ini"));
                 tcpMultiBuild.Start();
                 Thread MultiBuild = new Thread(vfMultiBuildListener);
                 MultiBuild.Start();
