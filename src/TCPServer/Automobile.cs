@@ -238,7 +238,7 @@ namespace TCPServer
             {
                 File.Create(strNewGitKeep).Close();
             }
-            if (Path.GetDirectoryName(strNewFolder) != strBaseFolder)
+            if (Path.GetDirectoryName(strNewFolder) != Path.GetFullPath(strBaseFolder)) // both in the system's separators
             {
                 vfCreatFolderHaveGitKeep(strBaseFolder, Path.GetDirectoryName(strNewFolder)); //recursion
             }
@@ -550,7 +550,7 @@ namespace TCPServer
 
             string strLink = string.Format("http://{0}/{1}", m_fmServer.strGitLabHost, strProjectAllName);
 
-            if (mainFm.vbUpdateGitMainProject("Automobile", strTree, strLink, m_fmServer.ProjSetMode.NONE))
+            if (mainFm.vbUpdateGitMainProject("Automobile", strTree, strLink, m_fmServer.ProjSetMode.ADD))
             {
                 boResult = true;
             }
@@ -1041,7 +1041,7 @@ namespace TCPServer
                 boResult &= vbProcessQuerySend(strSend, 200);
 
                 strFWRevision = strRevData.Replace("\n", "");
-                Match M = Regex.Match(strRevData, "[0-9a-zA-Z]{40}$");
+                Match M = Regex.Match(strRevData, "[0-9a-zA-Z]{40}$", RegexOptions.Multiline); // the checkout's stderr may come after it
                 if (M.Success)
                 {
                     strFWRevision = M.Groups[0].ToString();
