@@ -61,7 +61,8 @@ namespace CloudBuildServer.Tests
             freeSub.Stop();
             free.Stop();
             Directory.CreateDirectory(strApp);
-            string strBin = Path.GetDirectoryName(typeof(m_fmServer).Assembly.Location);
+            // The build output (CodeBase): xunit runs a shadow copy that holds the program's exe only.
+            string strBin = Path.GetDirectoryName(new Uri(typeof(m_fmServer).Assembly.CodeBase).LocalPath);
             foreach (string strFile in Directory.GetFiles(strBin).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll") || f.EndsWith(".config")))
                 File.Copy(strFile, Path.Combine(strApp, Path.GetFileName(strFile)));
             Up(null);
