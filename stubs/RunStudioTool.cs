@@ -14,6 +14,10 @@ namespace RunTestStudioDLL
         public void vfStartStudioTool(string strProgramPath, string strArguments, bool boShowWindow, int inTimeOutMinutes)
         {
             this.inTimeOutMinutes = inTimeOutMinutes;
+            // Mono splits the argument string as a shell does (a backslash escapes): doubled, the
+            // backslashes of Windows paths reach the program as Windows passes them.
+            if (System.IO.Path.DirectorySeparatorChar == '/')
+                strArguments = strArguments.Replace("\\", "\\\\");
             ProcessStartInfo psi = new ProcessStartInfo(strProgramPath, strArguments)
             {
                 UseShellExecute = false,

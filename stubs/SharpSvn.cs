@@ -379,7 +379,8 @@ namespace SharpSvn
             if (strLogMessage != null)
             {
                 strMessageFile = System.IO.Path.GetTempFileName();
-                File.WriteAllText(strMessageFile, strLogMessage, new UTF8Encoding(false));
+                // Line ends made one style, as SharpSvn does (svn refuses a message that mixes them).
+                File.WriteAllText(strMessageFile, strLogMessage.Replace("\r\n", "\n"), new UTF8Encoding(false));
                 sbArgs.Append(" --encoding UTF-8 -F ").Append(Quote(strMessageFile));
             }
             foreach (string strArg in arguments)

@@ -612,7 +612,7 @@ namespace TCPServer
             mainFm.vfUpdateTextAssign("", mainFm.m_rtbCommand, true);
             try
             {
-                string MSBuildPath = "C:\\Windows\\Microsoft.NET\\Framework\\v4.0.30319\\MSBuild.exe";
+                string MSBuildPath = Tool.IniReadValue("Others", "MSBuildPath", "C:\\Windows\\Microsoft.NET\\Framework\\v4.0.30319\\MSBuild.exe", 256, m_fmServer.strIniDefaultPath);
                 if (!File.Exists(MSBuildPath))
                 {
                     strErrorMessage = "Could Not Find " + MSBuildPath;

@@ -268,7 +268,9 @@ namespace TCPServer
 
                 // Sent before Close so an inner bash shell started by vfRunAndesToolchain also
                 // gets an exit.
-                process.StandardInput.WriteLine("exit 1"); //避免bash shell卡住没有close
+                // A shell that already ended on its own "exit" (vbRunCmodel) takes no more input.
+                if (!process.HasExited)
+                    process.StandardInput.WriteLine("exit 1"); //避免bash shell卡住没有close
 
                 process.Close();
                 process.Dispose();

@@ -270,7 +270,7 @@ namespace TCPServer
                 vfUpdateTextAppend("Start Task Exception. \n\n", m_rtbLog, true);
                 vfPrintLog("Start Task Exception.  Log : " + ex.ToString());
                 vfEndOfTask(false, true);
-                vfSendBackUpMail("Run Task Exception", "Exception Log : " + ex.ToString(), "", BuildType.CloudBuild, null);
+                vfSendBackUpMail("Run Task Exception", "Exception Log : " + ex.ToString(), "", stuCurrentBuildType, null);
             }
         }
 
