@@ -330,7 +330,7 @@ namespace TCPServer
 					string[] directories2 = Directory.GetDirectories(strWorkFolderPath + strReleaseCodeStartName + strFWVersion + "\\Trunk_9881H\\TDDI\\FW\\Product", "*", SearchOption.TopDirectoryOnly);
 					for (int k = 0; k < directories2.Length; k++)
 					{
-						string[] array4 = Regex.Split(directories2[k], "\\\\");
+						string[] array4 = Regex.Split(directories2[k], "[\\\\/]");
 						string text12 = array4[array4.Length - 1];
 						// common and vender are kept because product_sel.h and common_config.h
 						// under common were already edited above. A folder that fails to delete is

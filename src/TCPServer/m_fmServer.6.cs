@@ -505,7 +505,8 @@ namespace TCPServer
                 System.IO.Directory.CreateDirectory(strCommitPath);
 
                 //刪除所有Config資料夾
-                string[] strDeleteConfigPaths = Directory.GetDirectories(strBurnPath, strConfigName, SearchOption.AllDirectories);
+                // An empty pattern (no local build has set strConfigName) finds no folder, as on .NET Framework.
+                string[] strDeleteConfigPaths = strConfigName == "" ? new string[0] : Directory.GetDirectories(strBurnPath, strConfigName, SearchOption.AllDirectories);
                 for (int i = 0; i < strDeleteConfigPaths.Length; i++)
                 {
                     try

@@ -55,10 +55,10 @@ namespace TCPServer
 
             System.Net.Mail.Attachment attachment = null;
 
-            if (stuCurrentBuildType == BuildType.CloudBuild)
+            if (stuCurrentBuildType == BuildType.CloudBuild && File.Exists(strIniInfoPath))
             {
                 // Only cloud builds attach the INI info file; the other build types send the body
-                // alone.
+                // alone, as does a main server's sub-server crash mail (it has built nothing).
                 attachment = new System.Net.Mail.Attachment(strIniInfoPath);
             }
 
