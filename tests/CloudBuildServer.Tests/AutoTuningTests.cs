@@ -92,7 +92,7 @@ namespace CloudBuildServer.Tests
         }
 
         /// <summary>The stored mail to strTo with the subject: its HTML body and its attachments by name.</summary>
-        static (string strBody, ILookup<string, string> attachments) WaitMail(string strTo, string strSubject)
+        internal static (string strBody, ILookup<string, string> attachments) WaitMail(string strTo, string strSubject)
         {
             for (int i = 0; i < 480; i++)
             {
