@@ -3,6 +3,7 @@ using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -28,7 +29,7 @@ namespace CloudBuildServer.Tests
         public CloudBuildTests(ServerFixture server) { this.server = server; }
 
         /// <summary>A Queue folder as the client uploads it; the mails go to &lt;name&gt;@company.example.</summary>
-        string Queue(string strName, string strAdditionalInfo, string strMapping)
+        string Queue(string strName, string strAdditionalInfo, string strMapping, string strChip = "9881H", string strGlassFactory = "BOE")
         {
             string strFolder = strTag + "_" + strName;
             string strQueue = Path.Combine(strState, "ftp", "CloudBuild", "Queue", strFolder);
@@ -36,8 +37,8 @@ namespace CloudBuildServer.Tests
             Directory.CreateDirectory(strQueue + "/Mail");
             Directory.CreateDirectory(strQueue + "/MappingGen");
             File.WriteAllText(strQueue + "/BuildInfo/BuildInfo.ini", "[User Parameter]\r\nApplicant=ADMIN01\r\nUserName=Tester\r\nAdditionalInfo=" + strAdditionalInfo +
-                "\r\n\r\n[SVN Parameter]\r\nSVNType=Agent\r\nProjectName=PRJ1\r\nGlassModel=GM1\r\n\r\n[Chip Parameter]\r\nChip=9881H\r\nInterface=SPI\r\nDDIMode=LONGH\r\n" +
-                "GlassFactory=BOE\r\nGlassFactoryASCII=BOE\r\nGlassSize=6_5\r\nNotchType=NONE\r\n\r\n[FW Parameter]\r\nFileType=hex\r\nFWVerRelease=07\r\n");
+                "\r\n\r\n[SVN Parameter]\r\nSVNType=Agent\r\nProjectName=PRJ1\r\nGlassModel=GM1\r\n\r\n[Chip Parameter]\r\nChip=" + strChip + "\r\nInterface=SPI\r\nDDIMode=LONGH\r\n" +
+                "GlassFactory=" + strGlassFactory + "\r\nGlassFactoryASCII=BOE\r\nGlassSize=6_5\r\nNotchType=NONE\r\n\r\n[FW Parameter]\r\nFileType=hex\r\nFWVerRelease=07\r\n");
             File.WriteAllText(strQueue + "/Mail/Mail.ini", "[Mail]\r\n" + strFolder + "@company.example\r\n");
             File.WriteAllText(strQueue + "/MappingGen/panel_mapping.h", strMapping + "\n");
             return strFolder;
@@ -99,6 +100,11 @@ namespace CloudBuildServer.Tests
                     // The same settings while the first is queued or building: refused by mail.
                     Assert.Equal("IXBENIX,20,00,T3,END", Ask20(client, strSame, "T3"));
                     Assert.Contains("Server正在Build: " + strGood + " 的任务", Parts(Mail(m => m.Contains(To(strSame)), 30)).Item1);
+
+                    // A refused chip and glass combination.
+                    string strPanel = Queue("panel", strTag + "P", "#define MAPPING_ROWS (18)", "9882Q", "BOE-PANDA熊猫");
+                    Assert.Equal("IXBENIX,20,00,T6,END", Ask20(client, strPanel, "T6"));
+                    Assert.Contains("Server不支援 9882Q+BOE-PANDA熊猫 的編譯組合", WebUtility.HtmlDecode(Parts(Mail(m => m.Contains(To(strPanel)), 30)).Item1));
 
                     var (strBody, files) = Parts(Mail(m => m.Contains(To(strGood)) && m.Contains("Subject: Cloud Build Firmware Complete"), 180));
                     Assert.Contains("Hi Admin One!", strBody);
