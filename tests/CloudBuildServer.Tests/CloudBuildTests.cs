@@ -167,6 +167,9 @@ namespace CloudBuildServer.Tests
                 if (!sub.HasExited)
                     sub.Kill();
                 try { Directory.Delete(strSub, true); } catch (IOException) { }
+                // The requests that were refused or never built leave their Queue folders.
+                foreach (string strLeft in Directory.GetDirectories(Path.Combine(strState, "ftp", "CloudBuild", "Queue"), strTag + "_*"))
+                    Directory.Delete(strLeft, true);
             }
         }
 
