@@ -416,21 +416,21 @@ namespace TCPServer
                 if (range != null)
                 {
                     // The COM references are released so the Excel instance can exit after Quit.
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(range);
+                    Marshal.FinalReleaseComObject(range);
                 }
                 if (oSheet != null)
                 {
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(oSheet);
+                    Marshal.FinalReleaseComObject(oSheet);
                 }
                 if (workBook != null)
                 {
                     workBook.Close();
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(workBook);
+                    Marshal.FinalReleaseComObject(workBook);
                 }
                 if (excelApp != null)
                 {
                     excelApp.Quit();
-                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(excelApp);
+                    Marshal.FinalReleaseComObject(excelApp);
                 }
                 if (boOpenMutex)
                 {
