@@ -140,13 +140,16 @@ namespace CloudBuildServer.Tests
             return client.Read(l => l.StartsWith(strLine.Substring(0, 11)));
         }
 
-        /// <summary>Waits until the sub-server has reported the task's end (112) to the main server.</summary>
+        /// <summary>
+        /// Waits until the sub-server has ended the task (its task log's "Task Finish!!"), which for
+        /// a pass comes after the Info pipeline, later than the result (112) and the mail.
+        /// </summary>
         void Done(string strFolder)
         {
-            string strNetLog = Path.Combine(fx.server.strApp, "CloudBuildLog", "MultiNetLog", DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
-            for (int i = 0; i < 120 && !File.ReadAllText(strNetLog).Contains("Rec: IXBENIX,112,02," + strFolder + ","); i++)
+            string strLog = Path.Combine(fx.strSub, "CloudBuildLog", strFolder + "-" + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
+            for (int i = 0; i < 120 && !(File.Exists(strLog) && File.ReadAllText(strLog).Contains("Task Finish!!")); i++)
                 Thread.Sleep(500);
-            Assert.Contains("Rec: IXBENIX,112,02," + strFolder + ",", File.ReadAllText(strNetLog));
+            Assert.Contains("Task Finish!!", File.ReadAllText(strLog));
         }
 
         static string Project(string strOther) { return "6600A_GCO_6P5_LH_SPI_" + strOther; }
