@@ -260,8 +260,11 @@ namespace CloudBuildServer.Tests
                     Done(strBuild);
                     Func<string, string> setProject = strArgs =>
                     {
-                        Assert.Equal("IXBENIX,07,01,1,T3,END", Ask(client, "IXBENIX,07,06," + strArgs + ",T3,END"));
-                        return client.Read(l => l.StartsWith("IXBENIX,07,"));
+                        // The queue count's answer and the result: a quick result may come first.
+                        client.Send("IXBENIX,07,06," + strArgs + ",T3,END");
+                        string[] replies = { client.Read(l => l.StartsWith("IXBENIX,07,")), client.Read(l => l.StartsWith("IXBENIX,07,")) };
+                        Assert.Single(replies, r => Regex.IsMatch(r, "^IXBENIX,07,01,[01],T3,END$"));
+                        return replies.Single(r => !r.EndsWith(",T3,END"));
                     };
 
                     // A new name whose SVN folder exists: refused, nothing renamed.
