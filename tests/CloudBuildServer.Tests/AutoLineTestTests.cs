@@ -39,9 +39,9 @@ namespace CloudBuildServer.Tests
             File.WriteAllText(strRoot + "/imp/Proj/Trunk_9881H/TDDI/FW/Product/9881H/TEMPLATE_9881H_LO/parameter_tuning.h",
                 "#define FRAMEDATA_DP             ( 123 )\r\n#define FRAMEDATA_MP             ( 45 )\r\n");
             Directory.CreateDirectory(strRoot + "/imp/Empty/Trunk_9881H");
-            Run("svnadmin", "create", strRoot + "/repo");
+            SvnCommitTests.Run("svnadmin", "create", strRoot + "/repo");
             strUrl = "file://" + strRoot + "/repo";
-            Run("svn", "import", "-q", "-m", "init", strRoot + "/imp", strUrl);
+            SvnCommitTests.Run("svn", "import", "-q", "-m", "init", strRoot + "/imp", strUrl);
         }
 
         public void Dispose()
@@ -124,7 +124,7 @@ namespace CloudBuildServer.Tests
             File.WriteAllText(strRoot + "/imp2/Proj/Hex/Proj_V1.hex", ":00000001FF\r\n");
             File.WriteAllText(strRoot + "/imp2/Proj/Hex/ReleaseNote.txt", "x");
             File.WriteAllText(strRoot + "/imp2/Proj/Other_V2.hex", ":00000001FF\r\n");
-            Run("svn", "import", "-q", "-m", "hex", strRoot + "/imp2", strUrl + "/Out");
+            SvnCommitTests.Run("svn", "import", "-q", "-m", "hex", strRoot + "/imp2", strUrl + "/Out");
             FTPTest.FTP_Runner ftpBefore = m_fmServer.ftp;
             Process ftpServer = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + inPort + " -w -d \"" + strRoot + "/ftp\"")
             {
@@ -225,24 +225,6 @@ namespace CloudBuildServer.Tests
             object[] again = { strAccount, "99", "", "" };
             takeResult.Invoke(autoLineTest, again);
             Assert.Equal("", again[2]);
-        }
-
-        static string Run(string strProgram, params string[] args)
-        {
-            ProcessStartInfo psi = new ProcessStartInfo(strProgram, string.Join(" ", args.Select(a => "\"" + a + "\"")))
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            using (Process process = Process.Start(psi))
-            {
-                string strOutput = process.StandardOutput.ReadToEnd();
-                string strError = process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.True(process.ExitCode == 0, strProgram + " " + string.Join(" ", args) + ": " + strError);
-                return strOutput;
-            }
         }
     }
 }

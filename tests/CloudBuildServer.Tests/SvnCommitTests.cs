@@ -95,7 +95,7 @@ namespace CloudBuildServer.Tests
             Assert.Equal("", form.strCommitRevision);
         }
 
-        static string Run(string strProgram, params string[] args)
+        internal static string Run(string strProgram, params string[] args)
         {
             ProcessStartInfo psi = new ProcessStartInfo(strProgram, string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
