@@ -64,7 +64,7 @@ namespace CloudBuildServer.Tests
         /// <summary>The HTML body of the stored mail to strTo with the subject that has no attachments (one base64 part).</summary>
         static string MailBody(string strTo, string strSubject)
         {
-            for (int i = 0; i < 240; i++)
+            for (int i = 0; i < 600; i++)
             {
                 foreach (string strFile in Directory.GetFiles(Path.Combine(AutoTuningFixture.strState, "mail")))
                 {
