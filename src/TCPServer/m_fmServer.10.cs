@@ -906,9 +906,8 @@ namespace TCPServer
                     }
                     else
                     {
-                        // The replacing entry is not given the EventSubServerInfo handler, unlike
-                        // a newly added one.
                         MultiBuildTCP temp = new MultiBuildTCP(con);
+                        temp.EventSubServerInfo += new EventHandler<MultiBuildTCP.SubServerEventArgs>(vfDealWithSubServerInfo);
                         temp.strLastConnectIP = con.RemoteEndPoint.ToString();
                         temp.vfSetExcelIDCallback(viGetExcelID);
                         temp.vfSetCommitFolderCallback(vbOnlyCommitFolder);
@@ -933,7 +932,7 @@ namespace TCPServer
             for (int i = 0; i < lsMultiBuildTCP.Count; i++)
             {
                 // The address is cut at the first ':', which works for IPv4 "a.b.c.d:port" text.
-                string[] IP = lsMultiBuildTCP[i].socket.RemoteEndPoint.ToString().Split(':');
+                string[] IP = lsMultiBuildTCP[i].strLastConnectIP.Split(':');
                 string m = IP[0];
                 {
                     if (dict.Keys.Contains(m))

@@ -582,7 +582,7 @@ namespace TCPServer
                 m_dgvSubServerStatus.Rows.Clear();
                 for (int i = 0; i < lsMultiBuildTCP.Count; i++)
                 {
-                    this.m_dgvSubServerStatus.Rows.Add(new object[] { lsMultiBuildTCP[i].socket.RemoteEndPoint.ToString(),
+                    this.m_dgvSubServerStatus.Rows.Add(new object[] { lsMultiBuildTCP[i].strLastConnectIP,
                         lsMultiBuildTCP[i].strSubServerPath,lsMultiBuildTCP[i].strSubServerCurrentStataus,lsMultiBuildTCP[i].strSubServerCurrentUser});
                     m_dgvSubServerStatus.Rows[i].DefaultCellStyle.BackColor = Color.White;
                     if (lsMultiBuildTCP[i].strSubServerCurrentStataus == Status.Done.ToString())

@@ -247,6 +247,23 @@ namespace CloudBuildServer.Tests
                 Thread.Sleep(2000);
                 Assert.DoesNotContain("Rec: IXBENIX,FF,", File.ReadAllText(strLog));
 
+                // A sub-server that goes (reset) while the first one stays listed, then another
+                // one connecting: it registers and the main server keeps running.
+                using (Socket gone = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                {
+                    gone.Connect(IPAddress.Loopback, server.inSubPort);
+                    Thread.Sleep(1500);
+                    gone.LingerState = new LingerOption(true, 0);
+                }
+                Thread.Sleep(3000);
+                using (Client next = new Client(server.inSubPort))
+                {
+                    next.Send("IXBENIX,111,02," + strSub + "_2/CloudBuildServer.exe,1.0.0,END");
+                    Assert.Matches("^IXBENIX,111,01,file://[^,]+/Trunk_9881H,END$", next.Read(l => l.StartsWith("IXBENIX,111,")));
+                    Thread.Sleep(2000);
+                    Assert.False(server.program.HasExited, "the main server ended");
+                }
+
                 // As a window manager's close button: WM_DELETE_WINDOW.
                 CloseWindow(ulong.Parse(Xdotool("search", "--name", "^SubServer_V.*Path=" + strSub + "_").Split('\n')[0]));
                 Assert.True(sub.WaitForExit(20000), "closing the window left the program running");
