@@ -576,20 +576,8 @@ namespace TCPServer
             strBinFile = "";
             striliFile = "";
 
-            if (Directory.Exists(strAccountFilePath))
-            {
-                try
-                {
-                    // The account temp folder is rebuilt for every call. A failed delete is only
-                    // logged, and stale files may then remain.
-                    Directory.Delete(strAccountFilePath, true);
-                }
-                catch(IOException ioEx)
-                {
-                    vfPrintLog("vbGetBinAndiliFilePath, Delete Folder Fail = " + strAccountFilePath +", "+ ioEx.ToString());
-                }                
-                
-            }
+            // The account temp folder is emptied once per request by its caller, so the files of
+            // each hex of one request stay until the request's mail.
             Directory.CreateDirectory(strAccountFilePath);
             foreach (string strFilePath in strPathHexFolder)
             {

@@ -235,6 +235,7 @@ namespace TCPServer
                         string strInfo = strParameter[0] + "," + strParameter[1];
                         string strBinPath = "";
                         string strBilPath = "";
+                        Global.Tool.DeleteDirectory(Application.StartupPath + "\\CloudBuildData\\HexTemp\\" + strParameter[1]);
                         for (int i = 2; i < strParameter.Length; i++)
                         {
                             if (Path.GetExtension(strParameter[i]).ToUpper().Contains(("hex").ToUpper())) {

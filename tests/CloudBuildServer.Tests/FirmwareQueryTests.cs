@@ -73,14 +73,16 @@ namespace CloudBuildServer.Tests
         {
             string strId = Guid.NewGuid().ToString("N").Substring(0, 8);
             string strHexName = "FW_" + strId;
-            // A built project as a cloud build commits it: the hex and its release note (written by
+            string[] astrHex = { strHexName + "_v1", strHexName + "_v2" };
+            // A built project as a cloud build commits it: two hex files and the release note (written by
             // the program from the share's template) in Info/Hex, the code's para_version.h.
             string strProject = Path.Combine(Path.GetTempPath(), "cbs-project-" + strId);
             string strHex = Path.Combine(strProject, "Info", "Hex");
             string strCommon = Path.Combine(strProject, "Trunk_9881H", "TDDI", "FW", "Product", "common");
             Directory.CreateDirectory(strHex);
             Directory.CreateDirectory(strCommon);
-            File.WriteAllText(Path.Combine(strHex, strHexName + ".hex"), ":10000000000102030405060708090A0B0C0D0E0F78\n:00000001FF\n");
+            File.WriteAllText(Path.Combine(strHex, astrHex[0] + ".hex"), ":10000000000102030405060708090A0B0C0D0E0F78\n:00000001FF\n");
+            File.WriteAllText(Path.Combine(strHex, astrHex[1] + ".hex"), ":040000003132333432\n:00000001FF\n");
             File.WriteAllText(Path.Combine(strCommon, "para_version.h"), "#define CORE_VER_MAJOR      (1)\n#define CORE_VER_MINOR      (5)\n#define CORE_VER_BUILD      (2)\n#define CORE_VER_REVISION   (7)\n");
             new m_fmServer().vfWriteHexReleaseNoteExcel(strHex, "Cloud Build Initial Version", strHexName, "Kay Tester", "r1");
             string strUrl = "file://" + strState + "/svn/CloudBuild/Project/CloudBuildDebug225/Agent/9881H/Sample_6p5/P_" + strId;
@@ -94,21 +96,32 @@ namespace CloudBuildServer.Tests
             {
                 client.Ask("IXBENIX,00,02,tester,2.0.0.0,T1,END");
                 Assert.Equal("IXBENIX,11,01,01,END", client.Ask("IXBENIX,11,01," + strUrl + "_none,T2,END"));
-                // The Hex folder checked out with para_version.h beside it; the reply names the hex.
+                // The Hex folder checked out with para_version.h beside it; the reply names the hex files.
                 string[] reply = client.Ask("IXBENIX,11,01," + strUrl + ",T3,END").Split(',');
-                Assert.Equal(new[] { "IXBENIX", "11", "2", "00" }, reply.Take(4));
-                Assert.Equal(strHexName + ".hex", Path.GetFileName(reply[4]));
+                Assert.Equal(new[] { "IXBENIX", "11", "3", "00" }, reply.Take(4));
+                Assert.Equal(astrHex.Select(h => h + ".hex"), reply.Skip(4).Take(2).Select(Path.GetFileName).OrderBy(x => x));
                 string strLocal = Path.GetDirectoryName(reply[4]);
                 Assert.Contains("(7)", File.ReadAllText(Path.Combine(strLocal, "para_version.h")));
+                // The .ixbenix each hex converts to, for the mail's attachments.
+                string strExpected = Path.Combine(Path.GetTempPath(), "cbs-ixbenix-" + strId);
+                Directory.CreateDirectory(strExpected);
+                string strMsg = "";
+                foreach (string strHexPath in reply.Skip(4).Take(2))
+                    new WelroVik.WelroVik_HexToIXBENIX.HexToIXBENIX.CHexToIXBENIX().vfTransferFile(strHexPath, strExpected, ref strMsg, false);
 
-                Assert.Equal("IXBENIX,12,00,T4,END", client.Ask("IXBENIX,12,03,00," + strAccount + "," + reply[4] + ",T4,END"));
+                Assert.Equal("IXBENIX,12,00,T4,END", client.Ask("IXBENIX,12,04,00," + strAccount + "," + reply[4] + "," + reply[5] + ",T4,END"));
                 string strMail = WaitMail(strTo, "Cloud Get Firmware Complete");
                 // Greeted by the applicant's name in MailUserName.ini, the version from para_version.h.
                 Assert.Contains("Hi Admin One!", Part(strMail, "text/html"));
                 Assert.Contains("1.5.2.7", Part(strMail, "text/html"));
                 Assert.Contains("<cc@company.example>", strMail.Split('\n')[1]);
-                foreach (string strExt in new[] { ".hex", ".bin", ".ixbenix" })
-                    Assert.Contains("filename=" + strHexName + strExt + "\r", strMail);
+                foreach (string strName in astrHex)
+                {
+                    foreach (string strExt in new[] { ".hex", ".bin", ".ixbenix" })
+                        Assert.Contains("filename=" + strName + strExt + "\r", strMail);
+                    Assert.Equal(File.ReadAllBytes(Path.Combine(strExpected, strName + ".ixbenix")), Convert.FromBase64String(Base64(strMail, "filename=" + strName + ".ixbenix")));
+                }
+                Directory.Delete(strExpected, true);
                 using (XLWorkbook note = new XLWorkbook(new MemoryStream(Convert.FromBase64String(Base64(strMail, "filename=Hex_Release_Note.xlsx")))))
                     Assert.Equal(strHexName, note.Worksheet(1).Cell(2, 9).GetString());
                 // The request's FTP folder and the local download are gone.
