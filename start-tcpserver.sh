@@ -39,7 +39,7 @@ fi
 # printing (winspool/CUPS stand-in):
 "$ROOT/stubs/winspool/setup.sh" "$BIN" "$ZENTEMEX_DIR/TCP/settings.json"
 # fiscal service stand-in (answers at TARGETLINK):
-"$ROOT/stubs/fiscal/start.sh" "$BIN/TCPServer.exe"; trap 'cleanup; "$ROOT/stubs/fiscal/start.sh" stop' EXIT
+"$ROOT/stubs/fiscal/start.sh" "$BIN/TCPServer.exe"; trap 'cleanup; pgrep -f TCPServer.exe >/dev/null || "$ROOT/stubs/fiscal/start.sh" stop' EXIT
 # ---- end of stand-ins ----
 
 # Mono registry (~/.mono/registry): the fiscal link and the fixed listener address 127.0.0.1;

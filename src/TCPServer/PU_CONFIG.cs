@@ -422,8 +422,8 @@ namespace TCPServer
 
         private void btnGlobalParams_Click(object sender, EventArgs e)
         {
-            GLOBAL_PARAMS objGlbPrm = new GLOBAL_PARAMS();
-            objGlbPrm.ShowDialog();
+            using (GLOBAL_PARAMS objGlbPrm = new GLOBAL_PARAMS())
+                objGlbPrm.ShowDialog();
         }
     }
 }

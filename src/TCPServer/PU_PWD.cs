@@ -28,7 +28,8 @@ namespace TCPServer
       if (this.iPwdCall == 1)
       {
         if (this.textPwd.Text == AppSettings.PwdConfig)
-          new PU_CONFIG().ShowDialog();
+          using (PU_CONFIG frmConfig = new PU_CONFIG())
+            frmConfig.ShowDialog();
         else
           MessageBox.Show("Error password ??");
       }

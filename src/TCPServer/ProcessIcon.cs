@@ -103,8 +103,8 @@ namespace TCPServer
                 if (!isSettingsLoaded)
                 {
                     isSettingsLoaded = true;
-                    PU_PWD frmSettings = new PU_PWD(1);
-                    frmSettings.ShowDialog();
+                    using (PU_PWD frmSettings = new PU_PWD(1))
+                        frmSettings.ShowDialog();
                     isSettingsLoaded = false;
                 }
             }

@@ -14,6 +14,7 @@ using TCPServer.Services;
 using System.Threading.Tasks;
 using TCPServer;
 using System.Net.Sockets;
+using System.Linq;
 namespace TCPServer
 {
     static class Program
@@ -32,8 +33,12 @@ namespace TCPServer
             // test duplicate version
             Process currentProcess = Process.GetCurrentProcess();
             // Any other process with the same name blocks this start, including one from a
-            // different folder.
-            if (Process.GetProcessesByName(currentProcess.ProcessName, currentProcess.MachineName).Length > 1)
+            // different folder. Under Mono another instance is named after the runtime, so its
+            // command line is read for the exe's name.
+            string sExe = Path.GetFileName(Assembly.GetExecutingAssembly().Location);
+            if (Process.GetProcessesByName(currentProcess.ProcessName, currentProcess.MachineName).Length > 1
+                || Process.GetProcesses().Any(p => p.Id != currentProcess.Id && File.Exists("/proc/" + p.Id + "/cmdline")
+                    && File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').Any(a => Path.GetFileName(a) == sExe)))
             {
                 MessageBox.Show("Can't duplicate run this program..");
                 System.Environment.Exit(0);
@@ -96,6 +101,7 @@ namespace TCPServer
             }
 
             TCPSrv tcpR = new TCPSrv();
+            rpar.IPs = TCPSrv.getAvailableNetworkAdapters();
 
             // A fixed IP is used only when the flag is "1" and an address is stored.
             // IPAddress.Parse throws on a malformed value, and that exception is not caught.
@@ -106,7 +112,6 @@ namespace TCPServer
             }
             else
             {
-                rpar.IPs = TCPSrv.getAvailableNetworkAdapters();
                 // A negative adapter index is clamped to 0; an empty adapter list still throws on
                 // the indexer.
                 if (rpar.TcpIpAdressPosition < 0) rpar.TcpIpAdressPosition = 0;

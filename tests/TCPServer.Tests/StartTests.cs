@@ -11,7 +11,8 @@ namespace TCPServer.Tests
 {
     /// <summary>
     /// TCPServer.exe started as its own process, as the start command runs it: its own Mono
-    /// registry (HOME) seeded with the fixed IP 127.0.0.1, its own data folder.
+    /// registry (HOME) seeded with the fixed IP 127.0.0.1, its own data folder, a tray (trayer)
+    /// for its icon, driven with xdotool as a user does.
     /// </summary>
     public class StartTests : IDisposable
     {
@@ -31,8 +32,52 @@ namespace TCPServer.Tests
                 + " k.SetValue(\\\"FixIPAdrress\\\", \\\"127.0.0.1\\\"); k.SetValue(\\\"sbFixIP\\\", \\\"1\\\");"
                 + " k.SetValue(\\\"Targetlink\\\", \\\"http://127.0.0.1:" + nothing + "/FiskalizacijaServiceTest\\\");"
                 + " k.SetValue(\\\"URLTxt\\\", \\\"http://127.0.0.1:" + nothing + "/\\\"); k.Close();\"").WaitForExit();
-            // The build output, not xunit's shadow copy of the assembly.
-            p = Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TCPServer.exe") + "\"");
+            Run("trayer", "--edge top --align right --widthtype pixel --width 120 --height 24 --transparent false");
+            Window("panel");
+            p = Run("mono", ExePath);
+        }
+
+        // The build output, not xunit's shadow copy of the assembly.
+        static readonly string ExePath = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TCPServer.exe") + "\"";
+
+        static string Xdo(params string[] args)
+        {
+            var psi = new ProcessStartInfo("timeout", "20 xdotool " + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process x = Process.Start(psi))
+            {
+                string o = x.StandardOutput.ReadToEnd();
+                x.WaitForExit();
+                Assert.True(x.ExitCode == 0 || args[0] == "search", "xdotool " + string.Join(" ", args));
+                return x.ExitCode == 0 ? o.Trim() : null;
+            }
+        }
+
+        static string Window(string name)
+        {
+            string w = Xdo("search", "--sync", "--onlyvisible", "--name", "^" + name + "$");
+            Assert.True(w != null, "no window " + name);
+            return w.Split('\n')[0];
+        }
+
+        static void Click(string name) { Xdo("mousemove", "--window", Window(name), "5", "5", "click", "1"); }
+
+        /// <summary>Tray icon (right end of the panel), menu "Postavke" (its first entry), the
+        /// default password (none stored: empty).</summary>
+        static void Postavke()
+        {
+            var g = Xdo("getwindowgeometry", "--shell", Window("panel")).Split('\n').Select(l => l.Split('=')).ToDictionary(kv => kv[0], kv => int.Parse(kv[1]));
+            int x = g["X"] + g["WIDTH"] - 12, y = g["Y"] + 12;
+            // The icon docks a moment after the listener starts.
+            for (int i = 0; i < 10 && Xdo("search", "--onlyvisible", "--name", "^demo-pwd$") == null; i++)
+            {
+                Xdo("mousemove", x.ToString(), y.ToString(), "click", "3");
+                Thread.Sleep(1000);
+                Xdo("mousemove", (x - 60).ToString(), (y + 13).ToString(), "click", "1");
+                Thread.Sleep(1000);
+            }
+            Click("demo-pwd");
+            Xdo("key", "End", "BackSpace", "BackSpace", "BackSpace", "BackSpace", "BackSpace", "BackSpace", "BackSpace", "BackSpace");
+            Click("Potvrdi ");
         }
 
         Process Run(string exe, string args)
@@ -79,6 +124,36 @@ namespace TCPServer.Tests
             Thread.Sleep(4000);
             string log = File.ReadAllText(Directory.GetFiles(Path.Combine(home, "ZENTEMEX", "TCP"), "*-Error.log").Single());
             Assert.Single(log.Split('\n'), l => l.Contains("Restarted by Exception"));
+        }
+
+        [Fact]
+        public void A_second_start_shows_the_duplicate_message_and_ends_while_the_first_serves()
+        {
+            Assert.NotNull(Ping(() => p.HasExited));
+            using (Process second = Run("mono", ExePath))
+            {
+                // "Can't duplicate run this program.."
+                Click("OK");
+                Assert.True(second.WaitForExit(20000), "the second start runs on");
+                Assert.Equal(0, second.ExitCode);
+            }
+            Assert.Equal("{\"Msg\":\"OK\",\"Status\":\"1\"}", Ping(() => p.HasExited)?.Body);
+        }
+
+        [Fact]
+        public void Postavke_opens_again_after_Fix_IP_was_unticked_and_saved()
+        {
+            Assert.NotNull(Ping(() => p.HasExited));
+            Postavke();
+            Window("Android TCP Server configuration");
+            Click("Fix IP");
+            Click("Spremi");
+            Click("Odustani");
+            // The adapter list the dialog fills now that no fixed IP is set.
+            Postavke();
+            Window("Android TCP Server configuration");
+            Click("Odustani");
+            Assert.Equal("{\"Msg\":\"OK\",\"Status\":\"1\"}", Ping(() => p.HasExited)?.Body);
         }
 
         public void Dispose()

@@ -111,8 +111,12 @@ namespace TCPServer.Tests
                 Registry.SetValue(Hkcu + PwdKey, "PwdConfig", AppUtilities.EncodeTo(AppUtilities.StrToHex("4711")));
                 AppSettings.PwdConfig = "";
                 new InitServices().InitAll();
-                Assert.Equal(new[] { "PU_PWD", "Error password ??" }, Drive(TrayClick("Postavke"), Login("demo-pwd")));
-                Assert.Equal(new[] { "PU_PWD", "PU_CONFIG" }, Drive(TrayClick("Postavke"), Login("4711")));
+                // Wrong, then right; each modal form is disposed once closed (Mono's finalizer
+                // otherwise reaches its owner and ends the program).
+                var forms = new List<Form>();
+                Assert.Equal(new[] { "PU_PWD", "Error password ??" }, Drive(TrayClick("Postavke"), f => { forms.Add(f); Login("demo-pwd")(f); }));
+                Assert.Equal(new[] { "PU_PWD", "PU_CONFIG" }, Drive(TrayClick("Postavke"), f => { forms.Add(f); Login("4711")(f); }, f => { forms.Add(f); f.Close(); }));
+                Assert.All(forms, f => Assert.True(f.IsDisposed, f.Name));
 
                 // None stored: the default password.
                 SetOrDelete(PwdKey, "PwdConfig", null);
@@ -214,18 +218,21 @@ namespace TCPServer.Tests
             string[] names = { "bProred", "bDoubleHight", "bDrawerPIN2" };
             object[] old = names.Select(n => Registry.GetValue(Hkcu + BoolKey, n, null)).ToArray();
             bool prored = !gbool.bKuhProred, dh = !gbool.bDoubleHight, pin2 = !gbool.bDrawerPIN2;
+            Form globalParams = null;
             try
             {
                 List<string> seen = Drive(() => new PU_CONFIG().ShowDialog(),
                     f => { C<Button>(f, "btnGlobalParams").PerformClick(); f.Close(); },
                     g =>
                     {
+                        globalParams = g;
                         C<CheckBox>(g, "chkProred").Checked = prored;
                         C<CheckBox>(g, "chkDoubleHight").Checked = dh;
                         C<CheckBox>(g, "chkDrawerPin2").Checked = pin2;
                         C<Button>(g, "btn_spremi").PerformClick();
                     });
                 Assert.Equal(new[] { "PU_CONFIG", "GLOBAL_PARAMS" }, seen);
+                Assert.True(globalParams.IsDisposed);
 
                 gbool.bKuhProred = !prored; gbool.bDoubleHight = !dh; gbool.bDrawerPIN2 = !pin2;
                 new InitServices().InitAll();
