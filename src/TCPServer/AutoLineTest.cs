@@ -570,6 +570,8 @@ namespace TCPServer
                 if (strMessage == "")
                 {
                     boAddtoServerInfo = true;
+                    m_fmServer.ftp.vbCreateDirectory(m_fmServer.ftp.PathTo_FTP_Stlye(@"AutoLineTest\" + strBuildNewFWAccount));
+                    m_fmServer.ftp.vbCreateDirectory(m_fmServer.ftp.PathTo_FTP_Stlye(@"AutoLineTest\" + strBuildNewFWAccount + @"\Hex"));
                     m_fmServer.ftp.File_UpLoad(strFileName, m_fmServer.ftp.PathTo_FTP_Stlye(@"AutoLineTest\" + strBuildNewFWAccount + @"\Hex\" + Path.GetFileName(strFileName)));
                     vfSendBuildNewFWResult(true, strBuildNewFWEndPoint, Path.GetFileName(strFileName));
                 }
@@ -626,8 +628,9 @@ namespace TCPServer
                                            date.Hour.ToString("D2") + date.Minute.ToString("D2");
             if (boCommit == true && strMessage == "")
             {
-                List<string> strSplitCodeBank = this.strMakeFileFolderPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                string strHexFolderPath = string.Join("\\", strSplitCodeBank.GetRange(0, strSplitCodeBank.Count - 3));
+                // Split on both separators (Mono's paths mix them); the root of an absolute path stays.
+                List<string> strSplitCodeBank = this.strMakeFileFolderPath.Split(new char[] { '\\', '/' }).ToList();
+                string strHexFolderPath = string.Join(Path.DirectorySeparatorChar.ToString(), strSplitCodeBank.GetRange(0, strSplitCodeBank.Count - 3));
                 strHexFolderPath = vsFindHexFolder(strHexFolderPath);
                 //test a empty hex path, abort hex release
                 if (strHexFolderPath == "")
@@ -972,6 +975,8 @@ namespace TCPServer
                 }
             }
             List<string> lsHexName = new List<string>();
+            m_fmServer.ftp.vbCreateDirectory(m_fmServer.ftp.PathTo_FTP_Stlye(@"AutoLineTest\" + strAccount));
+            m_fmServer.ftp.vbCreateDirectory(m_fmServer.ftp.PathTo_FTP_Stlye(@"AutoLineTest\" + strAccount + @"\Hex"));
             foreach (string strHexFile in Directory.GetFiles(strLocalPath, "*.hex", SearchOption.AllDirectories))
             {
                 string strHexName = Path.GetFileName(strHexFile);

@@ -119,7 +119,8 @@ namespace CloudBuildServer.Tests
             freePort.Start();
             int inPort = ((IPEndPoint)freePort.LocalEndpoint).Port;
             freePort.Stop();
-            Directory.CreateDirectory(strRoot + "/ftp/AutoLineTest/" + strAccount + "/Hex");
+            // The account has no folder on FTP yet.
+            Directory.CreateDirectory(strRoot + "/ftp/AutoLineTest");
             Directory.CreateDirectory(strRoot + "/imp2/Proj/Hex");
             File.WriteAllText(strRoot + "/imp2/Proj/Hex/Proj_V1.hex", ":00000001FF\r\n");
             File.WriteAllText(strRoot + "/imp2/Proj/Hex/ReleaseNote.txt", "x");

@@ -80,11 +80,26 @@ namespace CloudBuildServer.Tests
         [Fact]
         public void LineTestTunesTestsBuildsCommitsAndMailsTheHexWithItsReport()
         {
-            string strUrl = Project("LT81_" + strId);
-            string strMail = "lt81" + strId + "@company.example";
-            Upload("LT81_" + strId, strMail, true);
+            // Another project of the same account ran first (up to its tuning), so its checkout lies
+            // beside this one's; it is the one the file system lists first (ext4: by name hash), as
+            // a search for the hex folder from the account's folder meets it first.
+            string strProbe = Path.Combine(Path.GetTempPath(), "lt81-" + strId);
+            foreach (string strName in new[] { "LT81_" + strId, "LT81B_" + strId })
+                Directory.CreateDirectory(Path.Combine(strProbe, strName));
+            string[] astrNames = Directory.GetDirectories(strProbe).Select(Path.GetFileName).ToArray();
+            Directory.Delete(strProbe, true);
+            string strOther = Project(astrNames[0]);
+            Upload(astrNames[0], "lt81b" + strId + "@company.example", false);
             using (Client client = Login("lt81" + strId))
-                Assert.Equal("IXBENIX,81,00,END", client.Ask("IXBENIX,81,06,LT81_" + strId + ",130,60," + strUrl + "/Trunk_9881H,2.4,636000000000000081,END"));
+                Assert.Equal("IXBENIX,81,00,END", client.Ask("IXBENIX,81,06," + astrNames[0] + ",130,60," + strOther + "/Trunk_9881H,2.4,636000000000000080,END"));
+            MailBody("lt81b" + strId + "@company.example", "AutoLineTest  Fail_Debug");
+            string strOtherHex = AutoTuningFixture.Run("svn", "log", "-q", strOther + "/Trunk_9881H/Hex");
+
+            string strUrl = Project(astrNames[1]);
+            string strMail = "lt81" + strId + "@company.example";
+            Upload(astrNames[1], strMail, true);
+            using (Client client = Login("lt81" + strId))
+                Assert.Equal("IXBENIX,81,00,END", client.Ask("IXBENIX,81,06," + astrNames[1] + ",130,60," + strUrl + "/Trunk_9881H,2.4,636000000000000081,END"));
 
             var mail = AutoTuningTests.WaitMail(strMail, "AutoLineTest Complete_Debug");
             Assert.Contains("LT Project", mail.strBody);
@@ -109,6 +124,7 @@ namespace CloudBuildServer.Tests
             string strHexList = AutoTuningFixture.Run("svn", "ls", strUrl + "/Trunk_9881H/Hex");
             Assert.Contains(strHex.Substring(0, strHex.IndexOf("_SVN")) + ".hex", strHexList);
             Assert.Contains("Hex_Release_Note.xlsx", strHexList);
+            Assert.Equal(strOtherHex, AutoTuningFixture.Run("svn", "log", "-q", strOther + "/Trunk_9881H/Hex"));
         }
 
         [Fact]
@@ -128,7 +144,6 @@ namespace CloudBuildServer.Tests
         {
             string strUrl = Project("LT86_" + strId);
             string strAccount = "lt86" + strId;
-            Directory.CreateDirectory(Ftp("AutoLineTest/" + strAccount + "/Hex"));
             using (Client client = Login(strAccount))
             {
                 Assert.Equal("IXBENIX,87,01,00,END", client.Ask("IXBENIX,87,01," + strUrl + ",T2,END"));
