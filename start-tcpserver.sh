@@ -10,7 +10,6 @@ export BUILD_ROOT=${BUILD_ROOT:-/tmp/cloudpos-build}
 export MONO_IOMAP=all
 export ZENTEMEX_DIR=${ZENTEMEX_DIR:-$HOME/ZENTEMEX}
 TCP_PORT=${TCP_PORT:-7026}
-TARGETLINK=${TARGETLINK:-http://127.0.0.1:8449/FiskalizacijaServiceTest}
 BIN=$BUILD_ROOT/bin/TCPServer/Debug/net48
 
 dotnet build "$ROOT/src/TCPServer/TCPServer.csproj" -nologo -v q
@@ -38,14 +37,13 @@ fi
 # ---- stand-ins from stubs/ (one block each) ----
 # printing (winspool/CUPS stand-in):
 "$ROOT/stubs/winspool/setup.sh" "$BIN" "$ZENTEMEX_DIR/TCP/settings.json"
-# fiscal service stand-in (answers at TARGETLINK):
+# fiscal service stand-in; start.sh writes the registry's fiscal links (TARGETLINK, when set):
 "$ROOT/stubs/fiscal/start.sh" "$BIN/TCPServer.exe"; trap 'cleanup; pgrep -f TCPServer.exe >/dev/null || "$ROOT/stubs/fiscal/start.sh" stop' EXIT
 # ---- end of stand-ins ----
 
-# Mono registry (~/.mono/registry): the fiscal link and the fixed listener address 127.0.0.1;
-# values already set (for example through the settings dialog) are kept.
+# Mono registry (~/.mono/registry): the fixed listener address 127.0.0.1; values already set
+# (for example through the settings dialog) are kept.
 csharp -e "var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@\"SOFTWARE\\RI.POS_MAT\\xprog\\Form\");
-if (k.GetValue(\"Targetlink\") == null) k.SetValue(\"Targetlink\", \"$TARGETLINK\");
 if (k.GetValue(\"FixIPAdrress\") == null) { k.SetValue(\"FixIPAdrress\", \"127.0.0.1\"); k.SetValue(\"sbFixIP\", \"1\"); }
 k.Close();"
 
