@@ -102,7 +102,7 @@ namespace TCPServer.Tests
             Slots(s);
 
             PosReply r = srv.Send(Order(Item("21", "Juha", opis: "bez luka"), Item("22", "Odrezak"), Item("21", "Kruh", aktivna: 0),
-                Item("", "Pivo"), Item("27", "Ćevapi"), Item("28", "Pizza mala"), Item("29", "Palačinke"), Item("D1", "Dostava")));
+                Item("", "Pivo"), Item("20", "Sok"), Item("27", "Ćevapi"), Item("28", "Pizza mala"), Item("29", "Palačinke"), Item("D1", "Dostava")));
             Assert.Equal("{\"Msg\":\"OK Printing Order\",\"Status\":\"1\"}", r.Body);
 
             string kuh = Jobs("T_KUH1").Single();
@@ -121,6 +121,7 @@ namespace TCPServer.Tests
 
             Assert.Contains("SANK - STOL: 7", Jobs("T_SANK").Single());
             Assert.Contains(" Pivo ", Jobs("T_SANK").Single());
+            Assert.Contains(" Sok ", Jobs("T_SANK").Single());
             Assert.Contains(B("Ćevapi"), Jobs("T_KUH2").Single());
             Assert.Contains("KUH-3 - STOL: 7", Jobs("T_KUH3").Single());
             Assert.Contains("KUH-4 - STOL: 7", Jobs("T_KUH4").Single());
@@ -191,12 +192,15 @@ namespace TCPServer.Tests
         {
             string[] s = AllSlots();
             s[3] = Slot(4, "NEMA_TAKVOG", copy1: 5);
+            s[0] = Slot(1, "NEMA_TAKVOG");
             Slots(s);
 
             Assert.False(PrintServices.PrintTest(AppSettings.Printers[3]));
             PosReply r = srv.Send(Order(Item("27", "Ćevapi")));
 
-            Assert.Equal("{\"Msg\":\"OK Printing Order\",\"Status\":\"1\"}", r.Body);
+            Assert.Equal("{\"Msg\":\"ERROR Printing Order\",\"Status\":\"0\"}", r.Body);
+            Assert.Equal("{\"Msg\":\"ERROR Printing Racun\",\"Status\":\"0\"}",
+                srv.Send("{\"request\":\"server_print_racun\",\"lRows\":[{\"Cmd\":\"\",\"Opis\":\"Pivo\"}]}").Body);
             Assert.Contains(">>KUH-2 - STOL: 7", Jobs("T_REZ").Single());
             Assert.Contains(B("Ćevapi"), Jobs("T_REZ").Single());
         }

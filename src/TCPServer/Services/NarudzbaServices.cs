@@ -5,7 +5,7 @@ using TCPServer.Models;
 namespace TCPServer.Services
 {
     /// <summary>
-    /// Entry point for order printing. It always returns true and reports no printer errors.
+    /// Entry point for order printing. It returns false when a printer failed to open.
     /// </summary>
     class NarudzbaServices
     {
@@ -13,8 +13,7 @@ namespace TCPServer.Services
         public bool OnPrint(string sifra_blagajne, string stol, string operater, List<StavkeModel> artikli)
         {            
             PrintingServices services = new PrintingServices();
-            services.PrintNarudzba(sifra_blagajne, stol, operater, artikli);
-            return true;
+            return services.PrintNarudzba(sifra_blagajne, stol, operater, artikli).Length == 0;
         }
 
     }

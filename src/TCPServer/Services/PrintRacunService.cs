@@ -18,18 +18,18 @@ namespace TCPServer.Services
             lp = new LPrinter();
         }
 
-        public void PrintRacun(string sifra_blagajne, string sFiskalRAc, string operater, List<RacunModel> lRows)
+        public bool PrintRacun(string sifra_blagajne, string sFiskalRAc, string operater, List<RacunModel> lRows)
         {
             // Without a receipt printer, or with no rows, nothing is printed and no error is
             // reported.
-            if (rpar.Printers[0] == null) return;
-            if (lRows == null || lRows.Count() == 0) return;
+            if (rpar.Printers[0] == null) return true;
+            if (lRows == null || lRows.Count() == 0) return true;
 
             pr = rpar.Printers[0];
             lp.PrinterName = pr.GetNaziv();
             lp.CP = pr.szKodnaStrana;
-            // If the printer fails to open, the receipt is dropped silently and Close is not
-            // called.
+            // If the printer fails to open, nothing is printed, Close is not called and false is
+            // returned.
             if (lp.Open(pr.GetNaziv()))
             {
                 lp.Print(pr.Initialization());
@@ -58,7 +58,9 @@ namespace TCPServer.Services
                 lp.Print(pr.FeedPaper(pr.GetSkip()));
                 pr.PrintFinish(lp.Print);
                 lp.Close();
+                return true;
             }
+            return false;
         }
     }
 }

@@ -23,9 +23,10 @@ namespace TCPServer.Services
 
         /// <summary>
         /// Slot indices are 0-based: 1 is the kitchen, 2 is SANK, 3, 5 and 6 handle codes 27, 28
-        /// and 29. Slot 0 is for receipts and is not used here.
+        /// and 29. Slot 0 is for receipts and is not used here. Returns the errors of the printers
+        /// that failed to open, empty when all printed.
         /// </summary>
-        public void PrintNarudzba(string sifra_blagajne, string stol, string operater, List<StavkeModel> artikli)
+        public string PrintNarudzba(string sifra_blagajne, string stol, string operater, List<StavkeModel> artikli)
         {
             bool fLastPrnt1, fLastPrnt2, fSekundarni = false;
 
@@ -42,7 +43,8 @@ namespace TCPServer.Services
             foreach (var item in artikli)
             {
                 // Items whose code starts with 'D' are never printed. Any code not listed,
-                // including an empty one, goes to SANK (fKuhinja).
+                // including an empty one, goes to SANK (fKuhinja) and is cleared, so the SANK
+                // slip (position "") lists it.
                 if (item.Mj_boniranja.Length == 0 || item.Mj_boniranja[0] != 'D')
                 {
                     // Only the exact code "2" marks secondary items, and codes like "20" fall
@@ -56,7 +58,7 @@ namespace TCPServer.Services
                     else if (item.Mj_boniranja == "27") print15 = true;
                     else if (item.Mj_boniranja == "28") print13 = true;
                     else if (item.Mj_boniranja == "29") print14 = true;
-                    else fKuhinja = true;
+                    else { fKuhinja = true; item.Mj_boniranja = ""; }
                 }
             }
 
@@ -346,18 +348,19 @@ namespace TCPServer.Services
                         if (fPizza) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
                         if (fSekundarni) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }                        
                         lp.Close();
-                        // Returning here skips the error message below. Nothing is shown for
-                        // szPrintMsg in either case.
-                        return;
+                        // Returning here skips the error message below.
+                        return szPrintMsg;
                     }
                     szPrintMsg += "Error printer PRN-3 Copy2 !!";
                 }
             }
+            return szPrintMsg;
         }
 
         /// <summary>
         /// Prints one slip with only the active items whose code matches position, and marks them
-        /// printed by setting Aktivna to 0. Passing "" selects the items with an empty code.
+        /// printed by setting Aktivna to 0. Passing "" selects the SANK items, whose code
+        /// PrintNarudzba has cleared.
         /// </summary>
         private void PrintKuhinja2x(LPrinter lp, PrinterModel pr, string printLoc, string position, string datumVrijeme, List<StavkeModel> lRa, string imeOperatera, string stol)
         {

@@ -6,15 +6,14 @@ using TCPServer.Printer;
 namespace TCPServer.Services
 {
     /// <summary>
-    /// Entry point for receipt printing. It always returns true and reports no printer errors.
+    /// Entry point for receipt printing. It returns false when the receipt printer failed to open.
     /// </summary>
     class RacunServices
     {
         public bool OnPrint(string sifra_blagajne, string sFiskalRAc, string operater, List<RacunModel> lRows)
         {
             PrintRacunService services = new PrintRacunService();
-            services.PrintRacun(sifra_blagajne, sFiskalRAc, operater, lRows);
-            return true;
+            return services.PrintRacun(sifra_blagajne, sFiskalRAc, operater, lRows);
         }
     }
 }
