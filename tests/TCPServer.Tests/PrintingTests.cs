@@ -188,6 +188,14 @@ namespace TCPServer.Tests
         }
 
         [Fact]
+        public void Font_B_double_size_and_margin_0_send_their_whole_parameters()
+        {
+            var e = new TCPServer.Printer.CEscape();
+            Assert.Equal("\x1b!9", e.Set2H2WFontB());
+            Assert.Equal("\x1dL\0\0", e.SetLeftMarginTo0());
+        }
+
+        [Fact]
         public void Missing_printer_fails_to_open_and_its_copies_still_print()
         {
             string[] s = AllSlots();

@@ -219,7 +219,7 @@ namespace TCPServer.Printer
             StringBuilder seq = new StringBuilder();
             seq.Append((char)27);
             seq.Append((char)33);
-            seq.Append((char)39);
+            seq.Append((char)57);
 
             return seq.ToString();
         }
@@ -239,6 +239,7 @@ namespace TCPServer.Printer
             StringBuilder seq = new StringBuilder();
             seq.Append((char)29);
             seq.Append((char)76);
+            seq.Append((char)00);
             seq.Append((char)00);
 
             return seq.ToString();
