@@ -569,7 +569,7 @@ namespace TCPServer
             }
             else if (iList.Length == 2)
             {
-                if (iList[1].Length == 1) { iList[1] = iList[1] + "0"; }
+                if (iList[1].Length < 2) { iList[1] = iList[1].PadRight(2, '0'); }
                 sRet = iList[0] + "." + iList[1].Substring(0, 2);
             }
             else

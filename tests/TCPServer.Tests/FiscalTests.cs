@@ -138,6 +138,14 @@ namespace TCPServer.Tests
         }
 
         [Fact]
+        public void Total_ending_in_a_comma_is_read_as_whole_units()
+        {
+            var r = Fiskaliziraj(Racun("12345678903").Replace(">12,5<", ">12,<"));
+            Assert.Equal("1", r["Status"]);
+            Assert.Equal("OK", r["Msg"]);
+        }
+
+        [Fact]
         public void A_tip_above_0_is_sent_for_the_last_receipt()
         {
             var r = Fiskaliziraj(Racun("12345678903"), 5.5m);
