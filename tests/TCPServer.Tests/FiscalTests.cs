@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -197,6 +198,22 @@ namespace TCPServer.Tests
                 finally { http.Kill(); }
             }
             Assert.Equal(File.ReadAllBytes(Path.Combine(cis.Dir, "fiskalcistest.cer")), File.ReadAllBytes(Path.Combine(app, "fiskalcistest.cer")));
+        }
+
+        [Fact]
+        public void Zip_keeps_same_named_files_of_subfolders_and_unzip_of_an_absent_entry_fails()
+        {
+            string src = Path.Combine(srv.DataDir, "zsrc"), zip = Path.Combine(srv.DataDir, "z.zip");
+            foreach (string d in new[] { "a", "b" })
+            {
+                Directory.CreateDirectory(Path.Combine(src, d));
+                File.WriteAllText(Path.Combine(src, d, "x.txt"), d);
+            }
+            Assert.True(ZipClass.CreateFromDirectory(src, zip, "", out _));
+            Assert.Equal(new[] { "a", "b" }, new[] { "a/x.txt", "b/x.txt" }.Select(n => ZipClass.UnZipFileToString(zip, n, out _)));
+
+            Assert.False(ZipClass.UnzipFile(zip, Path.Combine(srv.DataDir, "fiskalcistest.cer"), out string msg));
+            Assert.Equal("File not exist in Zip: fiskalcistest.cer", msg);
         }
     }
 }
