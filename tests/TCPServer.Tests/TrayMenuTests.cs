@@ -141,6 +141,8 @@ namespace TCPServer.Tests
             string before = File.ReadAllText(json);
             try
             {
+                File.WriteAllText(json, before.Replace("\"Timeout\":1,", "\"Timeout\":7,"));
+                new InitServices().InitAll();
                 Drive(() => new PU_CONFIG().ShowDialog(), f =>
                 {
                     C<ComboBox>(f, "cb_printer").SelectedIndex = 3;
@@ -156,6 +158,7 @@ namespace TCPServer.Tests
 
                 var saved = new JavaScriptSerializer().Deserialize<BaseSettingsModel>(File.ReadAllText(json));
                 Assert.Equal(srv.Port, saved.Port);
+                Assert.Equal(7, saved.Timeout);
                 Assert.True(saved.ManualSettings);
                 PrinterModel p = saved.Printers[3];
                 Assert.Equal(new object[] { 3, "KUH2", "STAR KITCHEN", "1250->csdz", "FILE", 2, 5, true },

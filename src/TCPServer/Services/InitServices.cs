@@ -344,9 +344,8 @@ namespace TCPServer.Services
         }
 
         /// <summary>
-        /// Writes the current rpar state back to settings.json. TcpTimeout is not copied, so the
-        /// saved Timeout becomes the model default. It changes the process working directory as a
-        /// side effect.
+        /// Writes the current rpar state back to settings.json. It changes the process working
+        /// directory as a side effect.
         /// </summary>
         public static void SaveSettings()
         {
@@ -354,6 +353,7 @@ namespace TCPServer.Services
             BaseSettingsModel optionsModel = new BaseSettingsModel();
             optionsModel.Ip = rpar.TcpIpAdressPosition;
             optionsModel.Port = rpar.TcpPort;
+            optionsModel.Timeout = rpar.TcpTimeout;
             optionsModel.ManualSettings = rpar.ManualSettings;
             optionsModel.Printers = rpar.Printers;
 
