@@ -876,21 +876,20 @@ namespace TCPServer
             return true;
         }
         /// <summary>
-        /// File.Exists is false for directories and missing paths, and both return true without
-        /// touching any ACL.
+        /// A missing path returns true without touching any ACL.
         /// </summary>
         public static bool GrantAccess(string fullPath)
         {
-            if (!File.Exists(fullPath))
+            if (!File.Exists(fullPath) && !Directory.Exists(fullPath))
             {
                 return true;
             }
             DirectoryInfo dInfo = new DirectoryInfo(fullPath);
             System.Security.AccessControl.DirectorySecurity dSecurity = dInfo.GetAccessControl();
-            // Adds an inheritable full-control allow rule for the Everyone SID. Returns false only
+            // Adds an inheritable full-control allow rule for the current user. Returns false only
             // if applying it throws.
             dSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-            new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
+            System.Security.Principal.WindowsIdentity.GetCurrent().User,
             System.Security.AccessControl.FileSystemRights.FullControl,
             System.Security.AccessControl.InheritanceFlags.ObjectInherit | System.Security.AccessControl.InheritanceFlags.ContainerInherit,
             System.Security.AccessControl.PropagationFlags.NoPropagateInherit,
