@@ -14,8 +14,7 @@ namespace TCPServer
         int _total;
 
         /// <summary>
-        /// During a download this holds the size of the last chunk read, not a running total,
-        /// except on the final event where it equals total.
+        /// During a download this holds the bytes read so far; on the final event it equals total.
         /// </summary>
         public int downloaded
         {

@@ -38,8 +38,6 @@ namespace TCPServer
 			ni.Icon = Resources.PRNAndroid;
 			ni.Text = "TCPServer za android";
 			ni.Visible = true;
-			// One separator instance is added several times; a ToolStrip item can have only one
-			// owner, so the menu is likely to end up with only one visible separator.
 			ni.ContextMenuStrip = new ContextMenus().Create();
 		}
 
@@ -63,18 +61,18 @@ namespace TCPServer
                 item.Click += new EventHandler(Settings_Click);
 				menu.Items.Add(item);
 				menu.Items.Add(sep);
-                menu.Items.Add(sep);
+                menu.Items.Add(new ToolStripSeparator());
 
                 item = new ToolStripMenuItem("O programu", Resources.About);
 				item.Click += new EventHandler(About_Click);
 				menu.Items.Add(item);
-				menu.Items.Add(sep);
+				menu.Items.Add(new ToolStripSeparator());
 
                 item = new ToolStripMenuItem("Ponovno pokretanje", Resources.Http64);
                 item.Click += new EventHandler(Restart_Click);
                 menu.Items.Add(item);
 
-                menu.Items.Add(sep);
+                menu.Items.Add(new ToolStripSeparator());
                 item = new ToolStripMenuItem("Zatvori", Resources.Exit);
                 item.Click += new EventHandler(Exit_Click);
                 menu.Items.Add(item);

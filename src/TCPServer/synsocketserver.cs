@@ -133,6 +133,7 @@ namespace TCPServer
                     bas.Status = "0";
                     bas.Msg = "ERROR Deserialize Object" + e.Message.ToString();
                     AppUtilities.TrcLogA("ERRe", string.Format("ERROR sxception ??: {0}", bas.Msg));
+                    return new JavaScriptSerializer().Serialize(bas);
                 }
 
                 var narSrv = new NarudzbaServices();
@@ -163,6 +164,7 @@ namespace TCPServer
                 {
                     bas.Status = "0";
                     bas.Msg = "ERROR Deserialize Object" + e.Message.ToString();
+                    return new JavaScriptSerializer().Serialize(bas);
                 }
 
                 var racSvr = new RacunServices();

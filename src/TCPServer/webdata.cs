@@ -59,7 +59,7 @@ namespace TCPServer
                     else
                     {
                         byteStream.Write(bufferString, 0, bytesRead);
-                        args.downloaded = bytesRead;
+                        args.downloaded += bytesRead;
                         args.total = total;
                         if (bytesDownloaded != null)
                         {
@@ -130,7 +130,7 @@ namespace TCPServer
                     else
                     {
                         byteStream.Write(bufferString, 0, bytesRead);
-                        args.downloaded = bytesRead;
+                        args.downloaded += bytesRead;
                         args.total = total;
                         if (bytesDownloaded != null)
                         {

@@ -167,6 +167,8 @@ namespace TCPServer.Printer
                 StartPagePrinter(HandlePrinter);
                 return true;
             }
+            ClosePrinter(HandlePrinter);
+            HandlePrinter = IntPtr.Zero;
             return false;
         }
 
