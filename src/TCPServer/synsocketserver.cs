@@ -23,6 +23,7 @@ namespace TCPServer
         public void StartListening(IPAddress ip, int port)
         {
             byte[] bytes = new Byte[1024];
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytes.Length)];
             string data = string.Empty;
 
             var host = Dns.GetHostEntry(Dns.GetHostName());
@@ -40,13 +41,15 @@ namespace TCPServer
                 {
                     var handler = listener.Accept();
                     data_all = string.Empty;
+                    // A letter split between two reads is kept by the decoder for the next one.
+                    Decoder utf8 = Encoding.UTF8.GetDecoder();
                     while (true)
                     {
                         int bytesRec = handler.Receive(bytes);
                         if (bytesRec == 0)
                             break;
 
-                        data = Encoding.UTF8.GetString(bytes, 0, bytesRec);
+                        data = new string(chars, 0, utf8.GetChars(bytes, 0, bytesRec, chars, 0));
                         data_all += data;
 
                         data = "";

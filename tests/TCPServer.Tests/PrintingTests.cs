@@ -130,6 +130,17 @@ namespace TCPServer.Tests
         }
 
         [Fact]
+        public void Long_order_keeps_its_letters_across_the_receive_chunks()
+        {
+            Slots(AllSlots());
+            string roba = new string('č', 600);
+            // One of the two table numbers puts a 2-byte letter across the 1024-byte chunk border.
+            foreach (string stol in new[] { "7", "77" })
+                srv.Send(Order(Item("", roba)).Replace("\"Stol\":\"7\"", "\"Stol\":\"" + stol + "\""));
+            Assert.Equal(2, Jobs("T_SANK").Count(j => j.Contains(B(roba))));
+        }
+
+        [Fact]
         public void Copy_cut_flags_come_from_the_source_slot_and_hold_for_one_slip()
         {
             string[] s = AllSlots();
