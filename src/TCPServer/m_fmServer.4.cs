@@ -592,7 +592,9 @@ namespace TCPServer
                 Copy(source, destinct);
                 try
                 {
-                    Directory.Delete(strParameter[0], true);
+                    // Only a tuning folder under AutoTuningWork is removed; any other path is kept.
+                    if (vbIsPathInsideFolder(strAutoTuningLocalPath, strParameter[0]))
+                        Directory.Delete(strParameter[0], true);
                 }
                 catch (Exception e)
                 {

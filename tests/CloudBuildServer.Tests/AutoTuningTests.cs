@@ -237,6 +237,14 @@ namespace CloudBuildServer.Tests
             Assert.Equal("#define NOISE_THRESHOLD (55)\n", mail.attachments["BestTunningPara.h"].Single());
             Assert.False(Directory.Exists(strFolder));
             Assert.Equal("#define NOISE_THRESHOLD (55)\n", File.ReadAllText(fx.strApp + "/AutoTuningWorkBackup/at40" + strId + "/TuningResult/BestTunningPara.h"));
+
+            // A folder outside AutoTuningWork is backed up as well, but stays where it is.
+            string strOther = fx.strApp + "/AutoTuningKeep/at40k" + strId;
+            Put(strOther + "/Info/Mail.ini", "[Mail]\r\nat40k" + strId + "@company.example\r\n");
+            using (Client client = Login())
+                Assert.Equal("IXBENIX,40,00,T3,END", client.Ask("IXBENIX,40,02," + strOther + ",,T3,END"));
+            Assert.True(File.Exists(strOther + "/Info/Mail.ini"));
+            Assert.True(File.Exists(fx.strApp + "/AutoTuningWorkBackup/at40k" + strId + "/Info/Mail.ini"));
         }
     }
 }
