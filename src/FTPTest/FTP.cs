@@ -320,11 +320,12 @@ namespace FTPTest
                     string line;
                     while ((line = reader.ReadLine()) != null)
                     {
-                        // The file name is whatever follows the first "hh:mm " in a detailed
-                        // listing line. For example, "... Jun 13 21:15 AP_Jun13.bin" gives
-                        // "AP_Jun13.bin". A line showing a year instead of a time has no match,
-                        // and Groups[2] is then an empty string.
-                        Match Modify_Time_space_FilePath = Regex.Match(line, @"(\d\d:\d\d)\s(.*)");
+                        // The file name is whatever follows the date's "hh:mm " or, for a file
+                        // older than six months, its year. For example, "... Jun 13 21:15
+                        // AP_Jun13.bin" or "... May 24  2015 AP_May_24_2015.bin" gives the name.
+                        // A line without a date (a "total" header) is no entry.
+                        Match Modify_Time_space_FilePath = Regex.Match(line, @"[A-Za-z]{3}\s+\d{1,2}\s+(\d\d:\d\d|\d{4})\s(.*)");
+                        if (!Modify_Time_space_FilePath.Success) continue;
                         string strFilePath = Modify_Time_space_FilePath.Groups[2].ToString();
 
                         //檔案層級全抓再包含目前路徑

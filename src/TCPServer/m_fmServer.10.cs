@@ -405,6 +405,11 @@ namespace TCPServer
                     }
 
                     vfUploadFolderToFTP(strShareBasePathFTP, strLocalSVNDataPath);
+                    // vfUploadFolderToFTP takes the files of the subfolders; the top folder's own go here.
+                    foreach (string file in Directory.GetFiles(strLocalSVNDataPath))
+                    {
+                        ftp.File_UpLoad(file, Path.Combine(strShareBasePathFTP, Path.GetFileName(file)));
+                    }
                     boResult = true;
                 }
                 else
