@@ -1024,9 +1024,12 @@ namespace FTPTest
                 else
                 {
                     // A subfolder is walked with a trailing "/", so child names can be appended
-                    // directly to the server path.
-                    vbDirDownLoad(strPath_Server + item.strUrl + @"/",
-                    strPath_Local + @"\" + item.strUrl);
+                    // directly to the server path. A failure inside it fails the whole download.
+                    if (vbDirDownLoad(strPath_Server + item.strUrl + @"/",
+                    strPath_Local + @"\" + item.strUrl) == false)
+                    {
+                        return false;
+                    }
                 }
             }
 
