@@ -478,7 +478,6 @@ namespace TCPServer
                                     {
                                         if (strCMDhead == "00")
                                         {
-                                            boFirstMessage = true;
                                             String strModuleInfo = "IXBENIX,00,00," + strMACID + ",END";
                                             SocketInfo oSocketInfo = new SocketInfo();
                                             oSocketInfo.strAccount = CMDDataSeg[0];
@@ -503,6 +502,8 @@ namespace TCPServer
                                             }
                                             if (boSuccessLogin)
                                             {
+                                                // Only an accepted login opens the session to the other commands.
+                                                boFirstMessage = true;
                                                 mutexSocket.WaitOne();
                                                 lsSocketInfo.Add(oSocketInfo);
                                                 String strUser = "";

@@ -160,7 +160,12 @@ namespace CloudBuildServer.Tests
         {
             // Below Setting.ini's [Client] SupportVer: refused.
             using (Client old = new Client(server.inPort))
+            {
                 Assert.Equal("IXBENIX,00,01,当前版本过旧.请更新Tool后再使用,T1,END", old.Ask("IXBENIX,00,02,tester,1.9.9.9,T1,END"));
+                // Its other commands are passed over; it can still log in with a current tool.
+                old.Send("IXBENIX,06,00,T2,END");
+                Assert.Equal("IXBENIX,00,00,T3,END", old.Ask("IXBENIX,00,02,tester,2.0.0.1,T3,END"));
+            }
             using (Client client = new Client(server.inPort))
             {
                 Assert.Equal("IXBENIX,00,00,T1,END", client.Ask("IXBENIX,00,02,tester,2.0.0.1,T1,END"));
