@@ -308,10 +308,9 @@ namespace TCPServer
                 
                 strCodeVer = vsGetFWCoreVersion(strLocalPath + "\\para_version.h", false);
                 Version v1_5_0_0 = new Version("1.5.0.0");
-                // The Version is built before the empty-string test, so an empty or malformed core
-                // version throws here instead of reaching the else branch.
-                Version ver = new Version(strCodeVer);
-                if (!strCodeVer.Equals("") && ver >= v1_5_0_0)
+                // An empty or malformed core version reaches the else branch.
+                Version ver;
+                if (!strCodeVer.Equals("") && Version.TryParse(strCodeVer, out ver) && ver >= v1_5_0_0)
                 {
                     strSVNFWFolderPath = strSVNPath + "/Trunk_9881H/Cmodel/Cmodel/Cmodel/cml_common_config.h";
                     // False keeps the para_version.h that was just exported next to the config

@@ -115,6 +115,12 @@ namespace CloudBuildServer.Tests
         public void SupportCheckPassesATuningProjectAndNamesWhatAnotherPathLacks()
         {
             string strProject = fx.Project("P34_" + strId);
+            // A project whose para_version.h names no core version.
+            string strNoVersion = fx.Project("P34n_" + strId);
+            string strParaVersion = Path.Combine(Path.GetTempPath(), "para_version_" + strId + ".h");
+            File.WriteAllText(strParaVersion, "#define OFFICIAL_RELEASE    (ON)\n");
+            AutoTuningFixture.Run("svnmucc", "-m", "no core version", "put", strParaVersion, strNoVersion + "/Trunk_9881H/TDDI/FW/Product/common/para_version.h");
+            File.Delete(strParaVersion);
             using (Client client = Login())
             {
                 // The XML version folder for its FW core 1.5.2.5: the client setting's AutoTuningXML/1.5.0.0.
@@ -122,6 +128,8 @@ namespace CloudBuildServer.Tests
                 // A path without Trunk_9881H (with Cmodel, TDDI and Tool): FAIL with what it lacks.
                 Assert.Equal("IXBENIX,34,02,FAIL,所选SVN路径需包含Trunk_9881H$并且Trunk_9881H需包含Cmodel TDDI Tool这3个资料夹$你当下不符合的内容有：$1.SVN路径不包含Trunk_9881H$,END",
                     client.Ask("IXBENIX,34,01," + strProject + "/Trunk_9881H,T3,END"));
+                // No core version: FAIL with the reason.
+                Assert.Equal("IXBENIX,34,02,FAIL,This FWCoreVersion doesn't support AutoTuning,END", client.Ask("IXBENIX,34,01," + strNoVersion + ",T4,END"));
             }
         }
 
