@@ -286,6 +286,8 @@ namespace TCPServer
 
         public void vfStopConnect()
         {
+            // Abort cannot reach a thread blocked in ReadLine; closing the socket ends the read.
+            socket.Close();
             if (th_protocol.IsAlive)
             {
                 th_protocol.Abort();

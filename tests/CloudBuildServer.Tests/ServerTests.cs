@@ -281,6 +281,23 @@ namespace CloudBuildServer.Tests
             }
         }
 
+        [Fact]
+        public void StoppingASubServerConnectionClosesItWhileItWaitsForALine()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (TcpClient peer = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { ReceiveTimeout = 10000 })
+            {
+                MultiBuildTCP connection = new MultiBuildTCP(listener.AcceptSocket());
+                listener.Stop();
+                connection.vfStartRecive();
+                Thread.Sleep(1000);
+                connection.vfStopConnect();
+                Assert.True(connection.th_protocol.Join(10000), "the receive thread still runs");
+                Assert.Equal(0, peer.GetStream().Read(new byte[1], 0, 1));
+            }
+        }
+
         static void Answer(string strButton, string strAnswer)
         {
             Xdotool("mousemove", "--window", strButton, "5", "5", "click", "1");
