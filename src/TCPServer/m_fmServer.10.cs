@@ -796,13 +796,15 @@ namespace TCPServer
                 vfPrintLog("AutoTuning Account: " + strAccount);
                 vfPrintLog("AutoTuning Path: " + strPath);
             }
+            // The queue is copied under mutexQuery: a client thread may enqueue while it is shown.
+            object[] arrQueue = queueAutoTuning.ToArray();
             mutexQuery.ReleaseMutex();
 
             if (boGetNewAccount)
             {
                 vfUpdateTextAssign("", m_rtbQuery);
-                // queueAutoTuning is read here outside mutexQuery, for display only.
-                foreach (QueryInfo info in queueAutoTuning)
+                // The copy is read here outside mutexQuery, for display only.
+                foreach (QueryInfo info in arrQueue)
                 {
 
                     string strStart = info.strAccount;

@@ -384,12 +384,14 @@ namespace TCPServer
                 }
                 qi.strEndPoint = socket.RemoteEndPoint.ToString();
                 queueAutoTuning.Enqueue(qi);
+                // Copied under mutexQuery: the AutoTuning tick may dequeue while it is shown.
+                object[] arrQueue = queueAutoTuning.ToArray();
 
                 mutexQuery.ReleaseMutex();
 
                 vfUpdateTextAssign("", m_rtbQuery, true);
 
-                foreach (QueryInfo qii in queueAutoTuning)
+                foreach (QueryInfo qii in arrQueue)
                 {
                     string strAccount = qii.strAccount;
                     vfUpdateTextAppend(strAccount + "\n", m_rtbQuery, true);
