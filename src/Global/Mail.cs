@@ -36,24 +36,27 @@ namespace Global
 			}
 
 			MailMessage message   = new MailMessage();
-			// An empty sender address falls back to the notice address.
-			message.From          = new MailAddress(strMailAddress == "" ? "MailUserAdded@company.example":strMailAddress);
-			message.To.Add(strRecvMailAddress0);
-			message.Subject       = strTitle;
-			message.Body          = strBody;
-			message.IsBodyHtml    = true;
-
-			// Send errors are caught here; the message is disposed on both paths and nothing
-			// reaches the caller.
+			// Address and send errors are caught here; the message is disposed on both paths and
+			// nothing reaches the caller.
 			try
 			{
-				SmtpClient s          = new SmtpClient();
-				s.UseDefaultCredentials = false;
-				s.Host = TCPServer.m_fmServer.strSMTPHost;
+				// An empty sender address falls back to the notice address.
+				message.From          = new MailAddress(strMailAddress == "" ? "MailUserAdded@company.example":strMailAddress);
+				message.To.Add(strRecvMailAddress0);
+				message.Subject       = strTitle;
+				message.Body          = strBody;
+				message.IsBodyHtml    = true;
 
-				s.Port = TCPServer.m_fmServer.inSMTPPort;
+				// Disposing the client ends its SMTP session with QUIT.
+				using (SmtpClient s   = new SmtpClient())
+				{
+					s.UseDefaultCredentials = false;
+					s.Host = TCPServer.m_fmServer.strSMTPHost;
 
-				s.Send(message);
+					s.Port = TCPServer.m_fmServer.inSMTPPort;
+
+					s.Send(message);
+				}
 
 				message.Attachments.Dispose();
 				message.Dispose();

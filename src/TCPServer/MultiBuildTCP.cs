@@ -171,6 +171,7 @@ namespace TCPServer
                 {
                     Tool.STC_Save_tmp_Log("Rec Msg Ex: " + ex.ToString(), "CloudBuildLog\\MultiNetLog");
                 }
+                socket.Close();
             }
             strStatus = "Close";
         }
@@ -299,9 +300,13 @@ namespace TCPServer
         {
             try
             {
-                this.streamWriter.WriteLine(strMessage);
-                this.streamWriter.Flush();
-                
+                // The command thread's replies and a caller's requests share the writer.
+                lock (this.streamWriter)
+                {
+                    this.streamWriter.WriteLine(strMessage);
+                    this.streamWriter.Flush();
+                }
+
             }
             catch (Exception ex)
             {

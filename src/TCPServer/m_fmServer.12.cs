@@ -612,16 +612,16 @@ namespace TCPServer
                 } while (blHaveChanged);
             }
 
+            // Saving the file and uploading it are serialized with the partial updates of the
+            // same XML. The mutex is taken before the try and released after the catch, so it is
+            // released even when making the folder or saving fails.
+            mutexUpdateXML.WaitOne();
             try
             {
                 if (!Directory.Exists(strShareBaseLocalPath))
                 {
                     Directory.CreateDirectory(strShareBaseLocalPath);
                 }
-                // Saving the file and uploading it are serialized with the partial updates of the
-                // same XML. The mutex is released after the catch, so it is released even when
-                // saving fails.
-                mutexUpdateXML.WaitOne();
                 xmlDoc.Save(strShareBaseLocalPath + "\\" + XmlFilename);
                 ftp.vbCreateDirectory(strCloudBuildProjectFTPShareBasePath);
                 ftp.File_UpLoad(strShareBaseLocalPath + "\\" + XmlFilename, strCloudBuildProjectFTPShareBasePath + "\\" + XmlFilename);

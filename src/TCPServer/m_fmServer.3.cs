@@ -324,7 +324,7 @@ namespace TCPServer
         {
 
             bool boFirstMessage = false;
-            Socket socket;
+            Socket socket = null;
 
             if (boSubServer)
             {
@@ -348,6 +348,8 @@ namespace TCPServer
                 }
                 catch (Exception)
                 {
+                    // This attempt's socket is closed; the retry below makes its own.
+                    if (socket != null) socket.Close();
                     Random devNum = new Random();
                     inMainDisconnetCount++;
 

@@ -65,10 +65,10 @@ namespace TCPServer
 
             MailMessage n_MailMessage = new MailMessage();
             n_MailMessage.From = new MailAddress("CloudBuildServer_Debug@buildmail.example");
-            n_MailMessage.Subject += "_Debug";
             // MailAddressCollection.Add accepts the whole comma-separated list in one call.
             n_MailMessage.To.Add(strEmailTo);
             n_MailMessage.Subject = strSubject;
+            n_MailMessage.Subject += "_Debug";
             n_MailMessage.Body = strBody;
             n_MailMessage.IsBodyHtml = true;
 
