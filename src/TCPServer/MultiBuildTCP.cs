@@ -171,6 +171,7 @@ namespace TCPServer
                 {
                     Tool.STC_Save_tmp_Log("Rec Msg Ex: " + ex.ToString(), "CloudBuildLog\\MultiNetLog");
                 }
+                socket.Close();
             }
             strStatus = "Close";
         }
@@ -286,6 +287,8 @@ namespace TCPServer
 
         public void vfStopConnect()
         {
+            // Abort cannot reach a thread blocked in ReadLine; closing the socket ends the read.
+            socket.Close();
             if (th_protocol.IsAlive)
             {
                 th_protocol.Abort();
@@ -297,9 +300,13 @@ namespace TCPServer
         {
             try
             {
-                this.streamWriter.WriteLine(strMessage);
-                this.streamWriter.Flush();
-                
+                // The command thread's replies and a caller's requests share the writer.
+                lock (this.streamWriter)
+                {
+                    this.streamWriter.WriteLine(strMessage);
+                    this.streamWriter.Flush();
+                }
+
             }
             catch (Exception ex)
             {

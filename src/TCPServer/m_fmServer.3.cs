@@ -324,7 +324,7 @@ namespace TCPServer
         {
 
             bool boFirstMessage = false;
-            Socket socket;
+            Socket socket = null;
 
             if (boSubServer)
             {
@@ -348,6 +348,8 @@ namespace TCPServer
                 }
                 catch (Exception)
                 {
+                    // This attempt's socket is closed; the retry below makes its own.
+                    if (socket != null) socket.Close();
                     Random devNum = new Random();
                     inMainDisconnetCount++;
 
@@ -478,7 +480,6 @@ namespace TCPServer
                                     {
                                         if (strCMDhead == "00")
                                         {
-                                            boFirstMessage = true;
                                             String strModuleInfo = "IXBENIX,00,00," + strMACID + ",END";
                                             SocketInfo oSocketInfo = new SocketInfo();
                                             oSocketInfo.strAccount = CMDDataSeg[0];
@@ -503,6 +504,8 @@ namespace TCPServer
                                             }
                                             if (boSuccessLogin)
                                             {
+                                                // Only an accepted login opens the session to the other commands.
+                                                boFirstMessage = true;
                                                 mutexSocket.WaitOne();
                                                 lsSocketInfo.Add(oSocketInfo);
                                                 String strUser = "";

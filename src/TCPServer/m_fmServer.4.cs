@@ -384,12 +384,14 @@ namespace TCPServer
                 }
                 qi.strEndPoint = socket.RemoteEndPoint.ToString();
                 queueAutoTuning.Enqueue(qi);
+                // Copied under mutexQuery: the AutoTuning tick may dequeue while it is shown.
+                object[] arrQueue = queueAutoTuning.ToArray();
 
                 mutexQuery.ReleaseMutex();
 
                 vfUpdateTextAssign("", m_rtbQuery, true);
 
-                foreach (QueryInfo qii in queueAutoTuning)
+                foreach (QueryInfo qii in arrQueue)
                 {
                     string strAccount = qii.strAccount;
                     vfUpdateTextAppend(strAccount + "\n", m_rtbQuery, true);
@@ -592,7 +594,9 @@ namespace TCPServer
                 Copy(source, destinct);
                 try
                 {
-                    Directory.Delete(strParameter[0], true);
+                    // Only a tuning folder under AutoTuningWork is removed; any other path is kept.
+                    if (vbIsPathInsideFolder(strAutoTuningLocalPath, strParameter[0]))
+                        Directory.Delete(strParameter[0], true);
                 }
                 catch (Exception e)
                 {

@@ -115,6 +115,12 @@ namespace CloudBuildServer.Tests
         public void SupportCheckPassesATuningProjectAndNamesWhatAnotherPathLacks()
         {
             string strProject = fx.Project("P34_" + strId);
+            // A project whose para_version.h names no core version.
+            string strNoVersion = fx.Project("P34n_" + strId);
+            string strParaVersion = Path.Combine(Path.GetTempPath(), "para_version_" + strId + ".h");
+            File.WriteAllText(strParaVersion, "#define OFFICIAL_RELEASE    (ON)\n");
+            AutoTuningFixture.Run("svnmucc", "-m", "no core version", "put", strParaVersion, strNoVersion + "/Trunk_9881H/TDDI/FW/Product/common/para_version.h");
+            File.Delete(strParaVersion);
             using (Client client = Login())
             {
                 // The XML version folder for its FW core 1.5.2.5: the client setting's AutoTuningXML/1.5.0.0.
@@ -122,6 +128,8 @@ namespace CloudBuildServer.Tests
                 // A path without Trunk_9881H (with Cmodel, TDDI and Tool): FAIL with what it lacks.
                 Assert.Equal("IXBENIX,34,02,FAIL,所选SVN路径需包含Trunk_9881H$并且Trunk_9881H需包含Cmodel TDDI Tool这3个资料夹$你当下不符合的内容有：$1.SVN路径不包含Trunk_9881H$,END",
                     client.Ask("IXBENIX,34,01," + strProject + "/Trunk_9881H,T3,END"));
+                // No core version: FAIL with the reason.
+                Assert.Equal("IXBENIX,34,02,FAIL,This FWCoreVersion doesn't support AutoTuning,END", client.Ask("IXBENIX,34,01," + strNoVersion + ",T4,END"));
             }
         }
 
@@ -237,6 +245,14 @@ namespace CloudBuildServer.Tests
             Assert.Equal("#define NOISE_THRESHOLD (55)\n", mail.attachments["BestTunningPara.h"].Single());
             Assert.False(Directory.Exists(strFolder));
             Assert.Equal("#define NOISE_THRESHOLD (55)\n", File.ReadAllText(fx.strApp + "/AutoTuningWorkBackup/at40" + strId + "/TuningResult/BestTunningPara.h"));
+
+            // A folder outside AutoTuningWork is backed up as well, but stays where it is.
+            string strOther = fx.strApp + "/AutoTuningKeep/at40k" + strId;
+            Put(strOther + "/Info/Mail.ini", "[Mail]\r\nat40k" + strId + "@company.example\r\n");
+            using (Client client = Login())
+                Assert.Equal("IXBENIX,40,00,T3,END", client.Ask("IXBENIX,40,02," + strOther + ",,T3,END"));
+            Assert.True(File.Exists(strOther + "/Info/Mail.ini"));
+            Assert.True(File.Exists(fx.strApp + "/AutoTuningWorkBackup/at40k" + strId + "/Info/Mail.ini"));
         }
     }
 }
