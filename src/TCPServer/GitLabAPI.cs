@@ -36,6 +36,7 @@ namespace TCPServer
             // "-1" is the not-found value that callers get back.
             string strProjectId = "-1";
             int inRetry = inRetryMax;
+            int inPage = 1;
 
             // The do/while tests inRetry-- > 0 after each pass, so with inRetryMax = 5 the body
             // runs up to 6 times. The same count applies to every method here.
@@ -43,8 +44,8 @@ namespace TCPServer
             {
                 try
                 {
-                    // The project list is read from one response only, with no paging parameters.
-                    var response = _httpClient.GetAsync("projects/");
+                    // The project list comes a page (up to 100 projects) at a time.
+                    var response = _httpClient.GetAsync("projects/?per_page=100&page=" + inPage);
                     response.Result.EnsureSuccessStatusCode();
 
                     HttpResponseMessage result = response.Result;
@@ -55,18 +56,22 @@ namespace TCPServer
                         List<GitProjectData> datas = JsonConvert.DeserializeObject<List<GitProjectData>>(resultContent.Result);
 
                         List<GitProjectData> gitProjectList = datas;
-                        // The match is a case-insensitive substring test on path_with_namespace,
-                        // and the first hit wins. For example, "tool" also matches
-                        // "group/tools-old" if that comes earlier in the list.
-                        int nIndex = gitProjectList.FindIndex(x => x.path_with_namespace.ToLower().Contains(strProjectName.ToLower()));
+                        // The whole path_with_namespace must match, case-insensitively, so
+                        // "group/tool" does not find "group/tools-old".
+                        int nIndex = gitProjectList.FindIndex(x => x.path_with_namespace.ToLower() == strProjectName.ToLower());
 
                         if (nIndex >= 0)
                             strProjectId = datas[nIndex].id;
 
                         // A project that is not found is retried like an error, so a missing name
-                        // costs all 6 requests before "-1" is returned.
+                        // costs all 6 passes before "-1" is returned.
                         if (strProjectId != "-1")
                             break;
+                        // A full page may have more after it: the next page is read without using
+                        // up a retry; after the last page a retry starts again at the first.
+                        inPage = datas.Count == 100 ? inPage + 1 : 1;
+                        if (inPage > 1)
+                            inRetry++;
 
                     }
                 }
@@ -156,12 +161,13 @@ namespace TCPServer
         {
             string strJobId = "-1";
             int inRetry = inRetryMax;
+            int inPage = 1;
 
             do
             {
                 try
                 {
-                    var response = _httpClient.GetAsync("projects/" + strProjectID + "/pipelines/" + strPipelinesID + "/jobs");
+                    var response = _httpClient.GetAsync("projects/" + strProjectID + "/pipelines/" + strPipelinesID + "/jobs?per_page=100&page=" + inPage);
 
                     response.Result.EnsureSuccessStatusCode();
 
@@ -172,16 +178,19 @@ namespace TCPServer
                         Task<string> resultContent = result.Content.ReadAsStringAsync();
                         List<GitJobData> datas = JsonConvert.DeserializeObject<List<GitJobData>>(resultContent.Result);
                         List<GitJobData> jobList = datas;
-                        // This is the same first-substring, case-insensitive rule as GetProjectId,
-                        // applied to the job name. "-1" is returned when no job matches after all
-                        // attempts.
-                        int nIndex = jobList.FindIndex(x => x.name.ToLower().Contains(strJobName.ToLower()));
+                        // This is the same whole-name, case-insensitive rule and the same paging
+                        // as GetProjectId, applied to the job name. "-1" is returned when no job
+                        // matches after all attempts.
+                        int nIndex = jobList.FindIndex(x => x.name.ToLower() == strJobName.ToLower());
 
                         if (nIndex >= 0)
                             strJobId = datas[nIndex].id;
 
                         if (strJobId != "-1")
                             break;
+                        inPage = datas.Count == 100 ? inPage + 1 : 1;
+                        if (inPage > 1)
+                            inRetry++;
                     }
                 }
                 catch (Exception ex)
@@ -195,8 +204,8 @@ namespace TCPServer
             return strJobId;
         }
         /// <summary>
-        /// Sends no status check, so whatever body comes back is saved. FileMode.Create truncates
-        /// an existing file at strSavePath. Both streams are closed and nulled on success and in
+        /// An error status is retried like an exception and nothing is saved for it. FileMode.Create
+        /// truncates an existing file at strSavePath. Both streams are closed and nulled on success and in
         /// the catch, so a retry never reuses a half-open handle.
         /// </summary>
         public bool vbDownloadFile(string strDownloadUrl, string strSavePath)
@@ -213,6 +222,7 @@ namespace TCPServer
                     Task<HttpResponseMessage> response = _httpClient.GetAsync(strDownloadUrl);
 
                     HttpResponseMessage result = response.Result;
+                    result.EnsureSuccessStatusCode();
 
                     content = result.Content.ReadAsStreamAsync().Result;
                     fileStream = new FileStream(strSavePath, FileMode.Create);

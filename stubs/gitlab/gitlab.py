@@ -3,7 +3,7 @@
 127.0.0.1: the REST calls the code makes (PRIVATE-TOKEN header; the token is the code's placeholder
 unless GITLAB_TOKEN says otherwise):
   GET projects/ (paged, newest first), GET/PUT (rename: path, name)/DELETE projects/:id,
-  GET projects/:id/pipelines (newest first), GET projects/:id/pipelines/:pid/jobs,
+  GET projects/:id/pipelines (newest first), GET projects/:id/pipelines/:pid/jobs (paged, newest first),
   GET projects/:id/jobs/:jid/artifacts (zip)
 and the git repositories over smart HTTP through Debian's `git http-backend` (a push to a path
 that does not exist creates the project, as GitLab does). A push of a branch whose commit holds a
@@ -302,7 +302,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
                 keys = ("id", "name", "stage", "status", "allow_failure", "created_at")
                 return self.reply(200, [dict({k: db["jobs"][str(j)].get(k) for k in keys},
                                              pipeline={"id": pl["id"], "ref": pl["ref"], "sha": pl["sha"], "status": pl["status"]})
-                                        for j in reversed(pl["jobs"])])
+                                        for j in paged(pl["jobs"][::-1])])
             m = re.match(r"^/jobs/(\d+)/artifacts$", rest)
             if method == "GET" and m:
                 j = db["jobs"].get(m.group(1))

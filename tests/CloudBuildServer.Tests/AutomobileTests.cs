@@ -243,6 +243,48 @@ namespace CloudBuildServer.Tests
         }
 
         [Fact]
+        public void GitLabLookupsTakeTheWholeNameOnEveryPageAndAnErrorStatusIsNoDownload()
+        {
+            // A project whose pipeline holds ProductBuild and, in a later stage, 20 jobs named after
+            // it, then 21 newer projects named after it: each sits on the second page of its list.
+            string strPath = "CloudBuild_Debug/Z_" + Project(strTag);
+            string[] astrOthers = Enumerable.Range(0, 21).Select(i => strPath + "_" + i).ToArray();
+            string strDir = Path.Combine(Path.GetTempPath(), "cbs-am-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(strDir);
+            Run(strDir, "git", "init", "-q", "-b", "main");
+            Run(strDir, "git", "-c", "user.name=t", "-c", "user.email=t@company.example", "commit", "-q", "--allow-empty", "-m", "empty");
+            File.WriteAllText(strDir + "/.gitlab-ci.yml", "stages: [build, pack]\nProductBuild: {stage: build, when: manual, script: [\"true\"]}\n" +
+                string.Concat(Enumerable.Range(0, 20).Select(i => "ProductBuild_Pack" + i + ": {stage: pack, when: manual, script: [\"true\"]}\n")));
+            Run(strDir, "git", "add", ".");
+            Run(strDir, "git", "-c", "user.name=t", "-c", "user.email=t@company.example", "commit", "-q", "-m", "ci");
+            object api = typeof(m_fmServer).Assembly.GetType("TCPServer.Automobile").GetField("gitLabApi").GetValue(null);
+            Func<string, object[], object> call = (strMethod, args) => api.GetType().GetMethod(strMethod).Invoke(api, args);
+            WebClient web = new WebClient();
+            web.Headers["PRIVATE-TOKEN"] = "<GITLAB_TOKEN>";
+            string strApi = "http://" + m_fmServer.strGitLabHost + "/api/v4/projects";
+            try
+            {
+                Assert.NotNull(Run(strDir, "git", "push", "-q", Git(strPath), "main"));
+                foreach (string strOther in astrOthers)
+                    Assert.NotNull(Run(strDir, "git", "push", "-q", Git(strOther), "HEAD~1:refs/heads/main"));
+                string strId = (string)JArray.Parse(web.DownloadString(strApi + "?per_page=100")).Single(p => (string)p["path_with_namespace"] == strPath)["id"];
+                string strPipeline = (string)JArray.Parse(web.DownloadString(strApi + "/" + strId + "/pipelines"))[0]["id"];
+                string strJob = (string)JArray.Parse(web.DownloadString(strApi + "/" + strId + "/pipelines/" + strPipeline + "/jobs?per_page=100")).Single(j => (string)j["name"] == "ProductBuild")["id"];
+
+                Assert.Equal(strId, call("GetProjectId", new object[] { strPath }));
+                Assert.Equal(strJob, call("GetJobId", new object[] { strId, strPipeline, "ProductBuild" }));
+                // A manual job has no artifacts: GitLab answers 404.
+                Assert.False((bool)call("vbDownloadFile", new object[] { "projects/" + strId + "/jobs/" + strJob + "/artifacts", strDir + "/PBR.zip" }));
+            }
+            finally
+            {
+                foreach (string strGit in astrOthers.Concat(new[] { strPath }))
+                    DeleteGitProject(strGit);
+                Directory.Delete(strDir, true);
+            }
+        }
+
+        [Fact]
         public void SetProjectRenamesAndDeletesTheSvnAndGitProjectAndItsExcelRow()
         {
             string strNew = "N" + strTag.Substring(1);
