@@ -300,66 +300,74 @@ namespace TCPServer
                 strReply = "00,";
                 m_fmServer.mutex.WaitOne();
                 LineTestInfo lineTestInfoBuf = new LineTestInfo();
-
-                lineTestInfoBuf.strFTPFolderName = "";
-
-                string strSVNPath = strParameter[3].Remove(strParameter[3].LastIndexOf('/')).Trim();
-                if (m_fmServer.dicRuningSVNPath.ContainsKey(strSVNPath) && !mainFm.boSubServer)
+                try
                 {
-                    ThreadStart threadWork = delegate { vfSVNPathSameMail(strParameter[0], m_fmServer.dicRuningSVNPath[strSVNPath].Split('+')[0]); };
-                    new Thread(threadWork) { IsBackground = true }.Start();
-                }
-                else
-                {
-                    // get the corresponding index within m_srSocket
-                    int nIndex = mainFm.lsSocketInfo.FindIndex(
-                         delegate (m_fmServer.SocketInfo x)
-                         {
-                             return x.strEndPoint == socket.RemoteEndPoint.ToString();
-                         }
-                    );
-                    if (nIndex != -1)
+
+                    lineTestInfoBuf.strFTPFolderName = "";
+
+                    string strSVNPath = strParameter[3].Remove(strParameter[3].LastIndexOf('/')).Trim();
+                    if (m_fmServer.dicRuningSVNPath.ContainsKey(strSVNPath) && !mainFm.boSubServer)
                     {
-                        lineTestInfoBuf = new LineTestInfo();
-                        lineTestInfoBuf.strAccount = mainFm.lsSocketInfo[nIndex].strAccount;
-                        lineTestInfoBuf.strEndPoint = socket.RemoteEndPoint.ToString();
-                        lineTestInfoBuf.strFTPFolderName = strParameter[0];
-                        lineTestInfoBuf.strDPValue = strParameter[1];
-                        lineTestInfoBuf.strMPValue = strParameter[2];
-                        lineTestInfoBuf.strSVNPath = strParameter[3];
-                        lineTestInfoBuf.strFWVer = strParameter[4];
-                        lineTestInfoBuf.strTimeTicks = strParameter[5];
-                        lineTestInfoBuf.buildType = m_fmServer.BuildType.AutoLineTest;
-
-                        if (this.mainFm.boSubServer)
+                        ThreadStart threadWork = delegate { vfSVNPathSameMail(strParameter[0], m_fmServer.dicRuningSVNPath[strSVNPath].Split('+')[0]); };
+                        new Thread(threadWork) { IsBackground = true }.Start();
+                    }
+                    else
+                    {
+                        // get the corresponding index within m_srSocket
+                        int nIndex = mainFm.lsSocketInfo.FindIndex(
+                             delegate (m_fmServer.SocketInfo x)
+                             {
+                                 return x.strEndPoint == socket.RemoteEndPoint.ToString();
+                             }
+                        );
+                        if (nIndex != -1)
                         {
-                            lineTestInfoBuf.strAccount = strParameter[6];
-                            if (this.mainFm.vbRunThreadTask(lineTestInfoBuf) == false)
+                            lineTestInfoBuf = new LineTestInfo();
+                            lineTestInfoBuf.strAccount = mainFm.lsSocketInfo[nIndex].strAccount;
+                            lineTestInfoBuf.strEndPoint = socket.RemoteEndPoint.ToString();
+                            lineTestInfoBuf.strFTPFolderName = strParameter[0];
+                            lineTestInfoBuf.strDPValue = strParameter[1];
+                            lineTestInfoBuf.strMPValue = strParameter[2];
+                            lineTestInfoBuf.strSVNPath = strParameter[3];
+                            lineTestInfoBuf.strFWVer = strParameter[4];
+                            lineTestInfoBuf.strTimeTicks = strParameter[5];
+                            lineTestInfoBuf.buildType = m_fmServer.BuildType.AutoLineTest;
+
+                            if (this.mainFm.boSubServer)
                             {
-                                //回應客戶端伺服器忙碌中
-                                strReply = "01,";
+                                lineTestInfoBuf.strAccount = strParameter[6];
+                                if (this.mainFm.vbRunThreadTask(lineTestInfoBuf) == false)
+                                {
+                                    //回應客戶端伺服器忙碌中
+                                    strReply = "01,";
+                                }
                             }
+                            else
+                            {
+                                mainFm.queue.Enqueue(lineTestInfoBuf);
+
+                                Global.Tool.vfSetDicValue(ref m_fmServer.dicRuningSVNPath, strSVNPath, "AutoLineTest+" + strParameter[0]);
+                                mainFm.vfBackupSameDicInfo(m_fmServer.dicRuningSVNPath, Global.Tool.GetVarName(() => m_fmServer.dicRuningSVNPath));
+                                this.vfPrintLog("dicRuningSVNPath Set " + strSVNPath);
+
+                                m_fmServer.BuildInfo buildInfo = new m_fmServer.BuildInfo();
+                                buildInfo.strAccount = mainFm.lsSocketInfo[nIndex].strAccount;
+                                buildInfo.strEndPoint = socket.RemoteEndPoint.ToString();
+                                buildInfo.strFileName = strParameter[0];
+                                mainFm.lsBuildInfo.Add(buildInfo);
+                                mainFm.vfBackupBuildInfo(buildInfo);
+                            }
+
+                            mainFm.vfBackupTaskInfo(lineTestInfoBuf);
                         }
-                        else
-                        {
-                            mainFm.queue.Enqueue(lineTestInfoBuf);
-
-                            Global.Tool.vfSetDicValue(ref m_fmServer.dicRuningSVNPath, strSVNPath, "AutoLineTest+" + strParameter[0]);
-                            mainFm.vfBackupSameDicInfo(m_fmServer.dicRuningSVNPath, Global.Tool.GetVarName(() => m_fmServer.dicRuningSVNPath));
-                            this.vfPrintLog("dicRuningSVNPath Set " + strSVNPath);
-
-                            m_fmServer.BuildInfo buildInfo = new m_fmServer.BuildInfo();
-                            buildInfo.strAccount = mainFm.lsSocketInfo[nIndex].strAccount;
-                            buildInfo.strEndPoint = socket.RemoteEndPoint.ToString();
-                            buildInfo.strFileName = strParameter[0];
-                            mainFm.lsBuildInfo.Add(buildInfo);
-                            mainFm.vfBackupBuildInfo(buildInfo);
-                        }
-
-                        mainFm.vfBackupTaskInfo(lineTestInfoBuf);
                     }
                 }
-                m_fmServer.mutex.ReleaseMutex();
+                finally
+                {
+                    // A malformed request (too few fields, an SVN path without '/') throws to the
+                    // caller, which answers FF; the mutex is let go all the same.
+                    m_fmServer.mutex.ReleaseMutex();
+                }
                 if (lineTestInfoBuf.strFTPFolderName != "" && !mainFm.boSubServer)
                 {
                     mainFm.vfUpdateTextAppendAutoLineTest("LineTest: " + lineTestInfoBuf.strFTPFolderName + "\n", mainFm.m_rtbQueue);

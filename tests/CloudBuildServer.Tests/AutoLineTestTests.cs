@@ -94,6 +94,24 @@ namespace CloudBuildServer.Tests
         }
 
         [Fact]
+        public void MalformedLineTestRequestLeavesTheServerMutexFree()
+        {
+            vfLogin();
+            // An SVN path without a slash, then too few fields.
+            foreach (string[] astrParameter in new[] { new[] { "F", "130", "60", "Trunk_9881H", "2.4", "T" }, new[] { "F", "130", "60", strUrl + "/Proj/Trunk_9881H" } })
+            {
+                Assert.Throws<TargetInvocationException>(() => vfSend("81", astrParameter));
+                Assert.True(System.Threading.Tasks.Task.Run(() =>
+                {
+                    bool boFree = m_fmServer.mutex.WaitOne(5000);
+                    if (boFree)
+                        m_fmServer.mutex.ReleaseMutex();
+                    return boFree;
+                }).Result);
+            }
+        }
+
+        [Fact]
         public void DpMpRequestFailsForCodeWithoutProductSelAndForAnAccountOutsideItsFolder()
         {
             vfLogin();
