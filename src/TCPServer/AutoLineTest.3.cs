@@ -584,7 +584,7 @@ namespace TCPServer
                         strNumberOfFile = temps[i];
                 }
                 int tempIndex = content.IndexOf(strNumberOfFile, intPrintLogIndex);
-                if (tempIndex > 0)
+                if (strNumberOfFile != "" && tempIndex > 0)
                 {
                     content = content.Insert(tempIndex, "    setvbuf(stdout,NULL,_IONBF,0);\r\n");
                     StreamWriter objWriter = new StreamWriter(strMainPath);

@@ -41,14 +41,14 @@ namespace TCPServer
             StreamReader PRODUCT_SRD = new StreamReader(file);
             while ((line = PRODUCT_SRD.ReadLine()) != null)
             {
-                rMatch = Regex.Match(line, "#define(|\\s+)" +
+                rMatch = Regex.Match(line, "^\\s*#define(|\\s+)" +
                                                 "(PRODUCT_SEL)" +
                                                 "(|\\s+\\()" +
                                                 "(|\\s)(\\w{1,})" +
                                                 "(|\\s)\\)");
 
-                // Group 5 is the identifier inside the parentheses. If several lines match, the
-                // last one wins.
+                // Group 5 is the identifier inside the parentheses. Only a define at the start of
+                // its line counts (not one commented out); if several lines match, the last one wins.
                 if (rMatch.Success && (rMatch.Groups[5] != null) && (rMatch.Groups[5].ToString() != ""))
                 {
                     PRODUCT_SEL = rMatch.Groups[5].ToString();
@@ -103,7 +103,7 @@ namespace TCPServer
                     // is empty and Substring throws.
                     PRODUCT_SEL = PRODUCT_SEL.Substring(1, PRODUCT_SEL.Length-2);
                 }
-                else if (PRODUCT_SEL != "" && eachLine.Contains("PRODUCT_SEL") && eachLine.Contains(PRODUCT_SEL))
+                else if (PRODUCT_SEL != "" && eachLine.Contains("PRODUCT_SEL") && Regex.IsMatch(eachLine, @"\b" + Regex.Escape(PRODUCT_SEL.Trim()) + @"\b"))
                 {
                     validLine = true;
                 }
@@ -301,7 +301,7 @@ namespace TCPServer
             string strBackupDirectoryPath = Application.StartupPath + "\\BackupModuleConfigFile";
             string strModuleConfigFilePath = strTemplateFolderPath + "\\" + "module_config.h";
 
-            if (CreateDirectory(strBackupDirectoryPath) == false)
+            if (CreateDirectory(strBackupDirectoryPath) == false || File.Exists(strModuleConfigFilePath) == false)
             {
                 return false;
             }
@@ -317,7 +317,7 @@ namespace TCPServer
                 string strContents = SRD.ReadToEnd();
                 SRD.Close();
 
-                MatchCollection r1Match =Regex.Matches(strContents, @"(#define(\s)ENABLE_EDGE_PALM_LIGHT (\s)+\((|\s))(\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
+                MatchCollection r1Match =Regex.Matches(strContents, @"(#define(\s)ENABLE_EDGE_PALM_LIGHT(\s)+\((|\s))(\w+)", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
                 string strTempt1;
 
                 for (int i = 0; i < r1Match.Count; i++)

@@ -34,8 +34,9 @@ namespace CloudBuildServer.Tests
             Directory.CreateDirectory(strRoot + "/imp/Proj/Trunk_9881H/TDDI/FW/Product/common");
             Directory.CreateDirectory(strRoot + "/imp/Proj/Trunk_9881H/TDDI/FW/Product/9881H/TEMPLATE_9881H_LO");
             File.WriteAllText(strRoot + "/imp/Proj/Trunk_9881H/TDDI/FW/Product/common/product_sel.h",
-                "#define PRODUCT_SEL                     (PRODUCT_TEMPLATE_9881H_LO)\r\n\r\n#if (PRODUCT_SEL == PRODUCT_TEMPLATE_9881H_LO)\r\n" +
-                "    #include \"9881H/TEMPLATE_9881H_LO/product_config.h\"\r\n#endif\r\n");
+                "#define PRODUCT_SEL                     (PRODUCT_TEMPLATE_9881H_LO)\r\n//#define PRODUCT_SEL                   (PRODUCT_TEMPLATE_9882N_LO)\r\n\r\n" +
+                "#if (PRODUCT_SEL == PRODUCT_TEMPLATE_9881H_LO_B)\r\n    #include \"9881H/TEMPLATE_9881H_LO_B/product_config.h\"\r\n" +
+                "#elif (PRODUCT_SEL == PRODUCT_TEMPLATE_9881H_LO)\r\n    #include \"9881H/TEMPLATE_9881H_LO/product_config.h\"\r\n#endif\r\n");
             File.WriteAllText(strRoot + "/imp/Proj/Trunk_9881H/TDDI/FW/Product/9881H/TEMPLATE_9881H_LO/parameter_tuning.h",
                 "#define FRAMEDATA_DP             ( 123 )\r\n#define FRAMEDATA_MP             ( 45 )\r\n");
             Directory.CreateDirectory(strRoot + "/imp/Empty/Trunk_9881H");
@@ -50,7 +51,7 @@ namespace CloudBuildServer.Tests
             client?.Close();
             server?.Close();
             listener?.Stop();
-            foreach (string strFolder in new[] { strRoot, Application.StartupPath + "/SVNFWDPMPCode/" + strAccount, Application.StartupPath + "/SVNFWCode/" + strAccount })
+            foreach (string strFolder in new[] { strRoot, Application.StartupPath + "/SVNFWDPMPCode/" + strAccount, Application.StartupPath + "/SVNFWCode/" + strAccount, Application.StartupPath + "/BackupModuleConfigFile" })
             {
                 try { Directory.Delete(strFolder, true); } catch (IOException) { }
             }
@@ -109,6 +110,30 @@ namespace CloudBuildServer.Tests
                     return boFree;
                 }).Result);
             }
+        }
+
+        [Fact]
+        public void LineTestEditsFindTheActiveTemplateAndItsDefines()
+        {
+            string strCode = strRoot + "/imp/Proj/Trunk_9881H";
+            string strTemplate = strCode + "\\TDDI\\FW\\Product\\9881H\\TEMPLATE_9881H_LO";
+            Func<string, object[], object> call = (strMethod, args) => autoLineTest.GetType().GetMethod(strMethod, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(autoLineTest, args);
+            // The selection commented out below the active one is passed over.
+            object[] template = { strCode, "" };
+            Assert.Equal(strTemplate, call("vsGetTEMPLATEPath", template));
+            Assert.Equal("9881H", template[1]);
+
+            // No module_config.h in the template: no edit; then a define with one space before its value.
+            Assert.False((bool)call("vbModifyModuleConfigFile", new object[] { strTemplate }));
+            File.WriteAllText(strTemplate + "/module_config.h", "#define ENABLE_EDGE_PALM_LIGHT (ON)\r\n");
+            Assert.True((bool)call("vbModifyModuleConfigFile", new object[] { strTemplate }));
+            Assert.Equal("#define ENABLE_EDGE_PALM_LIGHT (OFF)\r\n", File.ReadAllText(strTemplate + "/module_config.h"));
+
+            // A CModel main without the "Number of file" line stays as it is.
+            string strMain = "int main(int argc, char *argv[])\r\n{\r\n    return 0;\r\n}\r\n";
+            File.WriteAllText(strRoot + "/cml_main.c", strMain);
+            call("vfSetCmodelMainForPrintfBuf", new object[] { strRoot + "/cml_main.c" });
+            Assert.Equal(strMain, File.ReadAllText(strRoot + "/cml_main.c"));
         }
 
         [Fact]
