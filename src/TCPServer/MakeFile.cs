@@ -293,7 +293,7 @@ namespace TCPServer
                 strMakeFileCode.Append("\n\n");
             }
 
-            if (Cfiles.Length > 0)
+            if (Cfiles.Length > 0 || Sfiles.Length > 0)
             {
                 strMakeFileCode.Append(strOBJS.ToString());
                 strMakeFileCode.Append("\n\n");

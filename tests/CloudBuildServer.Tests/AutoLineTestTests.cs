@@ -137,6 +137,18 @@ namespace CloudBuildServer.Tests
         }
 
         [Fact]
+        public void MakeFileListsTheObjectsOfAFolderOfAssemblyFilesOnly()
+        {
+            Directory.CreateDirectory(strRoot + "/mk/TDDI/FW/Boot");
+            File.WriteAllText(strRoot + "/mk/TDDI/FW/Boot/start.s", "");
+            object makeFile = Activator.CreateInstance(typeof(m_fmServer).Assembly.GetType("TCPServer.MakeFile"));
+
+            makeFile.GetType().GetMethod("vbAdjustMakeFileInfo").Invoke(makeFile, new object[] { strRoot + "/mk", "", "Debug", "" });
+
+            Assert.Contains("OBJS += \\\n./FW/Boot/start.o ", File.ReadAllText(strRoot + "/mk/TDDI/Debug/FW/Boot/subdir.mk"));
+        }
+
+        [Fact]
         public void DpMpRequestFailsForCodeWithoutProductSelAndForAnAccountOutsideItsFolder()
         {
             vfLogin();
