@@ -297,6 +297,9 @@ namespace TCPServer
                 ca.LogMessage = strLog;
                 
                 client.Commit(strCommitFolderPath, ca);
+                // A commit leaves the folder's own base revision as it was: updated first, its log
+                // starts at this commit.
+                client.Update(strCommitFolderPath);
                 Collection<SvnLogEventArgs> versionList;
                 client.GetLog(strCommitFolderPath, out versionList);
                 // The first log entry is taken as the revision of this commit.
@@ -395,7 +398,8 @@ namespace TCPServer
                 finally
                 {
                     // The objects are released from innermost to outermost: range, sheet, workbook
-                    // (closed first), then the application (quit first).
+                    // (closed first), then the application (quit first), which is quit also when
+                    // the workbook did not open.
                     if (xlApp != null && xlWorkbook != null)
                     {
                         //刪除Excel占用的連線
@@ -403,6 +407,9 @@ namespace TCPServer
                         Marshal.FinalReleaseComObject(xlWorksheet);
                         xlWorkbook.Close(Missing.Value, Missing.Value, Missing.Value);
                         Marshal.FinalReleaseComObject(xlWorkbook);
+                    }
+                    if (xlApp != null)
+                    {
                         xlApp.Quit();
                         Marshal.FinalReleaseComObject(xlApp);
                     }

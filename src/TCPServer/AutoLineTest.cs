@@ -652,7 +652,7 @@ namespace TCPServer
                     Global.Tool.vfCancelableDelay_ms(1000);
                     this.mainFm.vfUpdateTextAppendAutoLineTest("LineTestLog: LineTest LineTest" + "\n\n" + "Check File Lock " + nLockCountDown + "\n\n" + strFileName, mainFm.m_rtbLog);
 
-                    if (IsFileLocked(strFileName))
+                    if (!IsFileLocked(strFileName))
                         break;
 
                 } while (nLockCountDown-- > 0);
