@@ -677,7 +677,7 @@ namespace TCPServer
                     int[] intFW = Array.ConvertAll(strAutoTuningFinalFWVer.Split('.'), s => Convert.ToInt32(s));
                     int[] intMP = Array.ConvertAll(strAutoTuningFinalMPVer.Split('.'), s => Convert.ToInt32(s));
 
-                    string NewFW = "_V0x" + intFW[0].ToString("X2") + ".0x" + intFW[1].ToString("X2") + ".0x" + intFW[2].ToString("X2") + "_AP_.0x" + intMP[2].ToString("X2") + "_MP";
+                    string NewFW = "_V0x" + intFW[0].ToString("X2") + ".0x" + intFW[1].ToString("X2") + ".0x" + intFW[2].ToString("X2") + "_AP_0x" + intMP[2].ToString("X2") + "_MP";
                     strHexFolderPath = strHexFolderPath.Replace(mFWVer.Groups[0].ToString(), NewFW);
                 }
 

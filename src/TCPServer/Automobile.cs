@@ -1396,10 +1396,11 @@ namespace TCPServer
             {
                 strRevData = "";
                 strSendData = strSend;
+                // Set before the command goes out: the reader thread may clear it at once.
+                boRevFlag = true;
                 process.StandardInput.WriteLine(strSend);
                 process.StandardInput.WriteLine("echo " + strFinishAck);
 
-                boRevFlag = true;
                 return vbPollingFlag(inTimeout);
             }
             return false;
