@@ -193,6 +193,9 @@ namespace TCPServer
             {
                 foreach (string strFilePath in lsAttachmentFiles)
                 {
+                    // A file that is not there (its write failed) is left out; the mail still goes.
+                    if (!File.Exists(strFilePath))
+                        continue;
                     attFile = new Attachment(strFilePath);
                     mailMsg.Attachments.Add(attFile);
                 }

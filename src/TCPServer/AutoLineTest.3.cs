@@ -225,11 +225,14 @@ namespace TCPServer
             if (boResult)
             {
                 mainFm.vfUpdateTextAssign("", mainFm.m_rtbQuery, true);
+                // Under the mutex: a request queued meanwhile would end the enumeration.
+                mutexQuery.WaitOne();
                 foreach (GetFWHexInfo getCodeInfo in quGetFWHex)
                 {
                     string strAccount1 = getCodeInfo.strAccount;
                     mainFm.vfUpdateTextAppendAutoLineTest(strAccount1 + "\n", mainFm.m_rtbQuery);
                 }
+                mutexQuery.ReleaseMutex();
                 Application.DoEvents();
 
                 bool boUploadFWHexSuccess = false;
@@ -280,11 +283,13 @@ namespace TCPServer
             if (boResult)
             {
                 mainFm.vfUpdateTextAssign("", mainFm.m_rtbQuery, true);
+                mutexQuery.WaitOne();
                 foreach (GetCodeInfo getCodeInfo1 in quGetDpMp)
                 {
                     string strAccount1 = getCodeInfo1.strAccount;
                     mainFm.vfUpdateTextAppendAutoLineTest(strAccount1 + "\n", mainFm.m_rtbQuery);
                 }
+                mutexQuery.ReleaseMutex();
                 Application.DoEvents();
 
                 bool boGetDPMPSuccess = false;

@@ -129,8 +129,7 @@ namespace TCPServer
 
             if (!comObj.vbRun())
             {
-                // This assignment replaces any earlier text instead of appending to it.
-                strErrorMessage = comObj.vsGetErrorMessage() + "\n";
+                strErrorMessage += comObj.vsGetErrorMessage() + "\n";
                 return false;
             }
 

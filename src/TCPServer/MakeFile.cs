@@ -785,9 +785,9 @@ namespace TCPServer
                 strFWCFilePath = strCFileBasePath + "\\" + ICName;
                 strDrvMakeFilePath = strMakeFileBasePath + "\\Drv\\" + ICName + "\\subdir.mk";
 
-                if (Directory.Exists(strCFileBasePath) && File.Exists(strDrvMakeFilePath))
+                if (Directory.Exists(strFWCFilePath) && File.Exists(strDrvMakeFilePath))
                 {
-                    string[] files = Directory.GetFiles(strFWCFilePath, ".c");
+                    string[] files = Directory.GetFiles(strFWCFilePath, "*.c");
                     foreach (string fileName in files)
                     {
                         lsCFileName.Add(Path.GetFileName(fileName));
