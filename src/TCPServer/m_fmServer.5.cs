@@ -134,8 +134,9 @@ namespace TCPServer
                             if (setMode == ProjSetMode.DELETE)
                             {
                                 // DataTable row 0 is sheet row 2, because Excel rows start at 1
-                                // and row 1 holds the column headers.
-                                range = (Microsoft.Office.Interop.Excel.Range)workSheet.Rows[(inRow + 2 /*includ Coulm Header*/), Type.Missing];
+                                // and row 1 holds the column headers. Each row deleted before
+                                // this one has moved it up by one.
+                                range = (Microsoft.Office.Interop.Excel.Range)workSheet.Rows[(inRow + 2 /*includ Coulm Header*/ - dtDeleteInfo.Rows.Count), Type.Missing];
                                 range.Delete(Microsoft.Office.Interop.Excel.XlDirection.xlDown);
                                 vfPrintLog("Delete Excel " + " SVN Address=" + strSVNAddress + " -----ExcelRow=" + (inRow + 2));
                                 // The removed row is kept so its values can be written to the
@@ -336,8 +337,9 @@ namespace TCPServer
                     {
                         if (dtExcelBuildInfo.Rows[inRow]["SVN Address"].ToString().ToUpper() == strSVNAddress.ToUpper())
                         {
-                            // DataTable row 0 is sheet row 2 because of the header row.
-                            range = (Microsoft.Office.Interop.Excel.Range)oSheet.Rows[(inRow + 2 /*includ Coulm Header*/), Type.Missing];
+                            // DataTable row 0 is sheet row 2 because of the header row, less
+                            // one for each row deleted before it.
+                            range = (Microsoft.Office.Interop.Excel.Range)oSheet.Rows[(inRow + 2 /*includ Coulm Header*/ - dtDeleteInfo.Rows.Count), Type.Missing];
                             range.Delete(Microsoft.Office.Interop.Excel.XlDirection.xlDown);
                             vfPrintLog("Delete Excel " + " SVN Address=" + strSVNAddress + " -----ExcelRow=" + (inRow + 2));
                             dtDeleteInfo.ImportRow(dtExcelBuildInfo.Rows[inRow]);

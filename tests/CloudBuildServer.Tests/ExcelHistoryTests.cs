@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using ClosedXML.Excel;
 using TCPServer;
 using Xunit;
@@ -42,6 +43,57 @@ namespace CloudBuildServer.Tests
                 Assert.Equal("9882", sheet.Cell(4, 2).GetString());
                 Assert.Equal("9881H", sheet.Cell(3, 2).GetString());
             }
+            Directory.Delete(strFolder, true);
+        }
+
+        /// <summary>
+        /// The rows of the SVN address svn://x go, in the 07 DELETE (vbSetExcelProjectInfo) and in
+        /// the write's removal of the earlier record (vbDelExcelTableFW), and no other row.
+        /// </summary>
+        [Fact]
+        public void DeleteRemovesEveryRowOfTheAddressAndNoOther()
+        {
+            string strFolder = Path.Combine(Path.GetTempPath(), "cbs-excel-" + Guid.NewGuid().ToString("N"));
+            string strBook = strFolder + "/wc/Agent/HistoryBuildInfo/GlassBuildInfo.xlsx";
+            Directory.CreateDirectory(strFolder);
+            SvnCommitTests.Run("svnadmin", "create", strFolder + "/repo");
+            SvnCommitTests.Run("svn", "checkout", "-q", "file://" + strFolder + "/repo", strFolder + "/wc");
+            m_fmServer.strCheckoutFolderPathV2 = strFolder + "/wc";
+            string strDataRoot = m_fmServer.strDataRootPath;
+            m_fmServer.strDataRootPath = strFolder;
+            Directory.CreateDirectory(strFolder + "/SetProject");
+            m_fmServer form = new m_fmServer();
+            MethodInfo setProject = typeof(m_fmServer).GetMethod("vbSetExcelProjectInfo", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo delTable = typeof(m_fmServer).GetMethod("vbDelExcelTableFW", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (Func<bool> delete in new Func<bool>[] {
+                () => (bool)setProject.Invoke(form, new object[] { new[] { "DELETE", "gone", "TDDI", "External", "svn://x", "p" }, new string[0], Enum.Parse(setProject.GetParameters()[2].ParameterType, "DELETE") }),
+                () => (bool)delTable.Invoke(form, new object[] { new[] { "ADMIN01", "Glass", "svn://x" }, false }) })
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(strBook));
+                using (XLWorkbook book = new XLWorkbook())
+                {
+                    IXLWorksheet sheet = book.AddWorksheet("Sheet1");
+                    sheet.Cell(1, 1).Value = "ProjectName";
+                    sheet.Cell(1, 2).Value = "SVN Address";
+                    string[] rows = { "A", "svn://a", "B", "svn://x", "C", "svn://x", "D", "svn://d" };
+                    for (int i = 0; i < rows.Length; i++)
+                        sheet.Cell(2 + i / 2, 1 + i % 2).Value = rows[i];
+                    book.SaveAs(strBook);
+                }
+                SvnCommitTests.Run("svn", "add", "-q", "--force", strFolder + "/wc/Agent");
+                SvnCommitTests.Run("svn", "commit", "-q", "-m", "sheet", strFolder + "/wc");
+
+                Assert.True(delete());
+
+                using (XLWorkbook book = new XLWorkbook(strBook))
+                {
+                    IXLWorksheet sheet = book.Worksheet(1);
+                    Assert.Equal(3, sheet.LastRowUsed().RowNumber());
+                    Assert.Equal("A", sheet.Cell(2, 1).GetString());
+                    Assert.Equal("D", sheet.Cell(3, 1).GetString());
+                }
+            }
+            m_fmServer.strDataRootPath = strDataRoot;
             Directory.Delete(strFolder, true);
         }
     }
