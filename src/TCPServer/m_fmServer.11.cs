@@ -441,8 +441,9 @@ namespace TCPServer
                                     // either side is left as the updated file has it.
                                     if ((strModifiedValue != "") && (strSVNOldValue != "") && (strSVNNewValue != ""))
                                     {
-                                        // 新舊值不同的情況
-                                        if (strModifiedValue != strSVNOldValue || strModifiedValue != strSVNNewValue)
+                                        // 新舊值不同的情況: only a value changed locally (not the old
+                                        // base value) replaces the updated one.
+                                        if (strModifiedValue != strSVNOldValue && strModifiedValue != strSVNNewValue)
                                         {
                                             strNewCodeLine = vsChangeParameter(strNewCodeLine, strModifiedValue);
 
