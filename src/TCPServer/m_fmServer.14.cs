@@ -333,20 +333,25 @@ namespace TCPServer
             bool boResult = false;
             vfPrintLog("mutexServerCommit wait");
             mutexServerCommit.WaitOne();
-            vfSyncExcel(strSVNType2);
-
-            if (boWriteExcelData(strSVNType2, strWriteData))
+            try
             {
-                vfCopyExcelToFTP();
-                string strLogMessage = "----- Cloud Build Server SVN Auto Commit -----\nUpdate Excel File";
-                vfSVNCommitExcel(strSVNType2, strLogMessage);
-                boResult = true;
-                vfBoardcast(strSVNType2);
+                vfSyncExcel(strSVNType2);
+
+                if (boWriteExcelData(strSVNType2, strWriteData))
+                {
+                    vfCopyExcelToFTP();
+                    string strLogMessage = "----- Cloud Build Server SVN Auto Commit -----\nUpdate Excel File";
+                    vfSVNCommitExcel(strSVNType2, strLogMessage);
+                    boResult = true;
+                    vfBoardcast(strSVNType2);
+                }
             }
-            // A throw before this line would leave the mutex held, because there is no finally
-            // block.
-            mutexServerCommit.ReleaseMutex();
-            vfPrintLog("mutexServerCommit Release");
+            finally
+            {
+                // Released also when a step throws.
+                mutexServerCommit.ReleaseMutex();
+                vfPrintLog("mutexServerCommit Release");
+            }
             return boResult;
 
 

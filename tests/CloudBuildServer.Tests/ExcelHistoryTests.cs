@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using ClosedXML.Excel;
 using TCPServer;
 using Xunit;
@@ -43,6 +44,34 @@ namespace CloudBuildServer.Tests
                 Assert.Equal("9882", sheet.Cell(4, 2).GetString());
                 Assert.Equal("9881H", sheet.Cell(3, 2).GetString());
             }
+            Directory.Delete(strFolder, true);
+        }
+
+        /// <summary>
+        /// A history commit (110) that throws, here for a workbook outside a working copy, leaves
+        /// the commit mutex free for the next commit or folder creation on another thread.
+        /// </summary>
+        [Fact]
+        public void FailedHistoryCommitReleasesTheCommitMutex()
+        {
+            string strFolder = Path.Combine(Path.GetTempPath(), "cbs-excel-" + Guid.NewGuid().ToString("N"));
+            string strBook = strFolder + "/Others/OthersBuildInfo.xlsx";
+            Directory.CreateDirectory(Path.GetDirectoryName(strBook));
+            using (XLWorkbook book = new XLWorkbook())
+            {
+                book.AddWorksheet("Sheet1").Cell(1, 1).Value = "ProjectID";
+                book.SaveAs(strBook);
+            }
+            m_fmServer.strCheckoutFolderPathV2 = strFolder;
+            m_fmServer form = new m_fmServer();
+
+            Assert.ThrowsAny<Exception>(() => form.boWriteAndCommitExcel("Others", new[] { "1", "9881H" }));
+
+            bool boFree = false;
+            Thread other = new Thread(() => { boFree = m_fmServer.mutexServerCommit.WaitOne(2000); if (boFree) m_fmServer.mutexServerCommit.ReleaseMutex(); });
+            other.Start();
+            other.Join();
+            Assert.True(boFree);
             Directory.Delete(strFolder, true);
         }
 
