@@ -113,12 +113,21 @@ namespace TCPServer
                 }
                 finally
                 {
-                    Marshal.FinalReleaseComObject(excelRange);
-                    Marshal.FinalReleaseComObject(excelSheet);
-                    excelWorkbook.Close();
-                    Marshal.FinalReleaseComObject(excelWorkbook);
-                    excelApplication.Quit();
-                    Marshal.FinalReleaseComObject(excelApplication);
+                    // Only what was obtained before a throw is released.
+                    if (excelRange != null)
+                        Marshal.FinalReleaseComObject(excelRange);
+                    if (excelSheet != null)
+                        Marshal.FinalReleaseComObject(excelSheet);
+                    if (excelWorkbook != null)
+                    {
+                        excelWorkbook.Close();
+                        Marshal.FinalReleaseComObject(excelWorkbook);
+                    }
+                    if (excelApplication != null)
+                    {
+                        excelApplication.Quit();
+                        Marshal.FinalReleaseComObject(excelApplication);
+                    }
                 }
             }
             // Writes the updated copy back into the list, so the incremented ID is kept for the

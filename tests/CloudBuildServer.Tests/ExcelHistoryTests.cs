@@ -20,6 +20,10 @@ namespace CloudBuildServer.Tests
             string strFolder = Path.Combine(Path.GetTempPath(), "cbs-excel-" + Guid.NewGuid().ToString("N"));
             string strBook = strFolder + "/Agent/HistoryBuildInfo/GlassBuildInfo.xlsx";
             Directory.CreateDirectory(Path.GetDirectoryName(strBook));
+            m_fmServer.strCheckoutFolderPathV2 = strFolder;
+            m_fmServer form = new m_fmServer();
+            // No workbook yet: the open fails, and the failure stays inside (ID 0).
+            Assert.Equal(0, form.viGetExcelID("Agent"));
             using (XLWorkbook book = new XLWorkbook())
             {
                 IXLWorksheet sheet = book.AddWorksheet("Sheet1");
@@ -30,8 +34,6 @@ namespace CloudBuildServer.Tests
                 sheet.Cell(3, 2).Value = "9881H";
                 book.SaveAs(strBook);
             }
-            m_fmServer.strCheckoutFolderPathV2 = strFolder;
-            m_fmServer form = new m_fmServer();
 
             Assert.Equal(43, form.viGetExcelID("Agent"));
             Assert.True(form.boWriteExcelData("Agent", new[] { "43", "9882" }));
