@@ -75,9 +75,10 @@ namespace TCPServer
                     catch (Exception ex)
                     {
                         vfPrintLog("COM Open ExcelException" + ex.ToString());
-                        // If the first open fails, a second Excel instance is started and shown
-                        // while the workbook opens. It is then hidden again. The first instance is
-                        // not quit here.
+                        // If the first open fails, the first instance is quit, and a second one is
+                        // started and shown while the workbook opens. It is then hidden again.
+                        excelApplication.Quit();
+                        Marshal.FinalReleaseComObject(excelApplication);
                         excelApplication = new Excel.Application();
                         excelApplication.Visible = true;
                         excelWorkbook = excelApplication.Workbooks.Open(strExcelFilePath, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
