@@ -366,6 +366,9 @@ namespace TCPServer
                         {
                             workBook.Save();
                             workBook.Close();
+                            // Released here, so the finally does not close it a second time.
+                            Marshal.FinalReleaseComObject(workBook);
+                            workBook = null;
                             excelApp.Quit();
 
                             vfUpdateTextAppend("Del FW SVN Commit" + "\n", m_rtbLog, true);
