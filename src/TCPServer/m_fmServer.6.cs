@@ -251,8 +251,12 @@ namespace TCPServer
                     return false;
                 }
             }
-            else
-                vfOpenInfoToExcel(false);
+            else if (!vfOpenInfoToExcel(false))
+            {
+                vfUpdateTextAppend("Get Excel ID Fail" + "\n\n", m_rtbLog, true);
+                vfEndOfTask(false, true);
+                return false;
+            }
 
             string strExcelID = "";
             if (strSVNType == "Agent")

@@ -13,8 +13,9 @@ namespace TCPServer
 {
     public partial class m_fmServer : Form
     {
-        private void vfOpenInfoToExcel(bool boWrite)
+        private bool vfOpenInfoToExcel(bool boWrite)
         {
+            bool boResult = true;
             string strExcelFilePath = "";
             string strWorkSheetName = "";
             vfPrintLog("vfOpenInfoToExcel : " + boWrite.ToString());
@@ -176,7 +177,11 @@ namespace TCPServer
 
                 GC.WaitForPendingFinalizers();
             }
-            catch (Exception ex) { vfPrintLog("vfOpenInfoToExcel Error:" + ex.Message); }
+            catch (Exception ex)
+            {
+                vfPrintLog("vfOpenInfoToExcel Error:" + ex.Message);
+                boResult = false;
+            }
             finally
             {
                 // Release order runs from child to parent: range, sheet, workbook, then the
@@ -186,9 +191,9 @@ namespace TCPServer
 
                 if (excelWorkbook != null)
                 {
-                    // Close without arguments after Save; in read mode nothing is changed, so no
-                    // save prompt is expected.
-                    excelWorkbook.Close();
+                    // Closed without saving: after Save, or in read mode, nothing is left to
+                    // save, and a write that stopped part way is dropped with no save prompt.
+                    excelWorkbook.Close(false);
 
                     Marshal.FinalReleaseComObject(excelWorkbook);
                 }
@@ -197,7 +202,11 @@ namespace TCPServer
                     excelApp.Quit();
                     Marshal.FinalReleaseComObject(excelApp);
                 }
+                // A write that failed takes back the removal of the earlier record as well.
+                if (!boResult && boWrite && strWorkSheetName != "")
+                    vbSVNRevert(strExcelFilePath);
             }
+            return boResult;
         }
     }
 }

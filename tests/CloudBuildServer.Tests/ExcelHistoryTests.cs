@@ -78,6 +78,53 @@ namespace CloudBuildServer.Tests
         }
 
         /// <summary>
+        /// A main server's own history write (vfOpenInfoToExcel) that stops part way, here on a
+        /// DDI mode too short for its column, leaves the earlier record of the address in place,
+        /// and an ID read from a last row with no ID reports the failure.
+        /// </summary>
+        [Fact]
+        public void FailedWriteKeepsTheEarlierRecordAndFailedReadIsReported()
+        {
+            string strFolder = Path.Combine(Path.GetTempPath(), "cbs-excel-" + Guid.NewGuid().ToString("N"));
+            string strBook = strFolder + "/wc/Agent/HistoryBuildInfo/GlassBuildInfo.xlsx";
+            Directory.CreateDirectory(strFolder);
+            SvnCommitTests.Run("svnadmin", "create", strFolder + "/repo");
+            SvnCommitTests.Run("svn", "checkout", "-q", "file://" + strFolder + "/repo", strFolder + "/wc");
+            m_fmServer.strCheckoutFolderPathV2 = strFolder + "/wc";
+            m_fmServer form = new m_fmServer();
+            Action<string, object> set = (strName, value) => typeof(m_fmServer).GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(form, value);
+            set("strSVNType", "Agent");
+            set("strDDIMode", "LH");
+            form.strCommitPath = m_fmServer.strCheckoutFolderPathV2 + "\\Agent\\P1";
+            string strAddress = typeof(m_fmServer).GetField("strSVNTargerPath", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(form) + "/Agent/P1";
+            Directory.CreateDirectory(Path.GetDirectoryName(strBook));
+            using (XLWorkbook book = new XLWorkbook())
+            {
+                IXLWorksheet sheet = book.AddWorksheet("Sheet1");
+                sheet.Cell(1, 1).Value = "ID";
+                sheet.Cell(1, 2).Value = "SVN Address";
+                sheet.Cell(2, 1).Value = 7;
+                sheet.Cell(2, 2).Value = strAddress;
+                book.SaveAs(strBook);
+            }
+            SvnCommitTests.Run("svn", "add", "-q", "--force", strFolder + "/wc/Agent");
+            SvnCommitTests.Run("svn", "commit", "-q", "-m", "sheet", strFolder + "/wc");
+            MethodInfo open = typeof(m_fmServer).GetMethod("vfOpenInfoToExcel", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            object written = open.Invoke(form, new object[] { true });
+            using (XLWorkbook book = new XLWorkbook(strBook))
+            {
+                Assert.Equal(2, book.Worksheet(1).LastRowUsed().RowNumber());
+                Assert.Equal(strAddress, book.Worksheet(1).Cell(2, 2).GetString());
+                book.Worksheet(1).Cell(3, 2).Value = "no ID";
+                book.Save();
+            }
+            Assert.Equal(false, written);
+            Assert.Equal(false, open.Invoke(form, new object[] { false }));
+            Directory.Delete(strFolder, true);
+        }
+
+        /// <summary>
         /// The rows of the SVN address svn://x go, in the 07 DELETE (vbSetExcelProjectInfo) and in
         /// the write's removal of the earlier record (vbDelExcelTableFW), and no other row.
         /// </summary>
