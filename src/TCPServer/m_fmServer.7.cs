@@ -109,14 +109,20 @@ namespace TCPServer
             finally
             {
                 // COM objects are released in reverse order of acquisition, and the workbook is
-                // closed before Excel quits so no EXCEL.EXE instance stays alive holding the file.
-                // Nothing is released when opening the workbook failed.
-                if (XlsApp != null && xlws != null)
-                {
+                // closed (unsaved changes dropped, no prompt) before Excel quits so no EXCEL.EXE
+                // instance stays alive holding the file. Excel is quit also when opening the
+                // workbook failed.
+                if (userange != null)
                     Marshal.FinalReleaseComObject(userange);
+                if (jpsheet != null)
                     Marshal.FinalReleaseComObject(jpsheet);
-                    xlws.Close();
+                if (xlws != null)
+                {
+                    xlws.Close(false);
                     Marshal.FinalReleaseComObject(xlws);
+                }
+                if (XlsApp != null)
+                {
                     XlsApp.Quit();
                     Marshal.FinalReleaseComObject(XlsApp);
                 }
