@@ -603,10 +603,15 @@ namespace TCPServer
                 strCCMailToListChar = strCCMailToListChar + lstrCCs[i] + ", ";
             }
 
-            // Unlike vfSendMail, there is no default recipient here; an empty list makes To.Add
-            // throw on the empty string.
+            // As in vfSendMail, an empty list falls back to the default recipients with a
+            // warning in the body.
             if (strMailToListChar != "")
                 strMailToListChar = strMailToListChar.Substring(0, strMailToListChar.Length - 2);
+            else
+            {
+                strMailToListChar += "build.owner@buildserver.example, build.admin@buildserver.example";
+                strBody = "<strong  style=\"background:red\">Mail Address Error, Use Default Setting</strong ><br>" + strBody;
+            }
 
             if (strCCMailToListChar != "")
                 strCCMailToListChar = strCCMailToListChar.Substring(0, strCCMailToListChar.Length - 2);
@@ -641,8 +646,8 @@ namespace TCPServer
                 }
             }
 
-            // The existence of the error file is not checked here, unlike in vfSendMail.
-            if (strErrorFilePath != "")
+            // As in vfSendMail, a missing error file is left out.
+            if (strErrorFilePath != "" && File.Exists(strErrorFilePath))
             {
                 data = new System.Net.Mail.Attachment(strErrorFilePath);//Log
             }
