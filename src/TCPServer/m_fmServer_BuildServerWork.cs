@@ -239,7 +239,8 @@ namespace TCPServer
                 for (int i = 0; i < mcHeaderName.Count; i++)
                 {
                     string strStartName = mcHeaderName[i].ToString();
-                    string strIncludeName = strStartName.Replace(" " + (mcHeaderName[i].Groups[5]).ToString(), " " + strSetValue);
+                    // Group 1 is the define up to the value, with or without a space after "(".
+                    string strIncludeName = mcHeaderName[i].Groups[1].ToString() + strSetValue;
                     strAll = strAll.Replace(strStartName, strIncludeName);
                     vfPrintLog("Set Code Setting: File=" + strModifiedFile + "  Define:" + strModifiedDefine + " = " + strSetValue);
                 }
@@ -732,7 +733,7 @@ namespace TCPServer
                         }
                     }
                 }
-                File.WriteAllLines(strFilePath, strLine);
+                File.WriteAllLines(strFilePath, strLine, encoding);
             }
         }
 
