@@ -461,7 +461,8 @@ namespace TCPServer
 							{
 								array6[num2] = this.vsChangeParameter(array6[num2], "ON");
 							}
-							bool flag8 = strChip.Equals("9881H") || strChip.Equals("7807G");
+							// The same chips as the BIST check at the start and the BIST hex mail.
+							bool flag8 = strChip.Contains("9881H") || strChip.Equals("7807G");
 							if (flag8)
 							{
 								bool flag9 = strBISTMode.Equals("ON") && array6[num2].Contains("#define ENABLE_BIST_MODE_COMPATIBLE");
