@@ -428,7 +428,8 @@ namespace TCPServer
                 }
                 if (excelWorkbook != null)
                 {
-                    excelWorkbook.Close();
+                    // Not saved again: a row whose save failed is dropped without a save prompt.
+                    excelWorkbook.Close(false);
                     Marshal.FinalReleaseComObject(excelWorkbook);
                 }
                 if (excelApplication != null)
