@@ -75,9 +75,10 @@ namespace TCPServer
                     catch (Exception ex)
                     {
                         vfPrintLog("COM Open ExcelException" + ex.ToString());
-                        // If the first open fails, a second Excel instance is started and shown
-                        // while the workbook opens. It is then hidden again. The first instance is
-                        // not quit here.
+                        // If the first open fails, the first instance is quit, and a second one is
+                        // started and shown while the workbook opens. It is then hidden again.
+                        excelApplication.Quit();
+                        Marshal.FinalReleaseComObject(excelApplication);
                         excelApplication = new Excel.Application();
                         excelApplication.Visible = true;
                         excelWorkbook = excelApplication.Workbooks.Open(strExcelFilePath, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
@@ -113,12 +114,21 @@ namespace TCPServer
                 }
                 finally
                 {
-                    Marshal.FinalReleaseComObject(excelRange);
-                    Marshal.FinalReleaseComObject(excelSheet);
-                    excelWorkbook.Close();
-                    Marshal.FinalReleaseComObject(excelWorkbook);
-                    excelApplication.Quit();
-                    Marshal.FinalReleaseComObject(excelApplication);
+                    // Only what was obtained before a throw is released.
+                    if (excelRange != null)
+                        Marshal.FinalReleaseComObject(excelRange);
+                    if (excelSheet != null)
+                        Marshal.FinalReleaseComObject(excelSheet);
+                    if (excelWorkbook != null)
+                    {
+                        excelWorkbook.Close();
+                        Marshal.FinalReleaseComObject(excelWorkbook);
+                    }
+                    if (excelApplication != null)
+                    {
+                        excelApplication.Quit();
+                        Marshal.FinalReleaseComObject(excelApplication);
+                    }
                 }
             }
             // Writes the updated copy back into the list, so the incremented ID is kept for the
@@ -333,20 +343,25 @@ namespace TCPServer
             bool boResult = false;
             vfPrintLog("mutexServerCommit wait");
             mutexServerCommit.WaitOne();
-            vfSyncExcel(strSVNType2);
-
-            if (boWriteExcelData(strSVNType2, strWriteData))
+            try
             {
-                vfCopyExcelToFTP();
-                string strLogMessage = "----- Cloud Build Server SVN Auto Commit -----\nUpdate Excel File";
-                vfSVNCommitExcel(strSVNType2, strLogMessage);
-                boResult = true;
-                vfBoardcast(strSVNType2);
+                vfSyncExcel(strSVNType2);
+
+                if (boWriteExcelData(strSVNType2, strWriteData))
+                {
+                    vfCopyExcelToFTP();
+                    string strLogMessage = "----- Cloud Build Server SVN Auto Commit -----\nUpdate Excel File";
+                    vfSVNCommitExcel(strSVNType2, strLogMessage);
+                    boResult = true;
+                    vfBoardcast(strSVNType2);
+                }
             }
-            // A throw before this line would leave the mutex held, because there is no finally
-            // block.
-            mutexServerCommit.ReleaseMutex();
-            vfPrintLog("mutexServerCommit Release");
+            finally
+            {
+                // Released also when a step throws.
+                mutexServerCommit.ReleaseMutex();
+                vfPrintLog("mutexServerCommit Release");
+            }
             return boResult;
 
 
@@ -413,7 +428,8 @@ namespace TCPServer
                 }
                 if (excelWorkbook != null)
                 {
-                    excelWorkbook.Close();
+                    // Not saved again: a row whose save failed is dropped without a save prompt.
+                    excelWorkbook.Close(false);
                     Marshal.FinalReleaseComObject(excelWorkbook);
                 }
                 if (excelApplication != null)
