@@ -256,10 +256,11 @@ namespace TCPServer
 
             strProductPath = strFWPath + @"\TDDI\FW\Product\common\product_sel.h";
             StreamReader srReader = new StreamReader(strProductPath);
-            // The whole file is scanned without stopping, so the last PRODUCT_SEL define wins.
+            // The whole file is scanned without stopping, so the last PRODUCT_SEL define at the
+            // start of its line wins (not one commented out after it).
             while ((strReadText = srReader.ReadLine()) != null)
             {
-                mhMatchResult = System.Text.RegularExpressions.Regex.Match(strReadText, @"#define(|\s+)(PRODUCT_SEL)(|\s+\()(|\s)([\w]{1,})(|\s)\)");
+                mhMatchResult = System.Text.RegularExpressions.Regex.Match(strReadText, @"^\s*#define(|\s+)(PRODUCT_SEL)(|\s+\()(|\s)([\w]{1,})(|\s)\)");
                 if (mhMatchResult.Success == true && mhMatchResult.Groups[5] != null && mhMatchResult.Groups[5].ToString() != "")
                 {
                     strProductVersion = mhMatchResult.Groups[5].ToString();

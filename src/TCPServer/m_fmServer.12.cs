@@ -206,7 +206,12 @@ namespace TCPServer
             // The commit is limited to SourceCode\Info, which contains the new hex folder.
             strCommitPath = strBuildScepter + "\\SourceCode\\Info\\";
 
-            vbSVNCommit(true, vsGetCommitLog(true), strCommitPath);
+            // A failed commit ends the task as failed, as the other false returns do.
+            if (!vbSVNCommit(true, vsGetCommitLog(true), strCommitPath))
+            {
+                vfEndOfTask(false, true);
+                return false;
+            }
 
             return true;
         }

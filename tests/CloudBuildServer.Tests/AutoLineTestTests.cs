@@ -122,6 +122,8 @@ namespace CloudBuildServer.Tests
             object[] template = { strCode, "" };
             Assert.Equal(strTemplate, call("vsGetTEMPLATEPath", template));
             Assert.Equal("9881H", template[1]);
+            string strIC = "";
+            Assert.Equal(strTemplate, form.vsGetTEMPLATEPath(strCode, ref strIC));
 
             // No module_config.h in the template: no edit; then a define with one space before its value.
             Assert.False((bool)call("vbModifyModuleConfigFile", new object[] { strTemplate }));
