@@ -77,6 +77,17 @@ namespace CloudBuildServer.Tests
             Directory.Delete(strFolder, true);
         }
 
+        /// <summary>A local repository and its working copy, the program's checkout folder.</summary>
+        static string NewWorkingCopy()
+        {
+            string strFolder = Path.Combine(Path.GetTempPath(), "cbs-excel-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(strFolder);
+            SvnCommitTests.Run("svnadmin", "create", strFolder + "/repo");
+            SvnCommitTests.Run("svn", "checkout", "-q", "file://" + strFolder + "/repo", strFolder + "/wc");
+            m_fmServer.strCheckoutFolderPathV2 = strFolder + "/wc";
+            return strFolder;
+        }
+
         /// <summary>
         /// A main server's own history write (vfOpenInfoToExcel) that stops part way, here on a
         /// DDI mode too short for its column, leaves the earlier record of the address in place,
@@ -85,12 +96,8 @@ namespace CloudBuildServer.Tests
         [Fact]
         public void FailedWriteKeepsTheEarlierRecordAndFailedReadIsReported()
         {
-            string strFolder = Path.Combine(Path.GetTempPath(), "cbs-excel-" + Guid.NewGuid().ToString("N"));
+            string strFolder = NewWorkingCopy();
             string strBook = strFolder + "/wc/Agent/HistoryBuildInfo/GlassBuildInfo.xlsx";
-            Directory.CreateDirectory(strFolder);
-            SvnCommitTests.Run("svnadmin", "create", strFolder + "/repo");
-            SvnCommitTests.Run("svn", "checkout", "-q", "file://" + strFolder + "/repo", strFolder + "/wc");
-            m_fmServer.strCheckoutFolderPathV2 = strFolder + "/wc";
             m_fmServer form = new m_fmServer();
             Action<string, object> set = (strName, value) => typeof(m_fmServer).GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(form, value);
             set("strSVNType", "Agent");
@@ -131,12 +138,8 @@ namespace CloudBuildServer.Tests
         [Fact]
         public void DeleteRemovesEveryRowOfTheAddressAndNoOther()
         {
-            string strFolder = Path.Combine(Path.GetTempPath(), "cbs-excel-" + Guid.NewGuid().ToString("N"));
+            string strFolder = NewWorkingCopy();
             string strBook = strFolder + "/wc/Agent/HistoryBuildInfo/GlassBuildInfo.xlsx";
-            Directory.CreateDirectory(strFolder);
-            SvnCommitTests.Run("svnadmin", "create", strFolder + "/repo");
-            SvnCommitTests.Run("svn", "checkout", "-q", "file://" + strFolder + "/repo", strFolder + "/wc");
-            m_fmServer.strCheckoutFolderPathV2 = strFolder + "/wc";
             string strDataRoot = m_fmServer.strDataRootPath;
             m_fmServer.strDataRootPath = strFolder;
             Directory.CreateDirectory(strFolder + "/SetProject");
