@@ -220,19 +220,18 @@ namespace TCPServer
                 vfPrintLog("SVNPath1_2: " + strCodePath1.Split(';')[1]);
                 vfPrintLog("SVNPath2: " + strCodePath2);
             }
+            // Copied under the mutex: a request queued meanwhile would end the enumeration.
+            object[] arrFWHex = quGetFWHex.ToArray();
             mutexQuery.ReleaseMutex();
 
             if (boResult)
             {
                 mainFm.vfUpdateTextAssign("", mainFm.m_rtbQuery, true);
-                // Under the mutex: a request queued meanwhile would end the enumeration.
-                mutexQuery.WaitOne();
-                foreach (GetFWHexInfo getCodeInfo in quGetFWHex)
+                foreach (GetFWHexInfo getCodeInfo in arrFWHex)
                 {
                     string strAccount1 = getCodeInfo.strAccount;
                     mainFm.vfUpdateTextAppendAutoLineTest(strAccount1 + "\n", mainFm.m_rtbQuery);
                 }
-                mutexQuery.ReleaseMutex();
                 Application.DoEvents();
 
                 bool boUploadFWHexSuccess = false;
@@ -278,18 +277,18 @@ namespace TCPServer
                 strEndPoint = getCodeInfo.strEndPoint;
                 vfPrintLog("SVNPath: " + strCodePath);
             }
+            // Copied under the mutex, as the hex queue above.
+            object[] arrDpMp = quGetDpMp.ToArray();
             mutexQuery.ReleaseMutex();
 
             if (boResult)
             {
                 mainFm.vfUpdateTextAssign("", mainFm.m_rtbQuery, true);
-                mutexQuery.WaitOne();
-                foreach (GetCodeInfo getCodeInfo1 in quGetDpMp)
+                foreach (GetCodeInfo getCodeInfo1 in arrDpMp)
                 {
                     string strAccount1 = getCodeInfo1.strAccount;
                     mainFm.vfUpdateTextAppendAutoLineTest(strAccount1 + "\n", mainFm.m_rtbQuery);
                 }
-                mutexQuery.ReleaseMutex();
                 Application.DoEvents();
 
                 bool boGetDPMPSuccess = false;
