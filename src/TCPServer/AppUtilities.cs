@@ -112,7 +112,7 @@ namespace TCPServer
         /// </summary>
         public static void TrcLogA(string sDesc, string sLogString)
         {
-            using (StreamWriter w = File.AppendText(string.Format(rpar.ZentemexDir + @"\TCP\log\A{0:yyyyMMdd}.log", DateTime.Now)))
+            using (StreamWriter w = File.AppendText(string.Format(AppSettings.ZentemexDir + @"\TCP\log\A{0:yyyyMMdd}.log", DateTime.Now)))
             {
                 w.WriteLine("{0} Time:{1}/{2}", sDesc.PadRight(4), DateTime.Now.TimeOfDay, sLogString);
                 w.Flush();
@@ -121,7 +121,7 @@ namespace TCPServer
         }
         public static void TrcLogF(string sDesc, string sLogString)
         {
-            using (StreamWriter w = File.AppendText(string.Format(rpar.ZentemexDir + @"\TCP\log\F{0:yyyyMMdd}.log", DateTime.Now)))
+            using (StreamWriter w = File.AppendText(string.Format(AppSettings.ZentemexDir + @"\TCP\log\F{0:yyyyMMdd}.log", DateTime.Now)))
             {
                 w.WriteLine("{0} {1}", sDesc.PadRight(4), sLogString);
                 w.Flush();
@@ -808,7 +808,7 @@ namespace TCPServer
             // "s" is the sortable yyyy-MM-ddTHH:mm:ss form.
             string sLogTime = string.Format("{0:s}", DateTime.Now);
             string sLogDay = string.Format("{0:yyyyMMdd}-Error", DateTime.Now);
-            using (StreamWriter w = File.AppendText(string.Format(rpar.ZentemexDir + @"\TCP\{0}.log", sLogDay)))
+            using (StreamWriter w = File.AppendText(string.Format(AppSettings.ZentemexDir + @"\TCP\{0}.log", sLogDay)))
             {
                 w.WriteLine("{0} {1} {2}", sDesc, sLogTime, sLogString);
                 w.Flush();

@@ -12,7 +12,7 @@ namespace TCPServer
     public partial class PU_CONFIG : Form
     {
         /// <summary>
-        /// Copied from rpar.ManualSettings in InitializeEssential, which the constructor runs
+        /// Copied from AppSettings.ManualSettings in InitializeEssential, which the constructor runs
         /// before InitializePrinter so the enable/disable branch there sees the stored value.
         /// </summary>
         private bool manual_settings;
@@ -43,9 +43,9 @@ namespace TCPServer
             cb_manual_settings.Enabled = false;
 
             // Setting Checked to true here raises chkFix_CheckedChanged, which writes "1" back to
-            // the registry and sets rpar.bFixIP again. Leaving it false raises nothing.
-            chkFix.Checked = rpar.bFixIP;
-            if (rpar.bFixIP)
+            // the registry and sets AppSettings.bFixIP again. Leaving it false raises nothing.
+            chkFix.Checked = AppSettings.bFixIP;
+            if (AppSettings.bFixIP)
             {
                 // InitializeEssential skips filling cb_ips when bFixIP is set, so the stored
                 // address becomes the combo's only text.
@@ -93,13 +93,13 @@ namespace TCPServer
             if (chkFix.Checked)
             {
                 sbw = "1";
-                rpar.bFixIP = true;
+                AppSettings.bFixIP = true;
 
             }
             else
             {
                 sbw = "0";
-                rpar.bFixIP = false;
+                AppSettings.bFixIP = false;
             }
 
             RegistryKey rkFixIpAdr = Registry.CurrentUser.CreateSubKey("SOFTWARE\\RI.POS_MAT\\xprog\\Form");
@@ -142,7 +142,7 @@ namespace TCPServer
                 br = cb_printer.SelectedIndex;
             }
 
-            pr = rpar.Printers[br];
+            pr = AppSettings.Printers[br];
 
             if(pr != null) {
                 tb_naziv.Text = pr.GetNaziv();
@@ -233,20 +233,20 @@ namespace TCPServer
 
         void InitializeEssential()
         {
-            if (!rpar.bFixIP)
+            if (!AppSettings.bFixIP)
             {
-                foreach (IPAddress ip in rpar.IPs)
+                foreach (IPAddress ip in AppSettings.IPs)
                 {
                     cb_ips.Items.Add(ip.ToString());
                 }
-                // The saved position indexes rpar.IPs, so it has to fall within the list built
+                // The saved position indexes AppSettings.IPs, so it has to fall within the list built
                 // just above.
-                cb_ips.SelectedIndex = rpar.TcpIpAdressPosition;
+                cb_ips.SelectedIndex = AppSettings.TcpIpAdressPosition;
             }
 
-            tb_port.Text = rpar.TcpPort.ToString();
+            tb_port.Text = AppSettings.TcpPort.ToString();
 
-            manual_settings = rpar.ManualSettings;
+            manual_settings = AppSettings.ManualSettings;
             cb_manual_settings.Checked = manual_settings;
         }
 
@@ -255,17 +255,17 @@ namespace TCPServer
             // Empty driver, code page, port and slot-0 name are filled before any field is read,
             // so SelectedItem and the PrinterModel get values.
             SetDfltParams();
-            rpar.TcpIpAdressPosition = cb_ips.SelectedIndex;
+            AppSettings.TcpIpAdressPosition = cb_ips.SelectedIndex;
 
             int port;
-            // A port that does not parse as a number is ignored, and the previous rpar.TcpPort
+            // A port that does not parse as a number is ignored, and the previous AppSettings.TcpPort
             // stays.
             if (int.TryParse(tb_port.Text.ToString(), out port))
             {
-                rpar.TcpPort = port;
+                AppSettings.TcpPort = port;
             }
 
-            if (rpar.bFixIP)
+            if (AppSettings.bFixIP)
             {
                 // =========================================
                 // RegistryKey Save
@@ -284,8 +284,8 @@ namespace TCPServer
                 else
                 { MessageBox.Show("Error save RegistryKey MAT-a: SetReg"); }
             }
-            rpar.ManualSettings = cb_manual_settings.Checked;
-            if (rpar.ManualSettings)
+            AppSettings.ManualSettings = cb_manual_settings.Checked;
+            if (AppSettings.ManualSettings)
             {
                 // Values are passed in the order PrinterModel expects. The copy boxes are limited
                 // to 0–7 and skip and cut to 0–10 by the designer.
@@ -310,7 +310,7 @@ namespace TCPServer
 
                 // The slot is the selected cb_printer index, so saving replaces the entry the form
                 // loaded.
-                rpar.Printers[prn.iPosition] = prn;
+                AppSettings.Printers[prn.iPosition] = prn;
             }
 
             // Runs even when manual settings are off, so the address and port changes above still

@@ -89,7 +89,7 @@ namespace TCPServer
 
             void Restart_Click(object sender, EventArgs e)
             {
-                utt.RestartAppItself("Restarted by operater");
+                AppUtilities.RestartAppItself("Restarted by operater");
             }
 
             /// <summary>

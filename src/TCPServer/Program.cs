@@ -26,9 +26,9 @@ namespace TCPServer
         static void Main()
         {
             string strExepath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            rpar.AssemblyProduct = utt.GetAssembProduct();
-            rpar.AssemblyVersion = utt.GetAssembVer();
-            bpar.sStartupPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+            AppSettings.AssemblyProduct = AppUtilities.GetAssembProduct();
+            AppSettings.AssemblyVersion = AppUtilities.GetAssembVer();
+            DbSettings.sStartupPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
 
             // test duplicate version
             Process currentProcess = Process.GetCurrentProcess();
@@ -74,11 +74,11 @@ namespace TCPServer
                 string fixIP = (string)regFormInfo.GetValue("sbFixIP", "");
                 if (fixIP == "1")
                 {
-                    rpar.bFixIP = true;
+                    AppSettings.bFixIP = true;
                 }
                 else
                 {
-                    rpar.bFixIP = false;
+                    AppSettings.bFixIP = false;
                 }
                 regFormInfo.Close();
             }
@@ -97,26 +97,26 @@ namespace TCPServer
 
             if (!File.Exists(apar.sAplCerPath))
             {
-               utt.DohvatiCertZipFile(strExepath, apar.sAplCerPath);
+               AppUtilities.DohvatiCertZipFile(strExepath, apar.sAplCerPath);
             }
 
             TCPSrv tcpR = new TCPSrv();
-            rpar.IPs = TCPSrv.getAvailableNetworkAdapters();
+            AppSettings.IPs = TCPSrv.getAvailableNetworkAdapters();
 
             // A fixed IP is used only when the flag is "1" and an address is stored.
             // IPAddress.Parse throws on a malformed value, and that exception is not caught.
-            if (rpar.bFixIP && strW.Length > 0)
+            if (AppSettings.bFixIP && strW.Length > 0)
             {
                 IPAddress fixT = IPAddress.Parse(strW);
-                Task.Factory.StartNew(() => utt.TcpServer(fixT, rpar.TcpPort));
+                Task.Factory.StartNew(() => AppUtilities.TcpServer(fixT, AppSettings.TcpPort));
             }
             else
             {
                 // A negative adapter index is clamped to 0; an empty adapter list still throws on
                 // the indexer.
-                if (rpar.TcpIpAdressPosition < 0) rpar.TcpIpAdressPosition = 0;
-                IPAddress selectedIP = rpar.IPs[rpar.TcpIpAdressPosition];
-                Task.Factory.StartNew(() => utt.TcpServer(selectedIP, rpar.TcpPort));
+                if (AppSettings.TcpIpAdressPosition < 0) AppSettings.TcpIpAdressPosition = 0;
+                IPAddress selectedIP = AppSettings.IPs[AppSettings.TcpIpAdressPosition];
+                Task.Factory.StartNew(() => AppUtilities.TcpServer(selectedIP, AppSettings.TcpPort));
             }
 
             Application.EnableVisualStyles();

@@ -297,14 +297,14 @@ namespace TCPServer
                     return true; //File Version in Zip/Local is same
                 }
 
-                string destFileRename = utt.sRenameFor(destFile);
+                string destFileRename = AppUtilities.sRenameFor(destFile);
                 // A leftover renamed copy from an earlier run must be cleared first, because
                 // File.Move fails when its target already exists.
                 if (File.Exists(destFileRename)) 
                 {
-                    utt.SetFileAtribut(destFileRename, "N");
-                    utt.GrantAccess(destFileRename);
-                    utt.TryToDelete(destFileRename, out strMsg);
+                    AppUtilities.SetFileAtribut(destFileRename, "N");
+                    AppUtilities.GrantAccess(destFileRename);
+                    AppUtilities.TryToDelete(destFileRename, out strMsg);
                     if (File.Exists(destFileRename))
                     {
                         strMsg = "Error - File rename for exist, the PC have to be restart.." + destFileRename;

@@ -5,7 +5,7 @@ using TCPServer.Printer;
 namespace TCPServer.Models
 {
     /// <summary>
-    /// One printer slot as kept in settings.json (rpar.Printers, 7 slots), and the ESC/POS text of
+    /// One printer slot as kept in settings.json (AppSettings.Printers, 7 slots), and the ESC/POS text of
     /// its slips: each method returns the string LPrinter.Print sends, built from the sequences of
     /// CEscape for this printer's margin, cutter, skip and code page and the gbool flags.
     /// </summary>

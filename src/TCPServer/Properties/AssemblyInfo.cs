@@ -1,7 +1,3 @@
-// The holders are called by their short names throughout the program.
-global using rpar = TCPServer.AppSettings;
-global using utt = TCPServer.AppUtilities;
-global using bpar = TCPServer.DbSettings;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 namespace TCPServer.Services
 {
     /// <summary>
-    /// Loads startup configuration into the static holders rpar, gbool, rparams, bpar and apar from
+    /// Loads startup configuration into the static holders AppSettings, gbool, rparams, DbSettings and apar from
     /// the registry and from C:\ZENTEMEX\TCP\settings.json. One RegistryKey field is reused, so only
     /// one key is open at a time.
     /// </summary>
@@ -29,7 +29,7 @@ namespace TCPServer.Services
         public void InitAll()
         {
             // Order matters: registry values load first, and LoadManualParams may then overwrite
-            // the rpar TCP fields from the JSON file.
+            // the AppSettings TCP fields from the JSON file.
             LoadAndrRegBool();
             // Registry params neovisno da li je manualna konfiguracija printera ixbenix ne
             LoadSoapRegParams();
@@ -41,7 +41,7 @@ namespace TCPServer.Services
             }
             // This is set after loading, so ManualSettings ends up true whatever the file or the
             // defaults said.
-            rpar.ManualSettings = true;
+            AppSettings.ManualSettings = true;
         }
 
 
@@ -53,24 +53,24 @@ namespace TCPServer.Services
         private bool CreateManualParams()
         {
             // Postoji li mapa u koju se kreira setttings.json, ako ne - stvori ju //////////////////////////////////////////////////////
-            if (!Directory.Exists(rpar.ZentemexDir))
+            if (!Directory.Exists(AppSettings.ZentemexDir))
             {
                 // Ako folder nema foldera stvori mapu zenteMex
-                Directory.CreateDirectory(rpar.ZentemexDir);
+                Directory.CreateDirectory(AppSettings.ZentemexDir);
                 // i za sigurnost stvori i folder TCP
-                Directory.CreateDirectory(rpar.ZentemexDir + "\\TCP");
+                Directory.CreateDirectory(AppSettings.ZentemexDir + "\\TCP");
             }
             else
             {
                 // ixbenix ako ima folder ZENTEMEX ali nema folder TCP za stanicu, dodaj ga.
-                if (!Directory.Exists(rpar.ZentemexDir + "\\TCP")) Directory.CreateDirectory(rpar.ZentemexDir + "\\TCP");
+                if (!Directory.Exists(AppSettings.ZentemexDir + "\\TCP")) Directory.CreateDirectory(AppSettings.ZentemexDir + "\\TCP");
             }
 
             // Postoji li mapa za log datoteke, ako ne postoji - dodaj ju ////////////////////////////////////////////////////////
-            if (!Directory.Exists(rpar.ZentemexDir + "\\TCP\\log")) Directory.CreateDirectory(rpar.ZentemexDir + "\\TCP\\log");
+            if (!Directory.Exists(AppSettings.ZentemexDir + "\\TCP\\log")) Directory.CreateDirectory(AppSettings.ZentemexDir + "\\TCP\\log");
 
             // Set Working path to TCP_Server_config dir
-            Directory.SetCurrentDirectory(rpar.ZentemexDir + "\\TCP\\");
+            Directory.SetCurrentDirectory(AppSettings.ZentemexDir + "\\TCP\\");
 
             // The path depends on the SetCurrentDirectory call above, so the two calls must stay
             // in this order.
@@ -145,31 +145,31 @@ namespace TCPServer.Services
             // written. TcpTimeout is left unchanged here.
             if (CreateManualParams())
             {
-                rpar.ManualSettings = false;
-                rpar.TcpIpAdressPosition = 0;
-                rpar.TcpPort = 7026;
+                AppSettings.ManualSettings = false;
+                AppSettings.TcpIpAdressPosition = 0;
+                AppSettings.TcpPort = 7026;
                 return false;
             }
 
             // The absolute path does not depend on the working directory, although
             // CreateManualParams has already set it.
-            StreamReader reader = new StreamReader(rpar.ZentemexDir + "\\TCP\\settings.json");
+            StreamReader reader = new StreamReader(AppSettings.ZentemexDir + "\\TCP\\settings.json");
             string output = reader.ReadToEnd();
             reader.Close();
 
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             BaseSettingsModel settings = serializer.Deserialize<BaseSettingsModel>(output);
 
-            rpar.ManualSettings = settings.ManualSettings;
-            rpar.TcpIpAdressPosition = settings.Ip;
-            rpar.TcpPort = settings.Port;
-            rpar.TcpTimeout = settings.Timeout;
+            AppSettings.ManualSettings = settings.ManualSettings;
+            AppSettings.TcpIpAdressPosition = settings.Ip;
+            AppSettings.TcpPort = settings.Port;
+            AppSettings.TcpTimeout = settings.Timeout;
             
-            // Printers are copied only in manual mode. Otherwise rpar.Printers keeps whatever
+            // Printers are copied only in manual mode. Otherwise AppSettings.Printers keeps whatever
             // value it had before.
-            if (rpar.ManualSettings)
+            if (AppSettings.ManualSettings)
             {
-                rpar.Printers = new PrinterModel[7];
+                AppSettings.Printers = new PrinterModel[7];
                 // The loop assumes the file holds at least 7 printer entries. A shorter array
                 // throws IndexOutOfRangeException, and a missing Printers value throws
                 // NullReferenceException.
@@ -178,11 +178,11 @@ namespace TCPServer.Services
                     // A null entry stays null, and every print path skips a null slot.
                     if (settings.Printers[i] == null)
                     {
-                        rpar.Printers[i] = null;
+                        AppSettings.Printers[i] = null;
                     }
                     else
                     {
-                        rpar.Printers[i] = new PrinterModel(
+                        AppSettings.Printers[i] = new PrinterModel(
                             settings.Printers[i].iPosition,
                             settings.Printers[i].szNaziv,
                             settings.Printers[i].szDriver,
@@ -213,14 +213,14 @@ namespace TCPServer.Services
         public bool LoadManualPrinterParams()
         {
             // Provjeri da li je settings.json probni i default slucaj ucitat
-            if (!File.Exists(rpar.ZentemexDir + "\\TCP\\settings.json"))
+            if (!File.Exists(AppSettings.ZentemexDir + "\\TCP\\settings.json"))
             {
                 CreateManualParams();
             }
 
-            rpar.ManualSettings = true;
+            AppSettings.ManualSettings = true;
 
-            StreamReader reader = new StreamReader(rpar.ZentemexDir + "\\TCP\\settings.json");
+            StreamReader reader = new StreamReader(AppSettings.ZentemexDir + "\\TCP\\settings.json");
             string output = reader.ReadToEnd();
             reader.Close();
 
@@ -228,18 +228,18 @@ namespace TCPServer.Services
             BaseSettingsModel settings = serializer.Deserialize<BaseSettingsModel>(output);
 
             // This check always passes because ManualSettings was set to true just above.
-            if (rpar.ManualSettings)
+            if (AppSettings.ManualSettings)
             {
-                rpar.Printers = new PrinterModel[7];
+                AppSettings.Printers = new PrinterModel[7];
                 for (int i = 0; i <= 6; ++i)
                 {
                     if (settings.Printers[i] == null)
                     {
-                        rpar.Printers[i] = null;
+                        AppSettings.Printers[i] = null;
                     }
                     else
                     {
-                        rpar.Printers[i] = new PrinterModel(
+                        AppSettings.Printers[i] = new PrinterModel(
                             settings.Printers[i].iPosition,
                             settings.Printers[i].szNaziv,
                             settings.Printers[i].szDriver,
@@ -292,16 +292,16 @@ namespace TCPServer.Services
             rparams.bOrdeOnDef = ((int)registry.GetValue("bDefOrder", 0) > 0 ? true : false);
             rparams.szCashReg = (string)registry.GetValue("WorkBlag", "999");
             // Envelopment connection variables for DB-1 ver 2.3 Blagajna
-            bpar.BlgPassword = (string)registry.GetValue("password", "");
-            bpar.szUidBlg = (string)registry.GetValue("user", "");
-            bpar.szDatabaseBlg = (string)registry.GetValue("databEur", "");
-            bpar.szHostBlg = (string)registry.GetValue("host", "");
+            DbSettings.BlgPassword = (string)registry.GetValue("password", "");
+            DbSettings.szUidBlg = (string)registry.GetValue("user", "");
+            DbSettings.szDatabaseBlg = (string)registry.GetValue("databEur", "");
+            DbSettings.szHostBlg = (string)registry.GetValue("host", "");
             CloseRegistry();
-            // Setup & check connection to DB-1 BLagajna Function (it makes  utt.constrBlg)
-            utt.GetConStringBlg();
+            // Setup & check connection to DB-1 BLagajna Function (it sets DbSettings.BlgConnectionString)
+            AppUtilities.GetConStringBlg();
             string szErr = "";
             // A negative result is treated as fatal.
-            if (utt.DbCheckOpenBlg(out szErr) < 0)
+            if (AppUtilities.DbCheckOpenBlg(out szErr) < 0)
             {
                 MessageBox.Show(szErr);
                 Environment.Exit(0);
@@ -314,17 +314,17 @@ namespace TCPServer.Services
             OpenRegistry(soapRegParamsPath);
             // Each value is read while the key is open. Decoding of the stored values happens only
             // after the key is closed.
-            rpar.EncodedPwdConfig = (string)registry.GetValue("PwdConfig", "");
+            AppSettings.EncodedPwdConfig = (string)registry.GetValue("PwdConfig", "");
             var szTmp = (string)registry.GetValue("PrivateCerName", "");
             if (szTmp.Length > 0)
-                rpar.PrivateCertName = utt.HexToStr(utt.DecodeFom(szTmp));
+                AppSettings.PrivateCertName = AppUtilities.HexToStr(AppUtilities.DecodeFom(szTmp));
             apar.sCisRespon = (string)registry.GetValue("CisVerifyResp", "1");
             CloseRegistry();
-            if (rpar.EncodedPwdConfig.Length > 0)
-                rpar.PwdConfig = utt.HexToStr(utt.DecodeFom(rpar.EncodedPwdConfig));
+            if (AppSettings.EncodedPwdConfig.Length > 0)
+                AppSettings.PwdConfig = AppUtilities.HexToStr(AppUtilities.DecodeFom(AppSettings.EncodedPwdConfig));
             // If there is no stored config password, or it decodes to empty, PwdDefault is used
             // instead.
-            if (rpar.PwdConfig.Length == 0) rpar.PwdConfig = rpar.PwdDefault;
+            if (AppSettings.PwdConfig.Length == 0) AppSettings.PwdConfig = AppSettings.PwdDefault;
         }
 
         /// <summary>
@@ -344,20 +344,20 @@ namespace TCPServer.Services
         }
 
         /// <summary>
-        /// Writes the current rpar state back to settings.json. It changes the process working
+        /// Writes the current AppSettings state back to settings.json. It changes the process working
         /// directory as a side effect.
         /// </summary>
         public static void SaveSettings()
         {
             // Save manual Printer Settings 
             BaseSettingsModel optionsModel = new BaseSettingsModel();
-            optionsModel.Ip = rpar.TcpIpAdressPosition;
-            optionsModel.Port = rpar.TcpPort;
-            optionsModel.Timeout = rpar.TcpTimeout;
-            optionsModel.ManualSettings = rpar.ManualSettings;
-            optionsModel.Printers = rpar.Printers;
+            optionsModel.Ip = AppSettings.TcpIpAdressPosition;
+            optionsModel.Port = AppSettings.TcpPort;
+            optionsModel.Timeout = AppSettings.TcpTimeout;
+            optionsModel.ManualSettings = AppSettings.ManualSettings;
+            optionsModel.Printers = AppSettings.Printers;
 
-            Directory.SetCurrentDirectory(rpar.ZentemexDir + "\\TCP\\");
+            Directory.SetCurrentDirectory(AppSettings.ZentemexDir + "\\TCP\\");
             string szPath = Directory.GetCurrentDirectory() + "\\settings.json";
             JavaScriptSerializer serializer = new JavaScriptSerializer();
             string jsonResult = serializer.Serialize(optionsModel);

@@ -22,10 +22,10 @@ namespace TCPServer.Services
         {
             // Without a receipt printer, or with no rows, nothing is printed and no error is
             // reported.
-            if (rpar.Printers[0] == null) return true;
+            if (AppSettings.Printers[0] == null) return true;
             if (lRows == null || lRows.Count() == 0) return true;
 
-            pr = rpar.Printers[0];
+            pr = AppSettings.Printers[0];
             lp.PrinterName = pr.GetNaziv();
             lp.CP = pr.szKodnaStrana;
             // If the printer fails to open, nothing is printed, Close is not called and false is

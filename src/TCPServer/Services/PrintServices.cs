@@ -27,7 +27,7 @@ namespace TCPServer.Services
         public static void PrintTestAll(string device)
         {
             LPrinter lp = new LPrinter();
-            foreach (var pr in rpar.Printers)
+            foreach (var pr in AppSettings.Printers)
             {
                 if (pr != null)
                 {

@@ -68,9 +68,9 @@ namespace TCPServer.Services
             {
                 // The non-short-circuit & still evaluates print15, which has no side effects here,
                 // so behaviour matches &&.
-                if (rpar.Printers[3] != null & print15)
+                if (AppSettings.Printers[3] != null & print15)
                 {
-                    pr = rpar.Printers[3];
+                    pr = AppSettings.Printers[3];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
@@ -89,13 +89,13 @@ namespace TCPServer.Services
                     // Example: iCopy1 = 5 gives index 4, which is the slot with position 5. A
                     // value of 0 gives -1 and skips the copy.
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                    if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                    if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
                         // The disable-cut flag is read from the source printer before pr is
                         // reassigned to the copy target. gbool.bCut is never set back to true in
                         // this method.
                         if (pr.bDisableCut1) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy1];
+                        pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -108,12 +108,12 @@ namespace TCPServer.Services
                             szPrintMsg += "Error printer PRN-4 Copy1 !!";
                         }
                     }
-                    if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                    if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
                         // pr may be the Copy1 target by now, so bDisableCut2 is read from the
                         // source slot. The same holds in the blocks below.
-                        if (rpar.Printers[3].bDisableCut2) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy2];
+                        if (AppSettings.Printers[3].bDisableCut2) gbool.bCut = false;
+                        pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -128,9 +128,9 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (rpar.Printers[5] != null & print13)
+                if (AppSettings.Printers[5] != null & print13)
                 {
-                    pr = rpar.Printers[5];
+                    pr = AppSettings.Printers[5];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
@@ -146,10 +146,10 @@ namespace TCPServer.Services
                     // Copy targets are read even when the main printer failed to open, so copies
                     // still print.
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                    if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                    if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
                         if (pr.bDisableCut1) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy1];
+                        pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -162,10 +162,10 @@ namespace TCPServer.Services
                             szPrintMsg += "Error printer PRN-6 Copy1 !!";
                         }
                     }
-                    if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                    if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (rpar.Printers[5].bDisableCut2) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy2];
+                        if (AppSettings.Printers[5].bDisableCut2) gbool.bCut = false;
+                        pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -180,9 +180,9 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (rpar.Printers[6] != null & print14)
+                if (AppSettings.Printers[6] != null & print14)
                 {
-                    pr = rpar.Printers[6];
+                    pr = AppSettings.Printers[6];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
@@ -196,10 +196,10 @@ namespace TCPServer.Services
                         szPrintMsg += "Error printer PRN-7 !!";
                     }
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                    if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                    if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
                         if (pr.bDisableCut1) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy1];
+                        pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -212,10 +212,10 @@ namespace TCPServer.Services
                             szPrintMsg += "Error printer PRN-7 Copy1 !!";
                         }
                     }
-                    if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                    if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (rpar.Printers[6].bDisableCut2) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy2];
+                        if (AppSettings.Printers[6].bDisableCut2) gbool.bCut = false;
+                        pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -230,9 +230,9 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (rpar.Printers[2] != null & fKuhinja)
+                if (AppSettings.Printers[2] != null & fKuhinja)
                 {
-                    pr = rpar.Printers[2];
+                    pr = AppSettings.Printers[2];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
@@ -246,10 +246,10 @@ namespace TCPServer.Services
                         szPrintMsg += "Error printer PRN-3 !!";
                     }
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                    if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                    if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
                         if (pr.bDisableCut1) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy1];
+                        pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -262,10 +262,10 @@ namespace TCPServer.Services
                             szPrintMsg += "Error printer PRN-3 Copy1 !!";
                         }
                     }
-                    if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                    if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (rpar.Printers[2].bDisableCut2) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy2];
+                        if (AppSettings.Printers[2].bDisableCut2) gbool.bCut = false;
+                        pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -283,9 +283,9 @@ namespace TCPServer.Services
 
             // Runs independently of the block above, so one order can print on both SANK and the
             // kitchen.
-            if ((rpar.Printers[1] != null) && (fSekundarni | fJelo1 | fJelo2 | fSalata | fDesert | fPizza))
+            if ((AppSettings.Printers[1] != null) && (fSekundarni | fJelo1 | fJelo2 | fSalata | fDesert | fPizza))
             {
-                pr = rpar.Printers[1];
+                pr = AppSettings.Printers[1];
                 lp.PrinterName = pr.GetNaziv();
                 lp.CP = pr.szKodnaStrana;
                 if (lp.Open(pr.GetNaziv()))
@@ -305,16 +305,16 @@ namespace TCPServer.Services
                     szPrintMsg += "Error printer kuhinje PRN-2 !!";
                 }
 
-                // The shared pr is reused: if slot 1 failed to open, pr is still rpar.Printers[1],
+                // The shared pr is reused: if slot 1 failed to open, pr is still AppSettings.Printers[1],
                 // so the copies work the same either way.
                 int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                 {
                     // fLastPrnt1 captures the source flag before pr changes, then clears the cut
                     // before every copy slip.
                     fLastPrnt1 = false;                
                     if (pr.bDisableCut1) fLastPrnt1 = true;
-                    pr = rpar.Printers[iCopy1];
+                    pr = AppSettings.Printers[iCopy1];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
@@ -332,11 +332,11 @@ namespace TCPServer.Services
                         szPrintMsg += "Error printer kuhinje PRN-2 Copy1 !!";
                     }
                 }
-                if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                 {
                     fLastPrnt2 = false;
-                    if (rpar.Printers[1].bDisableCut2) fLastPrnt2 = true;
-                    pr = rpar.Printers[iCopy2];
+                    if (AppSettings.Printers[1].bDisableCut2) fLastPrnt2 = true;
+                    pr = AppSettings.Printers[iCopy2];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
@@ -380,7 +380,7 @@ namespace TCPServer.Services
                         // Example: Roba is padded to 25 characters, the unit is cut to 3
                         // characters in brackets, and the quantity is formatted with 3 decimals
                         // and left-padded to 10. The line is about 40 characters.
-                        s = $"{item.Roba.PadRight(25)}({utt.Left(item.Jedinica_mjere, 3)}){utt.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
+                        s = $"{item.Roba.PadRight(25)}({AppUtilities.Left(item.Jedinica_mjere, 3)}){AppUtilities.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
                         lp.PrintLine(pr.PrintTextDH(s));
                         if (item.Opis.TrimEnd().Length > 0) lp.PrintLine(pr.PrintTextDH("*" + item.Opis));
                         if (gbool.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
@@ -411,7 +411,7 @@ namespace TCPServer.Services
                 {
                     if (item.Mj_boniranja.Equals(position))
                     {
-                        s = $"{item.Roba.PadRight(25)}({utt.Left(item.Jedinica_mjere, 3)}){utt.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
+                        s = $"{item.Roba.PadRight(25)}({AppUtilities.Left(item.Jedinica_mjere, 3)}){AppUtilities.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
                         lp.PrintLine(pr.PrintTextDH(s));
                         if (item.Opis.TrimEnd().Length > 0) lp.PrintLine(pr.PrintTextDH("*" + item.Opis));
                         if (gbool.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
