@@ -13,10 +13,11 @@ using System.Xml;
 namespace TCPServer
 {
     /// <summary>
-    /// Fiscalization of a receipt with the fiscal service (CIS) at apar.Targetlink. The POS sends the
-    /// receipt as a tns:Racun element without ZastKod; the ZKI is added here, the request is signed
-    /// (XML-DSig enveloped, exclusive c14n, RSA-SHA1) with the certificate AppSettings.PrivateCertName
-    /// from the user's "My" store, and the signed answer gives the JIR. Results go to AppParams.
+    /// Fiscalization of a receipt with the fiscal service (CIS) at FiscalSettings.Targetlink. The POS
+    /// sends the receipt as a tns:Racun element without ZastKod; the ZKI is added here, the request is
+    /// signed (XML-DSig enveloped, exclusive c14n, RSA-SHA1) with the certificate
+    /// AppSettings.PrivateCertName from the user's "My" store, and the signed answer gives the JIR.
+    /// Results go to AppParams.
     /// </summary>
     public static class Fiskalizacija
     {
@@ -220,7 +221,7 @@ namespace TCPServer
         // An HTTP error that carries an answer (the service's fault) is read like any answer.
         private static string Posalji(string sSoap, string sAkcija)
         {
-            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(apar.Targetlink);
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(FiscalSettings.Targetlink);
             req.Method = "POST";
             req.ContentType = "text/xml; charset=utf-8";
             req.Headers.Add("SOAPAction", sAction + sAkcija);
@@ -246,8 +247,8 @@ namespace TCPServer
         }
 
         /// <summary>
-        /// Checks the answer's signature against the service certificate (when apar.sCisRespon is "1")
-        /// and reads the JIR; the service's errors go to AppParams.sRetMsg.
+        /// Checks the answer's signature against the service certificate (when FiscalSettings.sCisRespon
+        /// is "1") and reads the JIR; the service's errors go to AppParams.sRetMsg.
         /// </summary>
         private static bool Odgovor(string sOdgovor, out string sJir)
         {
@@ -258,12 +259,12 @@ namespace TCPServer
             XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
             ns.AddNamespace("tns", sNs);
             ns.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
-            if (apar.sCisRespon == "1")
+            if (FiscalSettings.sCisRespon == "1")
             {
                 XmlElement sig = (XmlElement)doc.SelectSingleNode("//ds:Signature", ns);
                 SignedXml sx = new SignedXml(doc);
                 if (sig != null) { sx.LoadXml(sig); }
-                if (sig == null || !sx.CheckSignature(new X509Certificate2(apar.sAplCerPath), true))
+                if (sig == null || !sx.CheckSignature(new X509Certificate2(FiscalSettings.sAplCerPath), true))
                 {
                     AppParams.sRetMsg = "ERROR potpis odgovora CIS-a nije ispravan";
                     return false;

@@ -113,7 +113,7 @@ namespace TCPServer
                 string Ver = Assembly.GetExecutingAssembly().GetName().Version.ToString().Substring(0, 10);
                 // Production is detected only by the word "porezna" in the target link; every
                 // other link is reported as demo.
-                if (apar.Targetlink.Contains("porezna"))
+                if (FiscalSettings.Targetlink.Contains("porezna"))
                 {
                     sMode = "PRODUKCIJA Version = ";
                 }

@@ -60,13 +60,13 @@ namespace TCPServer
             RegistryKey regFormInfo = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\RI.POS_MAT\xprog\Form");
             if (regFormInfo != null)
             {
-                apar.Targetlink = (string)regFormInfo.GetValue("Targetlink", "");
+                FiscalSettings.Targetlink = (string)regFormInfo.GetValue("Targetlink", "");
                 // On first run, the production service link is stored, together with a reference
                 // list of the production and test links.
-                if (apar.Targetlink == "")
+                if (FiscalSettings.Targetlink == "")
                 {
-                    apar.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
-                    regFormInfo.SetValue("Targetlink", apar.Targetlink);
+                    FiscalSettings.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
+                    regFormInfo.SetValue("Targetlink", FiscalSettings.Targetlink);
                     regFormInfo.SetValue("TargetLinkArh", "https://cis.porezna-uprava.hr:8449/FiskalizacijaService; " +
                                                           "https://cistest.apis-it.hr:8449/FiskalizacijaServiceTest");
                 }
@@ -90,14 +90,14 @@ namespace TCPServer
 
             // IndexOf("Test") is case-sensitive and must be greater than 0, so a link containing
             // "Test" selects the test certificate.
-            if (apar.Targetlink.IndexOf("Test") > 0)
-                apar.sAplCerPath = strExepath + @"\fiskalcistest.cer";
+            if (FiscalSettings.Targetlink.IndexOf("Test") > 0)
+                FiscalSettings.sAplCerPath = strExepath + @"\fiskalcistest.cer";
             else
-                apar.sAplCerPath = strExepath + @"\fiskalcis.cer";
+                FiscalSettings.sAplCerPath = strExepath + @"\fiskalcis.cer";
 
-            if (!File.Exists(apar.sAplCerPath))
+            if (!File.Exists(FiscalSettings.sAplCerPath))
             {
-               AppUtilities.DohvatiCertZipFile(strExepath, apar.sAplCerPath);
+               AppUtilities.DohvatiCertZipFile(strExepath, FiscalSettings.sAplCerPath);
             }
 
             TCPSrv tcpR = new TCPSrv();

@@ -4,7 +4,7 @@ namespace TCPServer
   /// Fiscal service link, the service certificate file and whether its answers are checked
   /// (registry CisVerifyResp, "1" = check the answer's signature).
   /// </summary>
-  public static class apar
+  public static class FiscalSettings
   {
     public static string Targetlink         = "";
     public static string sAplCerPath        = "";

@@ -34,9 +34,9 @@ namespace TCPServer.Tests
             Link = "http://127.0.0.1:" + port + "/FiskalizacijaServiceTest";
             proc = Start("mono", "FiscalService.exe " + port + " pos.pfx service.pfx test", Dir);
             WaitPort(port);
-            apar.Targetlink = Link;
-            apar.sAplCerPath = Path.Combine(Dir, "fiskalcistest.cer");
-            apar.sCisRespon = "1";
+            FiscalSettings.Targetlink = Link;
+            FiscalSettings.sAplCerPath = Path.Combine(Dir, "fiskalcistest.cer");
+            FiscalSettings.sCisRespon = "1";
             AppSettings.PrivateCertName = "FISKAL 1";
         }
 
@@ -94,8 +94,8 @@ namespace TCPServer.Tests
         {
             this.srv = srv;
             this.cis = cis;
-            apar.Targetlink = cis.Link;
-            apar.sAplCerPath = Path.Combine(cis.Dir, "fiskalcistest.cer");
+            FiscalSettings.Targetlink = cis.Link;
+            FiscalSettings.sAplCerPath = Path.Combine(cis.Dir, "fiskalcistest.cer");
         }
 
         static string Racun(string oib)
@@ -160,7 +160,7 @@ namespace TCPServer.Tests
         [InlineData("12345678900", "fiskalcistest.cer", "ERROR OIB: ")]        // OIB check digit wrong, nothing is sent
         public void Refused_receipt_gets_the_error_reply(string oib, string serviceCer, string uuidStart)
         {
-            apar.sAplCerPath = Path.Combine(cis.Dir, serviceCer);
+            FiscalSettings.sAplCerPath = Path.Combine(cis.Dir, serviceCer);
             var r = Fiskaliziraj(Racun(oib), 5m);
             Assert.Equal("0", r["Status"]);
             Assert.Equal("ERROR create Soap Message", r["Msg"]);
@@ -172,7 +172,7 @@ namespace TCPServer.Tests
         [Fact]
         public void Unreachable_service_issues_the_receipt_without_JIR()
         {
-            apar.Targetlink = "http://127.0.0.1:" + FiscalStandIn.FreePort() + "/FiskalizacijaServiceTest";
+            FiscalSettings.Targetlink = "http://127.0.0.1:" + FiscalStandIn.FreePort() + "/FiskalizacijaServiceTest";
             var r = Fiskaliziraj(Racun("12345678903"), 5m);
             Assert.Equal("1", r["Status"]);
             Assert.Equal(32, ((string)r["ZKI"]).Length);

@@ -252,18 +252,18 @@ namespace TCPServer.Tests
         [Fact]
         public void O_programu_shows_production_only_for_the_tax_office_link_and_the_version()
         {
-            string link = apar.Targetlink;
+            string link = FiscalSettings.Targetlink;
             string ver = typeof(AppUtilities).Assembly.GetName().Version.ToString().Substring(0, 10);
             try
             {
-                apar.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
+                FiscalSettings.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
                 Assert.Equal(new[] { "PRODUKCIJA Version = " + ver }, Drive(TrayClick("O programu")));
-                apar.Targetlink = "http://127.0.0.1:8449/FiskalizacijaServiceTest";
+                FiscalSettings.Targetlink = "http://127.0.0.1:8449/FiskalizacijaServiceTest";
                 Assert.Equal(new[] { "D E M O Version = " + ver }, Drive(TrayClick("O programu")));
             }
             finally
             {
-                apar.Targetlink = link;
+                FiscalSettings.Targetlink = link;
             }
         }
     }

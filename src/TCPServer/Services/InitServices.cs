@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 namespace TCPServer.Services
 {
     /// <summary>
-    /// Loads startup configuration into the static holders AppSettings, gbool, rparams, DbSettings and apar from
+    /// Loads startup configuration into the static holders AppSettings, gbool, rparams, DbSettings and FiscalSettings from
     /// the registry and from C:\ZENTEMEX\TCP\settings.json. One RegistryKey field is reused, so only
     /// one key is open at a time.
     /// </summary>
@@ -318,7 +318,7 @@ namespace TCPServer.Services
             var szTmp = (string)registry.GetValue("PrivateCerName", "");
             if (szTmp.Length > 0)
                 AppSettings.PrivateCertName = AppUtilities.HexToStr(AppUtilities.DecodeFom(szTmp));
-            apar.sCisRespon = (string)registry.GetValue("CisVerifyResp", "1");
+            FiscalSettings.sCisRespon = (string)registry.GetValue("CisVerifyResp", "1");
             CloseRegistry();
             if (AppSettings.EncodedPwdConfig.Length > 0)
                 AppSettings.PwdConfig = AppUtilities.HexToStr(AppUtilities.DecodeFom(AppSettings.EncodedPwdConfig));
