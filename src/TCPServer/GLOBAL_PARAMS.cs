@@ -18,7 +18,7 @@ namespace TCPServer
         /// </summary>
         private void GLOBAL_PARAMS_Load(object sender, EventArgs e)
         {
-            if (gbool.bKuhProred)
+            if (PrintFlags.bKuhProred)
             {
                 chkProred.Checked = true;
             }
@@ -27,7 +27,7 @@ namespace TCPServer
                 chkProred.Checked = false;
             }
 
-            if (gbool.bDoubleHight)
+            if (PrintFlags.bDoubleHight)
             {
                 chkDoubleHight.Checked = true;
             }
@@ -35,7 +35,7 @@ namespace TCPServer
             {
                 chkDoubleHight.Checked = false;
             }
-            if (gbool.bDrawerPIN2)
+            if (PrintFlags.bDrawerPIN2)
             {
                 chkDrawerPin2.Checked = true;
             }
@@ -52,9 +52,9 @@ namespace TCPServer
 
         private void btn_spremi_Click(object sender, EventArgs e)
         {
-            gbool.bKuhProred = chkProred.Checked;
-            gbool.bDoubleHight = chkDoubleHight.Checked;
-            gbool.bDrawerPIN2 = chkDrawerPin2.Checked;
+            PrintFlags.bKuhProred = chkProred.Checked;
+            PrintFlags.bDoubleHight = chkDoubleHight.Checked;
+            PrintFlags.bDrawerPIN2 = chkDrawerPin2.Checked;
 
             // Flags are stored as the strings "1" and "0" under the current user's key. The
             // in-memory flags are updated before the write, so they change even if the key cannot
@@ -62,9 +62,9 @@ namespace TCPServer
             RegistryKey bBoolPar = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\BRALERIA\xprog\BoolAndroid");
             if (bBoolPar != null)
             {
-                bBoolPar.SetValue("bProred", gbool.bKuhProred ? "1" : "0");
-                bBoolPar.SetValue("bDoubleHight", gbool.bDoubleHight ? "1" : "0");
-                bBoolPar.SetValue("bDrawerPIN2", gbool.bDrawerPIN2 ? "1" : "0");
+                bBoolPar.SetValue("bProred", PrintFlags.bKuhProred ? "1" : "0");
+                bBoolPar.SetValue("bDoubleHight", PrintFlags.bDoubleHight ? "1" : "0");
+                bBoolPar.SetValue("bDrawerPIN2", PrintFlags.bDrawerPIN2 ? "1" : "0");
                 bBoolPar.Close();
             }
             Close();

@@ -46,7 +46,7 @@ namespace TCPServer
     public static string ZentemexDir        = System.Environment.GetEnvironmentVariable("ZENTEMEX_DIR") ?? "C:\\ZENTEMEX";
   }
 
-  public static class gbool
+  public static class PrintFlags
   {
     public static bool bKuhProred           = false;
     public static bool bDoubleHight         = false;

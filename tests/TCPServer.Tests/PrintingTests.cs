@@ -35,7 +35,7 @@ namespace TCPServer.Tests
             Run(Path.Combine(RepoDir(), "stubs", "winspool", "setup.sh"),
                 "\"" + Path.GetDirectoryName(typeof(AppUtilities).Assembly.Location) + "\" " + string.Join(" ", Names));
             if (AppSettings.IPs == null) AppSettings.IPs = TCPSrv.getAvailableNetworkAdapters();
-            gbool.bDoubleHight = true;
+            PrintFlags.bDoubleHight = true;
         }
 
         public void Dispose()

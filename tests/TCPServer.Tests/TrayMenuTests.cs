@@ -220,7 +220,7 @@ namespace TCPServer.Tests
         {
             string[] names = { "bProred", "bDoubleHight", "bDrawerPIN2" };
             object[] old = names.Select(n => Registry.GetValue(Hkcu + BoolKey, n, null)).ToArray();
-            bool prored = !gbool.bKuhProred, dh = !gbool.bDoubleHight, pin2 = !gbool.bDrawerPIN2;
+            bool prored = !PrintFlags.bKuhProred, dh = !PrintFlags.bDoubleHight, pin2 = !PrintFlags.bDrawerPIN2;
             Form globalParams = null;
             try
             {
@@ -237,9 +237,9 @@ namespace TCPServer.Tests
                 Assert.Equal(new[] { "PU_CONFIG", "GLOBAL_PARAMS" }, seen);
                 Assert.True(globalParams.IsDisposed);
 
-                gbool.bKuhProred = !prored; gbool.bDoubleHight = !dh; gbool.bDrawerPIN2 = !pin2;
+                PrintFlags.bKuhProred = !prored; PrintFlags.bDoubleHight = !dh; PrintFlags.bDrawerPIN2 = !pin2;
                 new InitServices().InitAll();
-                Assert.Equal(new[] { prored, dh, pin2 }, new[] { gbool.bKuhProred, gbool.bDoubleHight, gbool.bDrawerPIN2 });
+                Assert.Equal(new[] { prored, dh, pin2 }, new[] { PrintFlags.bKuhProred, PrintFlags.bDoubleHight, PrintFlags.bDrawerPIN2 });
             }
             finally
             {

@@ -7,7 +7,7 @@ namespace TCPServer.Models
     /// <summary>
     /// One printer slot as kept in settings.json (AppSettings.Printers, 7 slots), and the ESC/POS text of
     /// its slips: each method returns the string LPrinter.Print sends, built from the sequences of
-    /// CEscape for this printer's margin, cutter, skip and code page and the gbool flags.
+    /// CEscape for this printer's margin, cutter, skip and code page and the PrintFlags flags.
     /// </summary>
     public class PrinterModel
     {
@@ -104,10 +104,10 @@ namespace TCPServer.Models
             return Margin() + szText;
         }
 
-        /// <summary>Double height text when gbool.bDoubleHight is set, normal text otherwise.</summary>
+        /// <summary>Double height text when PrintFlags.bDoubleHight is set, normal text otherwise.</summary>
         public string PrintTextDH(string szText)
         {
-            if (!gbool.bDoubleHight) return PrintText(szText);
+            if (!PrintFlags.bDoubleHight) return PrintText(szText);
             return seq.SetDoubleHeightFontA() + Margin() + szText + seq.SetNormalFont();
         }
 
@@ -122,16 +122,16 @@ namespace TCPServer.Models
         }
 
         /// <summary>
-        /// Ends a slip: feeds iSjekac lines, cuts unless gbool.bCut was cleared for this slip, and
-        /// opens the cash drawer on pin 2 or pin 5 (gbool.bDrawerPIN2) when bOpenDrawer is set.
-        /// gbool.bCut then returns to true, so a cleared cut applies to one slip only.
+        /// Ends a slip: feeds iSjekac lines, cuts unless PrintFlags.bCut was cleared for this slip, and
+        /// opens the cash drawer on pin 2 or pin 5 (PrintFlags.bDrawerPIN2) when bOpenDrawer is set.
+        /// PrintFlags.bCut then returns to true, so a cleared cut applies to one slip only.
         /// </summary>
         public void PrintFinish(Func<string, bool> print)
         {
             print(FeedPaper(iSjekac));
-            if (gbool.bCut) print(seq.CutPaper());
-            if (bOpenDrawer) print(gbool.bDrawerPIN2 ? seq.OpenCashDrawer2Pin() : seq.OpenCashDrawer5Pin());
-            gbool.bCut = true;
+            if (PrintFlags.bCut) print(seq.CutPaper());
+            if (bOpenDrawer) print(PrintFlags.bDrawerPIN2 ? seq.OpenCashDrawer2Pin() : seq.OpenCashDrawer5Pin());
+            PrintFlags.bCut = true;
         }
 
         /// <summary>QR code of the fiscal receipt ("datum;zki;jir;iznos"), see CEscape.PrintQr.</summary>

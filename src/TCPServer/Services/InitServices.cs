@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 namespace TCPServer.Services
 {
     /// <summary>
-    /// Loads startup configuration into the static holders AppSettings, gbool, rparams, DbSettings and FiscalSettings from
+    /// Loads startup configuration into the static holders AppSettings, PrintFlags, rparams, DbSettings and FiscalSettings from
     /// the registry and from C:\ZENTEMEX\TCP\settings.json. One RegistryKey field is reused, so only
     /// one key is open at a time.
     /// </summary>
@@ -272,10 +272,10 @@ namespace TCPServer.Services
             OpenRegistry(AndrRegBoolPath);
             // The registry value is cast to string, so a value stored as a DWORD would throw
             // InvalidCastException. Any string other than "0" counts as true.
-            gbool.bKuhProred = ((string)registry.GetValue("bProred", "0") == "0" ? false : true);
+            PrintFlags.bKuhProred = ((string)registry.GetValue("bProred", "0") == "0" ? false : true);
             // Defaults to "1", so double height is on when the value is absent.
-            gbool.bDoubleHight = ((string)registry.GetValue("bDoubleHight", "1") == "0" ? false : true);
-            gbool.bDrawerPIN2 = ((string)registry.GetValue("bDrawerPIN2", "0") == "0" ? false : true);
+            PrintFlags.bDoubleHight = ((string)registry.GetValue("bDoubleHight", "1") == "0" ? false : true);
+            PrintFlags.bDrawerPIN2 = ((string)registry.GetValue("bDrawerPIN2", "0") == "0" ? false : true);
             CloseRegistry();
         }
 

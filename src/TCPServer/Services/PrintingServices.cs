@@ -92,9 +92,9 @@ namespace TCPServer.Services
                     if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
                         // The disable-cut flag is read from the source printer before pr is
-                        // reassigned to the copy target. gbool.bCut is never set back to true in
+                        // reassigned to the copy target. PrintFlags.bCut is never set back to true in
                         // this method.
-                        if (pr.bDisableCut1) gbool.bCut = false;
+                        if (pr.bDisableCut1) PrintFlags.bCut = false;
                         pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -112,7 +112,7 @@ namespace TCPServer.Services
                     {
                         // pr may be the Copy1 target by now, so bDisableCut2 is read from the
                         // source slot. The same holds in the blocks below.
-                        if (AppSettings.Printers[3].bDisableCut2) gbool.bCut = false;
+                        if (AppSettings.Printers[3].bDisableCut2) PrintFlags.bCut = false;
                         pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -148,7 +148,7 @@ namespace TCPServer.Services
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
                     if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
-                        if (pr.bDisableCut1) gbool.bCut = false;
+                        if (pr.bDisableCut1) PrintFlags.bCut = false;
                         pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -164,7 +164,7 @@ namespace TCPServer.Services
                     }
                     if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (AppSettings.Printers[5].bDisableCut2) gbool.bCut = false;
+                        if (AppSettings.Printers[5].bDisableCut2) PrintFlags.bCut = false;
                         pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -198,7 +198,7 @@ namespace TCPServer.Services
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
                     if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
-                        if (pr.bDisableCut1) gbool.bCut = false;
+                        if (pr.bDisableCut1) PrintFlags.bCut = false;
                         pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -214,7 +214,7 @@ namespace TCPServer.Services
                     }
                     if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (AppSettings.Printers[6].bDisableCut2) gbool.bCut = false;
+                        if (AppSettings.Printers[6].bDisableCut2) PrintFlags.bCut = false;
                         pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -248,7 +248,7 @@ namespace TCPServer.Services
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
                     if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
-                        if (pr.bDisableCut1) gbool.bCut = false;
+                        if (pr.bDisableCut1) PrintFlags.bCut = false;
                         pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -264,7 +264,7 @@ namespace TCPServer.Services
                     }
                     if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (AppSettings.Printers[2].bDisableCut2) gbool.bCut = false;
+                        if (AppSettings.Printers[2].bDisableCut2) PrintFlags.bCut = false;
                         pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
@@ -319,12 +319,12 @@ namespace TCPServer.Services
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
                     {                        
-                        if (fJelo1) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 1", "21", s, artikli, operater, stol); }
-                        if (fJelo2) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 2", "22", s, artikli, operater, stol); }
-                        if (fSalata) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>SALATA", "23", s, artikli, operater, stol); }
-                        if (fDesert) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>DESERT", "24", s, artikli, operater, stol); }
-                        if (fPizza) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
-                        if (fSekundarni) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }
+                        if (fJelo1) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 1", "21", s, artikli, operater, stol); }
+                        if (fJelo2) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 2", "22", s, artikli, operater, stol); }
+                        if (fSalata) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>SALATA", "23", s, artikli, operater, stol); }
+                        if (fDesert) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>DESERT", "24", s, artikli, operater, stol); }
+                        if (fPizza) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
+                        if (fSekundarni) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }
                         lp.Close();
                     }
                     else
@@ -341,12 +341,12 @@ namespace TCPServer.Services
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
                     {                        
-                        if (fJelo1) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 1", "21", s, artikli, operater, stol); }
-                        if (fJelo2) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 2", "22", s, artikli, operater, stol); }
-                        if (fSalata) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>SALATA", "23", s, artikli, operater, stol); }
-                        if (fDesert) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>DESERT", "24", s, artikli, operater, stol); }
-                        if (fPizza) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
-                        if (fSekundarni) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }                        
+                        if (fJelo1) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 1", "21", s, artikli, operater, stol); }
+                        if (fJelo2) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 2", "22", s, artikli, operater, stol); }
+                        if (fSalata) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>SALATA", "23", s, artikli, operater, stol); }
+                        if (fDesert) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>DESERT", "24", s, artikli, operater, stol); }
+                        if (fPizza) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
+                        if (fSekundarni) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }                        
                         lp.Close();
                         // Returning here skips the error message below.
                         return szPrintMsg;
@@ -383,7 +383,7 @@ namespace TCPServer.Services
                         s = $"{item.Roba.PadRight(25)}({AppUtilities.Left(item.Jedinica_mjere, 3)}){AppUtilities.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
                         lp.PrintLine(pr.PrintTextDH(s));
                         if (item.Opis.TrimEnd().Length > 0) lp.PrintLine(pr.PrintTextDH("*" + item.Opis));
-                        if (gbool.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
+                        if (PrintFlags.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
                     }
                 }
             }
@@ -414,7 +414,7 @@ namespace TCPServer.Services
                         s = $"{item.Roba.PadRight(25)}({AppUtilities.Left(item.Jedinica_mjere, 3)}){AppUtilities.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
                         lp.PrintLine(pr.PrintTextDH(s));
                         if (item.Opis.TrimEnd().Length > 0) lp.PrintLine(pr.PrintTextDH("*" + item.Opis));
-                        if (gbool.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
+                        if (PrintFlags.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
                     }
                 }
             }
