@@ -54,7 +54,7 @@ namespace TCPServer
     public static bool bCut                 = true;
   }
 
-  public static class rparams
+  public static class CashRegisterParams
   {
     public static string szBlagajna         = "";
     public static bool bForceOneCopy        = false;

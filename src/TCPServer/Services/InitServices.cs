@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 namespace TCPServer.Services
 {
     /// <summary>
-    /// Loads startup configuration into the static holders AppSettings, PrintFlags, rparams, DbSettings and FiscalSettings from
+    /// Loads startup configuration into the static holders AppSettings, PrintFlags, CashRegisterParams, DbSettings and FiscalSettings from
     /// the registry and from C:\ZENTEMEX\TCP\settings.json. One RegistryKey field is reused, so only
     /// one key is open at a time.
     /// </summary>
@@ -287,10 +287,10 @@ namespace TCPServer.Services
         {
             // Load Android sss
             OpenRegistry(matRegParamsPath);
-            rparams.szBlagajna = (string)registry.GetValue("Blagajna", "999");
-            rparams.bForceOneCopy = ((int)registry.GetValue("bOneCopy", 0) > 0 ? true : false);
-            rparams.bOrdeOnDef = ((int)registry.GetValue("bDefOrder", 0) > 0 ? true : false);
-            rparams.szCashReg = (string)registry.GetValue("WorkBlag", "999");
+            CashRegisterParams.szBlagajna = (string)registry.GetValue("Blagajna", "999");
+            CashRegisterParams.bForceOneCopy = ((int)registry.GetValue("bOneCopy", 0) > 0 ? true : false);
+            CashRegisterParams.bOrdeOnDef = ((int)registry.GetValue("bDefOrder", 0) > 0 ? true : false);
+            CashRegisterParams.szCashReg = (string)registry.GetValue("WorkBlag", "999");
             // Envelopment connection variables for DB-1 ver 2.3 Blagajna
             DbSettings.BlgPassword = (string)registry.GetValue("password", "");
             DbSettings.szUidBlg = (string)registry.GetValue("user", "");
