@@ -44,12 +44,12 @@ namespace TCPServer
                 string sPnp = Grupa(sRacunXml, "Pnp", "Porez", out ReceiptParams.iPP);
                 string sOp = Grupa(sRacunXml, "OstaliPor", "Porez", out ReceiptParams.iOP);
                 string sNak = Grupa(sRacunXml, "Naknade", "Naknada", out ReceiptParams.iNAK);
-                xspec.IznosOslobPdv = AppUtilities.StrDec(Vrijednost(sRacunXml, "IznosOslobPdv"), 2);
-                xspec.IznosOslobPdvSpecified = xspec.IznosOslobPdv.Length > 0;
-                xspec.IznosMarza = AppUtilities.StrDec(Vrijednost(sRacunXml, "IznosMarza"), 2);
-                xspec.IznosMarzaSpecified = xspec.IznosMarza.Length > 0;
-                xspec.IznosNePodlOpor = AppUtilities.StrDec(Vrijednost(sRacunXml, "IznosNePodlOpor"), 2);
-                xspec.IznosNePodlOporSpecified = xspec.IznosNePodlOpor.Length > 0;
+                ReceiptOptionalAmounts.IznosOslobPdv = AppUtilities.StrDec(Vrijednost(sRacunXml, "IznosOslobPdv"), 2);
+                ReceiptOptionalAmounts.IznosOslobPdvSpecified = ReceiptOptionalAmounts.IznosOslobPdv.Length > 0;
+                ReceiptOptionalAmounts.IznosMarza = AppUtilities.StrDec(Vrijednost(sRacunXml, "IznosMarza"), 2);
+                ReceiptOptionalAmounts.IznosMarzaSpecified = ReceiptOptionalAmounts.IznosMarza.Length > 0;
+                ReceiptOptionalAmounts.IznosNePodlOpor = AppUtilities.StrDec(Vrijednost(sRacunXml, "IznosNePodlOpor"), 2);
+                ReceiptOptionalAmounts.IznosNePodlOporSpecified = ReceiptOptionalAmounts.IznosNePodlOpor.Length > 0;
                 ReceiptDetails.IznosUkupno = AppUtilities.StrDec(Vrijednost(sRacunXml, "IznosUkupno"), 2);
                 ReceiptDetails.NacinPlac = Vrijednost(sRacunXml, "NacinPlac");
                 ReceiptDetails.OibOper = Vrijednost(sRacunXml, "OibOper");
@@ -69,9 +69,9 @@ namespace TCPServer
                     + El("DatVrijeme", ReceiptHeaderData.DatVrijeme) + El("OznSlijed", ReceiptHeaderData.OznSlijed)
                     + "<tns:BrRac>" + El("BrOznRac", ReceiptFiles.BrOznRac) + El("OznPosPr", ReceiptFiles.OznPosPr) + El("OznNapUr", ReceiptFiles.OznNapUr) + "</tns:BrRac>"
                     + sPdv + sPnp + sOp
-                    + (xspec.IznosOslobPdvSpecified ? El("IznosOslobPdv", xspec.IznosOslobPdv) : "")
-                    + (xspec.IznosMarzaSpecified ? El("IznosMarza", xspec.IznosMarza) : "")
-                    + (xspec.IznosNePodlOporSpecified ? El("IznosNePodlOpor", xspec.IznosNePodlOpor) : "")
+                    + (ReceiptOptionalAmounts.IznosOslobPdvSpecified ? El("IznosOslobPdv", ReceiptOptionalAmounts.IznosOslobPdv) : "")
+                    + (ReceiptOptionalAmounts.IznosMarzaSpecified ? El("IznosMarza", ReceiptOptionalAmounts.IznosMarza) : "")
+                    + (ReceiptOptionalAmounts.IznosNePodlOporSpecified ? El("IznosNePodlOpor", ReceiptOptionalAmounts.IznosNePodlOpor) : "")
                     + sNak + El("IznosUkupno", ReceiptDetails.IznosUkupno) + El("NacinPlac", ReceiptDetails.NacinPlac)
                     + El("OibOper", ReceiptDetails.OibOper) + El("ZastKod", ReceiptDetails.ZastKod) + El("NakDost", ReceiptDetails.NakDost ? "true" : "false")
                     + (ReceiptDetails.ParagonBrRac.Length > 0 ? El("ParagonBrRac", ReceiptDetails.ParagonBrRac) : "")

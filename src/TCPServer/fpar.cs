@@ -60,7 +60,7 @@ namespace TCPServer
   }
 
   // Optional amounts of the receipt; each is sent only when its Specified flag is set.
-  public static class xspec
+  public static class ReceiptOptionalAmounts
   {
     public static bool IznosOslobPdvSpecified   = false;
     public static string IznosOslobPdv          = "";
