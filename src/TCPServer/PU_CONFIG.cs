@@ -260,7 +260,7 @@ namespace TCPServer
             int port;
             // A port that does not parse as a number is ignored, and the previous AppSettings.TcpPort
             // stays.
-            if (int.TryParse(tb_port.Text.ToString(), out port))
+            if (int.TryParse(tb_port.Text, out port))
             {
                 AppSettings.TcpPort = port;
             }
@@ -357,10 +357,10 @@ namespace TCPServer
             SetDfltParams();
             PrinterModel printer = new PrinterModel(
                 cb_printer.SelectedIndex,
-                tb_naziv.Text.ToString(),
+                tb_naziv.Text,
                 cb_driver.SelectedItem.ToString(),
                 cb_code.SelectedItem.ToString(),
-                tb_printer_port.Text.ToString(),
+                tb_printer_port.Text,
                 cb_upper.Checked,
                 cb_raw.Checked,
                 Decimal.ToInt32(num_left.Value),

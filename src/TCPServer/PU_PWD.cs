@@ -8,7 +8,7 @@ namespace TCPServer
   public class PU_PWD : Form
   {
     private int iPwdCall=0;
-    private IContainer components = (IContainer) null;
+    private IContainer components = null;
     private PictureBox pictureBox1;
     private Button buttonPwd;
     private TextBox textPwd;
@@ -42,7 +42,7 @@ namespace TCPServer
       if (e.KeyChar != '\r')
         return;
       e.Handled = true;
-      this.buttonPwd_Click(sender, (EventArgs) e);
+      this.buttonPwd_Click(sender, e);
     }
 
     protected override void Dispose(bool disposing)
@@ -59,7 +59,7 @@ namespace TCPServer
       this.textPwd = new TextBox();
       ((ISupportInitialize) this.pictureBox1).BeginInit();
       this.SuspendLayout();
-      this.pictureBox1.Image = (Image) Properties.Resources.pwd_key;
+      this.pictureBox1.Image = Properties.Resources.pwd_key;
       this.pictureBox1.Location = new Point(-7, 2);
       this.pictureBox1.Name = "pictureBox1";
       this.pictureBox1.Size = new Size(100, 50);
@@ -88,9 +88,9 @@ namespace TCPServer
       this.AutoScaleMode = AutoScaleMode.Font;
       this.BackColor = SystemColors.GradientInactiveCaption;
       this.ClientSize = new Size(337, 63);
-      this.Controls.Add((Control) this.textPwd);
-      this.Controls.Add((Control) this.buttonPwd);
-      this.Controls.Add((Control) this.pictureBox1);
+      this.Controls.Add(this.textPwd);
+      this.Controls.Add(this.buttonPwd);
+      this.Controls.Add(this.pictureBox1);
       this.MaximizeBox = false;
       this.MinimizeBox = false;
       this.Name = nameof (PU_PWD);

@@ -134,7 +134,7 @@ namespace TCPServer
                 catch (Exception e)
                 {
                     bas.Status = "0";
-                    bas.Msg = "ERROR Deserialize Object" + e.Message.ToString();
+                    bas.Msg = "ERROR Deserialize Object" + e.Message;
                     AppUtilities.TrcLogA("ERRe", string.Format("ERROR sxception ??: {0}", bas.Msg));
                     return new JavaScriptSerializer().Serialize(bas);
                 }
@@ -166,7 +166,7 @@ namespace TCPServer
                 catch (Exception e)
                 {
                     bas.Status = "0";
-                    bas.Msg = "ERROR Deserialize Object" + e.Message.ToString();
+                    bas.Msg = "ERROR Deserialize Object" + e.Message;
                     return new JavaScriptSerializer().Serialize(bas);
                 }
 
@@ -206,7 +206,7 @@ namespace TCPServer
                   bas.Status  = "0";
                   bas.ZKI     = "";
                   bas.JIR     = "";
-                  bas.UUID    = exp.Message.ToString();
+                  bas.UUID    = exp.Message;
                   JavaScriptSerializer s = new JavaScriptSerializer();
                   return s.Serialize(bas);
                 }

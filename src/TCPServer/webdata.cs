@@ -232,7 +232,7 @@ namespace TCPServer
             catch (Exception ee)
             {
                 n = 0;
-                sMsg = ee.Message.ToString();
+                sMsg = ee.Message;
             }
 
             if (n == 1)

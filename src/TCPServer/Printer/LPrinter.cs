@@ -209,7 +209,7 @@ namespace TCPServer.Printer
             if (cp.Contains(">csdz"))
             {
               bytes = Encoding.GetEncoding(1250).GetBytes(outputstring);
-              nLength = Convert.ToInt32(bytes.Length);
+              nLength = bytes.Length;
               
               for (int i = 0; i < bytes.Length; i++)
               {
@@ -228,7 +228,7 @@ namespace TCPServer.Printer
             else if (cp.Contains(">437"))
             {
               bytes = Encoding.GetEncoding(1250).GetBytes(outputstring);
-              nLength = Convert.ToInt32(bytes.Length);
+              nLength = bytes.Length;
 
               for (int i = 0; i < bytes.Length; i++)
               {
@@ -248,12 +248,12 @@ namespace TCPServer.Printer
             else if (cp.Contains(">1250"))
             {
               bytes = Encoding.GetEncoding(1250).GetBytes(outputstring);
-              nLength = Convert.ToInt32(bytes.Length);
+              nLength = bytes.Length;
             }
             else
             {
               bytes = Encoding.GetEncoding(852).GetBytes(outputstring);
-              nLength = Convert.ToInt32(bytes.Length);
+              nLength = bytes.Length;
             }
 
             unmanagedBytes = Marshal.AllocCoTaskMem(nLength);
@@ -288,7 +288,7 @@ namespace TCPServer.Printer
             Int32 nLength = 0;
 
             bytes = Encoding.GetEncoding(1250).GetBytes(outputstring);
-            nLength = Convert.ToInt32(bytes.Length);
+            nLength = bytes.Length;
 
             unmanagedBytes = Marshal.AllocCoTaskMem(nLength);
             Marshal.Copy(bytes, 0, unmanagedBytes, nLength);
@@ -308,7 +308,7 @@ namespace TCPServer.Printer
         IntPtr unmanagedBytes = new IntPtr();
         Int32 dwWritten = 0;
 
-        Int32 nLength = Convert.ToInt32(bytes_cp.Length);
+        Int32 nLength = bytes_cp.Length;
 
             unmanagedBytes = Marshal.AllocCoTaskMem(nLength);
             Marshal.Copy(bytes_cp, 0, unmanagedBytes, nLength);
