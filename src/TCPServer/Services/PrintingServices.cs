@@ -30,10 +30,10 @@ namespace TCPServer.Services
         {
             bool fLastPrnt1, fLastPrnt2, fSekundarni = false;
 
-            bool fJelo1 = false, fKuhinja = false, fJelo2 = false, fSalata = false, fDesert = false,
+            bool fJelo1 = false, fSank = false, fJelo2 = false, fSalata = false, fDesert = false,
                 fPizza = false;
 
-            bool print13 = false, print14 = false, print15 = false;
+            bool fKuhinja3 = false, fKuhinja4 = false, fKuhinja2 = false;
 
             // One timestamp line is shared by every slip of this order, so all copies show the
             // same time.
@@ -43,32 +43,32 @@ namespace TCPServer.Services
             foreach (var item in artikli)
             {
                 // Items whose code starts with 'D' are never printed. Any code not listed,
-                // including an empty one, goes to SANK (fKuhinja) and is cleared, so the SANK
+                // including an empty one, goes to SANK (fSank) and is cleared, so the SANK
                 // slip (position "") lists it.
                 if (item.Mj_boniranja.Length == 0 || item.Mj_boniranja[0] != 'D')
                 {
                     // Only the exact code "2" marks secondary items, and codes like "20" fall
-                    // through to fKuhinja.
+                    // through to fSank.
                     if (item.Mj_boniranja == "2" && item.Mj_boniranja.TrimEnd().Length == 1) fSekundarni = true;
                     else if (item.Mj_boniranja == "21") fJelo1 = true;
                     else if (item.Mj_boniranja == "22") fJelo2 = true;
                     else if (item.Mj_boniranja == "23") fSalata = true;
                     else if (item.Mj_boniranja == "24") fDesert = true;
                     else if (item.Mj_boniranja == "25") fPizza = true;
-                    else if (item.Mj_boniranja == "27") print15 = true;
-                    else if (item.Mj_boniranja == "28") print13 = true;
-                    else if (item.Mj_boniranja == "29") print14 = true;
-                    else { fKuhinja = true; item.Mj_boniranja = ""; }
+                    else if (item.Mj_boniranja == "27") fKuhinja2 = true;
+                    else if (item.Mj_boniranja == "28") fKuhinja3 = true;
+                    else if (item.Mj_boniranja == "29") fKuhinja4 = true;
+                    else { fSank = true; item.Mj_boniranja = ""; }
                 }
             }
 
             string szPrintMsg = "";            
 
-            if ((print15 || print13 || print14 || fKuhinja))
+            if ((fKuhinja2 || fKuhinja3 || fKuhinja4 || fSank))
             {
-                // The non-short-circuit & still evaluates print15, which has no side effects here,
+                // The non-short-circuit & still evaluates fKuhinja2, which has no side effects here,
                 // so behaviour matches &&.
-                if (AppSettings.Printers[3] != null & print15)
+                if (AppSettings.Printers[3] != null & fKuhinja2)
                 {
                     pr = AppSettings.Printers[3];
                     lp.PrinterName = pr.GetNaziv();
@@ -79,7 +79,7 @@ namespace TCPServer.Services
                         // PrintKuhinjaCopy2x, which ignores Aktivna, so they still list those
                         // items.
                         PrintKuhinja2x(lp, pr, "KUH-2", "27", s, artikli, operater, stol);
-                        print15 = false;
+                        fKuhinja2 = false;
                         lp.Close();
                     }
                     else
@@ -128,7 +128,7 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (AppSettings.Printers[5] != null & print13)
+                if (AppSettings.Printers[5] != null & fKuhinja3)
                 {
                     pr = AppSettings.Printers[5];
                     lp.PrinterName = pr.GetNaziv();
@@ -136,7 +136,7 @@ namespace TCPServer.Services
                     if (lp.Open(pr.GetNaziv()))
                     {
                         PrintKuhinja2x(lp, pr, "KUH-3", "28", s, artikli, operater, stol);
-                        print13 = false;
+                        fKuhinja3 = false;
                         lp.Close();
                     }
                     else
@@ -180,7 +180,7 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (AppSettings.Printers[6] != null & print14)
+                if (AppSettings.Printers[6] != null & fKuhinja4)
                 {
                     pr = AppSettings.Printers[6];
                     lp.PrinterName = pr.GetNaziv();
@@ -188,7 +188,7 @@ namespace TCPServer.Services
                     if (lp.Open(pr.GetNaziv()))
                     {
                         PrintKuhinja2x(lp, pr, "KUH-4", "29", s, artikli, operater, stol);
-                        print14 = false;
+                        fKuhinja4 = false;
                         lp.Close();
                     }
                     else
@@ -230,7 +230,7 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (AppSettings.Printers[2] != null & fKuhinja)
+                if (AppSettings.Printers[2] != null & fSank)
                 {
                     pr = AppSettings.Printers[2];
                     lp.PrinterName = pr.GetNaziv();
@@ -238,7 +238,7 @@ namespace TCPServer.Services
                     if (lp.Open(pr.GetNaziv()))
                     {
                         PrintKuhinja2x(lp, pr, "SANK", "", s, artikli, operater, stol);
-                        fKuhinja = false;
+                        fSank = false;
                         lp.Close();
                     }
                     else
