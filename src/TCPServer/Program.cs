@@ -53,10 +53,10 @@ namespace TCPServer
                 System.Environment.Exit(0);
             }
 
-            InitServices ii = new InitServices();
-            ii.InitAll();
+            InitServices init = new InitServices();
+            init.InitAll();
 
-            string strW = string.Empty;
+            string sFixIPAddress = string.Empty;
             RegistryKey regFormInfo = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\RI.POS_MAT\xprog\Form");
             if (regFormInfo != null)
             {
@@ -70,7 +70,7 @@ namespace TCPServer
                     regFormInfo.SetValue("TargetLinkArh", "https://cis.porezna-uprava.hr:8449/FiskalizacijaService; " +
                                                           "https://cistest.apis-it.hr:8449/FiskalizacijaServiceTest");
                 }
-                strW = (string)regFormInfo.GetValue("FixIPAdrress", "");
+                sFixIPAddress = (string)regFormInfo.GetValue("FixIPAdrress", "");
                 string fixIP = (string)regFormInfo.GetValue("sbFixIP", "");
                 if (fixIP == "1")
                 {
@@ -105,9 +105,9 @@ namespace TCPServer
 
             // A fixed IP is used only when the flag is "1" and an address is stored.
             // IPAddress.Parse throws on a malformed value, and that exception is not caught.
-            if (AppSettings.bFixIP && strW.Length > 0)
+            if (AppSettings.bFixIP && sFixIPAddress.Length > 0)
             {
-                IPAddress fixT = IPAddress.Parse(strW);
+                IPAddress fixT = IPAddress.Parse(sFixIPAddress);
                 Task.Factory.StartNew(() => AppUtilities.TcpServer(fixT, AppSettings.TcpPort));
             }
             else
