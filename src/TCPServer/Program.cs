@@ -100,7 +100,6 @@ namespace TCPServer
                AppUtilities.DohvatiCertZipFile(strExepath, FiscalSettings.sAplCerPath);
             }
 
-            TCPSrv tcpR = new TCPSrv();
             AppSettings.IPs = TCPSrv.getAvailableNetworkAdapters();
 
             // A fixed IP is used only when the flag is "1" and an address is stored.
