@@ -9,9 +9,10 @@ using System.Web.Script.Serialization;
 namespace TCPServer.Services
 {
     /// <summary>
-    /// Loads startup configuration into the static holders AppSettings, PrintFlags, CashRegisterParams, DbSettings and FiscalSettings from
-    /// the registry and from C:\ZENTEMEX\TCP\settings.json. One RegistryKey field is reused, so only
-    /// one key is open at a time.
+    /// Loads startup configuration into the static holders AppSettings, PrintFlags,
+    /// CashRegisterParams, DbSettings and FiscalSettings from the registry and from
+    /// C:\ZENTEMEX\TCP\settings.json. One RegistryKey field is reused, so only one key is open at a
+    /// time.
     /// </summary>
     class InitServices
     {
