@@ -26,9 +26,9 @@ namespace TCPServer
         static void Main()
         {
             string strExepath = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            rpar.AssemblyProduct = utt.GetAssembProduct();
-            rpar.AssemblyVersion = utt.GetAssembVer();
-            bpar.sStartupPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
+            AppSettings.AssemblyProduct = AppUtilities.GetAssembProduct();
+            AppSettings.AssemblyVersion = AppUtilities.GetAssembVer();
+            DbSettings.sStartupPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
 
             // test duplicate version
             Process currentProcess = Process.GetCurrentProcess();
@@ -53,32 +53,32 @@ namespace TCPServer
                 System.Environment.Exit(0);
             }
 
-            InitServices ii = new InitServices();
-            ii.InitAll();
+            InitServices init = new InitServices();
+            init.InitAll();
 
-            string strW = string.Empty;
+            string sFixIPAddress = string.Empty;
             RegistryKey regFormInfo = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\RI.POS_MAT\xprog\Form");
             if (regFormInfo != null)
             {
-                apar.Targetlink = (string)regFormInfo.GetValue("Targetlink", "");
+                FiscalSettings.Targetlink = (string)regFormInfo.GetValue("Targetlink", "");
                 // On first run, the production service link is stored, together with a reference
                 // list of the production and test links.
-                if (apar.Targetlink == "")
+                if (FiscalSettings.Targetlink == "")
                 {
-                    apar.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
-                    regFormInfo.SetValue("Targetlink", apar.Targetlink);
+                    FiscalSettings.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
+                    regFormInfo.SetValue("Targetlink", FiscalSettings.Targetlink);
                     regFormInfo.SetValue("TargetLinkArh", "https://cis.porezna-uprava.hr:8449/FiskalizacijaService; " +
                                                           "https://cistest.apis-it.hr:8449/FiskalizacijaServiceTest");
                 }
-                strW = (string)regFormInfo.GetValue("FixIPAdrress", "");
+                sFixIPAddress = (string)regFormInfo.GetValue("FixIPAdrress", "");
                 string fixIP = (string)regFormInfo.GetValue("sbFixIP", "");
                 if (fixIP == "1")
                 {
-                    rpar.bFixIP = true;
+                    AppSettings.bFixIP = true;
                 }
                 else
                 {
-                    rpar.bFixIP = false;
+                    AppSettings.bFixIP = false;
                 }
                 regFormInfo.Close();
             }
@@ -90,33 +90,32 @@ namespace TCPServer
 
             // IndexOf("Test") is case-sensitive and must be greater than 0, so a link containing
             // "Test" selects the test certificate.
-            if (apar.Targetlink.IndexOf("Test") > 0)
-                apar.sAplCerPath = strExepath + @"\fiskalcistest.cer";
+            if (FiscalSettings.Targetlink.IndexOf("Test") > 0)
+                FiscalSettings.sAplCerPath = strExepath + @"\fiskalcistest.cer";
             else
-                apar.sAplCerPath = strExepath + @"\fiskalcis.cer";
+                FiscalSettings.sAplCerPath = strExepath + @"\fiskalcis.cer";
 
-            if (!File.Exists(apar.sAplCerPath))
+            if (!File.Exists(FiscalSettings.sAplCerPath))
             {
-               utt.DohvatiCertZipFile(strExepath, apar.sAplCerPath);
+               AppUtilities.DohvatiCertZipFile(strExepath, FiscalSettings.sAplCerPath);
             }
 
-            TCPSrv tcpR = new TCPSrv();
-            rpar.IPs = TCPSrv.getAvailableNetworkAdapters();
+            AppSettings.IPs = TCPSrv.getAvailableNetworkAdapters();
 
             // A fixed IP is used only when the flag is "1" and an address is stored.
             // IPAddress.Parse throws on a malformed value, and that exception is not caught.
-            if (rpar.bFixIP && strW.Length > 0)
+            if (AppSettings.bFixIP && sFixIPAddress.Length > 0)
             {
-                IPAddress fixT = IPAddress.Parse(strW);
-                Task.Factory.StartNew(() => utt.TcpServer(fixT, rpar.TcpPort));
+                IPAddress fixT = IPAddress.Parse(sFixIPAddress);
+                Task.Factory.StartNew(() => AppUtilities.TcpServer(fixT, AppSettings.TcpPort));
             }
             else
             {
                 // A negative adapter index is clamped to 0; an empty adapter list still throws on
                 // the indexer.
-                if (rpar.TcpIpAdressPosition < 0) rpar.TcpIpAdressPosition = 0;
-                IPAddress selectedIP = rpar.IPs[rpar.TcpIpAdressPosition];
-                Task.Factory.StartNew(() => utt.TcpServer(selectedIP, rpar.TcpPort));
+                if (AppSettings.TcpIpAdressPosition < 0) AppSettings.TcpIpAdressPosition = 0;
+                IPAddress selectedIP = AppSettings.IPs[AppSettings.TcpIpAdressPosition];
+                Task.Factory.StartNew(() => AppUtilities.TcpServer(selectedIP, AppSettings.TcpPort));
             }
 
             Application.EnableVisualStyles();

@@ -220,7 +220,7 @@ namespace TCPServer.Tests
         {
             string[] names = { "bProred", "bDoubleHight", "bDrawerPIN2" };
             object[] old = names.Select(n => Registry.GetValue(Hkcu + BoolKey, n, null)).ToArray();
-            bool prored = !gbool.bKuhProred, dh = !gbool.bDoubleHight, pin2 = !gbool.bDrawerPIN2;
+            bool prored = !PrintFlags.bKuhProred, dh = !PrintFlags.bDoubleHight, pin2 = !PrintFlags.bDrawerPIN2;
             Form globalParams = null;
             try
             {
@@ -237,9 +237,9 @@ namespace TCPServer.Tests
                 Assert.Equal(new[] { "PU_CONFIG", "GLOBAL_PARAMS" }, seen);
                 Assert.True(globalParams.IsDisposed);
 
-                gbool.bKuhProred = !prored; gbool.bDoubleHight = !dh; gbool.bDrawerPIN2 = !pin2;
+                PrintFlags.bKuhProred = !prored; PrintFlags.bDoubleHight = !dh; PrintFlags.bDrawerPIN2 = !pin2;
                 new InitServices().InitAll();
-                Assert.Equal(new[] { prored, dh, pin2 }, new[] { gbool.bKuhProred, gbool.bDoubleHight, gbool.bDrawerPIN2 });
+                Assert.Equal(new[] { prored, dh, pin2 }, new[] { PrintFlags.bKuhProred, PrintFlags.bDoubleHight, PrintFlags.bDrawerPIN2 });
             }
             finally
             {
@@ -252,18 +252,18 @@ namespace TCPServer.Tests
         [Fact]
         public void O_programu_shows_production_only_for_the_tax_office_link_and_the_version()
         {
-            string link = apar.Targetlink;
+            string link = FiscalSettings.Targetlink;
             string ver = typeof(AppUtilities).Assembly.GetName().Version.ToString().Substring(0, 10);
             try
             {
-                apar.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
+                FiscalSettings.Targetlink = "https://cis.porezna-uprava.hr:8449/FiskalizacijaService";
                 Assert.Equal(new[] { "PRODUKCIJA Version = " + ver }, Drive(TrayClick("O programu")));
-                apar.Targetlink = "http://127.0.0.1:8449/FiskalizacijaServiceTest";
+                FiscalSettings.Targetlink = "http://127.0.0.1:8449/FiskalizacijaServiceTest";
                 Assert.Equal(new[] { "D E M O Version = " + ver }, Drive(TrayClick("O programu")));
             }
             finally
             {
-                apar.Targetlink = link;
+                FiscalSettings.Targetlink = link;
             }
         }
     }

@@ -30,10 +30,10 @@ namespace TCPServer.Services
         {
             bool fLastPrnt1, fLastPrnt2, fSekundarni = false;
 
-            bool fJelo1 = false, fKuhinja = false, fJelo2 = false, fSalata = false, fDesert = false,
+            bool fJelo1 = false, fSank = false, fJelo2 = false, fSalata = false, fDesert = false,
                 fPizza = false;
 
-            bool print13 = false, print14 = false, print15 = false;
+            bool fKuhinja3 = false, fKuhinja4 = false, fKuhinja2 = false;
 
             // One timestamp line is shared by every slip of this order, so all copies show the
             // same time.
@@ -43,34 +43,34 @@ namespace TCPServer.Services
             foreach (var item in artikli)
             {
                 // Items whose code starts with 'D' are never printed. Any code not listed,
-                // including an empty one, goes to SANK (fKuhinja) and is cleared, so the SANK
+                // including an empty one, goes to SANK (fSank) and is cleared, so the SANK
                 // slip (position "") lists it.
                 if (item.Mj_boniranja.Length == 0 || item.Mj_boniranja[0] != 'D')
                 {
                     // Only the exact code "2" marks secondary items, and codes like "20" fall
-                    // through to fKuhinja.
+                    // through to fSank.
                     if (item.Mj_boniranja == "2" && item.Mj_boniranja.TrimEnd().Length == 1) fSekundarni = true;
                     else if (item.Mj_boniranja == "21") fJelo1 = true;
                     else if (item.Mj_boniranja == "22") fJelo2 = true;
                     else if (item.Mj_boniranja == "23") fSalata = true;
                     else if (item.Mj_boniranja == "24") fDesert = true;
                     else if (item.Mj_boniranja == "25") fPizza = true;
-                    else if (item.Mj_boniranja == "27") print15 = true;
-                    else if (item.Mj_boniranja == "28") print13 = true;
-                    else if (item.Mj_boniranja == "29") print14 = true;
-                    else { fKuhinja = true; item.Mj_boniranja = ""; }
+                    else if (item.Mj_boniranja == "27") fKuhinja2 = true;
+                    else if (item.Mj_boniranja == "28") fKuhinja3 = true;
+                    else if (item.Mj_boniranja == "29") fKuhinja4 = true;
+                    else { fSank = true; item.Mj_boniranja = ""; }
                 }
             }
 
             string szPrintMsg = "";            
 
-            if ((print15 || print13 || print14 || fKuhinja))
+            if ((fKuhinja2 || fKuhinja3 || fKuhinja4 || fSank))
             {
-                // The non-short-circuit & still evaluates print15, which has no side effects here,
+                // The non-short-circuit & still evaluates fKuhinja2, which has no side effects here,
                 // so behaviour matches &&.
-                if (rpar.Printers[3] != null & print15)
+                if (AppSettings.Printers[3] != null & fKuhinja2)
                 {
-                    pr = rpar.Printers[3];
+                    pr = AppSettings.Printers[3];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
@@ -79,7 +79,7 @@ namespace TCPServer.Services
                         // PrintKuhinjaCopy2x, which ignores Aktivna, so they still list those
                         // items.
                         PrintKuhinja2x(lp, pr, "KUH-2", "27", s, artikli, operater, stol);
-                        print15 = false;
+                        fKuhinja2 = false;
                         lp.Close();
                     }
                     else
@@ -89,13 +89,13 @@ namespace TCPServer.Services
                     // Example: iCopy1 = 5 gives index 4, which is the slot with position 5. A
                     // value of 0 gives -1 and skips the copy.
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                    if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                    if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
                         // The disable-cut flag is read from the source printer before pr is
-                        // reassigned to the copy target. gbool.bCut is never set back to true in
+                        // reassigned to the copy target. PrintFlags.bCut is never set back to true in
                         // this method.
-                        if (pr.bDisableCut1) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy1];
+                        if (pr.bDisableCut1) PrintFlags.bCut = false;
+                        pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -108,12 +108,12 @@ namespace TCPServer.Services
                             szPrintMsg += "Error printer PRN-4 Copy1 !!";
                         }
                     }
-                    if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                    if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
                         // pr may be the Copy1 target by now, so bDisableCut2 is read from the
                         // source slot. The same holds in the blocks below.
-                        if (rpar.Printers[3].bDisableCut2) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy2];
+                        if (AppSettings.Printers[3].bDisableCut2) PrintFlags.bCut = false;
+                        pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -128,15 +128,15 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (rpar.Printers[5] != null & print13)
+                if (AppSettings.Printers[5] != null & fKuhinja3)
                 {
-                    pr = rpar.Printers[5];
+                    pr = AppSettings.Printers[5];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
                     {
                         PrintKuhinja2x(lp, pr, "KUH-3", "28", s, artikli, operater, stol);
-                        print13 = false;
+                        fKuhinja3 = false;
                         lp.Close();
                     }
                     else
@@ -146,10 +146,10 @@ namespace TCPServer.Services
                     // Copy targets are read even when the main printer failed to open, so copies
                     // still print.
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                    if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                    if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
-                        if (pr.bDisableCut1) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy1];
+                        if (pr.bDisableCut1) PrintFlags.bCut = false;
+                        pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -162,10 +162,10 @@ namespace TCPServer.Services
                             szPrintMsg += "Error printer PRN-6 Copy1 !!";
                         }
                     }
-                    if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                    if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (rpar.Printers[5].bDisableCut2) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy2];
+                        if (AppSettings.Printers[5].bDisableCut2) PrintFlags.bCut = false;
+                        pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -180,15 +180,15 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (rpar.Printers[6] != null & print14)
+                if (AppSettings.Printers[6] != null & fKuhinja4)
                 {
-                    pr = rpar.Printers[6];
+                    pr = AppSettings.Printers[6];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
                     {
                         PrintKuhinja2x(lp, pr, "KUH-4", "29", s, artikli, operater, stol);
-                        print14 = false;
+                        fKuhinja4 = false;
                         lp.Close();
                     }
                     else
@@ -196,10 +196,10 @@ namespace TCPServer.Services
                         szPrintMsg += "Error printer PRN-7 !!";
                     }
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                    if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                    if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
-                        if (pr.bDisableCut1) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy1];
+                        if (pr.bDisableCut1) PrintFlags.bCut = false;
+                        pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -212,10 +212,10 @@ namespace TCPServer.Services
                             szPrintMsg += "Error printer PRN-7 Copy1 !!";
                         }
                     }
-                    if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                    if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (rpar.Printers[6].bDisableCut2) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy2];
+                        if (AppSettings.Printers[6].bDisableCut2) PrintFlags.bCut = false;
+                        pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -230,15 +230,15 @@ namespace TCPServer.Services
                     }
                 }
 
-                if (rpar.Printers[2] != null & fKuhinja)
+                if (AppSettings.Printers[2] != null & fSank)
                 {
-                    pr = rpar.Printers[2];
+                    pr = AppSettings.Printers[2];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
                     {
                         PrintKuhinja2x(lp, pr, "SANK", "", s, artikli, operater, stol);
-                        fKuhinja = false;
+                        fSank = false;
                         lp.Close();
                     }
                     else
@@ -246,10 +246,10 @@ namespace TCPServer.Services
                         szPrintMsg += "Error printer PRN-3 !!";
                     }
                     int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                    if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                    if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                     {
-                        if (pr.bDisableCut1) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy1];
+                        if (pr.bDisableCut1) PrintFlags.bCut = false;
+                        pr = AppSettings.Printers[iCopy1];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -262,10 +262,10 @@ namespace TCPServer.Services
                             szPrintMsg += "Error printer PRN-3 Copy1 !!";
                         }
                     }
-                    if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                    if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                     {
-                        if (rpar.Printers[2].bDisableCut2) gbool.bCut = false;
-                        pr = rpar.Printers[iCopy2];
+                        if (AppSettings.Printers[2].bDisableCut2) PrintFlags.bCut = false;
+                        pr = AppSettings.Printers[iCopy2];
                         lp.PrinterName = pr.GetNaziv();
                         lp.CP = pr.szKodnaStrana;
                         if (lp.Open(pr.GetNaziv()))
@@ -283,9 +283,9 @@ namespace TCPServer.Services
 
             // Runs independently of the block above, so one order can print on both SANK and the
             // kitchen.
-            if ((rpar.Printers[1] != null) && (fSekundarni | fJelo1 | fJelo2 | fSalata | fDesert | fPizza))
+            if ((AppSettings.Printers[1] != null) && (fSekundarni | fJelo1 | fJelo2 | fSalata | fDesert | fPizza))
             {
-                pr = rpar.Printers[1];
+                pr = AppSettings.Printers[1];
                 lp.PrinterName = pr.GetNaziv();
                 lp.CP = pr.szKodnaStrana;
                 if (lp.Open(pr.GetNaziv()))
@@ -305,26 +305,26 @@ namespace TCPServer.Services
                     szPrintMsg += "Error printer kuhinje PRN-2 !!";
                 }
 
-                // The shared pr is reused: if slot 1 failed to open, pr is still rpar.Printers[1],
+                // The shared pr is reused: if slot 1 failed to open, pr is still AppSettings.Printers[1],
                 // so the copies work the same either way.
                 int iCopy1 = pr.iCopy1 - 1, iCopy2 = pr.iCopy2 - 1;
-                if (iCopy1 >= 0 && (iCopy1 < 7) && rpar.Printers[iCopy1] != null)
+                if (iCopy1 >= 0 && (iCopy1 < 7) && AppSettings.Printers[iCopy1] != null)
                 {
                     // fLastPrnt1 captures the source flag before pr changes, then clears the cut
                     // before every copy slip.
                     fLastPrnt1 = false;                
                     if (pr.bDisableCut1) fLastPrnt1 = true;
-                    pr = rpar.Printers[iCopy1];
+                    pr = AppSettings.Printers[iCopy1];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
                     {                        
-                        if (fJelo1) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 1", "21", s, artikli, operater, stol); }
-                        if (fJelo2) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 2", "22", s, artikli, operater, stol); }
-                        if (fSalata) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>SALATA", "23", s, artikli, operater, stol); }
-                        if (fDesert) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>DESERT", "24", s, artikli, operater, stol); }
-                        if (fPizza) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
-                        if (fSekundarni) { if (fLastPrnt1) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }
+                        if (fJelo1) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 1", "21", s, artikli, operater, stol); }
+                        if (fJelo2) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 2", "22", s, artikli, operater, stol); }
+                        if (fSalata) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>SALATA", "23", s, artikli, operater, stol); }
+                        if (fDesert) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>DESERT", "24", s, artikli, operater, stol); }
+                        if (fPizza) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
+                        if (fSekundarni) { if (fLastPrnt1) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }
                         lp.Close();
                     }
                     else
@@ -332,21 +332,21 @@ namespace TCPServer.Services
                         szPrintMsg += "Error printer kuhinje PRN-2 Copy1 !!";
                     }
                 }
-                if (iCopy2 >= 0 && (iCopy2 < 7) && rpar.Printers[iCopy2] != null)
+                if (iCopy2 >= 0 && (iCopy2 < 7) && AppSettings.Printers[iCopy2] != null)
                 {
                     fLastPrnt2 = false;
-                    if (rpar.Printers[1].bDisableCut2) fLastPrnt2 = true;
-                    pr = rpar.Printers[iCopy2];
+                    if (AppSettings.Printers[1].bDisableCut2) fLastPrnt2 = true;
+                    pr = AppSettings.Printers[iCopy2];
                     lp.PrinterName = pr.GetNaziv();
                     lp.CP = pr.szKodnaStrana;
                     if (lp.Open(pr.GetNaziv()))
                     {                        
-                        if (fJelo1) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 1", "21", s, artikli, operater, stol); }
-                        if (fJelo2) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 2", "22", s, artikli, operater, stol); }
-                        if (fSalata) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>SALATA", "23", s, artikli, operater, stol); }
-                        if (fDesert) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>DESERT", "24", s, artikli, operater, stol); }
-                        if (fPizza) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
-                        if (fSekundarni) { if (fLastPrnt2) gbool.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }                        
+                        if (fJelo1) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 1", "21", s, artikli, operater, stol); }
+                        if (fJelo2) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>JELO 2", "22", s, artikli, operater, stol); }
+                        if (fSalata) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>SALATA", "23", s, artikli, operater, stol); }
+                        if (fDesert) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>DESERT", "24", s, artikli, operater, stol); }
+                        if (fPizza) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>PIZZA", "25", s, artikli, operater, stol); }
+                        if (fSekundarni) { if (fLastPrnt2) PrintFlags.bCut = false; PrintKuhinjaCopy2x(lp, pr, ">>(2)", "2", s, artikli, operater, stol); }                        
                         lp.Close();
                         // Returning here skips the error message below.
                         return szPrintMsg;
@@ -380,10 +380,10 @@ namespace TCPServer.Services
                         // Example: Roba is padded to 25 characters, the unit is cut to 3
                         // characters in brackets, and the quantity is formatted with 3 decimals
                         // and left-padded to 10. The line is about 40 characters.
-                        s = $"{item.Roba.PadRight(25)}({utt.Left(item.Jedinica_mjere, 3)}){utt.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
+                        s = $"{item.Roba.PadRight(25)}({AppUtilities.Left(item.Jedinica_mjere, 3)}){AppUtilities.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
                         lp.PrintLine(pr.PrintTextDH(s));
                         if (item.Opis.TrimEnd().Length > 0) lp.PrintLine(pr.PrintTextDH("*" + item.Opis));
-                        if (gbool.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
+                        if (PrintFlags.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
                     }
                 }
             }
@@ -411,10 +411,10 @@ namespace TCPServer.Services
                 {
                     if (item.Mj_boniranja.Equals(position))
                     {
-                        s = $"{item.Roba.PadRight(25)}({utt.Left(item.Jedinica_mjere, 3)}){utt.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
+                        s = $"{item.Roba.PadRight(25)}({AppUtilities.Left(item.Jedinica_mjere, 3)}){AppUtilities.StrDec(item.Kolicina.ToString(), 3).PadLeft(10)}";
                         lp.PrintLine(pr.PrintTextDH(s));
                         if (item.Opis.TrimEnd().Length > 0) lp.PrintLine(pr.PrintTextDH("*" + item.Opis));
-                        if (gbool.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
+                        if (PrintFlags.bKuhProred) lp.PrintLine(pr.PrintSkipOne());
                     }
                 }
             }

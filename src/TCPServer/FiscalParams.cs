@@ -4,7 +4,7 @@ namespace TCPServer
   /// Fiscal service link, the service certificate file and whether its answers are checked
   /// (registry CisVerifyResp, "1" = check the answer's signature).
   /// </summary>
-  public static class apar
+  public static class FiscalSettings
   {
     public static string Targetlink         = "";
     public static string sAplCerPath        = "";
@@ -60,7 +60,7 @@ namespace TCPServer
   }
 
   // Optional amounts of the receipt; each is sent only when its Specified flag is set.
-  public static class xspec
+  public static class ReceiptOptionalAmounts
   {
     public static bool IznosOslobPdvSpecified   = false;
     public static string IznosOslobPdv          = "";

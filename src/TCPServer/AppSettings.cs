@@ -46,7 +46,7 @@ namespace TCPServer
     public static string ZentemexDir        = System.Environment.GetEnvironmentVariable("ZENTEMEX_DIR") ?? "C:\\ZENTEMEX";
   }
 
-  public static class gbool
+  public static class PrintFlags
   {
     public static bool bKuhProred           = false;
     public static bool bDoubleHight         = false;
@@ -54,7 +54,7 @@ namespace TCPServer
     public static bool bCut                 = true;
   }
 
-  public static class rparams
+  public static class CashRegisterParams
   {
     public static string szBlagajna         = "";
     public static bool bForceOneCopy        = false;
