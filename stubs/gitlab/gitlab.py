@@ -1,5 +1,5 @@
 #!/usr/bin/python3
-"""GitLab stand-in for the Cloud Build Server (GitLabAPI.cs, Automobile.cs, m_fmServer.2.cs) on
+"""GitLab stand-in for the Cloud Build Server (GitLabAPI.cs, Automobile.cs, m_fmServer.BuildFW.cs) on
 127.0.0.1: the REST calls the code makes (PRIVATE-TOKEN header; the token is the code's placeholder
 unless GITLAB_TOKEN says otherwise):
   GET projects/ (paged, newest first), GET/PUT (rename: path, name)/DELETE projects/:id,
