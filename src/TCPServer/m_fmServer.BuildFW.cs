@@ -95,12 +95,12 @@ namespace TCPServer
 			FWver_Test = vsIniReadValue("FW Parameter", "FWVerTest", "0", 256, strIniInfoPath);
 			MPVer_Release = vsIniReadValue("FW Parameter", "MPVerRelease", "1", 256, strIniInfoPath);
 			MPVer_Test = vsIniReadValue("FW Parameter", "MPVerTest", "0", 256, strIniInfoPath);
-			string text = vsIniReadValue("Chip Parameter", "Chip", "", 256, strIniInfoPath);
-			// text keeps the chip name as written in the request and strChip holds the mapped
-			// type. The 90Hz switch and the ICFWVerTable lookup below key on text, and the folder
-			// and header names key on strChip.
-			strChip = vsGetNewICType(text);
-			vfPrintLog("RealChip=" + text + "ModifyChip=" + strChip);
+			string strRealChip = vsIniReadValue("Chip Parameter", "Chip", "", 256, strIniInfoPath);
+			// strRealChip keeps the chip name as written in the request and strChip holds the
+			// mapped type. The 90Hz switch and the ICFWVerTable lookup below key on strRealChip,
+			// and the folder and header names key on strChip.
+			strChip = vsGetNewICType(strRealChip);
+			vfPrintLog("RealChip=" + strRealChip + "ModifyChip=" + strChip);
 			// BIST is honoured only for 9881H variants and 7807G. For any other chip the request
 			// value is forced to OFF, so the later header edit and the BIST attachment path never
 			// fire.
@@ -125,7 +125,7 @@ namespace TCPServer
 			strNotchType = vsIniReadValue("Chip Parameter", "NotchType", "", 256, strIniInfoPath);
 			strSVNType = vsIniReadValue("SVN Parameter", "SVNType", "", 256, strIniInfoPath);
 			strGlassModel = vsIniReadValue("SVN Parameter", "GlassModel", "", 256, strIniInfoPath);
-			string text2 = vsIniReadValue("SVN Parameter", "ProjectName", "PRODUCT", 256, strIniInfoPath);
+			string strProjectName = vsIniReadValue("SVN Parameter", "ProjectName", "PRODUCT", 256, strIniInfoPath);
 			strDesignHouse = vsIniReadValue("SVN Parameter", "DesignHouse", "", 256, strIniInfoPath);
 			strDesignHouseASCII = vsIniReadValue("SVN Parameter", "DesignHouseASCII", "", 256, strIniInfoPath);
 			strModuleFactory = vsIniReadValue("SVN Parameter", "ModuleFactory", "", 256, strIniInfoPath);
@@ -139,9 +139,9 @@ namespace TCPServer
 			strUserName = vsIniReadValue("User Parameter", "UserName", strApplicant, 50, strIniInfoPath);
 			strAdditionalInfo = vsIniReadValue("User Parameter", "AdditionalInfo", "", 1024, strIniInfoPath);
 			strUserName = Global.UserName.vsGetUserName(strApplicant, strUserName);
-			strItem = text2.Replace("\"", "");
+			strItem = strProjectName.Replace("\"", "");
 			// SVNType "Others" replaces whatever ProjectName gave, but only in strItem. The quoted
-			// PRODUCT_NAME define further down still uses text2.
+			// PRODUCT_NAME define further down still uses strProjectName.
 			if (strSVNType == "Others")
 			{
 				strItem = "Built-InTest";
@@ -153,26 +153,26 @@ namespace TCPServer
 			vfUpdateTextAppend("Update SVN Revision\n", m_rtbLog, true);
 			// The version is read before and after the SVN update because the update may change
 			// the table entry. Paths built afterwards must use the second read.
-			strFWVersion = Tool.IniReadValue("ICFWVerTable", text, strFWVersion, 1024, strSeverBuildDataINIPath);
+			strFWVersion = Tool.IniReadValue("ICFWVerTable", strRealChip, strFWVersion, 1024, strSeverBuildDataINIPath);
 			this.vbUpdateSVNFW(true);
-			strFWVersion = Tool.IniReadValue("ICFWVerTable", text, strFWVersion, 1024, strSeverBuildDataINIPath);
+			strFWVersion = Tool.IniReadValue("ICFWVerTable", strRealChip, strFWVersion, 1024, strSeverBuildDataINIPath);
 			string pathSVN = strSVNFolderPath + strBaseCodeName + strReleaseCodeStartName + strFWVersion + "\\Trunk_9881H";
 			strFWCoreVersion = this.vsGetFWCoreVersion("", false, false);
 			strFWRevision = this.vsGetPathRevision(pathSVN);
 			vfUpdateTextAppend("Copy Template Folder to Work Folder\n", m_rtbLog, true);
-			string text3 = strWorkFolderPath + strReleaseCodeStartName + strFWVersion;
-			string str = strSVNFolderPath + strBaseCodeName + strReleaseCodeStartName + strFWVersion;
+			string strWorkCodePath = strWorkFolderPath + strReleaseCodeStartName + strFWVersion;
+			string strSVNCodePath = strSVNFolderPath + strBaseCodeName + strReleaseCodeStartName + strFWVersion;
 			try
 			{
 				// The work folder is wiped and rebuilt from the SVN checkout each run, so earlier
 				// edits never carry over. .svn folders are skipped so the copy is not a working
 				// copy.
-				if (Directory.Exists(text3))
+				if (Directory.Exists(strWorkCodePath))
 				{
-					Tool.DeleteDirectory(text3);
+					Tool.DeleteDirectory(strWorkCodePath);
 				}
-				Directory.CreateDirectory(text3 + "\\Trunk_9881H");
-				this.vfCopy(str + "\\Trunk_9881H", text3 + "\\Trunk_9881H", ".svn");
+				Directory.CreateDirectory(strWorkCodePath + "\\Trunk_9881H");
+				this.vfCopy(strSVNCodePath + "\\Trunk_9881H", strWorkCodePath + "\\Trunk_9881H", ".svn");
 			}
 			catch (Exception ex)
 			{
@@ -188,67 +188,67 @@ namespace TCPServer
 			// The notch is appended after ToUpper in the define, so it keeps its case there; the
 			// folder name is upper-cased as a whole.
 			strProjectFolderName = "Template_" + strChip + "_" + strDDIMode + "_" + strGlassFactoryASCII + "_" + strGlassSize;
-			string text4;
+			string strProductSelDef;
 			if (strNotchType != "" && strNotchType != "NONE")
 			{
-				text4 = "PRODUCT_" + strProjectFolderName.ToUpper() + "_" + strNotchType;
+				strProductSelDef = "PRODUCT_" + strProjectFolderName.ToUpper() + "_" + strNotchType;
 				strProjectFolderName = strProjectFolderName + "_" + strNotchType;
 			}
 			else
 			{
-				text4 = "PRODUCT_" + strProjectFolderName.ToUpper();
+				strProductSelDef = "PRODUCT_" + strProjectFolderName.ToUpper();
 			}
 			strProjectFolderName = strProjectFolderName.ToUpper();
 			vfUpdateTextAppend("Set Parse Folder Path\n", m_rtbLog, true);
-			strProjectPathSVN = text3 + "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip + "\\" + strProjectFolderName;
-			strProjectPathConfig = text3 + "\\Trunk_9881H\\TDDI\\FW\\Product\\common";
+			strProjectPathSVN = strWorkCodePath + "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip + "\\" + strProjectFolderName;
+			strProjectPathConfig = strWorkCodePath + "\\Trunk_9881H\\TDDI\\FW\\Product\\common";
 			vfUpdateTextAppend("Parse common_config.h\n", m_rtbLog, true);
-			string text5 = strProjectPathConfig + "\\common_config.h";
-			string text6 = File.ReadAllText(text5, encoding);
-			text6 = text6.Replace("\r", "");
-			if (text6 != "")
+			string strCommonConfigPath = strProjectPathConfig + "\\common_config.h";
+			string strCommonConfig = File.ReadAllText(strCommonConfigPath, encoding);
+			strCommonConfig = strCommonConfig.Replace("\r", "");
+			if (strCommonConfig != "")
 			{
-				string[] array = Regex.Split(text6, "\n");
-				for (int i = 0; i < array.Length; i++)
+				string[] strLines = Regex.Split(strCommonConfig, "\n");
+				for (int i = 0; i < strLines.Length; i++)
 				{
 					// Only the plain "9881H" and "9881H-09-90Hz" requests change the 90Hz switch.
 					// Any other chip leaves the template value as it is.
-					if (array[i].Contains("#define ENABLE_SUPPORT_90HZ"))
+					if (strLines[i].Contains("#define ENABLE_SUPPORT_90HZ"))
 					{
-						if (text.Equals("9881H"))
+						if (strRealChip.Equals("9881H"))
 						{
-							array[i] = this.vsChangeParameter(array[i], "OFF");
+							strLines[i] = this.vsChangeParameter(strLines[i], "OFF");
 						}
-						else if (text.Equals("9881H-09-90Hz"))
+						else if (strRealChip.Equals("9881H-09-90Hz"))
 						{
-							array[i] = this.vsChangeParameter(array[i], "ON");
+							strLines[i] = this.vsChangeParameter(strLines[i], "ON");
 						}
 					}
 				}
-				File.WriteAllLines(text5, array);
+				File.WriteAllLines(strCommonConfigPath, strLines);
 			}
 			vfUpdateTextAppend("Parse product_sel.h\n", m_rtbLog, true);
-			this.vfSetProduct_selH(text4, strProjectPathConfig + "\\product_sel.h");
+			this.vfSetProduct_selH(strProductSelDef, strProjectPathConfig + "\\product_sel.h");
 			if (File.Exists(strProjectPathConfig + "\\product_sel_agent.h"))
 			{
 				vfUpdateTextAppend("Parse product_sel_agent.h\n", m_rtbLog, true);
-				this.vfSetProduct_selH(text4, strProjectPathConfig + "\\product_sel_agent.h");
+				this.vfSetProduct_selH(strProductSelDef, strProjectPathConfig + "\\product_sel_agent.h");
 			}
-			string text7 = "";
-			string text8 = strSVNFolderPath + strBaseCodeName + strReleaseCodeStartName + strFWVersion + "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip;
-			bool flag = false;
+			string strFinalTemplatePath = "";
+			string strICProductFolderPath = strSVNFolderPath + strBaseCodeName + strReleaseCodeStartName + strFWVersion + "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip;
+			bool boTemplateFound = false;
 			// The template is looked up in the SVN checkout and not in the work copy, so a chip
 			// folder missing there ends the build without running CI.
-			if (!Directory.Exists(text8))
+			if (!Directory.Exists(strICProductFolderPath))
 			{
-				this.vfUpdateTextAppend(string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", text8), m_rtbLog, true);
-				string[] array2 = new string[5];
-				array2[0] = "<p>Hi ";
-				array2[1] = strUserName;
-				array2[2] = "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：";
-				array2[3] = string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip);
-				array2[4] = "</p>";
-				strFailMailBody = string.Concat(array2);
+				this.vfUpdateTextAppend(string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", strICProductFolderPath), m_rtbLog, true);
+				string[] strMailParts = new string[5];
+				strMailParts[0] = "<p>Hi ";
+				strMailParts[1] = strUserName;
+				strMailParts[2] = "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：";
+				strMailParts[3] = string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip);
+				strMailParts[4] = "</p>";
+				strFailMailBody = string.Concat(strMailParts);
 				result = false;
 			}
 			else
@@ -256,67 +256,61 @@ namespace TCPServer
 				// A folder whose name has both the DDI mode and "AGENT" is preferred. Otherwise
 				// the first folder matching the DDI mode is taken. Matching is a case-insensitive
 				// substring test, so the first partial hit in directory order wins.
-				string[] directories = Directory.GetDirectories(text8);
-				string[] array3 = directories;
-				for (int j = 0; j < array3.Length; j++)
+				string[] directories = Directory.GetDirectories(strICProductFolderPath);
+				for (int j = 0; j < directories.Length; j++)
 				{
-					string text9 = array3[j];
-					bool flag2 = text9.ToUpper().Contains(strDDIMode.ToUpper()) && text9.ToUpper().Contains("AGENT");
-					if (flag2)
+					string strFolder = directories[j];
+					if (strFolder.ToUpper().Contains(strDDIMode.ToUpper()) && strFolder.ToUpper().Contains("AGENT"))
 					{
-						text7 = text9;
-						flag = true;
+						strFinalTemplatePath = strFolder;
+						boTemplateFound = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!boTemplateFound)
 				{
-					array3 = directories;
-					for (int j = 0; j < array3.Length; j++)
+					for (int j = 0; j < directories.Length; j++)
 					{
-						string text10 = array3[j];
-						bool flag3 = text10.ToUpper().Contains(strDDIMode.ToUpper());
-						if (flag3)
+						string strFolder = directories[j];
+						if (strFolder.ToUpper().Contains(strDDIMode.ToUpper()))
 						{
-							text7 = text10;
-							flag = true;
+							strFinalTemplatePath = strFolder;
+							boTemplateFound = true;
 							break;
 						}
 					}
 				}
-				if (!flag)
+				if (!boTemplateFound)
 				{
-					this.vfUpdateTextAppend(string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", text8), m_rtbLog, true);
-					string[] array = new string[7];
-					array[0] = "<p>Hi ";
-					array[1] = strUserName;
-					array[2] = "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Server不支援 ";
-					array[3] = strChip;
-					array[4] = "+";
-					array[5] = strDDIMode;
-					array[6] = " 的編譯組合 !</p>";
-					strFailMailBody = string.Concat(array);
+					this.vfUpdateTextAppend(string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", strICProductFolderPath), m_rtbLog, true);
+					string[] strMailParts = new string[7];
+					strMailParts[0] = "<p>Hi ";
+					strMailParts[1] = strUserName;
+					strMailParts[2] = "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Server不支援 ";
+					strMailParts[3] = strChip;
+					strMailParts[4] = "+";
+					strMailParts[5] = strDDIMode;
+					strMailParts[6] = " 的編譯組合 !</p>";
+					strFailMailBody = string.Concat(strMailParts);
 					result = false;
 				}
 				else
 				{
-					// flag is true here only when text7 was already set, so this second search
-					// never changes the result.
-					if (text7 == "")
+					// boTemplateFound is true here only when strFinalTemplatePath was already set, so
+					// this second search never changes the result.
+					if (strFinalTemplatePath == "")
 					{
-						array3 = directories;
-						for (int j = 0; j < array3.Length; j++)
+						for (int j = 0; j < directories.Length; j++)
 						{
-							string text11 = array3[j];
-							bool flag4 = text11.ToUpper().Contains(strDDIMode.ToUpper());
-							if (flag4)
+							string strFolder = directories[j];
+							if (strFolder.ToUpper().Contains(strDDIMode.ToUpper()))
 							{
-								text7 = text11;
+								strFinalTemplatePath = strFolder;
 								break;
 							}
 						}
 					}
-					vfPrintLog("strFinalTemplatePath=" + text7 + "\n strTempFolderPath=" + m_fmServer.strTempFolderPath);
+					vfPrintLog("strFinalTemplatePath=" + strFinalTemplatePath + "\n strTempFolderPath=" + m_fmServer.strTempFolderPath);
 					// The chosen template goes through a temp folder first, because every product
 					// folder in the work tree is deleted before the template is copied back under
 					// the new project name.
@@ -325,27 +319,26 @@ namespace TCPServer
 						Directory.Delete(m_fmServer.strTempFolderPath, true);
 					}
 					Directory.CreateDirectory(m_fmServer.strTempFolderPath);
-					this.vfCopy(text7, m_fmServer.strTempFolderPath, ".svn");
+					this.vfCopy(strFinalTemplatePath, m_fmServer.strTempFolderPath, ".svn");
 					Thread.Sleep(10);
-					string[] directories2 = Directory.GetDirectories(strWorkFolderPath + strReleaseCodeStartName + strFWVersion + "\\Trunk_9881H\\TDDI\\FW\\Product", "*", SearchOption.TopDirectoryOnly);
-					for (int k = 0; k < directories2.Length; k++)
+					string[] strWorkProductFolders = Directory.GetDirectories(strWorkFolderPath + strReleaseCodeStartName + strFWVersion + "\\Trunk_9881H\\TDDI\\FW\\Product", "*", SearchOption.TopDirectoryOnly);
+					for (int k = 0; k < strWorkProductFolders.Length; k++)
 					{
-						string[] array4 = Regex.Split(directories2[k], "[\\\\/]");
-						string text12 = array4[array4.Length - 1];
+						string[] strNameParts = Regex.Split(strWorkProductFolders[k], "[\\\\/]");
+						string strFolderName = strNameParts[strNameParts.Length - 1];
 						// common and vender are kept because product_sel.h and common_config.h
 						// under common were already edited above. A folder that fails to delete is
 						// logged and the build continues.
-						bool flag5 = !text12.ToLower().Equals("common") && !text12.ToLower().Equals("vender") && Directory.Exists(directories2[k]);
-						if (flag5)
+						if (!strFolderName.ToLower().Equals("common") && !strFolderName.ToLower().Equals("vender") && Directory.Exists(strWorkProductFolders[k]))
 						{
 							try
 							{
-								Directory.Delete(directories2[k], true);
+								Directory.Delete(strWorkProductFolders[k], true);
 							}
-							catch (Exception ex2)
+							catch (Exception ex)
 							{
-								vfPrintLog(ex2.ToString());
-								this.vfUpdateTextAppend("Delete " + directories2[k] + " Fail\n\n", m_rtbLog, true);
+								vfPrintLog(ex.ToString());
+								this.vfUpdateTextAppend("Delete " + strWorkProductFolders[k] + " Fail\n\n", m_rtbLog, true);
 							}
 						}
 					}
@@ -361,119 +354,115 @@ namespace TCPServer
 					this.vfCopy(m_fmServer.strTempFolderPath, strProjectPathSVN, ".svn");
 					Thread.Sleep(10);
 					vfUpdateTextAppend("Parse module_config_common.h\n", m_rtbLog, true);
-					string text13 = strProjectPathSVN + "\\module_config_common.h";
-					string text14 = File.ReadAllText(text13, encoding);
-					text14 = text14.Replace("\r", "");
-					if (text14 != "")
+					string strModuleConfigCommonPath = strProjectPathSVN + "\\module_config_common.h";
+					string strModuleConfigCommon = File.ReadAllText(strModuleConfigCommonPath, encoding);
+					strModuleConfigCommon = strModuleConfigCommon.Replace("\r", "");
+					if (strModuleConfigCommon != "")
 					{
-						string[] array5 = Regex.Split(text14, "\n");
-						for (int num = 0; num < array5.Length; num++)
+						string[] strLines = Regex.Split(strModuleConfigCommon, "\n");
+						for (int i = 0; i < strLines.Length; i++)
 						{
-							if (array5[num].Contains("#define ENABLE_HOST_DOWNLOAD"))
+							if (strLines[i].Contains("#define ENABLE_HOST_DOWNLOAD"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], EnableHostDownload);
+								strLines[i] = this.vsChangeParameter(strLines[i], EnableHostDownload);
 							}
-							else if (array5[num].Contains("#define COMMUNICATE_INTERFACE_SEL"))
+							else if (strLines[i].Contains("#define COMMUNICATE_INTERFACE_SEL"))
 							{
 								// The interface select define is changed only for HidOverI2C
 								// requests that supply a value. Otherwise the template default
 								// stays.
 								if (strInterface == "HidOverI2C" && COMMUNICATE_INTERFACE_SEL != "")
 								{
-									array5[num] = this.vsChangeParameter(array5[num], COMMUNICATE_INTERFACE_SEL);
+									strLines[i] = this.vsChangeParameter(strLines[i], COMMUNICATE_INTERFACE_SEL);
 								}
 							}
-							else if (array5[num].Contains("#define FW_VER_CUSTMOER"))
+							else if (strLines[i].Contains("#define FW_VER_CUSTMOER"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], FWver_Customer);
+								strLines[i] = this.vsChangeParameter(strLines[i], FWver_Customer);
 							}
-							else if (array5[num].Contains("#define FW_VER_MODULE"))
+							else if (strLines[i].Contains("#define FW_VER_MODULE"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], FWver_Module);
+								strLines[i] = this.vsChangeParameter(strLines[i], FWver_Module);
 							}
-							else if (array5[num].Contains("#define PRODUCT_NAME"))
+							else if (strLines[i].Contains("#define PRODUCT_NAME"))
 							{
 								// PRODUCT_NAME takes at most 8 characters of the raw ProjectName,
 								// wrapped in quotes. Example: "ABCDEFGHIJ" becomes "\"ABCDEFGH\"".
-								// text2 is restored afterwards so a second matching line gets the
-								// same value.
-								string text15 = text2;
-								bool flag6 = text2.Length > 8;
-								if (flag6)
+								// strProjectName is restored afterwards so a second matching line gets
+								// the same value.
+								string strProjectNameKept = strProjectName;
+								if (strProjectName.Length > 8)
 								{
-									text2 = text2.Substring(0, 8);
+									strProjectName = strProjectName.Substring(0, 8);
 								}
-								text2 = text2.Insert(0, "\"");
-								text2 = text2.Insert(text2.Length, "\"");
-								array5[num] = this.vsChangeParameter(array5[num], text2);
-								text2 = text15;
+								strProjectName = strProjectName.Insert(0, "\"");
+								strProjectName = strProjectName.Insert(strProjectName.Length, "\"");
+								strLines[i] = this.vsChangeParameter(strLines[i], strProjectName);
+								strProjectName = strProjectNameKept;
 							}
-							else if (array5[num].Contains("#define GLASS_ASCII"))
+							else if (strLines[i].Contains("#define GLASS_ASCII"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], GlassASCII);
+								strLines[i] = this.vsChangeParameter(strLines[i], GlassASCII);
 							}
-							else if (array5[num].Contains("#define MODULE_ASCII"))
+							else if (strLines[i].Contains("#define MODULE_ASCII"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], ModuleASCII);
+								strLines[i] = this.vsChangeParameter(strLines[i], ModuleASCII);
 							}
-							else if (array5[num].Contains("#define TERMINAL_ASCII"))
+							else if (strLines[i].Contains("#define TERMINAL_ASCII"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], TerminalASCII);
+								strLines[i] = this.vsChangeParameter(strLines[i], TerminalASCII);
 							}
-							else if (array5[num].Contains("#define FW_VER_RELEASE"))
+							else if (strLines[i].Contains("#define FW_VER_RELEASE"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], FWver_Release);
+								strLines[i] = this.vsChangeParameter(strLines[i], FWver_Release);
 							}
-							else if (array5[num].Contains("#define FW_VER_TEST"))
+							else if (strLines[i].Contains("#define FW_VER_TEST"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], FWver_Test);
+								strLines[i] = this.vsChangeParameter(strLines[i], FWver_Test);
 							}
-							else if (array5[num].Contains("#define MP_VER_RELEASE"))
+							else if (strLines[i].Contains("#define MP_VER_RELEASE"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], MPVer_Release);
+								strLines[i] = this.vsChangeParameter(strLines[i], MPVer_Release);
 							}
-							else if (array5[num].Contains("#define MP_VER_TEST"))
+							else if (strLines[i].Contains("#define MP_VER_TEST"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], MPVer_Test);
+								strLines[i] = this.vsChangeParameter(strLines[i], MPVer_Test);
 							}
-							else if (array5[num].Contains("#define ENABLE_GIP_SLEEP_MODE_SETTING"))
+							else if (strLines[i].Contains("#define ENABLE_GIP_SLEEP_MODE_SETTING"))
 							{
-								array5[num] = this.vsChangeParameter(array5[num], EnableGIPSleepMode);
+								strLines[i] = this.vsChangeParameter(strLines[i], EnableGIPSleepMode);
 							}
 						}
-						File.WriteAllLines(text13, array5);
+						File.WriteAllLines(strModuleConfigCommonPath, strLines);
 					}
 					string path = strProjectPathSVN + "\\parameter_linearity.h";
 					this.ModifyFileByInsert(path, "#define NOTCH_TYPE", "#define NOTCH_TYPE                              ( OTHER )");
 					vfUpdateTextAppend("Parse module_config.h\n", m_rtbLog, true);
-					string text16 = strProjectPathSVN + "\\module_config.h";
-					string text17 = File.ReadAllText(text16, encoding);
-					text17 = text17.Replace("\r", "");
-					if (text17 != "")
+					string strModuleConfigPath = strProjectPathSVN + "\\module_config.h";
+					string strModuleConfig = File.ReadAllText(strModuleConfigPath, encoding);
+					strModuleConfig = strModuleConfig.Replace("\r", "");
+					if (strModuleConfig != "")
 					{
-						string[] array6 = Regex.Split(text17, "\n");
-						for (int num2 = 0; num2 < array6.Length; num2++)
+						string[] strLines = Regex.Split(strModuleConfig, "\n");
+						for (int i = 0; i < strLines.Length; i++)
 						{
 							// The fake-point dynamic report rate is switched ON for every chip
 							// except the five listed, which keep the template value.
-							bool flag7 = !strChip.Equals("7807S") && !strChip.Equals("7807V") && !strChip.Equals("7806S") && !strChip.Equals("7807Y") && !strChip.Equals("7807W") && array6[num2].Contains("#define FAKE_POINT_DYNAMIC_REPORT_RATE");
-							if (flag7)
+							if (!strChip.Equals("7807S") && !strChip.Equals("7807V") && !strChip.Equals("7806S") && !strChip.Equals("7807Y") && !strChip.Equals("7807W") && strLines[i].Contains("#define FAKE_POINT_DYNAMIC_REPORT_RATE"))
 							{
-								array6[num2] = this.vsChangeParameter(array6[num2], "ON");
+								strLines[i] = this.vsChangeParameter(strLines[i], "ON");
 							}
 							// The same chips as the BIST check at the start and the BIST hex mail.
-							bool flag8 = strChip.Contains("9881H") || strChip.Equals("7807G");
-							if (flag8)
+							if (strChip.Contains("9881H") || strChip.Equals("7807G"))
 							{
-								bool flag9 = strBISTMode.Equals("ON") && array6[num2].Contains("#define ENABLE_BIST_MODE_COMPATIBLE");
-								if (flag9)
+								if (strBISTMode.Equals("ON") && strLines[i].Contains("#define ENABLE_BIST_MODE_COMPATIBLE"))
 								{
-									array6[num2] = this.vsChangeParameter(array6[num2], strBISTMode);
+									strLines[i] = this.vsChangeParameter(strLines[i], strBISTMode);
 									this.vfUpdateTextAppend("ENABLE_BIST_MODE =ON\n", m_rtbLog, true);
 								}
 							}
 						}
-						File.WriteAllLines(text16, array6);
+						File.WriteAllLines(strModuleConfigPath, strLines);
 					}
 					this.vfUpdateTextAppend("Copy MappingGen Files\n", m_rtbLog, true);
 					string[] files;
@@ -482,15 +471,15 @@ namespace TCPServer
 						// MappingGen and GipTiming headers overwrite any template files with the
 						// same name. A failure in either stops the build with a mail body.
 						files = Directory.GetFiles(strMappingGenFolderPath, "*.h");
-						for (int num3 = 0; num3 < files.Length; num3++)
+						for (int i = 0; i < files.Length; i++)
 						{
-							FileInfo fileInfo = new FileInfo(files[num3]);
-							File.Copy(files[num3], strProjectPathSVN + "\\" + fileInfo.Name, true);
+							FileInfo fileInfo = new FileInfo(files[i]);
+							File.Copy(files[i], strProjectPathSVN + "\\" + fileInfo.Name, true);
 						}
 					}
-					catch (Exception ex3)
+					catch (Exception ex)
 					{
-						vfPrintLog(ex3.ToString());
+						vfPrintLog(ex.ToString());
 						this.vfUpdateTextAppend("Copy MappingGen Files Fail\n\n", m_rtbLog, true);
 						strFailMailBody = "<p>Hi " + strUserName + "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Copy MappingGen Files Fail</p>";
 						result = false;
@@ -506,15 +495,15 @@ namespace TCPServer
 						try
 						{
 							files = Directory.GetFiles(strGipTimingFolderPath, "*.h");
-							for (int num4 = 0; num4 < files.Length; num4++)
+							for (int i = 0; i < files.Length; i++)
 							{
-								FileInfo fileInfo2 = new FileInfo(files[num4]);
-								File.Copy(files[num4], strProjectPathSVN + "\\" + fileInfo2.Name, true);
+								FileInfo fileInfo = new FileInfo(files[i]);
+								File.Copy(files[i], strProjectPathSVN + "\\" + fileInfo.Name, true);
 							}
 						}
-						catch (Exception ex4)
+						catch (Exception ex)
 						{
-							vfPrintLog(ex4.ToString());
+							vfPrintLog(ex.ToString());
 							this.vfUpdateTextAppend("Copy GipTiming File Fail\n\n", m_rtbLog, true);
 							strFailMailBody = "<p>Hi " + strUserName + "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Copy GipTiming File Fail</p>";
 							result = false;
@@ -523,17 +512,16 @@ namespace TCPServer
 					}
 					// 9882N, 9882Q and 9882K are mapped to 9882H only after all path and header
 					// work, so just the later settings, CI and mail steps see 9882H.
-					bool flag10 = strChip.Equals("9882N") || strChip.Equals("9882Q") || strChip.Equals("9882K");
-					if (flag10)
+					if (strChip.Equals("9882N") || strChip.Equals("9882Q") || strChip.Equals("9882K"))
 					{
 						strChip = "9882H";
 					}
 					this.vfSetCodeSettingPara(strProjectPathSVN, strWorkFolderPath + strReleaseCodeStartName + strFWVersion + "\\Trunk_9881H\\TDDI");
-					string text18 = "";
+					string strErrorMsg = "";
 					// The error string from vbModifyAutoBuild is passed on into the CI flow, and
 					// the CI flow clears it before use.
-					this.vbModifyAutoBuild(text5, false, ref text18);
-					this.vbGitBuildCodeFlow(text3, text4, true, ref text18);
+					this.vbModifyAutoBuild(strCommonConfigPath, false, ref strErrorMsg);
+					this.vbGitBuildCodeFlow(strWorkCodePath, strProductSelDef, true, ref strErrorMsg);
 					result = true;
 				}
 			}
@@ -547,149 +535,133 @@ namespace TCPServer
 		/// </summary>
 		public void vfSetProduct_selH(string strProjectSel, string strFileNameProductSel)
 		{
-			bool flag = false;
-			List<string> list = new List<string>();
-			string text = File.ReadAllText(strFileNameProductSel, encoding);
-			text = text.Replace("\r", "");
-			bool flag2 = text != "";
-			if (flag2)
+			bool boDefined = false;
+			List<string> lsDefines = new List<string>();
+			string strText = File.ReadAllText(strFileNameProductSel, encoding);
+			strText = strText.Replace("\r", "");
+			if (strText != "")
 			{
-				bool flag3 = false;
-				bool flag4 = false;
-				List<string> list2 = new List<string>();
-				string[] array = Regex.Split(text, "\n");
-				for (int i = 0; i < array.Length; i++)
+				bool boProductSelFound = false;
+				bool boBlockFound = false;
+				List<string> lsIncludes = new List<string>();
+				string[] strLines = Regex.Split(strText, "\n");
+				for (int i = 0; i < strLines.Length; i++)
 				{
-					bool flag5 = array[i].Contains("#define PRODUCT_SEL");
-					if (flag5)
+					if (strLines[i].Contains("#define PRODUCT_SEL"))
 					{
-						array[i] = this.vsChangeParameter(array[i], strProjectSel);
-						flag3 = true;
+						strLines[i] = this.vsChangeParameter(strLines[i], strProjectSel);
+						boProductSelFound = true;
 					}
-					bool flag6 = array[i].Contains("#define") && !flag3;
-					if (flag6)
+					if (strLines[i].Contains("#define") && !boProductSelFound)
 					{
-						string[] array2 = Regex.Split(array[i], " ");
+						string[] strTokens = Regex.Split(strLines[i], " ");
 						// Assumes a single space after #define. With a tab or two spaces,
-						// array2[1] holds the wrong token or is empty.
-						list.Add(array2[1]);
+						// strTokens[1] holds the wrong token or is empty.
+						lsDefines.Add(strTokens[1]);
 					}
-					bool flag7 = flag3 && !flag4;
-					if (flag7)
+					if (boProductSelFound && !boBlockFound)
 					{
 						// The include block to copy is the first #if or #elif after PRODUCT_SEL
 						// whose line names both the chip and the DDI mode. Collecting stops at the
 						// next #if or #elif.
-						bool flag8 = (array[i].Contains("#if") || array[i].Contains("#elif")) && (array[i].ToUpper().Contains(strChip.ToUpper()) && array[i].ToUpper().Contains(strDDIMode.ToUpper()));
-						if (flag8)
+						if ((strLines[i].Contains("#if") || strLines[i].Contains("#elif")) && (strLines[i].ToUpper().Contains(strChip.ToUpper()) && strLines[i].ToUpper().Contains(strDDIMode.ToUpper())))
 						{
-							flag4 = true;
+							boBlockFound = true;
 						}
 					}
 					else
 					{
-						bool flag9 = flag3;
-						if (flag9)
+						if (boProductSelFound)
 						{
-							bool flag10 = flag4;
-							if (flag10)
+							if (boBlockFound)
 							{
-								bool flag11 = array[i].Contains("#if") || array[i].Contains("#elif");
-								if (flag11)
+								if (strLines[i].Contains("#if") || strLines[i].Contains("#elif"))
 								{
 									break;
 								}
-								bool flag12 = array[i].Contains("#include");
-								if (flag12)
+								if (strLines[i].Contains("#include"))
 								{
-									string text2 = array[i];
+									string strInclude = strLines[i];
 									// Takes the text between the first and last '/' of the
 									// include. Example: #include "../OLD_NAME/x.h" has OLD_NAME
 									// replaced by the project folder name. An include with fewer
 									// than two '/' makes Substring throw.
-									string text3 = text2.Substring(text2.IndexOf('/') + 1, text2.LastIndexOf('/') - text2.IndexOf('/') - 1);
-									text2 = text2.Replace(text3, strProjectFolderName);
-									list2.Add(text2);
+									string strOldFolder = strInclude.Substring(strInclude.IndexOf('/') + 1, strInclude.LastIndexOf('/') - strInclude.IndexOf('/') - 1);
+									strInclude = strInclude.Replace(strOldFolder, strProjectFolderName);
+									lsIncludes.Add(strInclude);
 								}
 							}
 						}
 					}
 				}
-				for (int j = 0; j < list.Count; j++)
+				for (int j = 0; j < lsDefines.Count; j++)
 				{
-					bool flag13 = list[j] == strProjectSel;
-					if (flag13)
+					if (lsDefines[j] == strProjectSel)
 					{
-						flag = true;
+						boDefined = true;
 						break;
 					}
 				}
-				bool flag14 = !flag;
-				if (flag14)
+				if (!boDefined)
 				{
-					bool flag15 = false;
-					bool flag16 = false;
-					int num = 0;
-					int num2 = 0;
-					string text4 = "";
+					bool boDefineAdded = false;
+					bool boIfAdded = false;
+					int inShift = 0;
+					int inDefineCount = 0;
+					string strLine = "";
 					// Three extra slots hold the blank line and the new define, plus one spare.
 					// Unfilled slots stay null and are written as empty lines.
-					string[] array3 = new string[array.Length + list2.Count + 3];
-					for (int k = 0; k < array.Length; k++)
+					string[] strNewLines = new string[strLines.Length + lsIncludes.Count + 3];
+					for (int k = 0; k < strLines.Length; k++)
 					{
-						text4 = array[k];
-						bool flag17 = !flag15;
-						if (flag17)
+						strLine = strLines[k];
+						if (!boDefineAdded)
 						{
-							bool flag18 = text4.Contains("#define");
-							if (flag18)
+							if (strLine.Contains("#define"))
 							{
-								num2++;
+								inDefineCount++;
 							}
 							// The new define goes right after the define whose running count
-							// equals list.Count, which is the last define ahead of PRODUCT_SEL.
-							// num then shifts later lines by two.
-							bool flag19 = num2 == list.Count;
-							if (flag19)
+							// equals lsDefines.Count, which is the last define ahead of PRODUCT_SEL.
+							// inShift then shifts later lines by two.
+							if (inDefineCount == lsDefines.Count)
 							{
-								array3[k + num] = text4;
-								array3[k + num + 1] = "";
-								array3[k + num + 2] = "#define " + strProjectSel + "                  ( " + (list.Count + 1).ToString() + " )";
-								num = 2;
-								flag15 = true;
+								strNewLines[k + inShift] = strLine;
+								strNewLines[k + inShift + 1] = "";
+								strNewLines[k + inShift + 2] = "#define " + strProjectSel + "                  ( " + (lsDefines.Count + 1).ToString() + " )";
+								inShift = 2;
+								boDefineAdded = true;
 								continue;
 							}
 						}
-						bool flag20 = !flag16 && text4.Contains("#if");
 						int l;
-						if (flag20)
+						if (!boIfAdded && strLine.Contains("#if"))
 						{
 							// The new project gets the first branch, and the old first #if turns
 							// into #elif so the existing branches stay reachable.
-							array3[k + num] = "#if ( PRODUCT_SEL == " + strProjectSel + " )";
-							for (l = 0; l < list2.Count; l++)
+							strNewLines[k + inShift] = "#if ( PRODUCT_SEL == " + strProjectSel + " )";
+							for (l = 0; l < lsIncludes.Count; l++)
 							{
-								array3[k + num + l + 1] = list2[l];
+								strNewLines[k + inShift + l + 1] = lsIncludes[l];
 							}
-							array3[k + num + list2.Count + 1] = "";
-							array3[k + num + list2.Count + 2] = text4.Replace("#if", "#elif");
-							num = num + list2.Count + 2;
-							flag16 = true;
+							strNewLines[k + inShift + lsIncludes.Count + 1] = "";
+							strNewLines[k + inShift + lsIncludes.Count + 2] = strLine.Replace("#if", "#elif");
+							inShift = inShift + lsIncludes.Count + 2;
+							boIfAdded = true;
 						}
 						else
 						{
-							bool flag21 = k + num < array3.Length;
-							if (flag21)
+							if (k + inShift < strNewLines.Length)
 							{
-								array3[k + num] = text4;
+								strNewLines[k + inShift] = strLine;
 							}
 						}
 					}
-					File.WriteAllLines(strFileNameProductSel, array3);
+					File.WriteAllLines(strFileNameProductSel, strNewLines);
 				}
 				else
 				{
-					File.WriteAllLines(strFileNameProductSel, array);
+					File.WriteAllLines(strFileNameProductSel, strLines);
 				}
 			}
 		}
@@ -699,20 +671,18 @@ namespace TCPServer
 		/// </summary>
 		private bool vbGitBuildCodeFlow(string strPrjLocalPath, string strProductSelDef, bool boBuildShort, ref string strErrorMsg)
 		{
-			bool flag = false;
-			string text = "";
+			bool boBuildPass = false;
+			string strPBArtifactsPath = "";
 			strErrorMsg = "";
 			vfUpdateTextAppend("GitBuildCodeFlow Start\n", m_rtbLog, true);
 			bool boShortTestFail = false;
-			bool flag2 = boBuildShort;
-			if (flag2)
+			if (boBuildShort)
 			{
-				string text2 = strPrjLocalPath + "\\Trunk_9881H\\TDDI\\support_short_test.h";
+				string strShortTestPath = strPrjLocalPath + "\\Trunk_9881H\\TDDI\\support_short_test.h";
 				// The short-test header is deleted before the FTP download, so a failed download
 				// cannot leave an old file to be built.
-				File.Delete(text2);
-				bool flag3 = !ftp.File_DownLoad(strFTPShortTestDevInfo, text2);
-				if (flag3)
+				File.Delete(strShortTestPath);
+				if (!ftp.File_DownLoad(strFTPShortTestDevInfo, strShortTestPath))
 				{
 					strErrorMsg = "Git BuildCode Fail : get short test error!";
 					boShortTestFail = true;
@@ -721,9 +691,8 @@ namespace TCPServer
 			if (!boShortTestFail)
 			{
 				this.automobile.vfCreateScipt(strPrjLocalPath + "\\Trunk_9881H\\Tool\\QTServer\\Script\\ProductBuild\\ProductBuild.scp", strProductSelDef);
-				string text3 = strComDataRootPath + "\\.gitlab-ci.yml";
-				bool flag4 = !File.Exists(text3);
-				if (flag4)
+				string strYmlPath = strComDataRootPath + "\\.gitlab-ci.yml";
+				if (!File.Exists(strYmlPath))
 				{
 					strErrorMsg = "Git BuildCode Fail : yml not exists!";
 				}
@@ -731,26 +700,23 @@ namespace TCPServer
 				{
 					// The CI yml is copied in only for the push. It and .git are removed
 					// afterwards on every path, so neither is committed to SVN.
-					File.Copy(text3, strPrjLocalPath + "\\.gitlab-ci.yml", true);
-					flag = this.automobile.vbPushGitBuildCode(strPrjLocalPath, ref text, ref strErrorMsg);
-					bool flag5 = flag;
-					if (flag5)
+					File.Copy(strYmlPath, strPrjLocalPath + "\\.gitlab-ci.yml", true);
+					boBuildPass = this.automobile.vbPushGitBuildCode(strPrjLocalPath, ref strPBArtifactsPath, ref strErrorMsg);
+					if (boBuildPass)
 					{
 						this.vfUpdateTextAppend("GitBuildCode Pass\n", m_rtbLog, true);
 						string pathAF = strPrjLocalPath + "\\Trunk_9881H\\TDDI\\" + strConfigName + "\\output";
-						string pathFind = text + "\\Trunk_9881H\\Tool\\QTServer";
+						string pathFind = strPBArtifactsPath + "\\Trunk_9881H\\Tool\\QTServer";
 						// A build that passed in CI still counts as failed when no hex is found in
 						// its output.
-						flag &= this.vfCopyAfToProject(pathFind, pathAF);
-						bool flag6 = boBuildShort;
-						if (flag6)
+						boBuildPass &= this.vfCopyAfToProject(pathFind, pathAF);
+						if (boBuildShort)
 						{
 							string pathAF2 = strPrjLocalPath + "\\Trunk_9881H\\Tool\\ShortTest\\ShortCheckInfo";
-							string pathFind2 = text + "\\Trunk_9881H\\Tool\\ShortTest";
+							string pathFind2 = strPBArtifactsPath + "\\Trunk_9881H\\Tool\\ShortTest";
 							this.vfCopyAfToProject(pathFind2, pathAF2);
 						}
-						bool flag7 = !flag;
-						if (flag7)
+						if (!boBuildPass)
 						{
 							strErrorMsg = "Get Hex Fail;";
 						}
@@ -765,37 +731,33 @@ namespace TCPServer
 			Tool.DeleteDirectory(strPrjLocalPath + "\\.git");
 			// The SVN commit runs even after a failed build, with the result passed along. A
 			// commit failure turns a pass into a fail.
-			bool flag8 = !this.vfSVNCommitFiles(flag);
-			if (flag8)
+			if (!this.vfSVNCommitFiles(boBuildPass))
 			{
-				flag = false;
+				boBuildPass = false;
 				strErrorMsg += "Commit Code To SVN Fail";
 			}
-			this.vfGitFinish(flag, strErrorMsg, text);
+			this.vfGitFinish(boBuildPass, strErrorMsg, strPBArtifactsPath);
 			return true;
 		}
 		private void vfGitFinish(bool boBuildPass, string strErrorMsg, string strGitFailPath)
 		{
-			bool flag = boBuildPass;
-			if (flag)
+			if (boBuildPass)
 			{
 				this.vbWriteToExcel();
 				this.vfUpdateTextAppend("Send Mail\n", m_rtbLog, true);
-				string text = this.vsGetMailBody(strFWCoreVersion);
-				text += this.vsNotice(true, this.vsGetFWCoreVersion("", false, false), this.vsGetToolVersion(""));
+				string strMailBody = this.vsGetMailBody(strFWCoreVersion);
+				strMailBody += this.vsNotice(true, this.vsGetFWCoreVersion("", false, false), this.vsGetToolVersion(""));
 				string strAttachedPath = strTargetHexFolderPath;
 				// This repeats the BIST chip check from vbBuildFW, so the attachment folder swaps
 				// only when BIST was really enabled.
-				bool flag2 = strBISTMode.Equals("ON");
-				if (flag2)
+				if (strBISTMode.Equals("ON"))
 				{
-					bool flag3 = strChip.Contains("9881H") || strChip.Equals("7807G");
-					if (flag3)
+					if (strChip.Contains("9881H") || strChip.Equals("7807G"))
 					{
 						strAttachedPath = strWorkFolderPath + "\\BISTModeHex";
 					}
 				}
-				this.vfSendMail(m_fmServer.strMailPath, "Cloud Build Firmware Complete", text, strAttachedPath, "", false, false);
+				this.vfSendMail(m_fmServer.strMailPath, "Cloud Build Firmware Complete", strMailBody, strAttachedPath, "", false, false);
 			}
 			else
 			{
@@ -810,27 +772,24 @@ namespace TCPServer
 		private bool vfCopyAfToProject(string strFindPath, string strTargetPath)
 		{
 			bool result = false;
-			bool flag = !Directory.Exists(strFindPath);
 			bool result2;
-			if (flag)
+			if (!Directory.Exists(strFindPath))
 			{
 				result2 = result;
 			}
 			else
 			{
-				string text = "";
+				string strHexFolder = "";
 				// Only the folder of the first .hex found is copied, including all its files.
 				// Other folders holding hex files are ignored.
 				string[] files = Directory.GetFiles(strFindPath, "*.hex", SearchOption.AllDirectories);
-				bool flag2 = files != null && files.Length > 0;
-				if (flag2)
+				if (files != null && files.Length > 0)
 				{
-					text = Path.GetDirectoryName(files[0]);
+					strHexFolder = Path.GetDirectoryName(files[0]);
 				}
-				bool flag3 = text != "";
-				if (flag3)
+				if (strHexFolder != "")
 				{
-					this.vfCopy(text, strTargetPath, ".svn");
+					this.vfCopy(strHexFolder, strTargetPath, ".svn");
 					result = true;
 				}
 				result2 = result;
@@ -872,8 +831,7 @@ namespace TCPServer
 				}
 				MakeFile makeFile = new MakeFile();
 				strErrorMsg = "";
-				bool flag2 = !makeFile.vbAdjustMakeFileInfo(strCodePath, ref strErrorMsg, m_fmServer.strConfigName, strICType);
-				if (flag2)
+				if (!makeFile.vbAdjustMakeFileInfo(strCodePath, ref strErrorMsg, m_fmServer.strConfigName, strICType))
 				{
 					vfPrintLog(strErrorMsg);
 					strErrorMsg = "Create MakeFile Fail!";
