@@ -448,8 +448,8 @@ namespace TCPServer
         private bool vbRunLineTestCheck(string strAccount, string strCmodelOutputPath, ref string strErrorMessage)
         {
             string strLocalConfigPath = Application.StartupPath + "\\Data\\FTPData\\" + strAccount + "\\";
-            String project1 = Application.StartupPath;
-            string strStudioProgramPath = project1 + "\\TPTestStudio\\TP Test Studio.exe";
+            String strStartupPath = Application.StartupPath;
+            string strStudioProgramPath = strStartupPath + "\\TPTestStudio\\TP Test Studio.exe";
             string strLocalCheckResultPath = Application.StartupPath + "\\Data\\LineTestCheck\\CheckResult.ini";
             Boolean boResult = true;
             strLineTestCheckReportPath = "";
@@ -468,7 +468,7 @@ namespace TCPServer
                 }
                 else if (fInfo.Name.ToUpper().Equals("AutoLineTestSetting.ini".ToUpper()))
                 {
-                    CopyTheFile(fInfo.FullName, project1 + "\\TPTestStudio\\Config\\AutoLineTestSetting.ini");
+                    CopyTheFile(fInfo.FullName, strStartupPath + "\\TPTestStudio\\Config\\AutoLineTestSetting.ini");
                 }
             }
             //Delete舊檔

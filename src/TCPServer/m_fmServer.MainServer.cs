@@ -317,12 +317,7 @@ namespace TCPServer
                                 // drops it. The warning mail is sent at that point.
                                 if (lsMultiBuildTCP[i].inNotAckCount > 5)
                                 {
-                                    // The element is copied out, changed and written back; this is
-                                    // needed if MultiBuildTCP is a struct, since a list indexer
-                                    // gives back a copy.
-                                    MultiBuildTCP MultiBuildTCPTemper = lsMultiBuildTCP[i];
-                                    MultiBuildTCPTemper.strStatus = Status.Crash.ToString();
-                                    lsMultiBuildTCP[i] = MultiBuildTCPTemper;
+                                    lsMultiBuildTCP[i].strStatus = Status.Crash.ToString();
 
                                     vfSendBackUpMail("From Cloud Build Main Server, Sub-Server Crash", "<p>IP: " + lsMultiBuildTCP[i].strLastConnectIP + "!</p>" + "<p>Path: " + lsMultiBuildTCP[i].strSubServerPath + "</p>");
                                 }

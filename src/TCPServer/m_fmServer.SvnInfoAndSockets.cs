@@ -183,7 +183,7 @@ namespace TCPServer
                 }
                 Thread.Sleep(2000);
                 mutexSocket.WaitOne();
-                List<SocketInfo> list = ((SocketInfo[])lsSocketInfo.ToArray().Clone()).ToList();
+                List<SocketInfo> list = lsSocketInfo.ToList();
                 mutexSocket.ReleaseMutex();
 
                 if (i % 2 == 1)
