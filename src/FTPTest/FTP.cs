@@ -788,8 +788,8 @@ namespace FTPTest
                 &&
             vbCheckFileUsed(strFilePath2))
             {
-                strMD5_Source = vbGetMD5(strFilePath1);
-                strMD5_Target = vbGetMD5(strFilePath2);
+                strMD5_Source = vsGetMD5(strFilePath1);
+                strMD5_Target = vsGetMD5(strFilePath2);
 
                 // Both hashes are already upper-case hex, so lowering them makes the compare
                 // case-insensitive either way.
@@ -805,7 +805,7 @@ namespace FTPTest
 
             return false;
         }
-        string vbGetMD5(string strfilePath)
+        string vsGetMD5(string strfilePath)
         {
             using (var md5 = new MD5CryptoServiceProvider())
             {

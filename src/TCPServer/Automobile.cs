@@ -118,7 +118,7 @@ namespace TCPServer
             }
             vfPrintLog("Get BaseCode SVNInfo OK , SVN Revision =" + strFWRevisionCheck);
         }
-        public void vsGetFWCoreVersion()
+        public void vfGetFWCoreVersion()
         {
             strFWCoreVersion = mainFm.vsGetFWCoreVersion(strBaseCodePath + strCodeFolderName + "\\TDDI\\FW\\Product\\common\\para_version.h", false, false);
         }
@@ -209,7 +209,7 @@ namespace TCPServer
           
             return true; 
         }
-        public void vsGetGitFWCoreVersion()
+        public void vfGetGitFWCoreVersion()
         { 
             strFWCoreVersion = mainFm.vsGetFWCoreVersion(strGitFWCheckPath + strCodeFolderName + "\\TDDI\\FW\\Product\\common\\para_version.h", false ,false);
             mainFm.vfUpdateTextAssign("汽车:" + strFWCoreVersion, mainFm.m_lbFWVersion_AM, true);
@@ -709,10 +709,10 @@ namespace TCPServer
                     Global.Tool.ExtractZip(strZipFolder, strDownLoadPath);
 
                     //find Hex path
-                    string[] akeHexFiles = Directory.GetFiles(strZipFolder, "*.hex", SearchOption.AllDirectories);
-                    if (akeHexFiles != null && akeHexFiles.Length > 0)
+                    string[] strHexFiles = Directory.GetFiles(strZipFolder, "*.hex", SearchOption.AllDirectories);
+                    if (strHexFiles != null && strHexFiles.Length > 0)
                     {
-                        strOutputFolderPath = Path.GetDirectoryName(akeHexFiles[0]);
+                        strOutputFolderPath = Path.GetDirectoryName(strHexFiles[0]);
                     }
 
                     string[] strHexPaths = Directory.GetFiles(strOutputFolderPath);

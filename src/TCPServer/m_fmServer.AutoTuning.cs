@@ -714,7 +714,7 @@ namespace TCPServer
                 
                 // The build has passed but the commit failed. The task is not ended here: only
                 // mails are sent before returning.
-                if (vfSVNCommitFiles_ForAutoTuning() == false)
+                if (vbSVNCommitFiles_ForAutoTuning() == false)
                 {
                     // commit fail,send mail
                     string strFailBackupPath = vsAutoTuningFailBackup();

@@ -25,7 +25,7 @@ namespace TCPServer
 {
     public partial class m_fmServer : Form
     {
-        private bool vfSVNCommitFiles_ForAutoTuning()
+        private bool vbSVNCommitFiles_ForAutoTuning()
         {
             string PropertyManagerPath = strBuildScepter + "\\SourceCode\\Trunk_9881H\\TDDI\\" + strConfigName + "\\output";
 

@@ -709,12 +709,12 @@ namespace TCPServer
 						string pathFind = strPBArtifactsPath + "\\Trunk_9881H\\Tool\\QTServer";
 						// A build that passed in CI still counts as failed when no hex is found in
 						// its output.
-						boBuildPass &= this.vfCopyAfToProject(pathFind, pathAF);
+						boBuildPass &= this.vbCopyAfToProject(pathFind, pathAF);
 						if (boBuildShort)
 						{
 							string pathAF2 = strPrjLocalPath + "\\Trunk_9881H\\Tool\\ShortTest\\ShortCheckInfo";
 							string pathFind2 = strPBArtifactsPath + "\\Trunk_9881H\\Tool\\ShortTest";
-							this.vfCopyAfToProject(pathFind2, pathAF2);
+							this.vbCopyAfToProject(pathFind2, pathAF2);
 						}
 						if (!boBuildPass)
 						{
@@ -731,7 +731,7 @@ namespace TCPServer
 			Tool.DeleteDirectory(strPrjLocalPath + "\\.git");
 			// The SVN commit runs even after a failed build, with the result passed along. A
 			// commit failure turns a pass into a fail.
-			if (!this.vfSVNCommitFiles(boBuildPass))
+			if (!this.vbSVNCommitFiles(boBuildPass))
 			{
 				boBuildPass = false;
 				strErrorMsg += "Commit Code To SVN Fail";
@@ -769,7 +769,7 @@ namespace TCPServer
 			this.vfUpdateTextAppend("Build FW Flow Finish : " + (boBuildPass ? "Success\n\n" : "Fail\n\n"), m_rtbLog, true);
 			this.vfEndOfTask(boBuildPass, true);
 		}
-		private bool vfCopyAfToProject(string strFindPath, string strTargetPath)
+		private bool vbCopyAfToProject(string strFindPath, string strTargetPath)
 		{
 			bool result = false;
 			bool result2;

@@ -13,7 +13,7 @@ namespace TCPServer
 {
     public partial class m_fmServer : Form
     {
-        private bool vfOpenInfoToExcel(bool boWrite)
+        private bool vbOpenInfoToExcel(bool boWrite)
         {
             bool boResult = true;
             string strExcelFilePath = "";

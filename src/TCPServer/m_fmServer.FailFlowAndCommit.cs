@@ -47,7 +47,7 @@ namespace TCPServer
                     // A blank revision tells the mail step that nothing was committed, so the SVN
                     // revision and path lines are left out. Some return-false paths in the commit
                     // method end the task themselves before returning.
-                    if (!vfSVNCommitFiles(false))
+                    if (!vbSVNCommitFiles(false))
                         strCommitRevision = "";
 
                     // Also points strErrorMessagePath at the new log. The fail mail below reads
@@ -204,7 +204,7 @@ namespace TCPServer
 		}
 
         #region SVN CheckOut
-        bool vfSVNCommitFiles(bool boBuildPass)
+        bool vbSVNCommitFiles(bool boBuildPass)
         {
             bool result = true;
             strChip = vsIniReadValue("Chip Parameter", "Chip", "", 256, strIniInfoPath);
@@ -251,7 +251,7 @@ namespace TCPServer
                     return false;
                 }
             }
-            else if (!vfOpenInfoToExcel(false))
+            else if (!vbOpenInfoToExcel(false))
             {
                 vfUpdateTextAppend("Get Excel ID Fail" + "\n\n", m_rtbLog, true);
                 vfEndOfTask(false, true);

@@ -965,7 +965,7 @@ namespace TCPServer
         private void m_btSend_Click(object sender, EventArgs e)
         {
             vfUpdateTextAppend(m_txbMessage.Text + "\n", m_rtbLog);
-            vfSendMessage(m_txbEndPoint.Text, vfGetTimetick(m_txbMessage.Text));
+            vfSendMessage(m_txbEndPoint.Text, vsGetTimetick(m_txbMessage.Text));
         }
         #endregion
 

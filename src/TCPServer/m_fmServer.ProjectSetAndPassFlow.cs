@@ -641,7 +641,7 @@ namespace TCPServer
                     #region ==========Commit Code==========
                     // If the code commit fails, the flow stops after the failure mail, and no
                     // Excel log or success mail follows. vfEndOfTask is not called on this path.
-                    if (!vfSVNCommitFiles(true))
+                    if (!vbSVNCommitFiles(true))
                     {
                         vfSendMail(strMailPath, "Cloud Build Firmware Fail",
                                                              "<p>Hi " + System.Net.WebUtility.HtmlEncode(strUserName) + "!</p>" +
@@ -662,7 +662,7 @@ namespace TCPServer
                         else
                         {
                             vfUpdateTextAppend("Write Excel" + "\n", m_rtbLog, true);
-                            vfOpenInfoToExcel(true);
+                            vbOpenInfoToExcel(true);
 
                             vfUpdateTextAppend("Copy Excel To FTP" + "\n", m_rtbLog, true);
                             vfCopyExcelToFTP();

@@ -701,7 +701,7 @@ namespace TCPServer
 
 
         #region Common Function
-        private string vfGetTimetick(string strCommand)
+        private string vsGetTimetick(string strCommand)
         {
             string strRACK = strCommand;
             long timeTick = DateTime.Now.Ticks;

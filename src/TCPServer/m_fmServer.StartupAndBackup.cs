@@ -296,7 +296,7 @@ namespace TCPServer
             if (!boSubServer)
             {
                 vfGetSVNInfo(true);
-                automobile.vsGetGitFWCoreVersion();
+                automobile.vfGetGitFWCoreVersion();
                 vsGetFWCoreVersion("", false, true);
 
                 vfGenICFWTable();

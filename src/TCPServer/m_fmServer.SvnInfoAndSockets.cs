@@ -562,7 +562,7 @@ namespace TCPServer
                                 vfPrintLog("Format Error Message" + socketData);
                                 vfPrintLog("Ex: " + ex.ToString());
                                 String strMsg = "IXBENIX,FF,00,END";
-                                strMsg = vfGetTimetick(strMsg);
+                                strMsg = vsGetTimetick(strMsg);
                                 vfSendMessage(socket.RemoteEndPoint.ToString(), strMsg);
                             }
                         }

@@ -388,7 +388,7 @@ namespace TCPServer
             }
 
             string strCMD = "IXBENIX,F0,00,END";
-            strCMD = vfGetTimetick(strCMD);
+            strCMD = vsGetTimetick(strCMD);
             for (int i = 0; i < lsSocketInfo.Count; i++)
             {
                 vfSendMessage((lsSocketInfo[i]).strEndPoint, strCMD);
@@ -956,7 +956,7 @@ namespace TCPServer
                     {
                         Directory.Delete(strLocalTempPath, true);
                     }
-                    strSend = vfGetTimetick(strSend);
+                    strSend = vsGetTimetick(strSend);
                     vfSendMessage(strEndPoint, strSend);
                 }
                 Thread.Sleep(10);

@@ -89,7 +89,7 @@ namespace CloudBuildServer.Tests
         }
 
         /// <summary>
-        /// A main server's own history write (vfOpenInfoToExcel) that stops part way, here on a
+        /// A main server's own history write (vbOpenInfoToExcel) that stops part way, here on a
         /// DDI mode too short for its column, leaves the earlier record of the address in place,
         /// and an ID read from a last row with no ID reports the failure.
         /// </summary>
@@ -116,7 +116,7 @@ namespace CloudBuildServer.Tests
             }
             SvnCommitTests.Run("svn", "add", "-q", "--force", strFolder + "/wc/Agent");
             SvnCommitTests.Run("svn", "commit", "-q", "-m", "sheet", strFolder + "/wc");
-            MethodInfo open = typeof(m_fmServer).GetMethod("vfOpenInfoToExcel", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo open = typeof(m_fmServer).GetMethod("vbOpenInfoToExcel", BindingFlags.Instance | BindingFlags.NonPublic);
 
             object written = open.Invoke(form, new object[] { true });
             using (XLWorkbook book = new XLWorkbook(strBook))
