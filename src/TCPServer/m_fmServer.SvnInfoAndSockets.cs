@@ -183,7 +183,7 @@ namespace TCPServer
                 }
                 Thread.Sleep(2000);
                 mutexSocket.WaitOne();
-                List<SocketInfo> list = ((SocketInfo[])lsSocketInfo.ToArray().Clone()).ToList();
+                List<SocketInfo> list = lsSocketInfo.ToList();
                 mutexSocket.ReleaseMutex();
 
                 if (i % 2 == 1)
@@ -562,7 +562,7 @@ namespace TCPServer
                                 vfPrintLog("Format Error Message" + socketData);
                                 vfPrintLog("Ex: " + ex.ToString());
                                 String strMsg = "IXBENIX,FF,00,END";
-                                strMsg = vfGetTimetick(strMsg);
+                                strMsg = vsGetTimetick(strMsg);
                                 vfSendMessage(socket.RemoteEndPoint.ToString(), strMsg);
                             }
                         }
