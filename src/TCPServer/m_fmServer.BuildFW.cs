@@ -242,13 +242,8 @@ namespace TCPServer
 			if (!Directory.Exists(strICProductFolderPath))
 			{
 				this.vfUpdateTextAppend(string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", strICProductFolderPath), m_rtbLog, true);
-				string[] strMailParts = new string[5];
-				strMailParts[0] = "<p>Hi ";
-				strMailParts[1] = strUserName;
-				strMailParts[2] = "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：";
-				strMailParts[3] = string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip);
-				strMailParts[4] = "</p>";
-				strFailMailBody = string.Concat(strMailParts);
+				strFailMailBody = "<p>Hi " + strUserName + "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message："
+					+ string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip) + "</p>";
 				result = false;
 			}
 			else
@@ -283,15 +278,8 @@ namespace TCPServer
 				if (!boTemplateFound)
 				{
 					this.vfUpdateTextAppend(string.Format("FWCode Not Exists ICProduct Folder : {0}\n\n", strICProductFolderPath), m_rtbLog, true);
-					string[] strMailParts = new string[7];
-					strMailParts[0] = "<p>Hi ";
-					strMailParts[1] = strUserName;
-					strMailParts[2] = "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Server不支援 ";
-					strMailParts[3] = strChip;
-					strMailParts[4] = "+";
-					strMailParts[5] = strDDIMode;
-					strMailParts[6] = " 的編譯組合 !</p>";
-					strFailMailBody = string.Concat(strMailParts);
+					strFailMailBody = "<p>Hi " + strUserName + "!</p><p>您透過 Cloud Build Server 建置的 Firmware 失敗 !</p><p>Error Message：Server不支援 "
+						+ strChip + "+" + strDDIMode + " 的編譯組合 !</p>";
 					result = false;
 				}
 				else
@@ -342,14 +330,7 @@ namespace TCPServer
 							}
 						}
 					}
-					Directory.CreateDirectory(string.Concat(new string[]
-					{
-						strWorkFolderPath,
-						strReleaseCodeStartName,
-						strFWVersion,
-						"\\Trunk_9881H\\TDDI\\FW\\Product\\",
-						strChip
-					}));
+					Directory.CreateDirectory(strWorkFolderPath + strReleaseCodeStartName + strFWVersion + "\\Trunk_9881H\\TDDI\\FW\\Product\\" + strChip);
 					vfPrintLog("strTempFolderPath=" + m_fmServer.strTempFolderPath + "\n strProjectPathSVN=" + strProjectPathSVN);
 					this.vfCopy(m_fmServer.strTempFolderPath, strProjectPathSVN, ".svn");
 					Thread.Sleep(10);
