@@ -319,7 +319,7 @@ namespace TCPServer
                     vfPrintLog(ex.ToString());
                     boGetDPMPSuccess = false;
                 }
-                vfPrintLog("DPMpValue:" + strDPValue.ToString() + "," + strMPValue.ToString() + "," + boGetDPMPSuccess.ToString());
+                vfPrintLog("DPMpValue:" + strDPValue + "," + strMPValue + "," + boGetDPMPSuccess.ToString());
                 vfSendGetDpMpResult(boGetDPMPSuccess, strDPValue, strMPValue, strEndPoint);
             }
             else

@@ -452,7 +452,7 @@ namespace TCPServer
             boWaitResponse = false;
             vfPrintLog("Send Commit Folder: " + SendCommand);
             // Always uses the first connected socket. Indexing throws if no machine is connected.
-            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint.ToString(), SendCommand, 3000);
+            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint, SendCommand, 3000);
             return boResult;
         }
 
@@ -463,7 +463,7 @@ namespace TCPServer
             SendCommand = string.Format("IXBENIX,109,01,{0},END", strSVNType1);
             boWaitResponse = false;
             vfPrintLog("Send Get Excel ID: " + SendCommand);
-            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint.ToString(), SendCommand);
+            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint, SendCommand);
             return boResult;
         }
         public bool vbWriteResultToExcel(string strSVNType1, List<string> lsWriteData)
@@ -475,7 +475,7 @@ namespace TCPServer
             // joined with commas and not escaped.
             SendCommand = string.Format("IXBENIX,110,{0},{1},{2},END", (lsWriteData.Count + 1).ToString(), strSVNType1, string.Join(",", lsWriteData.ToArray()));
             boWaitResponse = false;
-            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint.ToString(), SendCommand);
+            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint, SendCommand);
             return boResult;
         }
 
@@ -486,7 +486,7 @@ namespace TCPServer
             string SendCommand;
             SendCommand = string.Format("IXBENIX,112,02,{0},{1},END", BuildScepter, strResult);
             boWaitResponse = false;
-            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint.ToString(), SendCommand);
+            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint, SendCommand);
             return boResult;
         }
 
@@ -497,7 +497,7 @@ namespace TCPServer
             SendCommand = string.Format("IXBENIX,114,04,{0},{1},{2},{3},END", strBaseName, strSVNTree, strProjectGitURL, (int)setMode);
             boWaitResponse = false;
             boMainResult = false;
-            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint.ToString(), SendCommand);
+            boResult = vbWaitResponse(lsSocketInfo[0].strEndPoint, SendCommand);
             // True only when an answer arrived and that answer also set boMainResult.
             return (boResult && boMainResult);
         }
